@@ -1,0 +1,12 @@
+namespace Peltedex.Client.Gameplay.Art
+{
+    /// <summary>
+    /// Effects detail, ordered from most to least.
+    /// </summary>
+    public enum EffectsLevel
+    {
+        Full,
+        Reduced,
+        Minimal
+    }
+}

@@ -1,0 +1,17 @@
+namespace Peltedex.Client.Gameplay
+{
+    /// <summary>
+    /// None means no ambient motes.
+    /// </summary>
+    public enum MoteKind
+    {
+        None,
+        Pollen,
+        Dust,
+        Ash,
+        Fireflies,
+        Embers,
+        Spray,
+        Spores
+    }
+}
