@@ -96,7 +96,7 @@ namespace Peltedex.Client.UI
                 bool restored = await app.Auth.TryRestoreSessionAsync(_cancellation.Token);
                 // The screen changes state only on success. An ApiException leaves it here with
                 // Retry and the way to Login shown.
-                app.State.TransitionTo(restored ? AppState.Menu : AppState.Login);
+                app.State.TransitionTo(restored ? AppState.CharacterSelect : AppState.Login);
             }
             catch (Peltedex.Client.Net.ApiException exception)
             {

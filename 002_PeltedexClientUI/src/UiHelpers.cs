@@ -13,7 +13,7 @@ namespace Peltedex.Client.UI
         /// (mauvais nom ou mauvais type dans le fichier) au lieu d'une NullReferenceException
         /// levée plus loin.
         /// </summary>
-        public static T Require<T>(VisualElement root, string name) where T : VisualElement
+        public static T Require<T>(this VisualElement root, string name) where T : VisualElement
         {
             // Q also matches an element that has the right name but a different type as not found,
             // so that case throws the same error.
@@ -25,7 +25,7 @@ namespace Peltedex.Client.UI
         }
 
         /// <summary>Affiche (ou cache) un élément.</summary>
-        public static void SetVisible(VisualElement element, bool visible)
+        public static void SetVisible(this VisualElement element, bool visible)
         {
             // This changes display, not visibility, so a hidden element takes up no room in the
             // layout.
@@ -33,7 +33,7 @@ namespace Peltedex.Client.UI
         }
 
         /// <summary>Affiche un message dans un label (vide ou null = caché).</summary>
-        public static void ShowMessage(Label label, string message)
+        public static void ShowMessage(this Label label, string message)
         {
             bool any = !string.IsNullOrEmpty(message);
             // A null message becomes an empty text so the label never keeps an old message while
@@ -43,7 +43,7 @@ namespace Peltedex.Client.UI
         }
 
         /// <summary>rootVisualElement du document, échoue clairement s'il n'y en a pas.</summary>
-        public static VisualElement RootOf(UIDocument document)
+        public static VisualElement RootOf(this UIDocument document)
         {
             if (document == null)
                 throw new System.InvalidOperationException("Composant UIDocument manquant.");

@@ -556,7 +556,7 @@ public sealed class NetworkClient : INetworkClient, IDisposable, ICombatNetwork,
     NetworkDisconnect Classify(DisconnectReason reason)
     {
         // The phase is captured first so unknown reasons can be told apart. A failure while still
-        // Connecting counts as ConnectFailed, and any later failure counts as Transport.
+        // Connecting counts as ConnectFailed, and any later failure counts as ConnectionLost.
         bool wasConnecting = _phase == ConnectionPhase.Connecting;
         string text = reason.ToString();
 
@@ -587,7 +587,7 @@ public sealed class NetworkClient : INetworkClient, IDisposable, ICombatNetwork,
             DisconnectReason.ConnectionFailed
                 or DisconnectReason.NetworkUnreachable
                 or DisconnectReason.HostUnreachable => new NetworkDisconnect(NetworkFailureKind.ConnectFailed, default, text, _wasInWorld),
-            _ => new NetworkDisconnect(wasConnecting ? NetworkFailureKind.ConnectFailed : NetworkFailureKind.Transport, default, text, _wasInWorld),
+            _ => new NetworkDisconnect(wasConnecting ? NetworkFailureKind.ConnectFailed : NetworkFailureKind.ConnectionLost, default, text, _wasInWorld),
         };
     }
 

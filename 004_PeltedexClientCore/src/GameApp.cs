@@ -157,7 +157,7 @@ namespace Peltedex.Client.Core
         {
             // A synthetic refresh-token failure is built so the player sees the same "session
             // expired" text as after a refused refresh.
-            Player.SetNotice(UserMessages.For(new ApiException(ApiFailureKind.Unauthorized, 401, "auth.invalid_refresh_token", string.Empty, string.Empty, null)));
+            Player.SetNotice(UserMessages.For(new ApiException(ApiFailureKind.Http, 401, "auth.invalid_refresh_token", string.Empty, string.Empty, null)));
             // Checked first because TransitionTo throws; from Boot, Login is allowed, but a
             // Login→Login transition is not.
             if (State.CanTransitionTo(AppState.Login))

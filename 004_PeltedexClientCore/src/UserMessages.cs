@@ -127,19 +127,19 @@ namespace Peltedex.Client.Core
 
             switch (disconnect.Kind)
             {
-                case NetworkFailureKind.LocalDisconnect:
+                case NetworkFailureKind.UserRequested:
                     return "Déconnecté.";
-                case NetworkFailureKind.HostNotFound:
-                case NetworkFailureKind.ConnectionRefused:
+                case NetworkFailureKind.ConnectFailed:
+                case NetworkFailureKind.ConnectTimeout:
                     return "Impossible de joindre le serveur de jeu.";
-                case NetworkFailureKind.HandshakeRefused:
+                case NetworkFailureKind.Rejected:
                     // A handshake refusal is mapped by its reject reason rather than by the
                     // network failure kind.
                     return For(disconnect.RejectReason);
-                case NetworkFailureKind.WebSocketHandshakeRejected:
+                case NetworkFailureKind.TransportRejected:
                     return "Connexion refusée : version incompatible ou serveur complet.";
-                case NetworkFailureKind.ProtocolViolation:
-                case NetworkFailureKind.InboundFlood:
+                case NetworkFailureKind.ConnectionLost:
+                case NetworkFailureKind.KeepAliveTimeout:
                     return "Connexion au serveur perdue.";
                 case NetworkFailureKind.ServerClosed:
                     return "Le serveur a fermé la connexion.";
@@ -154,11 +154,11 @@ namespace Peltedex.Client.Core
             // meaningful HTTP status.
             switch (error.Kind)
             {
-                case ApiFailureKind.NetworkUnavailable:
+                case ApiFailureKind.Network:
                     return "Serveur injoignable. Vérifie ta connexion ou réessaie dans un instant.";
                 case ApiFailureKind.Timeout:
                     return "Le serveur ne répond pas. Réessaie dans un instant.";
-                case ApiFailureKind.ProtocolViolation:
+                case ApiFailureKind.InvalidResponse:
                     return "Réponse inattendue du serveur.";
             }
 

@@ -209,7 +209,7 @@ namespace Peltedex.Client.Core
         public TimeSpan Rtt => _client == null ? TimeSpan.Zero : _client.LastRtt;
 
         /// <summary>Transport phase of the current connection, idle if there is none.</summary>
-        public ConnectionPhase NetworkPhase => _client == null ? ConnectionPhase.Idle : _client.Phase;
+        public ConnectionPhase NetworkPhase => _client == null ? ConnectionPhase.Disconnected : _client.Phase;
 
         /// <summary>
         /// Clock of the session connection, created with it so it always has a usable value
@@ -656,7 +656,7 @@ namespace Peltedex.Client.Core
             // the client never raises Closed. The Closed kind is then read as a user request, so
             // the loop stops without reporting a failure.
             _closed?.TrySetResult(new NetworkDisconnect(
-                NetworkFailureKind.Closed,
+                NetworkFailureKind.UserRequested,
                 HandshakeRejectReason.None,
                 "Fermeture demandée.",
                 _everJoined));
@@ -704,7 +704,7 @@ namespace Peltedex.Client.Core
                     // The attempt shown is one past the failures so far, so the first try reports
                     // 1.
                     PublishStatus(
-                        _everJoined ? ZonePhase.Reconnecting : ZonePhase.RequestingSession,
+                        _everJoined ? ZonePhase.Reconnecting : ZonePhase.Connecting,
                         failures + 1,
                         CurrentLimit(),
                         0,
@@ -801,7 +801,7 @@ namespace Peltedex.Client.Core
                 return new AttemptEnd
                 {
                     Fatal = true,
-                    Message = UserMessages.For(HandshakeRejectReason.IncompatibleVersion),
+                    Message = UserMessages.For(HandshakeRejectReason.ProtocolMismatch),
                 };
             }
 
@@ -994,7 +994,7 @@ namespace Peltedex.Client.Core
             var message = UserMessages.For(disconnect);
 
             // A deliberate close stops the loop without being treated as an error.
-            if (disconnect.Kind == NetworkFailureKind.Closed)
+            if (disconnect.Kind == NetworkFailureKind.UserRequested)
             {
                 return new AttemptEnd { UserRequested = true, JoinedWorld = joined, Message = message };
             }
@@ -1005,14 +1005,16 @@ namespace Peltedex.Client.Core
                 {
                     // The ticket expired, was already used, or belongs to another account:
                     // the website only ever issues a valid one, so they end the loop.
-                    case HandshakeRejectReason.TicketRejected:
-                    case HandshakeRejectReason.HandshakeRequired:
+                    case HandshakeRejectReason.InvalidTicket:
+                    case HandshakeRejectReason.ExpiredTicket:
+                    case HandshakeRejectReason.ReplayedTicket:
+                    case HandshakeRejectReason.AuthenticationTimeout:
 
                     // Server-side bugs: the same attempt would break the same way again.
                     case HandshakeRejectReason.None:
-                    case HandshakeRejectReason.IncompatibleVersion:
-                    case HandshakeRejectReason.IncompatibleGameData:
-                    case HandshakeRejectReason.CharacterUnreadable:
+                    case HandshakeRejectReason.ProtocolMismatch:
+                    case HandshakeRejectReason.AppSkewTooOld:
+                    case HandshakeRejectReason.CharacterMissing:
                         return new AttemptEnd { Fatal = true, JoinedWorld = joined, Message = message };
 
                     default:
