@@ -27,20 +27,14 @@ namespace UnityEngine
             }
         }
 
-        public static string GetString(string key) => GetString(key, string.Empty);
-
         public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out object value) && value is string text ? text : defaultValue;
 
         public static void SetString(string key, string value) => Values[key] = value ?? string.Empty;
-
-        public static int GetInt(string key) => GetInt(key, 0);
 
         /// <summary>Numbers read back from the file are longs; an int key holds a whole number.</summary>
         public static int GetInt(string key, int defaultValue) => Values.TryGetValue(key, out object value) && value is int or long ? System.Convert.ToInt32(value) : defaultValue;
 
         public static void SetInt(string key, int value) => Values[key] = value;
-
-        public static float GetFloat(string key) => GetFloat(key, 0f);
 
         public static float GetFloat(string key, float defaultValue) => Values.TryGetValue(key, out object value) && value is float or double ? System.Convert.ToSingle(value) : defaultValue;
 

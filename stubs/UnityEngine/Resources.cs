@@ -10,17 +10,11 @@ namespace UnityEngine
 {
     public class TextAsset : Object
     {
-        public TextAsset(string text) : this(Encoding.UTF8.GetBytes(text ?? string.Empty))
-        {
-        }
-
         internal TextAsset(byte[] bytes) => this.bytes = bytes;
 
         public byte[] bytes { get; }
 
         public string text => Encoding.UTF8.GetString(bytes);
-
-        public override string ToString() => text;
     }
 
     public static class Resources

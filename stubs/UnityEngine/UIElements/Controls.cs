@@ -112,9 +112,10 @@ namespace UnityEngine.UIElements
         {
         }
 
-        public ScrollView(ScrollViewMode scrollViewMode) => mode = scrollViewMode;
-
-        public ScrollViewMode mode { get; set; }
+        /// <summary>Nothing scrolls here: the mode changes nothing.</summary>
+        public ScrollView(ScrollViewMode scrollViewMode)
+        {
+        }
     }
 
     public class TemplateContainer : VisualElement

@@ -18,7 +18,7 @@ namespace UnityEngine.UIElements
         void SendEvent(EventBase e);
     }
 
-    public abstract class EventBase : IDisposable
+    public abstract class EventBase
     {
         public IEventHandler target { get; set; }
 
@@ -27,10 +27,6 @@ namespace UnityEngine.UIElements
         public bool isPropagationStopped { get; private set; }
 
         public void StopPropagation() => isPropagationStopped = true;
-
-        public void Dispose()
-        {
-        }
     }
 
     public sealed class ClickEvent : EventBase

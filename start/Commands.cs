@@ -1,0 +1,185 @@
+// The typed commands that drive the player's UI in place of a mouse, a keyboard and a screen.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+namespace Peltedex.Player
+{
+    public static class Commands
+    {
+        /// <summary>Runs one command line; false at quit. A wait gives the seconds to let frames run before the next command.</summary>
+        public static bool Run(string line, out double wait)
+        {
+            wait = 0;
+            string[] parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            string command = parts.Length > 0 ? parts[0] : string.Empty;
+            string name = parts.Length > 1 ? parts[1] : string.Empty;
+            switch (command)
+            {
+                case "":
+                    break;
+                case "quit":
+                    return false;
+                case "show":
+                    Print(string.Join(Environment.NewLine, Displayed()));
+                    break;
+                case "wait" when double.TryParse(name, NumberStyles.Float, CultureInfo.InvariantCulture, out wait):
+                    break;
+                case "click":
+                    Click(name);
+                    break;
+                case "type":
+                    Type(name, parts.Length > 2 ? parts[2] : string.Empty);
+                    break;
+                case "key":
+                    Key(name);
+                    break;
+                default:
+                    Print("Commands: show, click NAME, type NAME TEXT, key KEY, wait SECONDS, quit.");
+                    break;
+            }
+            return true;
+        }
+
+        /// <summary>Each named element displayed, in every active UIDocument by sortingOrder: type, name, text or value.</summary>
+        public static List<string> Displayed()
+        {
+            List<string> lines = new List<string>();
+            foreach (VisualElement element in DisplayedElements())
+            {
+                string line = element.GetType().Name + " " + element.name;
+                if (element is TextField field)
+                {
+                    line += ": " + (field.isPasswordField ? new string('*', field.value.Length) : field.value);
+                }
+                else if (element is TextElement text)
+                {
+                    line += ": " + text.text;
+                }
+                lines.Add(element.enabledInHierarchy ? line : line + " (disabled)");
+            }
+            return lines;
+        }
+
+        static IEnumerable<UIDocument> Documents() =>
+            PlayerLoop.Objects.SelectMany(go => go.GetComponents<UIDocument>())
+                .Where(document => document.isActiveAndEnabled && document.rootVisualElement != null)
+                .OrderBy(document => document.sortingOrder);
+
+        static IEnumerable<VisualElement> DisplayedElements()
+        {
+            List<VisualElement> found = new List<VisualElement>();
+            foreach (UIDocument document in Documents())
+            {
+                Collect(document.rootVisualElement, false, found);
+            }
+            return found.Where(element => !string.IsNullOrEmpty(element.name));
+        }
+
+        /// <summary>display: none hides the subtree; visibility: hidden is passed down to the children.</summary>
+        static void Collect(VisualElement element, bool hidden, List<VisualElement> found)
+        {
+            if (element.style.display.value == DisplayStyle.None)
+            {
+                return;
+            }
+            hidden |= element.style.visibility.value == Visibility.Hidden;
+            if (!hidden)
+            {
+                found.Add(element);
+            }
+            foreach (VisualElement child in element.Children())
+            {
+                Collect(child, hidden, found);
+            }
+        }
+
+        static VisualElement Find(string name)
+        {
+            VisualElement element = DisplayedElements().FirstOrDefault(e => e.name == name);
+            if (element == null)
+            {
+                Print($"No displayed element named '{name}'.");
+            }
+            else if (!element.enabledInHierarchy)
+            {
+                Print($"'{name}' is disabled.");
+                return null;
+            }
+            return element;
+        }
+
+        /// <summary>A press (which focuses) and a click: Button.clicked and the ClickEvent callbacks run.</summary>
+        static void Click(string name)
+        {
+            VisualElement element = Find(name);
+            if (element == null)
+            {
+                return;
+            }
+            element.SendEvent(new PointerDownEvent());
+            element.Focus();
+            element.SendEvent(new ClickEvent());
+        }
+
+        /// <summary>Replaces the field's text as selecting it all and typing does, up to maxLength; ChangeEvent callbacks run.</summary>
+        static void Type(string name, string text)
+        {
+            VisualElement element = Find(name);
+            if (element == null)
+            {
+                return;
+            }
+            if (element is not TextField field)
+            {
+                Print($"'{name}' is not a text field.");
+                return;
+            }
+            field.Focus();
+            field.value = field.maxLength >= 0 && text.Length > field.maxLength ? text.Substring(0, field.maxLength) : text;
+        }
+
+        /// <summary>A KeyDownEvent to the focused element, or else to every document root.</summary>
+        static void Key(string name)
+        {
+            KeyCode? key = name.ToLowerInvariant() switch
+            {
+                "enter" or "return" => KeyCode.Return,
+                "esc" or "escape" => KeyCode.Escape,
+                _ when name.Length == 1 && char.IsDigit(name[0]) => KeyCode.Alpha0 + (name[0] - '0'),
+                _ => Enum.TryParse(name, true, out KeyCode parsed) ? parsed : null
+            };
+            if (key == null)
+            {
+                Print($"Unknown key '{name}'.");
+                return;
+            }
+            List<UIDocument> documents = Documents().ToList();
+            Focusable focused = documents.Count > 0 ? documents[0].rootVisualElement.focusController?.focusedElement : null;
+            if (focused is VisualElement element && element.focusController != null)
+            {
+                element.SendEvent(new KeyDownEvent { keyCode = key.Value });
+            }
+            else
+            {
+                foreach (UIDocument document in documents)
+                {
+                    document.rootVisualElement.SendEvent(new KeyDownEvent { keyCode = key.Value });
+                }
+            }
+            // The InputSystem keyboard (pressed, then released here) joins when the world needs it.
+        }
+
+        static void Print(string text)
+        {
+            lock (Console.Out)
+            {
+                Console.Out.WriteLine(text);
+                Console.Out.Flush();
+            }
+        }
+    }
+}
