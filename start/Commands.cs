@@ -44,13 +44,17 @@ namespace Peltedex.Player
             return true;
         }
 
-        /// <summary>Each named element displayed, in every active UIDocument by sortingOrder: type, name, text or value.</summary>
+        /// <summary>
+        /// Each named element displayed, in every active UIDocument by sortingOrder: type, name, text or value. An
+        /// element without a name that shows a text is listed under its path from the nearest named ancestor
+        /// (class-list/0/1); a name seen before in the listing gets #2, #3… Those are the names click and type take.
+        /// </summary>
         public static List<string> Displayed()
         {
             List<string> lines = new List<string>();
-            foreach (VisualElement element in DisplayedElements())
+            foreach ((string name, VisualElement element) in DisplayedElements())
             {
-                string line = element.GetType().Name + " " + element.name;
+                string line = element.GetType().Name + " " + name;
                 if (element is TextField field)
                 {
                     line += ": " + (field.isPasswordField ? new string('*', field.value.Length) : field.value);
@@ -69,37 +73,52 @@ namespace Peltedex.Player
                 .Where(document => document.isActiveAndEnabled && document.rootVisualElement != null)
                 .OrderBy(document => document.sortingOrder);
 
-        static IEnumerable<VisualElement> DisplayedElements()
+        static List<(string Name, VisualElement Element)> DisplayedElements()
         {
-            List<VisualElement> found = new List<VisualElement>();
+            List<(string, VisualElement)> found = new List<(string, VisualElement)>();
             foreach (UIDocument document in Documents())
             {
-                Collect(document.rootVisualElement, false, found);
+                Collect(document.rootVisualElement, string.Empty, false, found);
             }
-            return found.Where(element => !string.IsNullOrEmpty(element.name));
+            Dictionary<string, int> seen = new Dictionary<string, int>();
+            for (int i = 0; i < found.Count; i++)
+            {
+                int count = seen[found[i].Item1] = seen.GetValueOrDefault(found[i].Item1) + 1;
+                if (count > 1)
+                {
+                    found[i] = (found[i].Item1 + "#" + count, found[i].Item2);
+                }
+            }
+            return found;
         }
 
         /// <summary>display: none hides the subtree; visibility: hidden is passed down to the children.</summary>
-        static void Collect(VisualElement element, bool hidden, List<VisualElement> found)
+        static void Collect(VisualElement element, string path, bool hidden, List<(string, VisualElement)> found)
         {
             if (element.style.display.value == DisplayStyle.None)
             {
                 return;
             }
             hidden |= element.style.visibility.value == Visibility.Hidden;
-            if (!hidden)
+            if (!string.IsNullOrEmpty(element.name))
             {
-                found.Add(element);
+                path = element.name;
             }
+            if (!hidden && (!string.IsNullOrEmpty(element.name) || (path.Length > 0 && element is TextElement { text.Length: > 0 })))
+            {
+                found.Add((path, element));
+            }
+            int index = 0;
             foreach (VisualElement child in element.Children())
             {
-                Collect(child, hidden, found);
+                Collect(child, path.Length > 0 ? path + "/" + index : string.Empty, hidden, found);
+                index++;
             }
         }
 
         static VisualElement Find(string name)
         {
-            VisualElement element = DisplayedElements().FirstOrDefault(e => e.name == name);
+            VisualElement element = DisplayedElements().FirstOrDefault(e => e.Name == name).Element;
             if (element == null)
             {
                 Print($"No displayed element named '{name}'.");

@@ -15,10 +15,12 @@ namespace Peltedex.Player
     {
         static PanelSettings s_Panel;
 
-        /// <summary>Only the scenes that exist; 01_Login, 02_CharacterSelect and 03_World follow in build order.</summary>
+        /// <summary>Only the scenes that exist; 03_World follows in build order.</summary>
         public static void AddToBuild()
         {
             SceneManager.AddToBuild(SceneNames.Boot, Boot);
+            SceneManager.AddToBuild(SceneNames.Login, Login);
+            SceneManager.AddToBuild(SceneNames.CharacterSelect, CharacterSelect);
         }
 
         static void Boot()
@@ -32,6 +34,33 @@ namespace Peltedex.Player
             GameObject boot = new GameObject("Boot");
             boot.AddComponent<UIDocument>(document => View(document, "UI/Boot", 0));
             boot.AddComponent<BootScreen>();
+        }
+
+        static void Login()
+        {
+            MainCamera();
+            GameObject login = new GameObject("Login");
+            login.AddComponent<UIDocument>(document => View(document, "UI/Login", 0));
+            login.AddComponent<LoginScreen>();
+        }
+
+        static void CharacterSelect()
+        {
+            MainCamera();
+            UIDocument list = new GameObject("CharacterList").AddComponent<UIDocument>(document => View(document, "UI/CharacterList", 0));
+            UIDocument create = new GameObject("CharacterCreate").AddComponent<UIDocument>(document => View(document, "UI/CharacterCreate", 1));
+            new GameObject("CharacterSelect").AddComponent<CharacterSelectScreen>(screen =>
+            {
+                Set(screen, "listDocument", list);
+                Set(screen, "createDocument", create);
+                Set(screen, "cardTemplate", Resources.Load<VisualTreeAsset>("UI/CharacterCard"));
+            });
+        }
+
+        static void MainCamera()
+        {
+            GameObject camera = new GameObject("Main Camera") { tag = "MainCamera" };
+            camera.AddComponent<Camera>();
         }
 
         static void View(UIDocument document, string view, float sortingOrder)

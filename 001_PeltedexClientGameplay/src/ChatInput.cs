@@ -94,16 +94,16 @@ namespace Peltedex.Client.Gameplay
             {
                 case "/l":
                     if (rest.Length == 0) return Error("Écris un message après /l.");
-                    return Say(ChatChannel.ChatChannelLocal, rest);
+                    return Say(ChatChannel.Say, rest);
                 case "/z":
                     if (rest.Length == 0) return Error("Écris un message après /z.");
-                    return Say(ChatChannel.ChatChannelZone, rest);
+                    return Say(ChatChannel.Zone, rest);
                 case "/g":
                     if (rest.Length == 0) return Error("Écris un message après /g.");
-                    return Say(ChatChannel.ChatChannelParty, rest);
+                    return Say(ChatChannel.Party, rest);
                 case "/gu":
                     if (rest.Length == 0) return Error("Écris un message après /gu.");
-                    return Say(ChatChannel.ChatChannelGuild, rest);
+                    return Say(ChatChannel.Guild, rest);
                 case "/ami":
                     if (rest.Length == 0) return Error("Usage : /ami nom");
                     // The target is the whole rest, spaces included, and is not checked further
@@ -134,7 +134,7 @@ namespace Peltedex.Client.Gameplay
                     // current channel is ignored for whispers.
                     return new ChatCommand(
                         ChatCommandKind.Say,
-                        ChatChannel.ChatChannelPrivate,
+                        ChatChannel.Whisper,
                         rest.Substring(0, split),
                         rest.Substring(split + 1).Trim(),
                         null);
@@ -155,13 +155,13 @@ namespace Peltedex.Client.Gameplay
                     return new ChatCommand(ChatCommandKind.PartyLeave, current, null, null, null);
                 case "/abandon":
                     // Envoyé tel quel au chat local, où le serveur l'interprète.
-                    return Say(ChatChannel.ChatChannelLocal, text);
+                    return Say(ChatChannel.Say, text);
                 case "/maitrise":
                 case "/renommee":
                 case "/cles":
                 case "/level":
                 case "/quete":
-                    return Say(ChatChannel.ChatChannelLocal, text);
+                    return Say(ChatChannel.Say, text);
                 default:
                     // The echoed command is the lowercased form, not what was typed.
                     return Error("Commande inconnue : " + command);
@@ -179,7 +179,7 @@ namespace Peltedex.Client.Gameplay
         private static ChatCommand Error(string message)
         {
             return new ChatCommand(
-                ChatCommandKind.Error, ChatChannel.ChatChannelLocal, null, null, message);
+                ChatCommandKind.Error, ChatChannel.Say, null, null, message);
         }
     }
 }

@@ -65,7 +65,7 @@ namespace Peltedex.Client.Gameplay
             string sender = message.SenderName;
             // Whispers are shown from the local player's point of view. A whisper we sent shows "à
             // <target>", and one we received shows "de <sender>".
-            if (message.Channel == ChatChannel.ChatChannelPrivate)
+            if (message.Channel == ChatChannel.Whisper)
             {
                 // The names are compared without regard to case, so "bob" and "Bob" count as the
                 // same player.
@@ -81,7 +81,7 @@ namespace Peltedex.Client.Gameplay
         {
             // System lines have an empty sender, and Format prints their text alone, without a
             // label.
-            Add(new ChatLine(ChatChannel.ChatChannelSystem, string.Empty, text));
+            Add(new ChatLine(ChatChannel.System, string.Empty, text));
         }
 
         public void Clear()
@@ -96,17 +96,17 @@ namespace Peltedex.Client.Gameplay
         {
             switch (channel)
             {
-                case ChatChannel.ChatChannelLocal:
+                case ChatChannel.Say:
                     return "Local";
-                case ChatChannel.ChatChannelZone:
+                case ChatChannel.Zone:
                     return "Zone";
-                case ChatChannel.ChatChannelParty:
+                case ChatChannel.Party:
                     return "Groupe";
-                case ChatChannel.ChatChannelPrivate:
+                case ChatChannel.Whisper:
                     return "Privé";
-                case ChatChannel.ChatChannelGuild:
+                case ChatChannel.Guild:
                     return "Guilde";
-                case ChatChannel.ChatChannelSystem:
+                case ChatChannel.System:
                     return "Info";
                 default:
                     return "Info";
@@ -116,7 +116,7 @@ namespace Peltedex.Client.Gameplay
         /// <summary>Met en forme une ligne pour l'affichage.</summary>
         public static string Format(ChatLine line)
         {
-            if (line.Channel == ChatChannel.ChatChannelSystem)
+            if (line.Channel == ChatChannel.System)
             {
                 return line.Text;
             }

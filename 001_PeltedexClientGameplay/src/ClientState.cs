@@ -90,7 +90,7 @@ namespace Peltedex.Client.Gameplay
         {
             // Only reward events with a positive amount count. Zero or negative experience is
             // ignored.
-            if (questEvent.Kind == QuestEventKind.QuestEventReward &&
+            if (questEvent.Kind == QuestEventKind.Completed &&
                 questEvent.Experience > 0)
             {
                 Character.AddExperience(questEvent.Experience);

@@ -188,7 +188,7 @@ namespace Peltedex.Client.Gameplay
                 return;
             switch (e.Kind)
             {
-                case FightEventKind.Move:
+                case FightEventKind.Moved:
                     if (_pieces.TryGetValue(e.ActorId, out Piece walker) && e.Cells != null)
                     {
                         foreach (GridPoint cell in e.Cells)
@@ -196,11 +196,11 @@ namespace Peltedex.Client.Gameplay
                     }
                     break;
 
-                case FightEventKind.Pull:
+                case FightEventKind.Pulled:
                     SlideTo(e.ActorId, new GridPoint(e.CellX, e.CellY));
                     break;
 
-                case FightEventKind.Push:
+                case FightEventKind.Pushed:
                     SlideTo(e.TargetId, new GridPoint(e.CellX, e.CellY));
                     break;
 
@@ -225,12 +225,12 @@ namespace Peltedex.Client.Gameplay
                     }
                     break;
 
-                case FightEventKind.GlyphAdd:
-                case FightEventKind.GlyphRemove:
+                case FightEventKind.GlyphCast:
+                case FightEventKind.GlyphExpired:
                     RefreshGlyphs();
                     break;
 
-                case FightEventKind.TriggerGlyph:
+                case FightEventKind.GlyphTriggered:
                     if (_pieces.TryGetValue(e.TargetId, out Piece trapped))
                     {
                         Vector3 standAt = trapped.Root.transform.position;
@@ -241,13 +241,13 @@ namespace Peltedex.Client.Gameplay
                     }
                     break;
 
-                case FightEventKind.Summon:
+                case FightEventKind.Summoned:
                     if (e.Fighter != null && _view.TryGet(e.Fighter.FighterId, out FighterView newcomer)
                         && newcomer.Alive)
                         AddPiece(newcomer);
                     break;
 
-                case FightEventKind.Cast:
+                case FightEventKind.SpellCast:
                     if (!_pieces.TryGetValue(e.ActorId, out Piece caster))
                         break;
                     SpellFxEntry fx = SpellFxCatalog.Get(e.SpellId, caster.Monster);
@@ -293,7 +293,7 @@ namespace Peltedex.Client.Gameplay
                     }
                     break;
 
-                case FightEventKind.Hit:
+                case FightEventKind.ElementalDamage:
                     if (!_pieces.TryGetValue(e.TargetId, out Piece hit))
                         break;
                     if (hit.Actor != null)
@@ -372,7 +372,7 @@ namespace Peltedex.Client.Gameplay
                     }
                     break;
 
-                case FightEventKind.Status:
+                case FightEventKind.StatusApplied:
                     if (_pieces.TryGetValue(e.TargetId, out Piece shielded))
                     {
                         FightStatusKind kind = (FightStatusKind)e.Value;
@@ -405,7 +405,7 @@ namespace Peltedex.Client.Gameplay
                         ElementPalette.FireColor);
                     break;
 
-                case FightEventKind.Die:
+                case FightEventKind.Died:
                     if (_pieces.TryGetValue(e.TargetId, out Piece gone))
                     {
                         _pieces.Remove(e.TargetId);

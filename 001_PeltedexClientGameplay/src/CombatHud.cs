@@ -544,7 +544,7 @@ namespace Peltedex.Client.Gameplay
             {
                 if (_view.Phase == FightPhase.Placement && !self.Ready)
                 {
-                    _session.RequestFight(FightRequestKind.ToggleReady);
+                    _session.RequestFight(FightRequestKind.Ready);
                 }
                 else if (_view.IsMyTurn)
                 {
@@ -577,7 +577,7 @@ namespace Peltedex.Client.Gameplay
             }
             var point = GridMath.WorldToCell(ray.GetPoint(distance));
             // Blocked cells count as no hover at all, so they get neither a highlight nor a click.
-            return grid.GetCell(point.X, point.Y) == CellType.Blocked ? (GridPoint?)null : point;
+            return grid.GetCell(point.X, point.Y) == CellType.Void ? (GridPoint?)null : point;
         }
 
         private MapGrid Grid =>
@@ -695,7 +695,7 @@ namespace Peltedex.Client.Gameplay
                 for (var dx = -spell.MaxRange; dx <= spell.MaxRange; dx++)
                 {
                     var candidate = new GridPoint(origin.X + dx, origin.Y + dy);
-                    if (!grid.InBounds(candidate.X, candidate.Y) || grid.GetCell(candidate.X, candidate.Y) == CellType.Blocked)
+                    if (!grid.InBounds(candidate.X, candidate.Y) || grid.GetCell(candidate.X, candidate.Y) == CellType.Void)
                     {
                         continue;
                     }
@@ -817,7 +817,7 @@ namespace Peltedex.Client.Gameplay
                 case Mode.Placement:
                     if (allowed)
                     {
-                        _session.RequestFight(FightRequestKind.Place, cell.X, cell.Y);
+                        _session.RequestFight(FightRequestKind.Placement, cell.X, cell.Y);
                     }
                     else if (cell != self.Cell)
                     {
@@ -844,7 +844,7 @@ namespace Peltedex.Client.Gameplay
                     }
                     else
                     {
-                        _session.RequestFight(FightRequestKind.CastSpell, cell.X, cell.Y, _selected.SpellId);
+                        _session.RequestFight(FightRequestKind.Cast, cell.X, cell.Y, _selected.SpellId);
                         // The selection is cleared as soon as the order is sent, without waiting
                         // for the server's answer. A refusal comes back as a toast.
                         Select(null);
@@ -853,7 +853,7 @@ namespace Peltedex.Client.Gameplay
                 case Mode.Move:
                     if (allowed)
                     {
-                        _session.RequestFight(FightRequestKind.MoveTo, cell.X, cell.Y);
+                        _session.RequestFight(FightRequestKind.Move, cell.X, cell.Y);
                     }
                     else if (cell != self.Cell)
                     {
@@ -895,7 +895,7 @@ namespace Peltedex.Client.Gameplay
             {
                 // Self-target spells are sent straight away with our own cell as the target, with
                 // no range step.
-                _session.RequestFight(FightRequestKind.CastSpell, self.Cell.X, self.Cell.Y, spell.SpellId);
+                _session.RequestFight(FightRequestKind.Cast, self.Cell.X, self.Cell.Y, spell.SpellId);
                 Select(null);
                 return;
             }
@@ -1077,7 +1077,7 @@ namespace Peltedex.Client.Gameplay
             {
                 if (!self.Ready)
                 {
-                    _session.RequestFight(FightRequestKind.ToggleReady);
+                    _session.RequestFight(FightRequestKind.Ready);
                 }
             }
             else if (_view.IsMyTurn)

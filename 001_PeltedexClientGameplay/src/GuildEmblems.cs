@@ -43,7 +43,7 @@ namespace Peltedex.Client.Gameplay
         {
             switch (rank)
             {
-                case GuildRank.Master: return "Meneur";
+                case GuildRank.Leader: return "Meneur";
                 case GuildRank.Officer: return "Officier";
                 // Any rank other than master or officer, including unknown values, shows as a
                 // plain member.

@@ -167,7 +167,7 @@ namespace Peltedex.Client.Gameplay
 				return cells;
 			for (int y = 0; y < grid.Height; y++)
 			for (int x = 0; x < grid.Width; x++)
-				if (grid.GetCell(x, y) != CellType.Block)
+				if (grid.GetCell(x, y) != CellType.Void)
 					cells.Add(new Vector2Int(x, y));
 
 			return cells;

@@ -284,12 +284,12 @@ namespace Peltedex.Client.Gameplay
                 for (int x = 0; x < grid.Width; x++)
                 {
                     MMO.Shared.World.CellType cellType = grid.GetCell(x, y);
-                    if (cellType == MMO.Shared.World.CellType.OutOfBounds)
+                    if (cellType == MMO.Shared.World.CellType.Void)
                     {
                         continue;
                     }
-                    Color color = cellType == MMO.Shared.World.CellType.Low ? LowColor
-                        : cellType == MMO.Shared.World.CellType.Floor ? FloorColor
+                    Color color = cellType == MMO.Shared.World.CellType.LowObstacle ? LowColor
+                        : cellType == MMO.Shared.World.CellType.Walkable ? FloorColor
                         : ObstacleColor;
                     // An exit is drawn amber whatever its cell type.
                     if (map.IsExit(new MMO.Shared.World.GridPoint(x, y)))
@@ -305,7 +305,7 @@ namespace Peltedex.Client.Gameplay
             {
                 foreach (NpcInfo npc in _npcs.Npcs)
                 {
-                    float radius = npc.Icon == NpcIcon.Dot
+                    float radius = npc.Icon == NpcIcon.Plain
                         ? Mathf.Max(2f, cell * 0.35f)
                         : Mathf.Max(5f, cell * 0.55f);
                     MapPaint.DrawNpc(painter,

@@ -220,7 +220,7 @@ namespace Peltedex.Client.Gameplay
             {
                 visual.ReadyAt = Time.unscaledTime + result.ReadyInSeconds;
             }
-            if (result.Reason != GatherRejectReason.Ok)
+            if (result.Reason != GatherRejectReason.None)
             {
                 _toast?.Invoke(GatherMessages.Describe(result.Reason, result.ReadyInSeconds));
                 return;

@@ -77,7 +77,7 @@ namespace Peltedex.Client.Gameplay
             menu.Add(Item("Message privé", () => _whisper(name)));
             menu.Add(Item("Inviter dans mon groupe", () => _session.RequestPartyInvite(name)));
             // A trade proposal carries no items or amounts, hence the zeros.
-            menu.Add(Item("Proposer un échange", () => _session.RequestTrade(TradeRequestKind.Propose, name, 0, 0, 0, false)));
+            menu.Add(Item("Proposer un échange", () => _session.RequestTrade(TradeRequestKind.Invite, name, 0, 0, 0, false)));
             if (_links.IsFriend(name))
             {
                 // Already among the friends: the entry stays visible but disabled.
@@ -87,7 +87,7 @@ namespace Peltedex.Client.Gameplay
             }
             else
             {
-                menu.Add(Item("Ajouter en ami", () => _session.RequestFriend(FriendRequestKind.Send, name)));
+                menu.Add(Item("Ajouter en ami", () => _session.RequestFriend(FriendRequestKind.Add, name)));
             }
             // Players already in a guild are not offered a guild invite.
             if (_links.CanInviteToGuild && string.IsNullOrEmpty(target.Guild))

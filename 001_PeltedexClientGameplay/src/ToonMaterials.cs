@@ -52,7 +52,7 @@ namespace Peltedex.Client.Gameplay
         }
 
         public static Material GetOrCreate(
-            Color color, Texture texture, bool outline, Material fallbackSource)
+            Color color, Texture texture, bool outline, Material fallbackSource = null)
         {
             return GetOrCreate(color, texture, outline, recolor: false, fallbackSource);
         }

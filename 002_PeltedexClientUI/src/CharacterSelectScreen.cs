@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Peltedex.Client.Core;
+using Peltedex.Client.Data;
 using Peltedex.Client.Net;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -280,7 +281,7 @@ namespace Peltedex.Client.UI
             // list is shown.
             app.Player.LastPlayedCharacterId = _selected.Id;
             SetBusy(true);
-            app.State.TransitionTo(AppState.LoadingWorld);
+            app.State.TransitionTo(AppState.World);
         }
 
         private void OnDelete()
@@ -393,7 +394,7 @@ namespace Peltedex.Client.UI
             SetBusy(true);
             await app.Auth.LogoutAsync(_cancellation.Token);
             app.Player.SelectedCharacter = null;
-            app.State.TransitionTo(AppState.MainMenu);
+            app.State.TransitionTo(AppState.Login);
         }
 
         // --- Utilitaires ------------------------------------------------------------------------

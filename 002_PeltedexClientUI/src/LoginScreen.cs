@@ -168,7 +168,7 @@ namespace Peltedex.Client.UI
                 // The email is saved only after the server accepts it, so Start later prefills an
                 // address that is known to work.
                 PlayerPrefs.SetString(LastEmailKey, email);
-                app.State.TransitionTo(AppState.Hub);
+                app.State.TransitionTo(AppState.CharacterSelect);
             }
             catch (ApiException error)
             {

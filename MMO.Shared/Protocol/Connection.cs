@@ -1,5 +1,6 @@
 namespace MMO.Shared.Protocol
 {
+    using System;
     using MemoryPack;
 
     // Connexion : handshake puis keep-alive.
@@ -44,9 +45,22 @@ namespace MMO.Shared.Protocol
         public long ServerTimeMs { get; set; }
     }
 
-    /// <summary>Poussé par le serveur juste après HandshakeAccepted ; ouvre la phase en jeu.</summary>
+    /// <summary>
+    /// Poussé par le serveur juste après HandshakeAccepted ; ouvre la phase en jeu : la carte du
+    /// personnage et tout ce qui s'y trouve.
+    /// </summary>
     [MemoryPackable]
     public sealed partial class WorldEntered
     {
+        public MapLayout Map { get; set; }
+        public EntityInfo Self { get; set; }
+        public EntityInfo[] Others { get; set; } = Array.Empty<EntityInfo>();
+        /// <summary>Chemins en cours sur la carte.</summary>
+        public EntityPathStarted[] Paths { get; set; } = Array.Empty<EntityPathStarted>();
+        public NpcInfo[] Npcs { get; set; } = Array.Empty<NpcInfo>();
+        public MonsterGroupInfo[] Groups { get; set; } = Array.Empty<MonsterGroupInfo>();
+        public ResourceNodeInfo[] Nodes { get; set; } = Array.Empty<ResourceNodeInfo>();
+        /// <summary>Numéro du tick de simulation du serveur à l'envoi.</summary>
+        public long ServerTick { get; set; }
     }
 }

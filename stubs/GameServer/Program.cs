@@ -2,6 +2,7 @@
 using System;
 using System.Globalization;
 using System.Net;
+using System.Threading;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -38,8 +39,16 @@ namespace Peltedex.Stubs.GameServer
                 i++;
             }
 
-            var state = new GameState(TimeSpan.FromSeconds(accessSeconds));
+            Start(new GameState(TimeSpan.FromSeconds(accessSeconds)), port, zonePort);
+            Console.WriteLine($"Serveur de jeu (stand-in) : API auth sur http://127.0.0.1:{port} " +
+                              $"(tickets vers le port de zone {zonePort}, jetons d'accès {accessSeconds} s)");
+            new ManualResetEvent(false).WaitOne();
+            return 0;
+        }
 
+        /// <summary>Serves the auth API on 127.0.0.1:port and returns once it listens.</summary>
+        public static WebApplication Start(GameState state, int port, int zonePort)
+        {
             // No args given to the builder: only our own options count, and --urls cannot widen the binding.
             WebApplicationBuilder builder = WebApplication.CreateBuilder();
             builder.Logging.ClearProviders();
@@ -65,10 +74,7 @@ namespace Peltedex.Stubs.GameServer
             new AuthApi(state, zonePort).Map(app);
 
             app.Start();
-            Console.WriteLine($"Serveur de jeu (stand-in) : API auth sur http://127.0.0.1:{port} " +
-                              $"(tickets vers le port de zone {zonePort}, jetons d'accès {accessSeconds} s)");
-            app.WaitForShutdown();
-            return 0;
+            return app;
         }
     }
 }

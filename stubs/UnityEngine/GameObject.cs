@@ -237,9 +237,14 @@ namespace UnityEngine
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
+            var pose = WorldPose();
             m_Parent?.m_Children.Remove(this);
             m_Parent = newParent;
             newParent?.m_Children.Add(this);
+            if (worldPositionStays)
+            {
+                RestoreWorldPose(pose);
+            }
         }
 
         public Transform Find(string childName)

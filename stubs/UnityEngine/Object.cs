@@ -48,7 +48,18 @@ namespace UnityEngine
             }
         }
 
-        public static void Destroy(Object obj, float delay) => Destroy(obj);
+        /// <summary>Destroys at the end of the first frame that ends after the delay (game time), as Unity does.</summary>
+        public static void Destroy(Object obj, float delay)
+        {
+            if (delay <= 0f)
+            {
+                Destroy(obj);
+            }
+            else if (obj is not null && !obj.m_Destroyed)
+            {
+                PlayerLoop.QueueDestroy(obj, Time.time + delay);
+            }
+        }
 
         public static void DestroyImmediate(Object obj) => obj?.DestroyNow();
 

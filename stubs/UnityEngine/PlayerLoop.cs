@@ -16,6 +16,7 @@ namespace UnityEngine
         static readonly List<Behaviour> s_Behaviours = new List<Behaviour>();
         static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
         static readonly List<Object> s_Destroy = new List<Object>();
+        static readonly List<(Object Target, float At)> s_DestroyLater = new List<(Object, float)>();
         static readonly MainThreadContext s_Context = new MainThreadContext();
         static readonly Stopwatch s_Clock = Stopwatch.StartNew();
         static double s_LastFrame;
@@ -30,9 +31,10 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Runs one frame: posted continuations, Start, Update, coroutines, LateUpdate, the UI panels' scheduled
-        /// items, destroys, scene loads. Work posted to the main thread runs once a frame, so a continuation
-        /// posted during a frame (an awaited Task.Yield) runs in the next one.
+        /// Runs one frame: the frame's keyboard and mouse input, posted continuations, Start, Update, coroutines,
+        /// LateUpdate, the UI panels' scheduled items (and layout events, repaints), destroys, scene loads. Work posted
+        /// to the main thread runs once a frame, so a continuation posted during a frame (an awaited Task.Yield) runs
+        /// in the next one.
         /// </summary>
         public static void RunFrame()
         {
@@ -40,6 +42,7 @@ namespace UnityEngine
             Time.Advance((float)(now - s_LastFrame), (float)now);
             s_LastFrame = now;
 
+            InputSystem.InputState.NextFrame();
             s_Context.Drain();
             foreach (Behaviour behaviour in s_Behaviours.ToArray())
             {
@@ -73,9 +76,10 @@ namespace UnityEngine
         /// <summary>Loads the scenes asked for so far, as the player does with the first scene before any frame.</summary>
         public static void LoadPendingScenes() => SceneManager.ProcessPending();
 
-        /// <summary>What the player does when it quits: every object is destroyed (OnDisable, OnDestroy) and PlayerPrefs saved.</summary>
+        /// <summary>What the player does when it quits: Application.quitting is raised, every object is destroyed (OnDisable, OnDestroy) and PlayerPrefs saved.</summary>
         public static void Quit()
         {
+            Application.RaiseQuitting();
             foreach (GameObject go in s_Objects.ToArray())
             {
                 if (go.transform.parent == null)
@@ -145,8 +149,18 @@ namespace UnityEngine
             }
         }
 
+        internal static void QueueDestroy(Object obj, float at) => s_DestroyLater.Add((obj, at));
+
         static void FlushDestroyed()
         {
+            for (int i = s_DestroyLater.Count - 1; i >= 0; i--)
+            {
+                if (s_DestroyLater[i].At <= Time.time || s_DestroyLater[i].Target.m_Destroyed)
+                {
+                    QueueDestroy(s_DestroyLater[i].Target);
+                    s_DestroyLater.RemoveAt(i);
+                }
+            }
             while (s_Destroy.Count > 0)
             {
                 Object[] batch = s_Destroy.ToArray();

@@ -77,8 +77,8 @@ namespace Peltedex.Client.Gameplay.Art
         /// <summary>Un geste du serveur. Sans effet sur un mort.</summary>
         public void Play(ActorAnim anim)
         {
-            // Walk comes only through SetMoving, and None means no gesture.
-            if (_dead || anim == ActorAnim.None || anim == ActorAnim.Walk) return;
+            // Walk comes only through SetMoving, and Idle means no gesture.
+            if (_dead || anim == ActorAnim.Idle || anim == ActorAnim.Walk) return;
             if (anim == ActorAnim.Die) _dead = true;
             if (_pose != null) _pose.Trigger(anim);
 
@@ -109,7 +109,7 @@ namespace Peltedex.Client.Gameplay.Art
             _walkClock = _moving ? _walkClock + Time.deltaTime * _speed : 0f;
             if (_moving) position.y += Mathf.Abs(Mathf.Sin(_walkClock * 10f)) * 0.08f;
 
-            if (_oneShot != ActorAnim.None)
+            if (_oneShot != ActorAnim.Idle)
             {
                 _oneShotTime += Time.deltaTime * _speed;
                 Procedural(_oneShot, _oneShotTime, ref position, ref rotation);

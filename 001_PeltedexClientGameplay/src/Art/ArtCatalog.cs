@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Peltedex.Client.Gameplay.Audio;
 using Peltedex.Client.Gameplay.ViewModels;
 using MMO.Shared.Protocol;
 using UnityEngine;

@@ -210,15 +210,15 @@ namespace Peltedex.Client.Gameplay.Art
 		}
 
 		/// <summary>The class's entry, or null when the file has none for it.</summary>
-		/// <remarks>The "chr_" prefix the model catalogue uses is stripped, so a
-		/// caller holding either form finds the same look.</remarks>
+		/// <remarks>The "chr_" prefix the model catalogue uses is stripped and its '-'
+		/// turned back into '_', so a caller holding either form finds the same look.</remarks>
 		public static ClassLookEntry Find(ClassLookFile file, string classKey)
 		{
 			if (file == null || file.classes == null || string.IsNullOrEmpty(classKey)) return null;
 			// Ordinal and case-sensitive, so only a lowercase "chr_" is stripped; the id match
 			// that follows ignores case.
 			var bare = classKey.StartsWith("chr_", StringComparison.Ordinal)
-				? classKey.Substring(4) : classKey;
+				? classKey.Substring(4).Replace('-', '_') : classKey;
 			foreach (var c in file.classes)
 				if (c != null && string.Equals(c.id, bare, StringComparison.OrdinalIgnoreCase)) return c;
 			return null;

@@ -87,7 +87,8 @@ namespace Peltedex.Client.Gameplay.Art {
             Texture2D loaded = null;
             var file = FileOf(key);
             if (file != null) {
-                loaded = Resources.Load<Texture2D>(IconFolder + file);
+                // Resources paths carry no extension: "item_45.png" loads as "item_45".
+                loaded = Resources.Load<Texture2D>(IconFolder + System.IO.Path.ChangeExtension(file, null));
                 if (loaded == null && Warned.Add(key))
                     Debug.LogWarning("[Icônes] Image absente pour « " + key + " » : Resources/Art/Icons/" + file + ". Pastille de repli affichée.");
             }

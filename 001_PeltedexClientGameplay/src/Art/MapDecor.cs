@@ -206,7 +206,7 @@ namespace Peltedex.Client.Gameplay.Art
             string forcedKey = null)
         {
             // Only full and empty cells get decor; any other type is left to other code.
-            if (type != CellType.Full && type != CellType.Empty)
+            if (type != CellType.Obstacle && type != CellType.LowObstacle)
                 return false;
             string key = forcedKey;
             if (string.IsNullOrWhiteSpace(key))
@@ -219,10 +219,10 @@ namespace Peltedex.Client.Gameplay.Art
                 var theme = ThemeOf(_themes, mapId);
                 if (theme == null)
                     return false;
-                key = Pick(type == CellType.Full ? theme.high : theme.low, x, y);
+                key = Pick(type == CellType.Obstacle ? theme.high : theme.low, x, y);
             }
             // A forced key on a full cell is still fitted with the high limits.
-            return PlaceKey(parent, key, x, y, center, low: type == CellType.Empty);
+            return PlaceKey(parent, key, x, y, center, low: type == CellType.LowObstacle);
         }
 
         /// <summary>

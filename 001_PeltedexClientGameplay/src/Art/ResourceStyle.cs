@@ -4,18 +4,6 @@ using UnityEngine;
 
 namespace Peltedex.Client.Gameplay.Art
 {
-    // Forme et couleurs d'une ressource, désérialisées depuis le catalogue. Les couleurs
-    // restent en chaînes (« #rrggbb ») et sont décodées par Parse.
-    [System.Serializable]
-    public sealed class ResourceStyleEntry
-    {
-        public string key;
-        public string shape;
-        public string main;
-        public string accent;
-        public bool glow;
-    }
-
     [System.Serializable]
     public sealed class ResourceStyleFile
     {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using MMO.Shared.Protocol;
 using MMO.Shared.World;
-using Peltedex.Client.Characters;
 
 namespace Peltedex.Client.Gameplay.Art
 {

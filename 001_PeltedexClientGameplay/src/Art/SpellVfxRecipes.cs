@@ -1,7 +1,4 @@
 using System;
-using MMO.Shared.Data.Generated.Animations;
-using MMO.Shared.Data.Generated.Animations.Sorts;
-using MMO.Shared.Data.Generated.Combat;
 using MMO.Shared.World;
 using UnityEngine;
 

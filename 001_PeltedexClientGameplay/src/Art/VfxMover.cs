@@ -19,7 +19,7 @@ namespace Peltedex.Client.Gameplay.Art
         private float _lingerSeconds;
 
         public static VfxMover Launch(GameObject head, Vector3 from, Vector3 to, float seconds,
-                                      float arc, float lingerSeconds, Action onArrive)
+                                      float arc, float lingerSeconds, Action onArrive = null)
         {
             VfxMover mover = head.AddComponent<VfxMover>();
             mover._from = from;

@@ -665,7 +665,7 @@ namespace Peltedex.Client.Gameplay.Art
         /// <summary>L'éclat qui jaillit du coup — feuilles, fragments, ou gerbe d'étincelles.</summary>
         public static void Debris(Transform parent, Vector3 position, VfxFlavor flavor, Color from, Color to, int count, float speed, float seconds)
         {
-            if (flavor == VfxFlavor.Sparks)
+            if (flavor == VfxFlavor.Energy)
             {
                 Sparks(parent, position, Vector3.zero, from, to, count, speed, seconds);
                 return;

@@ -31,8 +31,8 @@ namespace Peltedex.Client.Gameplay.Art
         /// moyen de le garder au rythme d'une tête qui avance.
         /// </summary>
         public static void Spawn(Transform parent, Vector3 position, VfxTex tex, Color color,
-                                 float size0, float size1, float seconds, bool flat,
-                                 float rollDegrees, float spin, Vector3 drift)
+                                 float size0, float size1, float seconds, bool flat = false,
+                                 float rotationDeg = 0f, float spinDegPerSec = 0f, Vector3 movedir = default)
         {
             if (parent == null) return;
             GameObject host = new GameObject("Sprite " + tex);
@@ -57,10 +57,10 @@ namespace Peltedex.Client.Gameplay.Art
             sprite._size0 = size0;
             sprite._size1 = size1;
             sprite._seconds = Mathf.Max(0.05f, seconds);
-            sprite._spin = spin;
-            sprite._roll = rollDegrees;
+            sprite._spin = spinDegPerSec;
+            sprite._roll = rotationDeg;
             sprite._flat = flat;
-            sprite._drift = drift;
+            sprite._drift = movedir;
             sprite._origin = position;
             // Applying at t = 0 sets size, pose and alpha before the first render, avoiding a
             // one-frame flash at default scale.
@@ -130,7 +130,10 @@ namespace Peltedex.Client.Gameplay.Art
             }
             // Fondu d'entrée et de sortie : l'élément n'est jamais dur.
             float alpha = Mathf.Clamp01(t / 0.12f) * Mathf.Clamp01((1f - t) / 0.45f);
-            _block.SetColor("_Tint", new Color(_color.r, _color.g, _color.b, _color.a * alpha));
+            Color tint = new Color(_color.r, _color.g, _color.b, _color.a * alpha);
+            // Under both names, as ContactShadow does: _Tint for our shader, _Color for Sprites/Default.
+            _block.SetColor("_Tint", tint);
+            _block.SetColor("_Color", tint);
             _renderer.SetPropertyBlock(_block);
         }
     }

@@ -137,16 +137,16 @@ namespace Peltedex.Client.Gameplay.Audio
                         AudioService.Play(AudioCues.SpellFor(SpellElement?.Invoke(ev.SpellId)));
                         break;
 
-                    case FightEventKind.DamageDealt:
+                    case FightEventKind.ElementalDamage:
                         // Every non-critical hit plays the melee cue, even a ranged attack.
                         AudioService.Play((ev.Flags & FightEventFlags.Critical) != 0 ? AudioCues.CombatCritical : AudioCues.CombatMelee);
                         break;
 
-                    case FightEventKind.HealingDone:
+                    case FightEventKind.Heal:
                         AudioService.Play(AudioCues.CombatHeal);
                         break;
 
-                    case FightEventKind.DeathOccurred:
+                    case FightEventKind.Died:
                         AudioService.Play(ev.TargetId == _yourFighterId ? AudioCues.CombatPlayerDies : AudioCues.CombatMonsterDies);
                         break;
                 }
@@ -203,8 +203,8 @@ namespace Peltedex.Client.Gameplay.Audio
             switch (e?.Kind)
             {
                 case QuestEventKind.Accepted: AudioService.Play(AudioCues.QuestAccepted); break;
-                case QuestEventKind.StepCompleted: AudioService.Play(AudioCues.QuestStep); break;
-                case QuestEventKind.Finished: AudioService.Play(AudioCues.QuestDone); break;
+                case QuestEventKind.ObjectiveCompleted: AudioService.Play(AudioCues.QuestStep); break;
+                case QuestEventKind.Completed: AudioService.Play(AudioCues.QuestDone); break;
             }
         }
 
@@ -227,7 +227,7 @@ namespace Peltedex.Client.Gameplay.Audio
         /// <summary>Seul un échange conclu fait un son ; une annulation reste muette.</summary>
         private static void OnTradeClosed(TradeClosed closed)
         {
-            if (closed != null && closed.Reason == TradeEndReason.Completed)
+            if (closed != null && closed.Reason == TradeEndReason.TradeEndFinished)
             {
                 AudioService.Play(AudioCues.WorldTrade);
             }

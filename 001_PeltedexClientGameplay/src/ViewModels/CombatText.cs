@@ -172,7 +172,7 @@ namespace Peltedex.Client.Gameplay.ViewModels
                 case FightStatusKind.CriticalBonus: return "critique +" + amount.ToString(CultureInfo.InvariantCulture) + " %";
                 // Taunt and invulnerability ignore the amount.
                 case FightStatusKind.Taunt: return "provoqué";
-                case FightStatusKind.Invulnerability: return "invulnérable";
+                case FightStatusKind.Invulnerable: return "invulnérable";
                 case FightStatusKind.ProtectionNeutral: return "égide Neutre −" + amount.ToString(CultureInfo.InvariantCulture);
                 case FightStatusKind.ProtectionEarth: return "égide Terre −" + amount.ToString(CultureInfo.InvariantCulture);
                 case FightStatusKind.ProtectionFire: return "égide Feu −" + amount.ToString(CultureInfo.InvariantCulture);

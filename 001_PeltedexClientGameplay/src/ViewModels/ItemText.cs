@@ -251,7 +251,7 @@ namespace Peltedex.Client.Gameplay.ViewModels
             // Thin no-break spaces (\u2009) : the art font's em-wide space
             // glyph is 1.001 em, which rendered as 3.004 em under the 3 px
             // gap and overflowed anything built to the exact content width.
-            return amount.ToString("N0", CultureInfo.InvariantCulture).Replace(',', ' ') + " Flouz";
+            return amount.ToString("N0", CultureInfo.InvariantCulture).Replace(',', '\u2009') + " Flouz";
         }
     }
 }

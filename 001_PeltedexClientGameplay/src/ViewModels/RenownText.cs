@@ -85,8 +85,8 @@ namespace Peltedex.Client.Gameplay.ViewModels
         /// <summary>Section heading of a domain, for refusals and the panel alike.</summary>
         public static string Section(RenownDomainKind kind) => kind switch
         {
-            RenownDomainKind.Monsters => "Monstres",
-            RenownDomainKind.Places => "Lieux",
+            RenownDomainKind.Bestiary => "Monstres",
+            RenownDomainKind.Zone => "Lieux",
             _ => "Sorts"
         };
     }

@@ -7,6 +7,9 @@ namespace UnityEngine.UIElements
     public class TextElement : VisualElement
     {
         public virtual string text { get; set; } = string.Empty;
+
+        /// <summary>Whether rich-text tags are read; kept, nothing is drawn.</summary>
+        public bool enableRichText { get; set; } = true;
     }
 
     public class Label : TextElement
@@ -97,6 +100,61 @@ namespace UnityEngine.UIElements
         public int maxLength { get; set; } = -1;
 
         public override void SetValueWithoutNotify(string newValue) => base.SetValueWithoutNotify(newValue ?? string.Empty);
+
+        /// <summary>The selected characters, from cursorIndex to selectIndex; nothing is typed over them here.</summary>
+        public void SelectRange(int cursorIndex, int selectionIndex)
+        {
+            this.cursorIndex = cursorIndex;
+            selectIndex = selectionIndex;
+        }
+
+        public int cursorIndex { get; private set; }
+
+        public int selectIndex { get; private set; }
+    }
+
+    /// <summary>A check box: a click flips the value (and sends the ChangeEvent).</summary>
+    public class Toggle : BaseField<bool>
+    {
+        public Toggle() : this(null)
+        {
+        }
+
+        public Toggle(string label)
+        {
+            focusable = true;
+            this.label = label;
+            RegisterCallback<ClickEvent>(_ => value = !value);
+        }
+
+        public string text { get; set; }
+    }
+
+    /// <summary>A value between lowValue and highValue; values set are kept in that range.</summary>
+    public class Slider : BaseField<float>
+    {
+        public Slider() : this(null)
+        {
+        }
+
+        public Slider(string label, float start = 0f, float end = 10f)
+        {
+            focusable = true;
+            this.label = label;
+            lowValue = start;
+            highValue = end;
+        }
+
+        public float lowValue { get; set; }
+
+        public float highValue { get; set; }
+
+        public override void SetValueWithoutNotify(float newValue)
+        {
+            float low = Math.Min(lowValue, highValue);
+            float high = Math.Max(lowValue, highValue);
+            base.SetValueWithoutNotify(Math.Clamp(newValue, low, high));
+        }
     }
 
     public enum ScrollViewMode
@@ -106,15 +164,37 @@ namespace UnityEngine.UIElements
         VerticalAndHorizontal
     }
 
+    /// <summary>Children go into an inner content element; the scroll offset is kept, nothing scrolls on screen.</summary>
     public class ScrollView : VisualElement
     {
+        readonly VisualElement m_Content = new VisualElement { name = "unity-content-container" };
+
         public ScrollView() : this(ScrollViewMode.Vertical)
         {
         }
 
-        /// <summary>Nothing scrolls here: the mode changes nothing.</summary>
         public ScrollView(ScrollViewMode scrollViewMode)
         {
+            mode = scrollViewMode;
+            AddToHierarchy(m_Content);
+        }
+
+        public ScrollViewMode mode { get; set; }
+
+        public override VisualElement contentContainer => m_Content;
+
+        public Vector2 scrollOffset { get; set; }
+
+        /// <summary>Sets the offset to the child's position in the content.</summary>
+        public void ScrollTo(VisualElement child)
+        {
+            if (child == null || !m_Content.Contains(child))
+            {
+                return;
+            }
+            Rect content = m_Content.worldBound;
+            Rect target = child.worldBound;
+            scrollOffset = new Vector2(target.x - content.x, target.y - content.y);
         }
     }
 

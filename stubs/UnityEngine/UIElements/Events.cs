@@ -27,15 +27,63 @@ namespace UnityEngine.UIElements
         public bool isPropagationStopped { get; private set; }
 
         public void StopPropagation() => isPropagationStopped = true;
+
+        /// <summary>False for the events that only reach their target's callbacks after trickling down.</summary>
+        internal virtual bool bubbles => true;
     }
 
-    public sealed class ClickEvent : EventBase
+    /// <summary>Positions are in panel coordinates; button 0 is the left one.</summary>
+    public abstract class PointerEventBase : EventBase
     {
+        public int pointerId { get; set; }
+
+        public int button { get; set; }
+
+        public Vector3 position { get; set; }
     }
 
-    public sealed class PointerDownEvent : EventBase
+    public sealed class ClickEvent : PointerEventBase
     {
         public int clickCount { get; set; } = 1;
+    }
+
+    public sealed class PointerDownEvent : PointerEventBase
+    {
+        public int clickCount { get; set; } = 1;
+    }
+
+    public sealed class PointerUpEvent : PointerEventBase
+    {
+    }
+
+    public sealed class PointerMoveEvent : PointerEventBase
+    {
+    }
+
+    public sealed class PointerEnterEvent : PointerEventBase
+    {
+        internal override bool bubbles => false;
+    }
+
+    public sealed class PointerLeaveEvent : PointerEventBase
+    {
+        internal override bool bubbles => false;
+    }
+
+    /// <summary>Sent to the element that held a pointer capture when it loses it.</summary>
+    public sealed class PointerCaptureOutEvent : EventBase
+    {
+        public int pointerId { get; set; }
+
+        internal override bool bubbles => false;
+    }
+
+    /// <summary>delta.y above 0 scrolls down (towards the user).</summary>
+    public sealed class WheelEvent : EventBase
+    {
+        public Vector3 delta { get; set; }
+
+        public Vector2 mousePosition { get; set; }
     }
 
     public sealed class KeyDownEvent : EventBase
@@ -50,6 +98,16 @@ namespace UnityEngine.UIElements
         public T newValue { get; set; }
     }
 
+    /// <summary>Sent once a frame to an element whose layout changed.</summary>
+    public sealed class GeometryChangedEvent : EventBase
+    {
+        public Rect oldRect { get; set; }
+
+        public Rect newRect { get; set; }
+
+        internal override bool bubbles => false;
+    }
+
     public abstract class CallbackEventHandler : IEventHandler
     {
         readonly List<(Type Type, Delegate Callback, TrickleDown Phase)> m_Callbacks = new List<(Type, Delegate, TrickleDown)>();
@@ -62,9 +120,23 @@ namespace UnityEngine.UIElements
             if (!m_Callbacks.Contains((typeof(TEventType), callback, useTrickleDown)))
             {
                 m_Callbacks.Add((typeof(TEventType), callback, useTrickleDown));
+                Registered(typeof(TEventType));
             }
         }
 
+        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase
+        {
+            m_Callbacks.Remove((typeof(TEventType), callback, useTrickleDown));
+        }
+
+        internal virtual void Registered(Type eventType)
+        {
+        }
+
+        /// <summary>
+        /// Trickle-down callbacks from the root to the target, then the others from the target up to the root (only the
+        /// target's for an event that does not bubble); StopPropagation ends the walk after the current element.
+        /// </summary>
         public void SendEvent(EventBase e)
         {
             e.target ??= this;
@@ -77,7 +149,8 @@ namespace UnityEngine.UIElements
             {
                 path[i].Invoke(e, TrickleDown.TrickleDown);
             }
-            for (int i = 0; i < path.Count && !e.isPropagationStopped; i++)
+            int last = e.bubbles ? path.Count : 1;
+            for (int i = 0; i < last && !e.isPropagationStopped; i++)
             {
                 path[i].Invoke(e, TrickleDown.NoTrickleDown);
             }
@@ -101,6 +174,34 @@ namespace UnityEngine.UIElements
                 {
                     Debug.LogException(error.InnerException ?? error);
                 }
+            }
+        }
+    }
+
+    /// <summary>Pointer capture: one element per pointer id; losing it sends a PointerCaptureOutEvent.</summary>
+    public static class PointerCaptureHelper
+    {
+        static readonly Dictionary<int, IEventHandler> s_Captures = new Dictionary<int, IEventHandler>();
+
+        public static void CapturePointer(this IEventHandler handler, int pointerId)
+        {
+            if (s_Captures.TryGetValue(pointerId, out IEventHandler previous) && previous == handler)
+            {
+                return;
+            }
+            s_Captures[pointerId] = handler;
+            previous?.SendEvent(new PointerCaptureOutEvent { pointerId = pointerId });
+        }
+
+        public static bool HasPointerCapture(this IEventHandler handler, int pointerId) =>
+            s_Captures.TryGetValue(pointerId, out IEventHandler holder) && holder == handler;
+
+        public static void ReleasePointer(this IEventHandler handler, int pointerId)
+        {
+            if (handler.HasPointerCapture(pointerId))
+            {
+                s_Captures.Remove(pointerId);
+                handler.SendEvent(new PointerCaptureOutEvent { pointerId = pointerId });
             }
         }
     }

@@ -1,12 +1,45 @@
 // Stand-in for the Unity engine (UnityEngine.UIElementsModule): UIDocument, PanelSettings and VisualTreeAsset,
 // whose UXML text is read with System.Xml into VisualElements.
 using System;
+using System.Globalization;
 using System.Xml.Linq;
 
 namespace UnityEngine.UIElements
 {
+    public enum PanelScaleMode
+    {
+        ConstantPhysicalSize = 0,
+        ConstantPixelSize = 1,
+        ScaleWithScreenSize = 2
+    }
+
+    /// <summary>How the panel's units map to screen pixels; only the scale the layout stand-in needs is computed.</summary>
     public class PanelSettings : ScriptableObject
     {
+        public PanelScaleMode scaleMode { get; set; } = PanelScaleMode.ConstantPixelSize;
+
+        /// <summary>Screen pixels per panel unit in ConstantPixelSize.</summary>
+        public float scale { get; set; } = 1f;
+
+        public Vector2Int referenceResolution { get; set; } = new Vector2Int(1200, 800);
+
+        /// <summary>In ScaleWithScreenSize: 0 follows the width, 1 the height, in between a log-weighted mix.</summary>
+        public float match { get; set; }
+
+        internal float ScaleFor(int width, int height)
+        {
+            switch (scaleMode)
+            {
+                case PanelScaleMode.ScaleWithScreenSize when referenceResolution.x > 0 && referenceResolution.y > 0:
+                    double logWidth = Math.Log2((double)width / referenceResolution.x);
+                    double logHeight = Math.Log2((double)height / referenceResolution.y);
+                    return (float)Math.Pow(2.0, logWidth + (logHeight - logWidth) * Math.Clamp(match, 0f, 1f));
+                case PanelScaleMode.ConstantPixelSize when scale > 0f:
+                    return scale;
+                default:
+                    return 1f;
+            }
+        }
     }
 
     public class VisualTreeAsset : Object
@@ -57,6 +90,12 @@ namespace UnityEngine.UIElements
                 case "ScrollView":
                     element = new ScrollView();
                     break;
+                case "Toggle":
+                    element = new Toggle();
+                    break;
+                case "Slider":
+                    element = new Slider();
+                    break;
                 default:
                     Debug.LogWarning($"UXML: <{x.Name.LocalName}> is not known here; read as a VisualElement.");
                     element = new VisualElement();
@@ -76,6 +115,19 @@ namespace UnityEngine.UIElements
                 field.label = (string)x.Attribute("label");
                 field.SetValueWithoutNotify((string)x.Attribute("value"));
             }
+            if (element is Toggle toggle)
+            {
+                toggle.label = (string)x.Attribute("label");
+                toggle.text = (string)x.Attribute("text");
+                toggle.SetValueWithoutNotify(string.Equals((string)x.Attribute("value"), "true", StringComparison.OrdinalIgnoreCase));
+            }
+            if (element is Slider slider)
+            {
+                slider.label = (string)x.Attribute("label");
+                slider.lowValue = Number(x, "low-value", slider.lowValue);
+                slider.highValue = Number(x, "high-value", slider.highValue);
+                slider.SetValueWithoutNotify(Number(x, "value", slider.value));
+            }
             foreach (XElement child in x.Elements())
             {
                 VisualElement built = Build(child);
@@ -86,6 +138,9 @@ namespace UnityEngine.UIElements
             }
             return element;
         }
+
+        static float Number(XElement x, string attribute, float fallback) =>
+            float.TryParse((string)x.Attribute(attribute), NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : fallback;
     }
 
     /// <summary>Builds its root from the visual tree asset each time it is enabled.</summary>
@@ -113,10 +168,13 @@ namespace UnityEngine.UIElements
 
         public VisualElement rootVisualElement { get; private set; }
 
+        internal IPanel m_Panel;
+
         private void OnEnable() => Rebuild();
 
         void Rebuild()
         {
+            m_Panel ??= new Panel(this);
             rootVisualElement = new TemplateContainer { m_Document = this };
             m_Tree?.CloneTree(rootVisualElement);
         }

@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Microsoft.AspNetCore.Builder;
+using Peltedex.Client.Core;
+using Peltedex.Player;
+using Peltedex.Stubs.GameServer;
+using UnityEngine;
+using Xunit;
+
+namespace Peltedex.Client.Tests.Start
+{
+    /// <summary>The menu jobs, typed into the player as a person would, against the server stand-in on the development port.</summary>
+    [Collection("Player")]
+    public sealed class MenuTests : IDisposable
+    {
+        readonly WebApplication _server = Peltedex.Stubs.GameServer.Program.Start(new GameState(TimeSpan.FromMinutes(15)), 5080, 7777);
+        readonly string _data = Path.Combine(Path.GetTempPath(), "peltedex-menu-" + Guid.NewGuid().ToString("N"));
+        readonly string _previousData = Environment.GetEnvironmentVariable("PELTEDEX_DATA");
+        readonly SynchronizationContext _previousContext = SynchronizationContext.Current;
+
+        public MenuTests() => Environment.SetEnvironmentVariable("PELTEDEX_DATA", _data);
+
+        public void Dispose()
+        {
+            PlayerLoop.Quit();
+            SynchronizationContext.SetSynchronizationContext(_previousContext);
+            Environment.SetEnvironmentVariable("PELTEDEX_DATA", _previousData);
+            _server.StopAsync().Wait();
+            Directory.Delete(_data, true);
+        }
+
+        static void Frames(Func<bool> until, double seconds = 5)
+        {
+            var clock = Stopwatch.StartNew();
+            do
+            {
+                PlayerLoop.RunFrame();
+                Thread.Sleep(5);
+            }
+            while (!until() && clock.Elapsed.TotalSeconds < seconds);
+        }
+
+        /// <summary>Runs the commands, then frames until the screen shows the expected line.</summary>
+        static void Type(string expected, params string[] commands)
+        {
+            foreach (string command in commands)
+            {
+                Commands.Run(command, out _);
+                Frames(() => true, 0.05);
+            }
+            Frames(() => Commands.Displayed().Contains(expected));
+            Assert.Contains(expected, Commands.Displayed());
+        }
+
+        static void Start(AppState expected)
+        {
+            Startup.Run();
+            Frames(() => GameApp.Instance.State.Current == expected);
+            Assert.Equal(expected, GameApp.Instance.State.Current);
+            Frames(() => false, 0.2);
+        }
+
+        void Register()
+        {
+            Start(AppState.Login);
+            Type("Label error: Les deux mots de passe ne correspondent pas.",
+                "click toggle-mode", "type email ana@exemple.fr", "type password motdepasse1", "type password-confirm autre-chose1", "click submit");
+            Type("Label error: Le mot de passe est obligatoire.", "type password", "click submit");
+            Type("Label account: 0 personnages", "type password motdepasse1", "type password-confirm motdepasse1", "click submit");
+        }
+
+        [Fact]
+        public void Register_logout_and_login_with_the_server_messages()
+        {
+            Register();
+            Type("Label env: Développement", "click logout");
+            Type("Label error: Adresse e-mail ou mot de passe incorrect.", "type password mauvais", "click submit");
+            Type("Label account: 0 personnages", "type password motdepasse1", "key Enter");
+            Assert.Equal(AppState.CharacterSelect, GameApp.Instance.State.Current);
+        }
+
+        [Fact]
+        public void Characters_are_created_refused_deleted_and_played()
+        {
+            Register();
+            Type("Label class-list/1/1: Archer", "click new-character");
+            Type("Label card-class: Archer", "type character-name Ondine", "click class-list/1/1", "click appearance-list/1/3", "click create");
+            Type("Label error: Ce nom est déjà pris.", "click new-character", "type character-name Ondine", "click class-list/3/1", "click create");
+            Type("Label card-class#2: Sorcier", "type character-name Bastien", "click create");
+            Type("Button delete: Confirmer ?", "click card-name#2", "click delete");
+            Type("Label account: 1 personnage", "click delete");
+            Type("Label preview-name: Ondine", "click play");
+            Assert.Equal(AppState.World, GameApp.Instance.State.Current);
+        }
+
+        [Fact]
+        public void A_saved_session_is_restored_at_boot_and_the_credits_open_and_close()
+        {
+            Register();
+            PlayerLoop.Quit();
+            Start(AppState.CharacterSelect);
+            Type("Label env: Développement", "click logout");
+            Type("Button credits-overlay/0/2: Fermer", "click credits");
+            Commands.Run("key Escape", out _);
+            Frames(() => !Commands.Displayed().Exists(line => line.StartsWith("VisualElement credits-overlay")));
+            Assert.DoesNotContain("VisualElement credits-overlay", Commands.Displayed());
+            Type("Label notice: En développement, la page « Mon compte » n'existe que sur le serveur en ligne. Demande un code dans le panneau de contrôle.", "click forgot");
+        }
+    }
+}
