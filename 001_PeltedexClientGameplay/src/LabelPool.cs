@@ -19,7 +19,7 @@ namespace Peltedex.Client.Gameplay
         private readonly List<Label> _items = new List<Label>();
         private int _used;
 
-        public LabelPool(WorldLabels labels, string cssClass)
+        public LabelPool(WorldLabels labels, string cssClass = null)
         {
             _labels = labels;
             _cssClass = cssClass;

@@ -381,7 +381,7 @@ namespace Peltedex.Client.Gameplay
 
                 // tileSize 1 makes the textured cells meet edge to edge, without the joint gap of
                 // the flat quads.
-                var mesh = GroundMesh.Build(_groundCells[i], tileSize: 1f, tiling: tiling);
+                var mesh = GroundMesh.Build(_groundCells[i], size: 1f, tiling: tiling);
                 _groundMeshes.Add(mesh);
                 var quad = new GameObject($"Sol {i}");
                 quad.transform.SetParent(_textured, false);
@@ -491,14 +491,14 @@ namespace Peltedex.Client.Gameplay
         {
             if (_siteKeys.TryGetValue(new GridPoint(x, y), out var key))
             {
-                MapDecor.PlaceKey(_tiles, key, x, y, center, passable: true);
+                MapDecor.PlaceKey(_tiles, key, x, y, center, low: true);
             }
 
             if (_composedScatter.TryGetValue(new GridPoint(x, y), out var composition))
             {
                 foreach (var prop in composition)
                 {
-                    MapDecor.PlaceComposed(_tiles, prop, center, passable: true);
+                    MapDecor.PlaceComposed(_tiles, prop, center, low: true);
                 }
             }
         }
@@ -557,7 +557,7 @@ namespace Peltedex.Client.Gameplay
                 _siteMaterials.Add(material);
 
                 // As with the style, a zero or negative tiling falls back to 0.25.
-                var mesh = GroundMesh.Build(pair.Value, tileSize: 1f, tiling: ground.tiling > 0f ? ground.tiling : 0.25f);
+                var mesh = GroundMesh.Build(pair.Value, size: 1f, tiling: ground.tiling > 0f ? ground.tiling : 0.25f);
                 _groundMeshes.Add(mesh);
                 var quad = new GameObject($"Sol de site {pair.Key}");
                 quad.transform.SetParent(_textured, false);
@@ -608,7 +608,7 @@ namespace Peltedex.Client.Gameplay
                 }
             }
 
-            var sheet = GroundMesh.Build(allCells, tileSize: 1f, tiling: 1f);
+            var sheet = GroundMesh.Build(allCells, size: 1f, tiling: 1f);
             // The sheet sits 0.01 below the ground and shows through the joints between the flat
             // quads.
             AddIslandPart("Nappe", sheet, _flat, _joint, -0.01f);

@@ -61,7 +61,7 @@ namespace Peltedex.Client.Gameplay
 
             _pivot = new GameObject("Pivot").transform;
             _pivot.SetParent(_stage.transform, false);
-            GameObject instance = MountFit.Attach(_pivot, ArtCatalog.MountKey(model), out _);
+            GameObject instance = MountFit.Attach(_pivot, ArtCatalog.MountKey(model), out _)?.gameObject;
             if (instance == null)
             {
                 // Modèle introuvable : cube provisoire.

@@ -173,7 +173,7 @@ namespace Peltedex.Client.Gameplay
             // if the player comes close.
             _pendingNode = nodeId;
             _pendingSince = Time.unscaledTime;
-            return _session.RequestMove(visual.Info.CellX, visual.Info.CellY, ref sequence);
+            return _session.RequestMove(visual.Info.CellX, visual.Info.CellY, out sequence);
         }
 
         /// <summary>Phrase de proximité d'une tuile, incluant la ressource éventuelle. Pur.</summary>

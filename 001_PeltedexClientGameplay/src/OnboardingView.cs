@@ -338,7 +338,7 @@ namespace Peltedex.Client.Gameplay
             for (var i = 0; i < inventory.BagSize; i++)
             {
                 var item = inventory.BagAt(i);
-                if (item is not { Kind: InventoryItemKind.Equipment }) continue;
+                if (item is not { Kind: (int)ItemKind.Equipment }) continue;
                 carried.Add(item.ItemId);
                 // On the first inventory read the bag is only recorded, so gear already carried at
                 // join never counts as new.

@@ -400,7 +400,7 @@ public sealed class PuzzleView : MonoBehaviour
                 var label = _names.Next();
                 label.text = PuzzleDisplay.Label(_state);
                 label.style.color = _state.Solved ? new StyleColor(Solved) : new StyleColor(StyleKeyword.Null);
-                WorldLabels.Place(label, anchor, LabelWidth, LineHeight, dropWhenSquashed: -2f);
+                WorldLabels.Place(label, anchor, LabelWidth, LineHeight, offsetY: -2f);
             }
         }
         _names.End();

@@ -233,8 +233,7 @@ namespace Peltedex.Client.Gameplay
         void AnswerGuild(bool accept)
         {
             _session.RequestGuild(
-                GuildRequestKind.InviteAnswer, targetName: string.Empty, text: string.Empty, accept,
-                expectedMemberCount: 0, expectedKnowledgeRank: 0);
+                GuildRequestKind.InviteAnswer, name: string.Empty, text: string.Empty, accept);
             _guildInvitation = null;
             _partyDirty = true;
         }
@@ -424,8 +423,7 @@ namespace Peltedex.Client.Gameplay
                     break;
                 case ChatCommandKind.GuildInvite:
                     _session.RequestGuild(
-                        GuildRequestKind.Invite, targetName: command.Target, text: string.Empty,
-                        accept: false, expectedMemberCount: 0, expectedKnowledgeRank: 0);
+                        GuildRequestKind.Invite, name: command.Target, text: string.Empty, accept: false);
                     break;
                 case ChatCommandKind.OpenLinks:
                     OpenLinksRequested?.Invoke();

@@ -203,7 +203,7 @@ namespace Peltedex.Client.Gameplay
             }
 
             // Le retrait de la validation est toujours permis : reculer ne peut causer aucune perte.
-            _session.RequestTrade(TradeRequestKind.Ready, ready: !_trade.Mine.Ready);
+            _session.RequestTrade(TradeRequestKind.Ready, accept: !_trade.Mine.Ready);
         }
 
         /// <summary>

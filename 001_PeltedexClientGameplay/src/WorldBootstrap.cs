@@ -82,7 +82,7 @@ namespace Peltedex.Client.Gameplay
             if (character == null)
             {
                 // Arrivée directe dans la scène de jeu sans passer par la sélection : on y retourne.
-                app.State.TransitionTo(AppState.CharacterSelection);
+                app.State.TransitionTo(AppState.CharacterSelect);
                 return;
             }
 
@@ -259,7 +259,7 @@ namespace Peltedex.Client.Gameplay
                         return _nodes.Request(nodeId, out sequence);
                     }
 
-                    return session.RequestMove(x, y, ref sequence);
+                    return session.RequestMove(x, y, out sequence);
                 }));
             // World view events are bound after Initialize, and all session events are bound
             // before RunAsync is started below.
@@ -694,11 +694,11 @@ namespace Peltedex.Client.Gameplay
             // Cursor priority runs monster, then NPC or node, then exit, so a monster on an exit
             // cell shows the target cursor.
             GameCursor.Set(!string.IsNullOrEmpty(monster)
-                ? CursorKind.Target
+                ? CursorKind.Attack
                 : !string.IsNullOrEmpty(character) || !string.IsNullOrEmpty(node)
                     ? CursorKind.Talk
                     : !string.IsNullOrEmpty(exitTarget)
-                        ? CursorKind.Transition
+                        ? CursorKind.Exit
                         : CursorKind.Default);
         }
 
@@ -720,10 +720,10 @@ namespace Peltedex.Client.Gameplay
                         "Annuler",
                         LeaveToSelection);
                     break;
-                case ZonePhase.Connected:
+                case ZonePhase.InWorld:
                     hud.HideOverlay();
                     break;
-                case ZonePhase.Retrying:
+                case ZonePhase.Reconnecting:
                     // The wait is rounded up to whole seconds, so 0.2 s shows as 1 s; a zero or
                     // negative wait adds no text.
                     string wait = status.RetryInSeconds > 0 ? $" Nouvel essai dans {Mathf.CeilToInt((float)status.RetryInSeconds)} s." : string.Empty;
@@ -773,9 +773,9 @@ namespace Peltedex.Client.Gameplay
             }
             // The transition is checked first, so a call from a state that cannot go to selection
             // does nothing after leaving the zone.
-            if (app.State.CanTransitionTo(AppState.CharacterSelection))
+            if (app.State.CanTransitionTo(AppState.CharacterSelect))
             {
-                app.State.TransitionTo(AppState.CharacterSelection);
+                app.State.TransitionTo(AppState.CharacterSelect);
             }
         }
     }

@@ -643,7 +643,7 @@ namespace Peltedex.Client.Gameplay
             EnsureReady();
             // Ping is shown only once connected; any other phase shows its enum name, and the
             // round-trip time is rounded to whole milliseconds.
-            _network.text = phase == ConnectionPhase.Connected
+            _network.text = phase == ConnectionPhase.InWorld
                 ? $"Ping : {Mathf.RoundToInt((float)rtt.TotalMilliseconds)} ms"
                 : phase.ToString();
         }

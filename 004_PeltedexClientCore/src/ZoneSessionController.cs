@@ -262,7 +262,7 @@ namespace Peltedex.Client.Core
         /// Sends a combat request. Returns false when not in the world or the connection
         /// is not combat-capable.
         /// </summary>
-        public bool RequestFight(FightRequestKind kind, int x, int y, int spellId)
+        public bool RequestFight(FightRequestKind kind, int x = 0, int y = 0, int spellId = 0)
         {
             if (_disposed ||
                 !(_client is ICombatNetwork combat) ||

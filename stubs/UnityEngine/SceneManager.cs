@@ -103,6 +103,13 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => s_Active;
 
+        /// <summary>A root object moves to the scene, and goes when that scene unloads.</summary>
+        public static void MoveGameObjectToScene(GameObject go, Scene scene)
+        {
+            go.scene = scene;
+            go.m_DontDestroy = false;
+        }
+
         public static void LoadScene(string sceneName) => LoadSceneAsync(sceneName);
 
         public static void LoadScene(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex);

@@ -102,6 +102,7 @@ namespace Peltedex.Client.Tests.Start
             Register();
             PlayerLoop.Quit();
             Start(AppState.CharacterSelect);
+            Type("Label account: 0 personnages");
             Type("Label env: Développement", "click logout");
             Type("Button credits-overlay/0/2: Fermer", "click credits");
             Commands.Run("key Escape", out _);

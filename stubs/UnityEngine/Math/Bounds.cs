@@ -125,6 +125,32 @@ namespace UnityEngine
 
     /// <summary>A screen rectangle: x, y is its corner (top-left for GUI), then width and height.</summary>
     [Serializable]
+    public struct Plane
+    {
+        public Plane(Vector3 inNormal, Vector3 inPoint)
+        {
+            normal = inNormal.normalized;
+            distance = -Vector3.Dot(normal, inPoint);
+        }
+
+        public Vector3 normal { get; }
+
+        public float distance { get; }
+
+        /// <summary>False when the ray runs parallel to the plane or points away from it.</summary>
+        public bool Raycast(Ray ray, out float enter)
+        {
+            float along = Vector3.Dot(ray.direction, normal);
+            if (Mathf.Approximately(along, 0f))
+            {
+                enter = 0f;
+                return false;
+            }
+            enter = -(Vector3.Dot(ray.origin, normal) + distance) / along;
+            return enter > 0f;
+        }
+    }
+
     public struct Rect : IEquatable<Rect>
     {
         public Rect(float x, float y, float width, float height)
@@ -139,13 +165,22 @@ namespace UnityEngine
         public float y { get; set; }
         public float width { get; set; }
         public float height { get; set; }
-        public float xMin => x;
-        public float yMin => y;
-        public float xMax => x + width;
-        public float yMax => y + height;
+        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
+
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
+
+        /// <summary>Moving a min edge keeps the max edge in place, as in Unity.</summary>
+        public float xMin { get => x; set { width += x - value; x = value; } }
+        public float yMin { get => y; set { height += y - value; y = value; } }
+        public float xMax { get => x + width; set => width = value - x; }
+        public float yMax { get => y + height; set => height = value - y; }
         public Vector2 center => new Vector2(x + width * 0.5f, y + height * 0.5f);
+        public Vector2 position { get => new Vector2(x, y); set { x = value.x; y = value.y; } }
+        public Vector2 size { get => new Vector2(width, height); set { width = value.x; height = value.y; } }
 
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+
+        public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
         public static bool operator ==(Rect a, Rect b) => a.Equals(b);
         public static bool operator !=(Rect a, Rect b) => !a.Equals(b);

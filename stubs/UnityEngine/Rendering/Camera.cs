@@ -65,6 +65,7 @@ namespace UnityEngine
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
         public RenderTexture targetTexture { get; set; }
+        public float depth { get; set; }
 
         int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
@@ -89,6 +90,13 @@ namespace UnityEngine
             float ndcX = halfHeight != 0f ? view.x / (halfHeight * aspect) : 0f;
             float ndcY = halfHeight != 0f ? view.y / halfHeight : 0f;
             return new Vector3((ndcX + 1f) * 0.5f * pixelWidth, (ndcY + 1f) * 0.5f * pixelHeight, view.z);
+        }
+
+        /// <summary>As WorldToScreenPoint, in 0..1 of the target instead of pixels.</summary>
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            Vector3 screen = WorldToScreenPoint(position);
+            return new Vector3(screen.x / pixelWidth, screen.y / pixelHeight, screen.z);
         }
 
         /// <summary>Where z (the distance in front of the camera) falls, from a pixel.</summary>
@@ -151,6 +159,9 @@ namespace UnityEngine
     {
         /// <summary>Multisampling samples: 0 (off), 2, 4 or 8.</summary>
         public static int antiAliasing { get; set; }
+
+        /// <summary>One quality level here, the first.</summary>
+        public static int GetQualityLevel() => 0;
     }
 
     public static class Graphics

@@ -168,6 +168,8 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
         public void SetFloat(string name, float value) => m_Values[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
+        public void SetVector(string name, Vector4 value) => m_Values[name] = value;
+        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {

@@ -85,6 +85,11 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>A hint for the renderer; nothing to do here.</summary>
+        public void MarkDynamic()
+        {
+        }
+
         public void RecalculateBounds()
         {
             if (m_Vertices.Length == 0)

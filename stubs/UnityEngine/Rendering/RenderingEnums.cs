@@ -9,6 +9,13 @@ namespace UnityEngine.Rendering
         ShadowsOnly
     }
 
+    public enum CullMode
+    {
+        Off = 0,
+        Front = 1,
+        Back = 2
+    }
+
     public enum IndexFormat
     {
         UInt16,

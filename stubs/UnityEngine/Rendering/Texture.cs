@@ -85,6 +85,25 @@ namespace UnityEngine
         /// <summary>False once Apply has released the pixels from script.</summary>
         bool m_Readable = true;
 
+        public Color32[] GetPixels32()
+        {
+            Readable();
+            return (Color32[])m_Pixels.Clone();
+        }
+
+        /// <summary>Copies from the active render target; nothing is drawn here, so its pixels are clear.</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            Readable();
+            for (int y = 0; y < (int)source.height && destY + y < height; y++)
+            {
+                for (int x = 0; x < (int)source.width && destX + x < width; x++)
+                {
+                    m_Pixels[(destY + y) * width + destX + x] = default;
+                }
+            }
+        }
+
         public void SetPixels32(Color32[] colors)
         {
             Readable();
@@ -127,6 +146,14 @@ namespace UnityEngine
         public int depth { get; }
 
         public RenderTextureFormat format { get; }
+
+        /// <summary>The target that ReadPixels reads; null is the screen.</summary>
+        public static RenderTexture active { get; set; }
+
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) =>
+            new RenderTexture(width, height, depthBuffer, format);
+
+        public static void ReleaseTemporary(RenderTexture temp) => temp?.Release();
 
         /// <summary>Nothing was allocated here, so nothing is freed.</summary>
         public void Release()
