@@ -87,6 +87,16 @@ namespace MMO.Shared.Protocol
         public string NpcId { get; set; } = string.Empty;
         public bool Mine { get; set; }
         public AuctionCategory Category { get; set; }
+        /// <summary>Mots cherchés dans le nom des objets ; vide : pas de filtre.</summary>
+        public string Query { get; set; } = string.Empty;
+        /// <summary>Niveau requis minimal ; 0 : pas de borne.</summary>
+        public short MinLevel { get; set; }
+        /// <summary>Niveau requis maximal ; 0 : pas de borne.</summary>
+        public short MaxLevel { get; set; }
+        /// <summary>Ordre des annonces (valeur d'un tri du client, 0 : prix croissant) ; ignoré pour Mine.</summary>
+        public byte Sort { get; set; }
+        /// <summary>Page demandée, à partir de 0.</summary>
+        public int Page { get; set; }
     }
 
     [MemoryPackable]
@@ -123,6 +133,12 @@ namespace MMO.Shared.Protocol
         public long VariantCost { get; set; }
         /// <summary>Recettes de l'atelier.</summary>
         public RecipeInfo[] Recipes { get; set; } = Array.Empty<RecipeInfo>();
+        /// <summary>Prix du service : le soin complet (Healer), la réinitialisation (Respec) ; 0 : gratuit.</summary>
+        public long Price { get; set; }
+        /// <summary>Objets proposés par le marchand (Shop), Price étant le prix d'une unité.</summary>
+        public InventoryItemInfo[] Items { get; set; } = Array.Empty<InventoryItemInfo>();
+        /// <summary>Le métier du joueur qu'exerce l'atelier (Workshop) ; null sinon.</summary>
+        public ProfessionInfo Profession { get; set; }
     }
 
     [MemoryPackable]
@@ -241,6 +257,12 @@ namespace MMO.Shared.Protocol
         /// <summary>Réponse à une demande Mine (les annonces du joueur).</summary>
         public bool Mine { get; set; }
         public AuctionListingInfo[] Listings { get; set; } = Array.Empty<AuctionListingInfo>();
+        /// <summary>Page renvoyée, à partir de 0 (le serveur la ramène dans les bornes).</summary>
+        public int Page { get; set; }
+        /// <summary>Annonces par page ; 0 : tout tient dans Listings.</summary>
+        public int PageSize { get; set; }
+        /// <summary>Annonces qui répondent à la demande, toutes pages confondues.</summary>
+        public int Total { get; set; }
     }
 
     [MemoryPackable]
@@ -249,6 +271,8 @@ namespace MMO.Shared.Protocol
         public int RecipeId { get; set; }
         public string Name { get; set; } = string.Empty;
         public RecipeIngredientInfo[] Ingredients { get; set; } = Array.Empty<RecipeIngredientInfo>();
+        /// <summary>Niveau de métier requis ; 1 ou moins : aucun.</summary>
+        public int RequiredLevel { get; set; }
     }
 
     /// <summary>Un ingrédient : Quantity requis, Owned dans le sac.</summary>

@@ -53,6 +53,8 @@ namespace MMO.Shared.Protocol
         public int HealHp { get; set; }
         /// <summary>Modèle de monture d'un objet de selle ; vide sinon.</summary>
         public string MountModel { get; set; } = string.Empty;
+        /// <summary>Prix d'une unité chez un marchand (ServiceOpened.Items) ; 0 ailleurs.</summary>
+        public long Price { get; set; }
     }
 
     /// <summary>Une caractéristique et sa valeur (négative pour un malus).</summary>
