@@ -14,7 +14,7 @@ namespace Peltedex.Stubs.GameServer
         public byte[] PasswordHash;
     }
 
-    /// <summary>Character held in memory. Shared with the zone server once it exists; change it under <see cref="GameState.Sync"/>.</summary>
+    /// <summary>Character held in memory, shared with the zone server; change it under <see cref="GameState.Sync"/>.</summary>
     public sealed class Character
     {
         public long Id;
@@ -25,6 +25,10 @@ namespace Peltedex.Stubs.GameServer
         public string MapId;
         public DateTimeOffset CreatedAt;
         public Appearance Appearance;
+        /// <summary>Zone position, kept by the zone server while this process runs; -1: not placed yet.</summary>
+        public int CellX = -1;
+        public int CellY = -1;
+        public int Facing = 2;
 
         public CharacterSummary ToSummary() => new CharacterSummary
         {
@@ -34,6 +38,9 @@ namespace Peltedex.Stubs.GameServer
     }
 
     public enum CreateCharacterResult { Created, NameTaken, LimitReached }
+
+    /// <summary>Outcome of redeeming a zone ticket.</summary>
+    public enum TicketCheck { Valid, Unknown, Expired, Replayed, CharacterMissing }
 
     /// <summary>
     /// All server state, in memory, behind one lock: accounts, characters, access and refresh
@@ -47,10 +54,12 @@ namespace Peltedex.Stubs.GameServer
 
         private static readonly TimeSpan RefreshLifetime = TimeSpan.FromDays(30);
         private static readonly TimeSpan TicketLifetime = TimeSpan.FromSeconds(60);
+        // Used and expired tickets are remembered this long, so a late try is told apart from a forged one.
+        private static readonly TimeSpan TicketMemory = TimeSpan.FromMinutes(10);
 
         private sealed class AccessEntry { public long AccountId; public DateTimeOffset ExpiresAt; }
         private sealed class RefreshEntry { public long AccountId; public DateTimeOffset ExpiresAt; public string AccessToken; }
-        private sealed class TicketEntry { public long CharacterId; public DateTimeOffset ExpiresAt; }
+        private sealed class TicketEntry { public long CharacterId; public DateTimeOffset ExpiresAt; public bool Used; }
 
         private readonly TimeSpan _accessLifetime;
         private readonly Dictionary<long, Account> _accounts = new Dictionary<long, Account>();
@@ -67,7 +76,7 @@ namespace Peltedex.Stubs.GameServer
             _accessLifetime = accessLifetime;
         }
 
-        /// <summary>The single lock guarding all state (for a later zone server touching characters).</summary>
+        /// <summary>The single lock guarding all state, the zone server's changes to characters included.</summary>
         public object Sync { get; } = new object();
 
         private static DateTimeOffset Now => DateTimeOffset.UtcNow;
@@ -171,13 +180,13 @@ namespace Peltedex.Stubs.GameServer
             var stale = new List<string>();
             foreach (KeyValuePair<string, AccessEntry> pair in _accessTokens)
                 if (pair.Value.ExpiresAt <= now) stale.Add(pair.Key);
-            foreach (KeyValuePair<string, TicketEntry> pair in _tickets)
-                if (pair.Value.ExpiresAt <= now) stale.Add(pair.Key);
             foreach (string key in stale)
-            {
                 _accessTokens.Remove(key);
+            stale.Clear();
+            foreach (KeyValuePair<string, TicketEntry> pair in _tickets)
+                if (pair.Value.ExpiresAt + TicketMemory <= now) stale.Add(pair.Key);
+            foreach (string key in stale)
                 _tickets.Remove(key);
-            }
         }
 
         // ---- Characters ----
@@ -255,16 +264,25 @@ namespace Peltedex.Stubs.GameServer
 
         /// <summary>
         /// For the zone server: consumes a ticket (single use) and gives its character, if the
-        /// ticket is known, unexpired and the character still exists.
+        /// ticket is known, unused, unexpired and the character still exists; result says why not.
         /// </summary>
-        public bool TryRedeemTicket(string ticket, out Character character)
+        public bool TryRedeemTicket(string ticket, out Character character, out TicketCheck result)
         {
             character = null;
             lock (Sync)
             {
-                if (string.IsNullOrEmpty(ticket) || !_tickets.Remove(ticket, out TicketEntry entry) || entry.ExpiresAt <= Now)
-                    return false;
-                return _characters.TryGetValue(entry.CharacterId, out character);
+                if (string.IsNullOrEmpty(ticket) || !_tickets.TryGetValue(ticket, out TicketEntry entry))
+                    result = TicketCheck.Unknown;
+                else if (entry.Used)
+                    result = TicketCheck.Replayed;
+                else if (entry.ExpiresAt <= Now)
+                    result = TicketCheck.Expired;
+                else
+                {
+                    entry.Used = true;
+                    result = _characters.TryGetValue(entry.CharacterId, out character) ? TicketCheck.Valid : TicketCheck.CharacterMissing;
+                }
+                return result == TicketCheck.Valid;
             }
         }
 

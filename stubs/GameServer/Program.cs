@@ -1,8 +1,7 @@
-// Stand-in for the game server (auth HTTP API): a plain in-memory replacement that lets the client run; not the real server.
+// Stand-in for the game server (auth HTTP API and zone server start): a plain in-memory replacement that lets the client run; not the real server.
 using System;
 using System.Globalization;
 using System.Net;
-using System.Threading;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -12,9 +11,9 @@ using Microsoft.Extensions.Logging;
 namespace Peltedex.Stubs.GameServer
 {
     /// <summary>
-    /// Entry point: parses the command line, creates the shared in-memory <see cref="GameState"/>
-    /// and serves the auth API on 127.0.0.1 only. A zone server can later be started here on the
-    /// same state (it redeems the tickets with <see cref="GameState.TryRedeemTicket"/>).
+    /// Entry point: parses the command line, creates the shared in-memory <see cref="GameState"/>,
+    /// serves the auth API and runs the <see cref="ZoneServer"/> on the same state, both on
+    /// 127.0.0.1 only (the zone server redeems the tickets the auth API issues).
     /// </summary>
     public static class Program
     {
@@ -39,14 +38,18 @@ namespace Peltedex.Stubs.GameServer
                 i++;
             }
 
-            Start(new GameState(TimeSpan.FromSeconds(accessSeconds)), port, zonePort);
-            Console.WriteLine($"Serveur de jeu (stand-in) : API auth sur http://127.0.0.1:{port} " +
-                              $"(tickets vers le port de zone {zonePort}, jetons d'accès {accessSeconds} s)");
-            new ManualResetEvent(false).WaitOne();
+            WebApplication app = Start(new GameState(TimeSpan.FromSeconds(accessSeconds)), port, zonePort);
+            Console.WriteLine($"Serveur de jeu (stand-in) : API auth sur http://127.0.0.1:{port}, " +
+                              $"zone UDP sur 127.0.0.1:{zonePort} (jetons d'accès {accessSeconds} s)");
+            // Ctrl+C or SIGTERM stops the app (and with it the zone server), then Main returns.
+            app.WaitForShutdown();
             return 0;
         }
 
-        /// <summary>Serves the auth API on 127.0.0.1:port and returns once it listens.</summary>
+        /// <summary>
+        /// Serves the auth API on 127.0.0.1:port and the zone server on 127.0.0.1:zonePort (UDP), and
+        /// returns once both listen. Stopping the returned app stops the zone server too.
+        /// </summary>
         public static WebApplication Start(GameState state, int port, int zonePort)
         {
             // No args given to the builder: only our own options count, and --urls cannot widen the binding.
@@ -74,6 +77,17 @@ namespace Peltedex.Stubs.GameServer
             new AuthApi(state, zonePort).Map(app);
 
             app.Start();
+            var zone = new ZoneServer(state);
+            try
+            {
+                zone.Start(zonePort);
+            }
+            catch
+            {
+                app.StopAsync().Wait();
+                throw;
+            }
+            app.Lifetime.ApplicationStopping.Register(zone.Stop);
             return app;
         }
     }
