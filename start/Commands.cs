@@ -161,7 +161,10 @@ namespace Peltedex.Player
             field.value = field.maxLength >= 0 && text.Length > field.maxLength ? text.Substring(0, field.maxLength) : text;
         }
 
-        /// <summary>A KeyDownEvent to the focused element, or else to every document root.</summary>
+        /// <summary>
+        /// A KeyDownEvent to the focused element, or else to every document root; and a press of the InputSystem
+        /// keyboard's key, which goes down on the next frame (a wait after the key lets the world read it).
+        /// </summary>
         static void Key(string name)
         {
             KeyCode? key = name.ToLowerInvariant() switch
@@ -189,7 +192,8 @@ namespace Peltedex.Player
                     document.rootVisualElement.SendEvent(new KeyDownEvent { keyCode = key.Value });
                 }
             }
-            // The InputSystem keyboard (pressed, then released here) joins when the world needs it.
+            // The world's shortcuts (I, F8, Escape...) read the InputSystem keyboard: down next frame, up the one after.
+            UnityEngine.InputSystem.InputState.Press(key.Value);
         }
 
         static void Print(string text)

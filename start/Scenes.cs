@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using Peltedex.Client.Core;
 using Peltedex.Client.Data;
+using Peltedex.Client.Gameplay;
 using Peltedex.Client.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -15,12 +16,13 @@ namespace Peltedex.Player
     {
         static PanelSettings s_Panel;
 
-        /// <summary>Only the scenes that exist; 03_World follows in build order.</summary>
+        /// <summary>The scenes in build order.</summary>
         public static void AddToBuild()
         {
             SceneManager.AddToBuild(SceneNames.Boot, Boot);
             SceneManager.AddToBuild(SceneNames.Login, Login);
             SceneManager.AddToBuild(SceneNames.CharacterSelect, CharacterSelect);
+            SceneManager.AddToBuild(SceneNames.World, World);
         }
 
         static void Boot()
@@ -57,10 +59,47 @@ namespace Peltedex.Player
             });
         }
 
-        static void MainCamera()
+        /// <summary>
+        /// The world: the sun (the scene's lighting sun), the isometric main camera, the world view, the HUD and its
+        /// document, the click-to-move input and the bootstrap that joins them to the zone session.
+        /// </summary>
+        static void World()
+        {
+            GameObject sun = new GameObject("Directional Light");
+            sun.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
+            RenderSettings.sun = sun.AddComponent<Light>(light =>
+            {
+                light.type = LightType.Directional;
+                light.color = new Color(1f, 0.96f, 0.88f);
+                light.intensity = 1f;
+                light.shadows = LightShadows.Soft;
+            });
+            GameObject camera = MainCamera();
+            camera.AddComponent<AudioListener>();
+            IsoCameraRig cameraRig = camera.AddComponent<IsoCameraRig>();
+            WorldView worldView = new GameObject("WorldView").AddComponent<WorldView>();
+            GameObject hudObject = new GameObject("WorldHud");
+            hudObject.AddComponent<UIDocument>(document => View(document, "UI/WorldHud", 0));
+            WorldHud hud = hudObject.AddComponent<WorldHud>();
+            new GameObject("ClickToMove").AddComponent<ClickToMove>(click =>
+            {
+                Set(click, "worldCamera", camera.GetComponent<Camera>());
+                Set(click, "worldView", worldView);
+                Set(click, "hud", hud);
+            });
+            new GameObject("WorldBootstrap").AddComponent<WorldBootstrap>(bootstrap =>
+            {
+                Set(bootstrap, "worldView", worldView);
+                Set(bootstrap, "hud", hud);
+                Set(bootstrap, "cameraRig", cameraRig);
+            });
+        }
+
+        static GameObject MainCamera()
         {
             GameObject camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
+            return camera;
         }
 
         static void View(UIDocument document, string view, float sortingOrder)

@@ -92,8 +92,22 @@ namespace Peltedex.Client.Tests.Start
             Type("Label card-class#2: Sorcier", "type character-name Bastien", "click create");
             Type("Button delete: Confirmer ?", "click card-name#2", "click delete");
             Type("Label account: 1 personnage", "click delete");
-            Type("Label preview-name: Ondine", "click play");
+            Type("Label hud-name: Ondine", "click play");
             Assert.Equal(AppState.World, GameApp.Instance.State.Current);
+        }
+
+        [Fact]
+        public void The_world_shows_the_hud_and_is_left_for_the_character_list_then_played_again()
+        {
+            Register();
+            Type("Label card-name: Ondine", "click new-character", "type character-name Ondine", "click create");
+            Type("Label hud-hp-text: PV 50 / 50", "click play");
+            Frames(() => Commands.Displayed().Exists(line => line.StartsWith("Label hud-net: Ping : ")));
+            Assert.Contains("Label hud-map: Prairie des Saules", Commands.Displayed());
+            Assert.Contains(Commands.Displayed(), line => line.StartsWith("Label hud-net: Ping : "));
+            Type("Label preview-name: Ondine", "click btn-settings", "click settings-leave");
+            Assert.Equal(AppState.CharacterSelect, GameApp.Instance.State.Current);
+            Type("Label hud-name: Ondine", "click play");
         }
 
         [Fact]

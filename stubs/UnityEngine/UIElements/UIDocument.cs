@@ -106,6 +106,15 @@ namespace UnityEngine.UIElements
             {
                 element.AddToClassList(className);
             }
+            // Of the inline style, only what the views set: display: none (a window hidden until opened).
+            foreach (string declaration in ((string)x.Attribute("style") ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] pair = declaration.Split(':', 2);
+                if (pair.Length == 2 && pair[0].Trim() == "display" && pair[1].Trim() == "none")
+                {
+                    element.style.display = DisplayStyle.None;
+                }
+            }
             if (element is TextElement textElement && x.Attribute("text") != null)
             {
                 textElement.text = (string)x.Attribute("text");
