@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using MMO.Shared.Net;
 
 namespace Peltedex.Stubs.GameServer
 {
@@ -18,7 +19,6 @@ namespace Peltedex.Stubs.GameServer
     /// </summary>
     public sealed class AuthApi
     {
-        public const int ProtocolVersion = 37;
         public const string GameDataHash = "stand-in";
 
         private static readonly JsonSerializerOptions Json = new JsonSerializerOptions(JsonSerializerDefaults.Web)
@@ -180,7 +180,7 @@ namespace Peltedex.Stubs.GameServer
             await WriteJson(context, 200, new ZoneTicket
             {
                 Ticket = ticket, ExpiresAt = expiresAt, ZoneId = zoneId, Host = "127.0.0.1", Port = _zonePort,
-                ProtocolVersion = ProtocolVersion, GameDataHash = GameDataHash
+                ProtocolVersion = ProtocolInfo.ProtocolVersion, GameDataHash = GameDataHash
             });
         }
 

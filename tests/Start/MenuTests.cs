@@ -49,7 +49,7 @@ namespace Peltedex.Client.Tests.Start
             foreach (string command in commands)
             {
                 Commands.Run(command, out _);
-                Frames(() => true, 0.05);
+                PlayerLoop.RunFrame();
             }
             Frames(() => Commands.Displayed().Contains(expected));
             Assert.Contains(expected, Commands.Displayed());
