@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
+using MMO.Shared.Protocol;
 
 namespace Peltedex.Stubs.GameServer
 {
@@ -29,6 +30,12 @@ namespace Peltedex.Stubs.GameServer
         public int CellX = -1;
         public int CellY = -1;
         public int Facing = 2;
+        /// <summary>Zone state (ZoneWorld.Prepare at the first entry): the sheet, bag and quests as last sent, life, next item id.</summary>
+        public CharacterSheet Sheet;
+        public InventorySnapshot Inventory;
+        public QuestSnapshot Quests;
+        public int Hp;
+        public long NextItemId;
 
         public CharacterSummary ToSummary() => new CharacterSummary
         {

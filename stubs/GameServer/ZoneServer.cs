@@ -14,20 +14,23 @@ namespace Peltedex.Stubs.GameServer
     /// The zone server: a LiteNetLib server on 127.0.0.1 that redeems the auth API's tickets, puts
     /// the character in the world and walks it. Events run on its own thread; characters are
     /// changed under <see cref="GameState.Sync"/>. Requests it does not answer yet are logged once.
+    /// The other files of this partial class answer one field each (ZoneServer.*.cs): they register their
+    /// requests in the Register* methods and follow the frames, arrivals and departures through the hooks below.
     /// </summary>
-    public sealed class ZoneServer : IDisposable
+    public sealed partial class ZoneServer : IDisposable
     {
         private const int KeepAliveIntervalMs = 1000;
         private const int MaxPathSteps = 96; // as the client's own path search
         private const int RejectGraceMs = 1000; // the client leaves on HandshakeRejected; after this the server does
 
-        private sealed class Session
+        private sealed partial class Session
         {
             public NetPeer Peer;
             public Character Character;
             public string MapId;
             public EntityPathStarted Path; // last path given, null standing still
             public int[] Offsets;
+            public bool Arrived; // the end of Path was handled
         }
 
         private readonly GameState _state;
@@ -70,7 +73,24 @@ namespace Peltedex.Stubs.GameServer
                 .Register<Ping>(Opcode.Ping, (peer, ping) => Send(peer, Opcode.Pong,
                     new Pong { Sequence = ping.Sequence, ClientTimestamp = ping.ClientTimestamp, ServerTimeMs = NowMs() }))
                 .Register<MoveRequest>(Opcode.MoveRequest, OnMove);
+            RegisterWorld();
+            RegisterFights();
+            RegisterCharacter();
+            RegisterSocial();
+            RegisterServices();
+            RegisterFeedback();
         }
+
+        // Each field's requests, and its hooks: every frame, a path's end, a session's end (before it is dropped).
+        partial void RegisterWorld();
+        partial void RegisterFights();
+        partial void RegisterCharacter();
+        partial void RegisterSocial();
+        partial void RegisterServices();
+        partial void RegisterFeedback();
+        partial void UpdateFields(long now);
+        partial void OnArrived(Session session, ZoneMap map, GridPoint cell, long now);
+        partial void OnLeaving(Session session);
 
         /// <summary>Binds 127.0.0.1:port (IPv4 only) and starts the polling thread.</summary>
         public void Start(int port)
@@ -146,6 +166,7 @@ namespace Peltedex.Stubs.GameServer
                 if (character.MapId != map.Id || !map.Grid.IsWalkable(character.CellX, character.CellY) || map.ExitAt(new GridPoint(character.CellX, character.CellY)) != null)
                     Place(character, map, map.Spawn);
                 session.MapId = map.Id;
+                ZoneWorld.Prepare(character);
                 self = ZoneWorld.Entity(character, new GridPoint(character.CellX, character.CellY));
             }
 
@@ -158,11 +179,11 @@ namespace Peltedex.Stubs.GameServer
             });
             lock (_state.Sync)
             {
-                Send(peer, Opcode.CharacterSheet, ZoneWorld.Sheet(character));
+                Send(peer, Opcode.CharacterSheet, character.Sheet);
                 Send(peer, Opcode.EntityVitals, ZoneWorld.Vitals(character));
+                Send(peer, Opcode.InventorySnapshot, character.Inventory);
+                Send(peer, Opcode.QuestSnapshot, character.Quests);
             }
-            Send(peer, Opcode.InventorySnapshot, ZoneWorld.Inventory());
-            Send(peer, Opcode.QuestSnapshot, ZoneWorld.Quests());
             Broadcast(map.Id, session, Opcode.EntitySpawned, new EntitySpawned { Entity = self });
             Log($"handshake accepté : {self.Name} (#{self.EntityId}) sur {map.Id} ({self.CellX}, {self.CellY})");
         }
@@ -192,6 +213,7 @@ namespace Peltedex.Stubs.GameServer
                 return;
             }
             _byAccount.Remove(session.Character.AccountId);
+            OnLeaving(session);
             GridPoint cell = CellAt(session, NowMs());
             lock (_state.Sync)
             {
@@ -229,6 +251,7 @@ namespace Peltedex.Stubs.GameServer
                 StartTimeMs = startMs, Speed = 1, Sequence = move.Sequence
             };
             session.Path = started;
+            session.Arrived = false;
             session.Offsets = MovementRules.ComputeArrivalOffsets(origin, started.Steps, started.Speed);
             lock (_state.Sync)
             {
@@ -250,13 +273,18 @@ namespace Peltedex.Stubs.GameServer
             foreach (Session session in new List<Session>(_sessions.Values))
             {
                 EntityPathStarted path = session.Path;
-                if (path == null || now < EndMs(session))
+                if (path == null || session.Arrived || now < EndMs(session))
                     continue;
+                session.Arrived = true;
                 ZoneMap map = _maps[session.MapId];
-                MapExitInfo exit = map.ExitAt(path.Steps.Length > 0 ? path.Steps[^1] : path.Start);
+                GridPoint end = path.Steps.Length > 0 ? path.Steps[^1] : path.Start;
+                MapExitInfo exit = map.ExitAt(end);
                 if (exit != null && _maps.TryGetValue(exit.TargetMapId, out ZoneMap target))
                     ChangeMap(session, map, target, now);
+                else
+                    OnArrived(session, map, end, now);
             }
+            UpdateFields(now);
             foreach ((NetPeer peer, long atMs) in new List<(NetPeer, long)>(_rejected.Values))
             {
                 if (now < atMs) continue;

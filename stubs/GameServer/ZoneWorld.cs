@@ -31,8 +31,8 @@ namespace Peltedex.Stubs.GameServer
             Array.Find(Exits, exit => exit.CellX == cell.X && exit.CellY == cell.Y);
     }
 
-    /// <summary>The two maps of the stand-in world and the snapshots sent on entering it.</summary>
-    public static class ZoneWorld
+    /// <summary>The two maps of the stand-in world and what a new character starts with.</summary>
+    public static partial class ZoneWorld
     {
         public static Dictionary<string, ZoneMap> CreateMaps()
         {
@@ -110,16 +110,27 @@ namespace Peltedex.Stubs.GameServer
             return new ZoneMap { Id = id, Name = name, Grid = grid, Finder = new PathFinder(grid), Spawn = spawn };
         }
 
-        // ---- Snapshots (plausible values from the character; nothing of it is kept) ----
+        // ---- The character's zone state: made on its first entry, then kept on it for the server's lifetime ----
 
         public static int MaxHp(int level) => 45 + 5 * level;
 
-        private static long ExperienceFloor(int level) => 50L * level * (level - 1);
+        public static long ExperienceFloor(int level) => 50L * level * (level - 1);
+
+        /// <summary>Gives a character entering the zone for the first time its sheet, bag, quests and life.</summary>
+        public static void Prepare(Character character)
+        {
+            if (character.Sheet != null) return;
+            character.Sheet = Sheet(character);
+            character.Inventory = Inventory();
+            character.Quests = Quests();
+            character.Hp = MaxHp(character.Level);
+            character.NextItemId = 100;
+        }
 
         public static EntityInfo Entity(Character character, GridPoint cell) => new EntityInfo
         {
             EntityId = character.Id, Name = character.Name, Kind = EntityKind.Player, ClassId = character.ClassId,
-            Level = character.Level, CurrentHp = MaxHp(character.Level), MapId = character.MapId,
+            Level = character.Level, CurrentHp = character.Hp, MapId = character.MapId,
             CellX = cell.X, CellY = cell.Y, Facing = character.Facing,
             Appearance = new AppearanceInfo
             {
@@ -133,11 +144,11 @@ namespace Peltedex.Stubs.GameServer
 
         public static EntityVitals Vitals(Character character) => new EntityVitals
         {
-            Hp = MaxHp(character.Level), MaxHp = MaxHp(character.Level), Level = character.Level,
-            Experience = ExperienceFloor(character.Level)
+            Hp = character.Hp, MaxHp = MaxHp(character.Level), Level = character.Level,
+            Experience = character.Sheet.Experience
         };
 
-        public static CharacterSheet Sheet(Character character)
+        private static CharacterSheet Sheet(Character character)
         {
             int level = character.Level;
             (string name, string element, string text) spell = character.ClassId switch
@@ -170,7 +181,7 @@ namespace Peltedex.Stubs.GameServer
             };
         }
 
-        public static InventorySnapshot Inventory() => new InventorySnapshot
+        private static InventorySnapshot Inventory() => new InventorySnapshot
         {
             Flouz = 120, BagSize = 30,
             Items = new[]
@@ -186,7 +197,7 @@ namespace Peltedex.Stubs.GameServer
             }
         };
 
-        public static QuestSnapshot Quests() => new QuestSnapshot
+        private static QuestSnapshot Quests() => new QuestSnapshot
         {
             Quests = new[]
             {

@@ -13,57 +13,9 @@ using Xunit;
 namespace Peltedex.Client.Tests.Start
 {
     /// <summary>The menu jobs, typed into the player as a person would, against the server stand-in on the development port.</summary>
-    [Collection("Player")]
-    public sealed class MenuTests : IDisposable
+    public sealed class MenuTests : PlayerTest
     {
-        readonly WebApplication _server = Peltedex.Stubs.GameServer.Program.Start(new GameState(TimeSpan.FromMinutes(15)), 5080, 7777);
-        readonly string _data = Path.Combine(Path.GetTempPath(), "peltedex-menu-" + Guid.NewGuid().ToString("N"));
-        readonly string _previousData = Environment.GetEnvironmentVariable("PELTEDEX_DATA");
-        readonly SynchronizationContext _previousContext = SynchronizationContext.Current;
-
-        public MenuTests() => Environment.SetEnvironmentVariable("PELTEDEX_DATA", _data);
-
-        public void Dispose()
-        {
-            PlayerLoop.Quit();
-            SynchronizationContext.SetSynchronizationContext(_previousContext);
-            Environment.SetEnvironmentVariable("PELTEDEX_DATA", _previousData);
-            _server.StopAsync().Wait();
-            Directory.Delete(_data, true);
-        }
-
-        static void Frames(Func<bool> until, double seconds = 5)
-        {
-            var clock = Stopwatch.StartNew();
-            do
-            {
-                PlayerLoop.RunFrame();
-                Thread.Sleep(5);
-            }
-            while (!until() && clock.Elapsed.TotalSeconds < seconds);
-        }
-
-        /// <summary>Runs the commands, then frames until the screen shows the expected line.</summary>
-        static void Type(string expected, params string[] commands)
-        {
-            foreach (string command in commands)
-            {
-                Commands.Run(command, out _);
-                PlayerLoop.RunFrame();
-            }
-            Frames(() => Commands.Displayed().Contains(expected));
-            Assert.Contains(expected, Commands.Displayed());
-        }
-
-        static void Start(AppState expected)
-        {
-            Startup.Run();
-            Frames(() => GameApp.Instance.State.Current == expected);
-            Assert.Equal(expected, GameApp.Instance.State.Current);
-            Frames(() => false, 0.2);
-        }
-
-        void Register()
+        new static void Register()
         {
             Start(AppState.Login);
             Type("Label error: Les deux mots de passe ne correspondent pas.",
