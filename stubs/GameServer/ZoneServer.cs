@@ -15,7 +15,7 @@ namespace Peltedex.Stubs.GameServer
     /// the character in the world and walks it. Events run on its own thread; characters are
     /// changed under <see cref="GameState.Sync"/>. Requests it does not answer yet are logged once.
     /// The other files of this partial class answer one field each (ZoneServer.*.cs): they register their
-    /// requests in the Register* methods and follow the frames, arrivals and departures through the hooks below.
+    /// requests in a Register* method and follow frames, map entries, arrivals and departures through the events.
     /// </summary>
     public sealed partial class ZoneServer : IDisposable
     {
@@ -81,16 +81,22 @@ namespace Peltedex.Stubs.GameServer
             RegisterFeedback();
         }
 
-        // Each field's requests, and its hooks: every frame, a path's end, a session's end (before it is dropped).
+        // Each field's requests, registered by its own file (ZoneServer.<Field>.cs), which also subscribes to the hooks.
         partial void RegisterWorld();
         partial void RegisterFights();
         partial void RegisterCharacter();
         partial void RegisterSocial();
         partial void RegisterServices();
         partial void RegisterFeedback();
-        partial void UpdateFields(long now);
-        partial void OnArrived(Session session, ZoneMap map, GridPoint cell, long now);
-        partial void OnLeaving(Session session);
+
+        /// <summary>Each frame of the zone thread, with the server time.</summary>
+        private event Action<long> Frame;
+        /// <summary>A session has entered a map (world entry or map change), after the map was sent to it.</summary>
+        private event Action<Session, ZoneMap, long> Entered;
+        /// <summary>A session's path has ended on a cell that is not an exit.</summary>
+        private event Action<Session, ZoneMap, GridPoint, long> Arrived;
+        /// <summary>A session is leaving the server (disconnection), before the others are told.</summary>
+        private event Action<Session> Leaving;
 
         /// <summary>Binds 127.0.0.1:port (IPv4 only) and starts the polling thread.</summary>
         public void Start(int port)
@@ -185,6 +191,7 @@ namespace Peltedex.Stubs.GameServer
                 Send(peer, Opcode.QuestSnapshot, character.Quests);
             }
             Broadcast(map.Id, session, Opcode.EntitySpawned, new EntitySpawned { Entity = self });
+            Entered?.Invoke(session, map, now);
             Log($"handshake accepté : {self.Name} (#{self.EntityId}) sur {map.Id} ({self.CellX}, {self.CellY})");
         }
 
@@ -213,7 +220,7 @@ namespace Peltedex.Stubs.GameServer
                 return;
             }
             _byAccount.Remove(session.Character.AccountId);
-            OnLeaving(session);
+            Leaving?.Invoke(session);
             GridPoint cell = CellAt(session, NowMs());
             lock (_state.Sync)
             {
@@ -282,9 +289,9 @@ namespace Peltedex.Stubs.GameServer
                 if (exit != null && _maps.TryGetValue(exit.TargetMapId, out ZoneMap target))
                     ChangeMap(session, map, target, now);
                 else
-                    OnArrived(session, map, end, now);
+                    Arrived?.Invoke(session, map, end, now);
             }
-            UpdateFields(now);
+            Frame?.Invoke(now);
             foreach ((NetPeer peer, long atMs) in new List<(NetPeer, long)>(_rejected.Values))
             {
                 if (now < atMs) continue;
@@ -311,6 +318,7 @@ namespace Peltedex.Stubs.GameServer
                 Npcs = to.Npcs, Groups = to.Groups, Nodes = to.Nodes
             });
             Broadcast(to.Id, session, Opcode.EntitySpawned, new EntitySpawned { Entity = self });
+            Entered?.Invoke(session, to, now);
             Log($"{self.Name} (#{self.EntityId}) passe de {from.Id} à {to.Id}");
         }
 
