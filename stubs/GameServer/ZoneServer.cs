@@ -88,6 +88,8 @@ namespace Peltedex.Stubs.GameServer
         partial void RegisterSocial();
         partial void RegisterServices();
         partial void RegisterFeedback();
+        /// <summary>An exit that is shut for this session (the floor puzzle's gate): arriving on it changes no map.</summary>
+        private partial bool ExitBarred(Session session, GridPoint cell);
 
         /// <summary>Each frame of the zone thread, with the server time.</summary>
         private event Action<long> Frame;
@@ -286,7 +288,7 @@ namespace Peltedex.Stubs.GameServer
                 ZoneMap map = _maps[session.MapId];
                 GridPoint end = path.Steps.Length > 0 ? path.Steps[^1] : path.Start;
                 MapExitInfo exit = map.ExitAt(end);
-                if (exit != null && _maps.TryGetValue(exit.TargetMapId, out ZoneMap target))
+                if (exit != null && !ExitBarred(session, end) && _maps.TryGetValue(exit.TargetMapId, out ZoneMap target))
                     ChangeMap(session, map, target, now);
                 else
                     Arrived?.Invoke(session, map, end, now);

@@ -31,7 +31,7 @@ namespace Peltedex.Stubs.GameServer
             Array.Find(Exits, exit => exit.CellX == cell.X && exit.CellY == cell.Y);
     }
 
-    /// <summary>The two maps of the stand-in world and what a new character starts with.</summary>
+    /// <summary>The maps of the stand-in world and what a new character starts with.</summary>
     public static partial class ZoneWorld
     {
         public static Dictionary<string, ZoneMap> CreateMaps()
@@ -101,7 +101,9 @@ namespace Peltedex.Stubs.GameServer
                 new ResourceNodeInfo { NodeId = 2, Name = "Aubépine", Resource = "aubepine", Profession = "herboriste", RequiredLevel = 1, CellX = 4, CellY = 8 }
             };
 
-            return new Dictionary<string, ZoneMap>(StringComparer.Ordinal) { [prairie.Id] = prairie, [bois.Id] = bois };
+            var maps = new Dictionary<string, ZoneMap>(StringComparer.Ordinal) { [prairie.Id] = prairie, [bois.Id] = bois };
+            AddServices(maps);
+            return maps;
         }
 
         private static ZoneMap Map(string id, string name, GridPoint spawn, string[] rows)
@@ -175,7 +177,7 @@ namespace Peltedex.Stubs.GameServer
                     {
                         SpellId = 1, Name = spell.name, Element = spell.element, Description = spell.text, Known = true,
                         UnlockLevel = 1, ApCost = 3, MinRange = 1, MaxRange = 4, Rank = 1, RankCount = 3, NextRankLevel = 5,
-                        EffectLines = new[] { "8 à 12 dommages" }
+                        EffectLines = new[] { "8 à 12 dommages" }, Variants = FirstSpellVariants()
                     }
                 }
             };
