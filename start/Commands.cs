@@ -23,8 +23,20 @@ namespace Peltedex.Player
                     break;
                 case "quit":
                     return false;
+                case "show" when name == "world":
+                    Print(string.Join(Environment.NewLine, World()));
+                    break;
                 case "show":
                     Print(string.Join(Environment.NewLine, Displayed()));
+                    break;
+                case "pointer" when parts.Length > 2
+                    && float.TryParse(name, NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                    && float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float y):
+                    UnityEngine.InputSystem.InputState.MoveMouse(new Vector2(x, y));
+                    break;
+                case "mouse" when name == "left" || name == "right":
+                    // Down on the next frame, up the one after, where the pointer is.
+                    UnityEngine.InputSystem.InputState.Click(name == "left" ? 0 : 1);
                     break;
                 case "wait" when double.TryParse(name, NumberStyles.Float, CultureInfo.InvariantCulture, out wait):
                     break;
@@ -38,7 +50,7 @@ namespace Peltedex.Player
                     Key(name);
                     break;
                 default:
-                    Print("Commands: show, click NAME, type NAME TEXT, key KEY, wait SECONDS, quit.");
+                    Print("Commands: show, show world, click NAME, type NAME TEXT, key KEY, pointer X Y, mouse left|right, wait SECONDS, quit.");
                     break;
             }
             return true;
@@ -64,6 +76,32 @@ namespace Peltedex.Player
                     line += ": " + text.text;
                 }
                 lines.Add(element.enabledInHierarchy ? line : line + " (disabled)");
+            }
+            return lines;
+        }
+
+        /// <summary>
+        /// Each active object that carries a Renderer: name, world position and, seen by Camera.main, screen position in
+        /// pixels (origin at the bottom left, as pointer takes it), blank where off screen.
+        /// </summary>
+        public static List<string> World()
+        {
+            Camera camera = Camera.main;
+            List<string> lines = new List<string>();
+            foreach (GameObject go in PlayerLoop.Objects)
+            {
+                if (!go.activeInHierarchy || go.GetComponent<Renderer>() == null)
+                {
+                    continue;
+                }
+                Vector3 position = go.transform.position;
+                string line = FormattableString.Invariant($"{go.name} ({position.x:0.##}, {position.y:0.##}, {position.z:0.##})");
+                Vector3 screen = camera != null ? camera.WorldToScreenPoint(position) : new Vector3(-1f, -1f, -1f);
+                if (screen.z > 0f && screen.x >= 0f && screen.x < Screen.width && screen.y >= 0f && screen.y < Screen.height)
+                {
+                    line += FormattableString.Invariant($" screen {screen.x:0} {screen.y:0}");
+                }
+                lines.Add(line);
             }
             return lines;
         }
