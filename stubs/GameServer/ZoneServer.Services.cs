@@ -118,8 +118,9 @@ namespace Peltedex.Stubs.GameServer
         private void Done(Session session, ServiceRequestKind kind, bool inventory = true, bool sheet = false, bool vitals = false)
         {
             Character character = session.Character;
-            if (inventory) Send(session.Peer, Opcode.InventorySnapshot, character.Inventory);
+            // The sheet first: the windows redraw on the bag's change and read the sheet then.
             if (sheet) Send(session.Peer, Opcode.CharacterSheet, character.Sheet);
+            if (inventory) Send(session.Peer, Opcode.InventorySnapshot, character.Inventory);
             if (vitals) Send(session.Peer, Opcode.EntityVitals, ZoneWorld.Vitals(character));
             Send(session.Peer, Opcode.ServiceResult, new ServiceResult { Kind = kind });
         }
