@@ -732,7 +732,8 @@ namespace Peltedex.Stubs.GameServer
                 session.PuzzleLit |= 1 << plate;
                 session.PuzzleProgress++;
                 session.PuzzleSolved = session.PuzzleProgress == order.Length;
-                message = session.PuzzleSolved ? "La herse se lève : le passage est ouvert !" : string.Empty;
+                message = session.PuzzleSolved ? "La herse se lève : le passage est ouvert !"
+                    : FormattableString.Invariant($"{ZoneWorld.EchoPlates[plate].Name} sonne juste ({session.PuzzleProgress}/{order.Length}).");
                 if (session.PuzzleSolved) Count(session, "puzzle", 1);
             }
             else
