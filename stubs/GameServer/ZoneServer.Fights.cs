@@ -397,7 +397,10 @@ namespace Peltedex.Stubs.GameServer
                     if (monster.Monster == null) continue;
                     gained += ZoneWorld.ExperiencePerMonsterLevel * monster.Level;
                     flouz += 5L * monster.Level;
-                    if (monster.Monster.LootTemplateId != 0)
+                    LootItemInfo same = loot.Find(l => l.TemplateId == monster.Monster.LootTemplateId);
+                    if (same != null)
+                        same.Quantity++;
+                    else if (monster.Monster.LootTemplateId != 0)
                         loot.Add(new LootItemInfo { TemplateId = monster.Monster.LootTemplateId, Name = monster.Monster.LootName, Quantity = 1 });
                 }
             lock (_state.Sync)
