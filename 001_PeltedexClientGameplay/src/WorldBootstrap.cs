@@ -250,13 +250,14 @@ namespace Peltedex.Client.Gameplay
                     // Un clic sur un PNJ parle cet interlocuteur (ADR-087), pas un mouvement.
                     if (_npcs != null && _npcs.TryGetNpcAt(x, y, out string npcId))
                     {
-                        return session.RequestTalk(npcId);
+                        session.RequestTalk(npcId);
+                        return false;
                     }
 
                     // Le métier : un clic sur un point de récolte fait l'action, le reste marche.
                     if (_nodes != null && _nodes.TryGetNodeAt(x, y, out int nodeId))
                     {
-                        return _nodes.Request(nodeId, out sequence);
+                        return _nodes.Request(nodeId, out sequence) && sequence != 0u;
                     }
 
                     return session.RequestMove(x, y, out sequence);

@@ -70,7 +70,8 @@ namespace Peltedex.Stubs.GameServer
             };
             prairie.Nodes = new[]
             {
-                new ResourceNodeInfo { NodeId = 1, Name = "Saule", Resource = "saule", Profession = "bucheron", RequiredLevel = 1, CellX = 1, CellY = 8 }
+                new ResourceNodeInfo { NodeId = 1, Name = "Saule", Resource = "saule", Profession = "bucheron", RequiredLevel = 1, CellX = 1, CellY = 8 },
+                new ResourceNodeInfo { NodeId = 3, Name = "Chêne", Resource = "chene", Profession = "bucheron", RequiredLevel = 5, CellX = 2, CellY = 6 }
             };
 
             ZoneMap bois = Map("bois", "Bois d'Aubépine", new GridPoint(1, 5), new[]
