@@ -1,0 +1,77 @@
+using System;
+using System.Linq;
+using Peltedex.Player;
+using UnityEngine;
+using Xunit;
+
+namespace Peltedex.Client.Tests.Start
+{
+    /// <summary>Acting in the world by pointer clicks: talking to Maëlle and gathering, against the zone stand-in.</summary>
+    public sealed class WorldActTests : PlayerTest
+    {
+        /// <summary>The pointer commands that click what `show world` lists under that name (a cell: "Sol 6,2").</summary>
+        static string[] Click(string name)
+        {
+            string line = Commands.World().First(entry => entry.StartsWith(name + " ("));
+            string[] screen = line[(line.IndexOf(" screen ") + 8)..].Split(' ');
+            return new[] { $"pointer {screen[0]} {screen[1]}", "mouse left" };
+        }
+
+        static void Run(string[] commands)
+        {
+            foreach (string command in commands)
+            {
+                Commands.Run(command, out _);
+                PlayerLoop.RunFrame();
+            }
+        }
+
+        /// <summary>Frames until the character's marker stands on the cell, then checks it stays there.</summary>
+        static void StandsOn(int x, int y)
+        {
+            string marker = FormattableString.Invariant($"Repère ({x + 0.5}, 0.02, {y + 0.5})");
+            Frames(() => Commands.World().Exists(line => line.StartsWith(marker)));
+            Frames(() => false, 0.5);
+            Assert.Contains(Commands.World(), line => line.StartsWith(marker));
+        }
+
+        static void Toast(string start)
+        {
+            Frames(() => Commands.Displayed().Exists(line => line.StartsWith("Label hud-toast: " + start)));
+            Assert.Contains(Commands.Displayed(), line => line.StartsWith("Label hud-toast: " + start));
+        }
+
+        [Fact]
+        public void Maelle_refuses_from_far_talks_from_near_and_her_answer_moves_the_quest_on()
+        {
+            EnterWorld();
+            Type("Label hud-toast: Impossible d'approcher cette personne.", Click("Sol 6,2"));
+            Run(Click("Sol 6,3"));
+            StandsOn(6, 3);
+            Type("Button dlg-choices/0: 1. Je vais t'aider à les retrouver.", Click("Sol 6,2"));
+            StandsOn(6, 3); // a talk is no move
+            Type("Label quest-tracker/0/0/1: Retrouver les moutons de Maëlle dans le Bois d'Aubépine", "click dlg-choices/0");
+            Type("Label dlg-text: Merci ! Leurs traces partent vers l'est, vers le Bois d'Aubépine. Prends garde aux sangliers.");
+            Commands.Run("click dlg-close", out _);
+            Frames(() => !Commands.Displayed().Exists(line => line.StartsWith("Label dlg-text")));
+            Assert.DoesNotContain(Commands.Displayed(), line => line.StartsWith("Label dlg-text"));
+            Type("Label dlg-text: Alors, tu as vu mes moutons ? Ils sont partis vers le Bois d'Aubépine, à l'est.", Click("Sol 6,2"));
+        }
+
+        [Fact]
+        public void The_willow_is_walked_to_and_gathered_into_the_bag_the_oak_needs_a_higher_level_and_a_gathered_node_is_refused_until_it_grows_back()
+        {
+            EnterWorld();
+            Type("Label hud-toast: Ton niveau de métier est trop bas pour cette ressource.", Click("Sol 2,6"));
+            StandsOn(3, 7); // a near node is no move
+            Type("Label hud-toast: +1 Écorce de saule · Bûcheron +10 XP", Click("Sol 1,8"));
+            StandsOn(1, 8);
+            Type("Label inv-bag/1/1: ×4", "key I");
+            Commands.Run("key I", out _);
+            Run(Click("Sol 2,8"));
+            StandsOn(2, 8);
+            Run(Click("Sol 1,8"));
+            Toast("Déjà récolté : ");
+        }
+    }
+}
