@@ -29,7 +29,7 @@ namespace Peltedex.Player
                 case "wait" when double.TryParse(name, NumberStyles.Float, CultureInfo.InvariantCulture, out wait):
                     break;
                 case "click":
-                    Click(name);
+                    Click(parts.Length > 2 ? name + " " + parts[2] : name);
                     break;
                 case "type":
                     Type(name, parts.Length > 2 ? parts[2] : string.Empty);
@@ -38,7 +38,7 @@ namespace Peltedex.Player
                     Key(name);
                     break;
                 default:
-                    Print("Commands: show, click NAME, type NAME TEXT, key KEY, wait SECONDS, quit.");
+                    Print("Commands: show, click NAME|TEXT, type NAME TEXT, key KEY, wait SECONDS, quit.");
                     break;
             }
             return true;
@@ -47,7 +47,8 @@ namespace Peltedex.Player
         /// <summary>
         /// Each named element displayed, in every active UIDocument by sortingOrder: type, name, text or value. An
         /// element without a name that shows a text is listed under its path from the nearest named ancestor
-        /// (class-list/0/1); a name seen before in the listing gets #2, #3… Those are the names click and type take.
+        /// (class-list/0/1), or else from its document's object (Gallery/0/1); a name seen before in the listing gets
+        /// #2, #3… Those are the names click and type take. Then the labels, buttons and toggles OnGUI drew last frame.
         /// </summary>
         public static List<string> Displayed()
         {
@@ -65,6 +66,10 @@ namespace Peltedex.Player
                 }
                 lines.Add(element.enabledInHierarchy ? line : line + " (disabled)");
             }
+            foreach ((string kind, string text, bool on) in GUI.drawn)
+            {
+                lines.Add("GUI " + kind + ": " + text + (kind == "Toggle" ? (on ? " [x]" : " [ ]") : string.Empty));
+            }
             return lines;
         }
 
@@ -78,7 +83,7 @@ namespace Peltedex.Player
             List<(string, VisualElement)> found = new List<(string, VisualElement)>();
             foreach (UIDocument document in Documents())
             {
-                Collect(document.rootVisualElement, string.Empty, false, found);
+                Collect(document.rootVisualElement, document.gameObject.name, false, found);
             }
             Dictionary<string, int> seen = new Dictionary<string, int>();
             for (int i = 0; i < found.Count; i++)
@@ -116,10 +121,14 @@ namespace Peltedex.Player
             }
         }
 
-        static VisualElement Find(string name)
+        static VisualElement Find(string name, bool orGui = false)
         {
             VisualElement element = DisplayedElements().FirstOrDefault(e => e.Name == name).Element;
-            if (element == null)
+            if (element == null && orGui && GUI.drawn.Any(control => control.Kind != "Label" && control.Text == name))
+            {
+                GUI.Press(name);
+            }
+            else if (element == null)
             {
                 Print($"No displayed element named '{name}'.");
             }
@@ -131,10 +140,13 @@ namespace Peltedex.Player
             return element;
         }
 
-        /// <summary>A press (which focuses) and a click: Button.clicked and the ClickEvent callbacks run.</summary>
+        /// <summary>
+        /// A press (which focuses) and a click: Button.clicked and the ClickEvent callbacks run. With no element of that
+        /// name, the OnGUI button or toggle showing that text is pressed in the next frame.
+        /// </summary>
         static void Click(string name)
         {
-            VisualElement element = Find(name);
+            VisualElement element = Find(name, true);
             if (element == null)
             {
                 return;

@@ -25,7 +25,9 @@ namespace Peltedex.Player
             }) { IsBackground = true, Name = "stdin" };
             reader.Start();
 
-            Startup.Run();
+            string[] args = System.Environment.GetCommandLineArgs();
+            int scene = System.Array.IndexOf(args, "-scene");
+            Startup.Run(scene >= 0 && scene + 1 < args.Length ? args[scene + 1] : null);
             Stopwatch clock = Stopwatch.StartNew();
             double waitUntil = 0;
             bool running = true;

@@ -5,6 +5,7 @@ using System.Reflection;
 using Peltedex.Client.Core;
 using Peltedex.Client.Data;
 using Peltedex.Client.Gameplay;
+using Peltedex.Client.Gameplay.Art;
 using Peltedex.Client.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -23,6 +24,10 @@ namespace Peltedex.Player
             SceneManager.AddToBuild(SceneNames.Login, Login);
             SceneManager.AddToBuild(SceneNames.CharacterSelect, CharacterSelect);
             SceneManager.AddToBuild(SceneNames.World, World);
+            SceneManager.AddToBuild("AssetTestStage", AssetStage);
+            SceneManager.AddToBuild("BestiaryTestStage", BestiaryStage);
+            SceneManager.AddToBuild("SpellVfxTestStage", SpellVfxStage);
+            SceneManager.AddToBuild("InterfaceGallery", Gallery);
         }
 
         static void Boot()
@@ -65,15 +70,7 @@ namespace Peltedex.Player
         /// </summary>
         static void World()
         {
-            GameObject sun = new GameObject("Directional Light");
-            sun.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
-            RenderSettings.sun = sun.AddComponent<Light>(light =>
-            {
-                light.type = LightType.Directional;
-                light.color = new Color(1f, 0.96f, 0.88f);
-                light.intensity = 1f;
-                light.shadows = LightShadows.Soft;
-            });
+            Sun();
             GameObject camera = MainCamera();
             camera.AddComponent<AudioListener>();
             IsoCameraRig cameraRig = camera.AddComponent<IsoCameraRig>();
@@ -95,6 +92,62 @@ namespace Peltedex.Player
             });
         }
 
+        /// <summary>The catalogue bench: a camera before the row of models, a light, the stage and its inspector values.</summary>
+        static void AssetStage()
+        {
+            MainCamera().transform.position = new Vector3(0f, 1.5f, -8f);
+            Sun();
+            new GameObject("AssetTestStage").AddComponent<AssetTestStage>(stage =>
+            {
+                Set(stage, "secondsPerAnimation", 1.6f);
+                Set(stage, "face", 0);
+                Set(stage, "hair", 0);
+                Set(stage, "skinTone", 0);
+                Set(stage, "hairColor", 0);
+                Set(stage, "outfitColor", 0);
+            });
+        }
+
+        /// <summary>The bestiary bench: an orthographic camera looking down on the stage, a light, the stage.</summary>
+        static void BestiaryStage()
+        {
+            GameObject camera = MainCamera();
+            camera.transform.SetPositionAndRotation(new Vector3(0f, 20f, -20f), Quaternion.Euler(45f, 0f, 0f));
+            camera.GetComponent<Camera>().orthographic = true;
+            Sun();
+            new GameObject("BestiaryTestStage").AddComponent<BestiaryTestStage>();
+        }
+
+        /// <summary>The spell-effect bench: the isometric camera rig (the stage frames its board with it), a light, the stage.</summary>
+        static void SpellVfxStage()
+        {
+            MainCamera().AddComponent<IsoCameraRig>();
+            Sun();
+            new GameObject("SpellVfxTestStage").AddComponent<SpellVfxTestStage>();
+        }
+
+        /// <summary>The interface bench: a camera and the gallery with its UIDocument (the gallery builds its own view in it).</summary>
+        static void Gallery()
+        {
+            MainCamera();
+            GameObject gallery = new GameObject("InterfaceGallery");
+            gallery.AddComponent<UIDocument>(document => View(document, null, 0));
+            gallery.AddComponent<InterfaceGallery>();
+        }
+
+        static void Sun()
+        {
+            GameObject sun = new GameObject("Directional Light");
+            sun.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
+            RenderSettings.sun = sun.AddComponent<Light>(light =>
+            {
+                light.type = LightType.Directional;
+                light.color = new Color(1f, 0.96f, 0.88f);
+                light.intensity = 1f;
+                light.shadows = LightShadows.Soft;
+            });
+        }
+
         static GameObject MainCamera()
         {
             GameObject camera = new GameObject("Main Camera") { tag = "MainCamera" };
@@ -106,7 +159,7 @@ namespace Peltedex.Player
         {
             s_Panel ??= ScriptableObject.CreateInstance<PanelSettings>();
             document.panelSettings = s_Panel;
-            document.visualTreeAsset = Resources.Load<VisualTreeAsset>(view);
+            document.visualTreeAsset = view != null ? Resources.Load<VisualTreeAsset>(view) : null;
             document.sortingOrder = sortingOrder;
         }
 

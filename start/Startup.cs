@@ -10,16 +10,24 @@ namespace Peltedex.Player
     {
         /// <summary>
         /// Makes the calling thread the main thread, calls the [RuntimeInitializeOnLoadMethod] methods by load type
-        /// around the load of the first scene of the build, 00_Boot. Frames are the caller's to run.
+        /// around the load of the first scene of the build, 00_Boot, or of the scene named (-scene NAME). Frames are
+        /// the caller's to run.
         /// </summary>
-        public static void Run()
+        public static void Run(string scene = null)
         {
             PlayerLoop.Install();
             List<(MethodInfo Method, RuntimeInitializeLoadType LoadType)> startup = StartupMethods();
             Call(startup, RuntimeInitializeLoadType.SubsystemRegistration);
             Call(startup, RuntimeInitializeLoadType.BeforeSceneLoad);
             Scenes.AddToBuild();
-            SceneManager.LoadScene(0);
+            if (scene == null)
+            {
+                SceneManager.LoadScene(0);
+            }
+            else
+            {
+                SceneManager.LoadScene(scene);
+            }
             PlayerLoop.LoadPendingScenes();
             Call(startup, RuntimeInitializeLoadType.AfterSceneLoad);
         }

@@ -1,6 +1,8 @@
-// Stand-in for the Unity engine (UnityEngine.dll): the immediate-mode GUI (GUI, GUILayout, GUIStyle). OnGUI is never called
-// here (nothing is drawn), and a control called anyway shows nothing and reports no click.
+// Stand-in for the Unity engine (UnityEngine.dll): the immediate-mode GUI (GUI, GUILayout, GUIStyle). The frame loop calls
+// OnGUI once a frame; nothing is drawn or laid out: the labels, buttons and toggles of the frame are kept for the host to
+// list, and a press the host asks for makes the next pass's button (or toggle) of that text report the click.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -73,14 +75,48 @@ namespace UnityEngine
 
     public static class GUI
     {
+        static readonly Queue<string> s_Presses = new Queue<string>();
+        static List<(string Kind, string Text, bool On)> s_Drawing = new List<(string, string, bool)>();
+        static string s_Press;
+
         public static GUISkin skin { get; set; } = new GUISkin();
 
-        public static void Label(Rect position, string text)
+        /// <summary>The host's view: the labels, buttons and toggles (with their value) the last OnGUI pass drew, in order.</summary>
+        public static IReadOnlyList<(string Kind, string Text, bool On)> drawn { get; private set; } = new List<(string, string, bool)>();
+
+        /// <summary>The host's click: in an OnGUI pass of the next frame, the first button or toggle showing this text is pressed.</summary>
+        public static void Press(string text) => s_Presses.Enqueue(text);
+
+        public static void Label(Rect position, string text) => Draw("Label", text, false);
+
+        public static void Label(Rect position, string text, GUIStyle style) => Draw("Label", text, false);
+
+        /// <summary>Starts an OnGUI pass; true when it carries a click, after which another pass is due (one pass an event, as in Unity).</summary>
+        internal static bool BeginPass()
         {
+            s_Drawing = new List<(string, string, bool)>();
+            s_Press = s_Presses.Count > 0 ? s_Presses.Dequeue() : null;
+            return s_Press != null;
         }
 
-        public static void Label(Rect position, string text, GUIStyle style)
+        /// <summary>A press that no control of the pass took is dropped, as a click on nothing.</summary>
+        internal static void EndPass()
         {
+            drawn = s_Drawing;
+            s_Press = null;
+        }
+
+        internal static void Draw(string kind, string text, bool on) => s_Drawing.Add((kind, text, on));
+
+        /// <summary>True once when the pending press names this text.</summary>
+        internal static bool Pressed(string text)
+        {
+            if (s_Press == null || s_Press != text)
+            {
+                return false;
+            }
+            s_Press = null;
+            return true;
         }
     }
 
@@ -118,14 +154,21 @@ namespace UnityEngine
         {
         }
 
-        public static void Label(string text, params GUILayoutOption[] options)
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.Draw("Label", text, false);
+
+        public static bool Button(string text, params GUILayoutOption[] options)
         {
+            GUI.Draw("Button", text, false);
+            return GUI.Pressed(text);
         }
 
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options)
+        {
+            value ^= GUI.Pressed(text);
+            GUI.Draw("Toggle", text, value);
+            return value;
+        }
 
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => Toggle(value, text, options);
     }
 }

@@ -77,7 +77,7 @@ namespace UnityEngine
         /// <summary>
         /// A copy of a GameObject (or of a component's GameObject) with its children and components;
         /// the components' fields are copied as they are (references into the original are not
-        /// redirected to the copy). The copy wakes once it is whole.
+        /// redirected to the copy), arrays and property blocks as copies. The copy wakes once it is whole.
         /// </summary>
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
@@ -153,7 +153,19 @@ namespace UnityEngine
             {
                 foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    field.SetValue(to, field.GetValue(from));
+                    object value = field.GetValue(from);
+                    // Arrays and property blocks are the copy's own, as serialized data is (a renderer's materials).
+                    if (value is Array array)
+                    {
+                        value = array.Clone();
+                    }
+                    else if (value is MaterialPropertyBlock block)
+                    {
+                        MaterialPropertyBlock own = new MaterialPropertyBlock();
+                        own.CopyFrom(block);
+                        value = own;
+                    }
+                    field.SetValue(to, value);
                 }
             }
         }

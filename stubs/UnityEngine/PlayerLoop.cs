@@ -32,7 +32,7 @@ namespace UnityEngine
 
         /// <summary>
         /// Runs one frame: the frame's keyboard and mouse input, posted continuations, Start, Update, coroutines,
-        /// LateUpdate, the UI panels' scheduled items (and layout events, repaints), destroys, scene loads. Work posted
+        /// LateUpdate, the UI panels' scheduled items (and layout events, repaints), OnGUI, destroys, scene loads. Work posted
         /// to the main thread runs once a frame, so a continuation posted during a frame (an awaited Task.Yield) runs
         /// in the next one.
         /// </summary>
@@ -68,6 +68,20 @@ namespace UnityEngine
                 }
             }
             UIElements.Scheduler.Tick();
+            bool click;
+            do
+            {
+                click = GUI.BeginPass();
+                foreach (Behaviour behaviour in s_Behaviours.ToArray())
+                {
+                    if (behaviour.m_Started && Live(behaviour))
+                    {
+                        behaviour.Send("OnGUI");
+                    }
+                }
+                GUI.EndPass();
+            }
+            while (click);
             StepCoroutines(true);
             FlushDestroyed();
             SceneManager.ProcessPending();

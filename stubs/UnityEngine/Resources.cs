@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.dll): Resources and TextAsset. Assets are the files of the folder
-// Resources/ next to the player (the player's build copies every part's Resources folder there).
+// Resources/ next to the player (the player's build copies every part's Resources folder there). No art ships, so a
+// prefab (.prefab) is a placeholder whose text names the built-in primitive it is made of.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -46,6 +47,10 @@ namespace UnityEngine
             if (asset == null && systemTypeInstance.IsAssignableFrom(typeof(VisualTreeAsset)) && File.Exists(file + ".uxml"))
             {
                 asset = new VisualTreeAsset(File.ReadAllText(file + ".uxml"));
+            }
+            if (asset == null && systemTypeInstance.IsAssignableFrom(typeof(GameObject)) && File.Exists(file + ".prefab"))
+            {
+                asset = GameObject.PrimitivePrefab(Enum.Parse<PrimitiveType>(File.ReadAllText(file + ".prefab").Trim()));
             }
             if (asset != null)
             {

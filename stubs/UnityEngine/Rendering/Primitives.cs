@@ -45,6 +45,14 @@ namespace UnityEngine
             return go;
         }
 
+        /// <summary>A prefab asset made of a primitive: in no scene (neither found, listed nor unloaded), for Instantiate to copy.</summary>
+        internal static GameObject PrimitivePrefab(PrimitiveType type)
+        {
+            GameObject prefab = CreatePrimitive(type);
+            PlayerLoop.Unregister(prefab);
+            return prefab;
+        }
+
         static Mesh PrimitiveMesh(PrimitiveType type)
         {
             if (s_PrimitiveMeshes.TryGetValue(type, out Mesh mesh))
