@@ -159,14 +159,10 @@ namespace Peltedex.Player
             }
         }
 
-        static VisualElement Find(string name, bool orGui = false)
+        static VisualElement Find(string name)
         {
             VisualElement element = DisplayedElements().FirstOrDefault(e => e.Name == name).Element;
-            if (element == null && orGui && GUI.drawn.Any(control => control.Kind != "Label" && control.Text == name))
-            {
-                GUI.Press(name);
-            }
-            else if (element == null)
+            if (element == null)
             {
                 Print($"No displayed element named '{name}'.");
             }
@@ -184,7 +180,12 @@ namespace Peltedex.Player
         /// </summary>
         static void Click(string name)
         {
-            VisualElement element = Find(name, true);
+            if (DisplayedElements().All(e => e.Name != name) && GUI.drawn.Any(control => control.Kind != "Label" && control.Text == name))
+            {
+                GUI.Press(name);
+                return;
+            }
+            VisualElement element = Find(name);
             if (element == null)
             {
                 return;

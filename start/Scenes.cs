@@ -126,10 +126,9 @@ namespace Peltedex.Player
             new GameObject("SpellVfxTestStage").AddComponent<SpellVfxTestStage>();
         }
 
-        /// <summary>The interface bench: a camera and the gallery with its UIDocument (the gallery builds its own view in it).</summary>
+        /// <summary>The interface bench: the gallery and its UIDocument, which the gallery fills with a view of its own.</summary>
         static void Gallery()
         {
-            MainCamera();
             GameObject gallery = new GameObject("InterfaceGallery");
             gallery.AddComponent<UIDocument>(document => View(document, null, 0));
             gallery.AddComponent<InterfaceGallery>();
