@@ -76,5 +76,18 @@ namespace Peltedex.Client.Tests.Start
             Assert.DoesNotContain("VisualElement credits-overlay", Commands.Displayed());
             Type("Label notice: En développement, la page « Mon compte » n'existe que sur le serveur en ligne. Demande un code dans le panneau de contrôle.", "click forgot");
         }
+
+        [Fact]
+        public void The_backdrop_shows_the_character_of_the_selected_class_card()
+        {
+            PlayerTest.Register();
+            Type("Label class-list/3/1: Sorcier", "click new-character");
+            Frames(() => Commands.World().Exists(line => line.StartsWith("chr_chevalier (")));
+            Assert.Contains(Commands.World(), line => line.StartsWith("chr_chevalier ("));
+            Commands.Run("click class-list/3/1", out _);
+            Frames(() => Commands.World().Exists(line => line.StartsWith("chr_sorcier (")));
+            Assert.DoesNotContain(Commands.World(), line => line.StartsWith("chr_chevalier ("));
+            Assert.Contains(Commands.World(), line => line.StartsWith("chr_sorcier ("));
+        }
     }
 }
