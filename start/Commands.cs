@@ -41,7 +41,7 @@ namespace Peltedex.Player
                 case "wait" when double.TryParse(name, NumberStyles.Float, CultureInfo.InvariantCulture, out wait):
                     break;
                 case "click":
-                    Click(name);
+                    Click(parts.Length > 2 ? name + " " + parts[2] : name);
                     break;
                 case "type":
                     Type(name, parts.Length > 2 ? parts[2] : string.Empty);
@@ -50,7 +50,7 @@ namespace Peltedex.Player
                     Key(name);
                     break;
                 default:
-                    Print("Commands: show, show world, click NAME, type NAME TEXT, key KEY, pointer X Y, mouse left|right, wait SECONDS, quit.");
+                    Print("Commands: show, show world, click NAME|TEXT, type NAME TEXT, key KEY, pointer X Y, mouse left|right, wait SECONDS, quit.");
                     break;
             }
             return true;
@@ -59,7 +59,8 @@ namespace Peltedex.Player
         /// <summary>
         /// Each named element displayed, in every active UIDocument by sortingOrder: type, name, text or value. An
         /// element without a name that shows a text is listed under its path from the nearest named ancestor
-        /// (class-list/0/1); a name seen before in the listing gets #2, #3… Those are the names click and type take.
+        /// (class-list/0/1), or else from its document's object (Gallery/0/1); a name seen before in the listing gets
+        /// #2, #3… Those are the names click and type take. Then the labels, buttons and toggles OnGUI drew last frame.
         /// </summary>
         public static List<string> Displayed()
         {
@@ -76,6 +77,10 @@ namespace Peltedex.Player
                     line += ": " + text.text;
                 }
                 lines.Add(element.enabledInHierarchy ? line : line + " (disabled)");
+            }
+            foreach ((string kind, string text, bool on) in GUI.drawn)
+            {
+                lines.Add("GUI " + kind + ": " + text + (kind == "Toggle" ? (on ? " [x]" : " [ ]") : string.Empty));
             }
             return lines;
         }
@@ -116,7 +121,7 @@ namespace Peltedex.Player
             List<(string, VisualElement)> found = new List<(string, VisualElement)>();
             foreach (UIDocument document in Documents())
             {
-                Collect(document.rootVisualElement, string.Empty, false, found);
+                Collect(document.rootVisualElement, document.gameObject.name, false, found);
             }
             Dictionary<string, int> seen = new Dictionary<string, int>();
             for (int i = 0; i < found.Count; i++)
@@ -169,9 +174,17 @@ namespace Peltedex.Player
             return element;
         }
 
-        /// <summary>A press (which focuses) and a click: Button.clicked and the ClickEvent callbacks run.</summary>
+        /// <summary>
+        /// A press (which focuses) and a click: Button.clicked and the ClickEvent callbacks run. With no element of that
+        /// name, the OnGUI button or toggle showing that text is pressed in the next frame.
+        /// </summary>
         static void Click(string name)
         {
+            if (DisplayedElements().All(e => e.Name != name) && GUI.drawn.Any(control => control.Kind != "Label" && control.Text == name))
+            {
+                GUI.Press(name);
+                return;
+            }
             VisualElement element = Find(name);
             if (element == null)
             {

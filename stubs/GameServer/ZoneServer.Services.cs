@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using LiteNetLib;
 using MMO.Shared.Protocol;
 using MMO.Shared.World;
@@ -68,34 +67,11 @@ namespace Peltedex.Stubs.GameServer
                 .Register<AuctionBuyRequest>(Opcode.AuctionBuyRequest, OnAuctionBuy)
                 .Register<AuctionCollectRequest>(Opcode.AuctionCollectRequest, OnAuctionCollect)
                 .Register<SpiralRequest>(Opcode.SpiralRequest, OnSpiral);
-            // The service NPCs' own dialogue: a greeting and their service button. The world's dialogue, where it
-            // answers NpcTalk itself, gives them ServiceNode instead.
-            if (!_dispatcher.RegisteredOpcodes.Contains(Opcode.NpcTalkRequest))
-                _dispatcher.Register<NpcTalkRequest>(Opcode.NpcTalkRequest, OnServiceTalk);
             Entered += OnPuzzleEntered;
             Arrived += OnPuzzleArrived;
         }
 
         // ---- Opening a service ----
-
-        /// <summary>The dialogue node of a service NPC: its greeting, its service; null for another NPC.</summary>
-        private static DialogueNode ServiceNode(string npcId)
-        {
-            (ServiceKind kind, NpcInfo npc, string greeting) = ZoneWorld.ServiceOf(npcId);
-            return kind == ServiceKind.None ? null
-                : new DialogueNode { NpcId = npc.NpcId, NpcName = npc.Name, Text = greeting, Service = kind };
-        }
-
-        private void OnServiceTalk(NetPeer peer, NpcTalkRequest talk)
-        {
-            if (!_sessions.TryGetValue(peer.Id, out Session session))
-                return;
-            DialogueNode node = ServiceNode(talk.NpcId);
-            if (node == null || ZoneWorld.ServiceOf(talk.NpcId).Npc.MapId != session.MapId)
-                Send(peer, Opcode.DialogueRejected, new DialogueRejected { Reason = DialogueRejectReason.TargetMissing });
-            else
-                Send(peer, Opcode.DialogueNode, node);
-        }
 
         /// <summary>The session of the peer, when the NPC offers this service on the session's map; else the refusal is sent.</summary>
         private bool Serving(NetPeer peer, string npcId, ServiceKind kind, out Session session)
@@ -328,10 +304,11 @@ namespace Peltedex.Stubs.GameServer
                     foreach ((int templateId, int quantity) in recipe.Needs)
                         TakeTemplate(character, templateId, quantity * craft.Quantity);
                     profession.Experience += 10L * craft.Quantity;
-                    while (profession.Next > 0 && profession.Experience >= profession.Next)
+                    while (profession.Experience >= profession.Next)
                     {
+                        profession.Experience -= profession.Next;
                         profession.Level++;
-                        profession.Next += 50L * profession.Level;
+                        profession.Next = ZoneWorld.ProfessionNext(profession.Level);
                     }
                     Count(session, "craft", craft.Quantity);
                     Done(session, ServiceRequestKind.Craft, sheet: true);

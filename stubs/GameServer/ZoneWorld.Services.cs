@@ -127,13 +127,22 @@ namespace Peltedex.Stubs.GameServer
             return room;
         }
 
-        /// <summary>Adds the service NPCs to their maps and the Salle des Échos with its way in from the wood.</summary>
+        /// <summary>Adds the service NPCs to their maps, with their dialogue, and the Salle des Échos with its way in from the wood.</summary>
         private static void AddServices(Dictionary<string, ZoneMap> maps)
         {
-            foreach ((NpcInfo npc, ServiceKind _, string _) in ServiceNpcs)
+            foreach ((NpcInfo npc, ServiceKind _, string greeting) in ServiceNpcs)
             {
                 ZoneMap map = maps[npc.MapId];
                 map.Npcs = [.. map.Npcs, npc];
+                // Their own dialogue, one line: the node also offers their service.
+                Dialogues[npc.NpcId] = new NpcDialogue
+                {
+                    Start = "accueil", Done = "accueil",
+                    Lines = new Dictionary<string, DialogueLine>(StringComparer.Ordinal)
+                    {
+                        ["accueil"] = new DialogueLine { Text = greeting, Answers = new[] { new DialogueAnswer { Text = "Au revoir." } } }
+                    }
+                };
             }
             ZoneMap room = EchoRoom();
             maps[room.Id] = room;

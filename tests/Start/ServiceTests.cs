@@ -28,17 +28,22 @@ namespace Peltedex.Client.Tests.Start
             Assert.Contains(expected, Commands.Displayed());
         }
 
-        static void Open(int x, int y, string service, string window)
+        /// <summary>Walks near the NPC standing at (x, y), talks to it and opens its service.</summary>
+        static void Open((int X, int Y) near, int x, int y, string service, string window)
         {
-            Walk(x, y, "Button dlg-choices/0: " + service);
-            Type(window, "click dlg-choices/0");
+            string marker = FormattableString.Invariant($"Repère ({near.X + 0.5}, 0.02, {near.Y + 0.5})");
+            ClickCell(near.X, near.Y);
+            Frames(() => Commands.World().Exists(line => line.StartsWith(marker)), 15);
+            Frames(() => false, 0.5);
+            Walk(x, y, "Button dlg-choices/1: " + service);
+            Type(window, "click dlg-choices/1");
         }
 
         [Fact]
         public void Merchant_buys_sells_and_tells_what_the_purse_lacks()
         {
             EnterWorld();
-            Open(1, 3, "Voir les marchandises", "Label shop-list/2/0: Épée de fer [Rare] — 150 Flouz · il te manque 30 Flouz");
+            Open((1, 5), 1, 3, "Voir les marchandises", "Label shop-list/2/0: Épée de fer [Rare] — 150 Flouz · il te manque 30 Flouz");
             Assert.Contains("Button shop-list/2/1: Acheter (disabled)", Commands.Displayed());
             Type("Label shop-flouz: 110 Flouz", "click shop-list/0/1");
             Type("Label shop-list/0/0: Pain de seigle ×6", "click shop-tab-sell");
@@ -57,7 +62,7 @@ namespace Peltedex.Client.Tests.Start
             Assert.Contains("Label hud-hp-text: PV 32 / 50", Commands.Displayed());
             Assert.Contains("Label hud-flouz: 150 Flouz", Commands.Displayed());
             Commands.Run("click sp-close", out _);
-            Open(3, 1, "Me faire soigner", "Label shop-heal-text: 32 / 50 PV. Soin complet : 30 Flouz.");
+            Open((3, 3), 3, 1, "Me faire soigner", "Label shop-heal-text: 32 / 50 PV. Soin complet : 30 Flouz.");
             Type("Label hud-hp-text: PV 50 / 50", "click shop-heal-button");
             Assert.Contains("Label hud-flouz: 120 Flouz", Commands.Displayed());
         }
@@ -69,7 +74,7 @@ namespace Peltedex.Client.Tests.Start
             Type("Button spells-list/3/1/5/1/1: Choisir", "click btn-spells");
             Type("Label hud-toast: Variante de sort changée.", "click spells-list/3/1/5/1/1");
             Commands.Run("click spells-close", out _);
-            Open(6, 8, "Réinitialiser mes caractéristiques", "Button shop-variants/1/1: → Étendue (40 Flouz)");
+            Open((5, 8), 6, 8, "Réinitialiser mes caractéristiques", "Button shop-variants/1/1: → Étendue (40 Flouz)");
             Type("Label shop-variants/1/0: Frappe du bouclier, rang 1 : Étendue", "click shop-variants/1/1");
             Type("Button shop-heal-button: Confirmer la réinitialisation", "click shop-heal-button");
             Type("Label hud-toast: Caractéristiques réinitialisées : tes points sont à répartir.", "click shop-heal-button");
@@ -81,7 +86,7 @@ namespace Peltedex.Client.Tests.Start
         {
             EnterWorld();
             Walk(11, 4, "Label hud-map: Bois d'Aubépine");
-            Open(2, 1, "Utiliser l'atelier", "Label ws-list/0/0/1/0: Écorce de saule 3/2");
+            Open((2, 3), 2, 1, "Utiliser l'atelier", "Label ws-list/0/0/1/0: Écorce de saule 3/2");
             Type("Label ws-list/0/0/1/0: Écorce de saule 1/2", "click ws-list/0/1");
             Assert.Contains("Button ws-list/0/1: Fabriquer (disabled)", Commands.Displayed());
             Assert.Contains("Label ws-profession: Bûcheron · niveau 1 — 10 / 50 XP", Commands.Displayed());
@@ -94,7 +99,7 @@ namespace Peltedex.Client.Tests.Start
         {
             EnterWorld();
             Walk(11, 4, "Label hud-map: Bois d'Aubépine");
-            Open(9, 1, "Consulter l'hôtel des ventes", "Label ah-count: Aucune annonce");
+            Open((9, 2), 9, 1, "Consulter l'hôtel des ventes", "Label ah-count: Aucune annonce");
             Type("Label ah-form-item: En vente : Écorce de saule ×3", "click ah-tab-sell", "click ah-list/1");
             Type("Label ah-list/0/1/1: En vente · à l'unité", "type ah-form-price 30", "click ah-form-submit");
             Type("Label ah-list/0/4/0: Ton annonce", "click ah-tab-browse", "type ah-search ecorce");
