@@ -236,6 +236,17 @@ namespace Peltedex.Stubs.GameServer
             }
         }
 
+        /// <summary>For the zone server: the character of that name (any case), or null.</summary>
+        public Character FindCharacter(string name)
+        {
+            lock (Sync)
+            {
+                foreach (Character character in _characters.Values)
+                    if (string.Equals(character.Name, name, StringComparison.OrdinalIgnoreCase)) return character;
+                return null;
+            }
+        }
+
         /// <returns>false if the character does not exist or belongs to another account.</returns>
         public bool DeleteCharacter(long accountId, long characterId)
         {
