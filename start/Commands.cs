@@ -46,7 +46,7 @@ namespace Peltedex.Player
 
         /// <summary>
         /// Each named element displayed, in every active UIDocument by sortingOrder: type, name, text or value. An
-        /// element without a name that shows a text is listed under its path from the nearest named ancestor
+        /// element without a name that shows a text, a text field or a button is listed under its path from the nearest named ancestor
         /// (class-list/0/1); a name seen before in the listing gets #2, #3… Those are the names click and type take.
         /// </summary>
         public static List<string> Displayed()
@@ -104,7 +104,7 @@ namespace Peltedex.Player
             {
                 path = element.name;
             }
-            if (!hidden && (!string.IsNullOrEmpty(element.name) || (path.Length > 0 && element is TextElement { text.Length: > 0 })))
+            if (!hidden && (!string.IsNullOrEmpty(element.name) || (path.Length > 0 && (element is TextElement { text.Length: > 0 } or TextField or Button))))
             {
                 found.Add((path, element));
             }
