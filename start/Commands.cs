@@ -142,6 +142,10 @@ namespace Peltedex.Player
             {
                 path = element.name;
             }
+            else if (path.Length == 0 && element.GetClasses().FirstOrDefault() is string style)
+            {
+                path = style; // outside any named element (a menu built in code): its first class
+            }
             if (!hidden && (!string.IsNullOrEmpty(element.name) || (path.Length > 0 && (element is TextElement { text.Length: > 0 } or TextField or Button))))
             {
                 found.Add((path, element));

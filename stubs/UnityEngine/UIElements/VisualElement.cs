@@ -255,6 +255,8 @@ namespace UnityEngine.UIElements
 
         public bool ClassListContains(string cls) => m_Classes.Contains(cls);
 
+        public IEnumerable<string> GetClasses() => m_Classes;
+
         internal override CallbackEventHandler parentHandler => parent;
 
         internal override void Registered(Type eventType)
