@@ -165,8 +165,10 @@ namespace Peltedex.Client.Tests.Start
             using var bruno = new Other(State);
             bruno.Do(client => client.SendMoveRequest(5, 4, 1));
             Frames(() => false, 3);
-            Type("Button hud-panel/3: Proposer un échange", "pointer 960 585", "mouse left");
-            Run("click hud-panel/3");
+            Run("pointer 960 585", "mouse left");
+            Frames(() => Commands.Displayed().Exists(line => line.EndsWith(": Proposer un échange")));
+            string propose = Commands.Displayed().Single(line => line.EndsWith(": Proposer un échange")); // the player menu's entry
+            Run("click " + propose.Split(' ', ':')[1]);
             bruno.Wait<TradeInvited>(invited => invited.FromName == "Ondine");
             bruno.Do(client => client.SendTrade(new TradeRequest { Kind = TradeRequestKind.Answer, Accept = true }));
             Type("Label tr-title: Échange avec Bruno");
