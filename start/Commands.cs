@@ -201,10 +201,21 @@ namespace Peltedex.Player
 
         /// <summary>
         /// A KeyDownEvent to the focused element, or else to every document root; and a press of the InputSystem
-        /// keyboard's key, which goes down on the next frame (a wait after the key lets the world read it).
+        /// keyboard's key, with the modifiers of a chord (Ctrl+L), which go down on the next frame (a wait after the key
+        /// lets the world read it).
         /// </summary>
         static void Key(string name)
         {
+            // A chord names its modifiers first: Ctrl+L, Shift+1.
+            string[] parts = name.Split('+');
+            name = parts[^1];
+            List<UnityEngine.InputSystem.Key> chord = parts[..^1].Select(part => part.ToLowerInvariant() switch
+            {
+                "ctrl" => UnityEngine.InputSystem.Key.LeftCtrl,
+                "shift" => UnityEngine.InputSystem.Key.LeftShift,
+                "alt" => UnityEngine.InputSystem.Key.LeftAlt,
+                _ => UnityEngine.InputSystem.Key.None
+            }).ToList();
             KeyCode? key = name.ToLowerInvariant() switch
             {
                 "enter" or "return" => KeyCode.Return,
@@ -231,7 +242,8 @@ namespace Peltedex.Player
                 }
             }
             // The world's shortcuts (I, F8, Escape...) read the InputSystem keyboard: down next frame, up the one after.
-            UnityEngine.InputSystem.InputState.Press(key.Value);
+            chord.Add(UnityEngine.InputSystem.InputState.KeyOf(key.Value));
+            UnityEngine.InputSystem.InputState.Press(chord.ToArray());
         }
 
         static void Print(string text)

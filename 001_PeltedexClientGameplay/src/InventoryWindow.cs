@@ -203,8 +203,8 @@ namespace Peltedex.Client.Gameplay
             RefreshMount();
         }
 
-        /// <summary>Onglet Monture : la bête de l'emplacement Monture.</summary>
-        private void RefreshMount()
+        /// <summary>Onglet Monture : la bête de l'emplacement Monture ; aussi quand l'entité du joueur change (monté ou non).</summary>
+        public void RefreshMount()
         {
             // Slot 7 holds the mount; the whole mount box is hidden when it is empty.
             InventoryItemInfo mount = _state.Inventory.EquipmentAt(MountSlot);

@@ -649,6 +649,7 @@ namespace Peltedex.Client.Gameplay
         {
             long selfId = worldView.Self != null ? worldView.Self.EntityId : 0L;
             _settingsWindow.SetEntities(worldView.Entities, selfId);
+            _inventoryWindow.RefreshMount();
         }
 
         private void OnHoverChanged(GridPoint? cell, string exitTarget)

@@ -36,6 +36,10 @@ namespace Peltedex.Stubs.GameServer
         public QuestSnapshot Quests;
         public int Hp;
         public long NextItemId;
+        /// <summary>Model of the mount ridden, empty on foot; renown domains and the one worn (empty: none).</summary>
+        public string Mount = string.Empty;
+        public RenownEntry[] Renown;
+        public string RenownWorn = string.Empty;
 
         public CharacterSummary ToSummary() => new CharacterSummary
         {

@@ -255,7 +255,7 @@ namespace Peltedex.Stubs.GameServer
             var started = new EntityPathStarted
             {
                 EntityId = session.Character.Id, MapId = map.Id, Start = origin, Steps = _path.ToArray(),
-                StartTimeMs = startMs, Speed = 1, Sequence = move.Sequence
+                StartTimeMs = startMs, Speed = session.Character.Mount.Length > 0 ? 3 : 1, Sequence = move.Sequence
             };
             session.Path = started;
             session.Arrived = false;

@@ -123,6 +123,10 @@ namespace Peltedex.Stubs.GameServer
             character.Sheet = Sheet(character);
             character.Inventory = Inventory();
             character.Quests = Quests();
+            character.Renown = Renown(character);
+            foreach (InventoryItemInfo item in character.Inventory.Items)
+                if (item.Container == (int)ItemContainerKind.Equipment) Wear(character.Sheet, item, 1);
+            character.Sheet.GearBonuses = GearBonuses(character.Inventory);
             character.Hp = MaxHp(character.Level);
             character.NextItemId = 100;
         }
@@ -137,7 +141,9 @@ namespace Peltedex.Stubs.GameServer
                 Face = Byte(character.Appearance?.Face), Hair = Byte(character.Appearance?.Hair),
                 SkinTone = Byte(character.Appearance?.SkinTone), HairColor = Byte(character.Appearance?.HairColor),
                 OutfitColor = Byte(character.Appearance?.OutfitColor)
-            }
+            },
+            Mount = character.Mount, RenownTier = (byte)RenownTiers.TierOf(Worn(character)?.Level ?? 0),
+            RenownElement = Worn(character)?.Element ?? string.Empty
         };
 
         private static byte Byte(int? value) => (byte)Math.Clamp(value ?? 0, 0, 255);
@@ -151,17 +157,10 @@ namespace Peltedex.Stubs.GameServer
         private static CharacterSheet Sheet(Character character)
         {
             int level = character.Level;
-            (string name, string element, string text) spell = character.ClassId switch
-            {
-                "chevalier" => ("Frappe du bouclier", "terre", "Un coup de bouclier qui repousse l'ennemi."),
-                "archer" => ("Flèche vive", "air", "Une flèche tirée de loin."),
-                "pretresse" => ("Lumière douce", "eau", "Rend des points de vie à un allié."),
-                _ => ("Étincelle", "feu", "Une petite gerbe de feu."),
-            };
             return new CharacterSheet
             {
                 Level = level, Experience = ExperienceFloor(level), ExperienceFloor = ExperienceFloor(level),
-                ExperienceNext = ExperienceFloor(level + 1), CapitalPoints = 5 * (level - 1),
+                ExperienceNext = ExperienceFloor(level + 1), CapitalPoints = 5 * level,
                 Vitality = 10, Strength = 10, Intelligence = 10, Chance = 10, Agility = 10, Wisdom = 5,
                 PointCosts = new[] { 1, 1, 1, 1, 3, 1 },
                 Professions = new[]
@@ -169,15 +168,7 @@ namespace Peltedex.Stubs.GameServer
                     new ProfessionInfo { Key = "bucheron", Name = "Bûcheron", Level = 1, Experience = 0, Next = 50 },
                     new ProfessionInfo { Key = "herboriste", Name = "Herboriste", Level = 1, Experience = 0, Next = 50 },
                 },
-                Spells = new[]
-                {
-                    new SpellBookEntry
-                    {
-                        SpellId = 1, Name = spell.name, Element = spell.element, Description = spell.text, Known = true,
-                        UnlockLevel = 1, ApCost = 3, MinRange = 1, MaxRange = 4, Rank = 1, RankCount = 3, NextRankLevel = 5,
-                        EffectLines = new[] { "8 à 12 dommages" }
-                    }
-                }
+                Spells = ClassSpells(character.ClassId)
             };
         }
 
@@ -194,6 +185,23 @@ namespace Peltedex.Stubs.GameServer
                     Container = (int)ItemContainerKind.Equipment, Slot = 6, EquipSlot = 6, RequiredLevel = 1,
                     Stats = new[] { new ItemStatValue { Stat = 2, Value = 2 } }
                 },
+                new InventoryItemInfo
+                {
+                    ItemId = 4, TemplateId = 2002, Name = "Coiffe de laine", Quantity = 1, Kind = (int)ItemKind.Equipment,
+                    Container = (int)ItemContainerKind.Bag, Slot = 2, EquipSlot = 0, RequiredLevel = 1,
+                    Stats = new[] { new ItemStatValue { Stat = 1, Value = 10 }, new ItemStatValue { Stat = 5, Value = 2 } }
+                },
+                new InventoryItemInfo
+                {
+                    ItemId = 5, TemplateId = 2003, Name = "Amulette d'aubépine", Quantity = 1, Kind = (int)ItemKind.Equipment,
+                    Container = (int)ItemContainerKind.Bag, Slot = 3, EquipSlot = 2, RequiredLevel = 6, Rarity = 1, RarityName = "Peu commun",
+                    Stats = new[] { new ItemStatValue { Stat = 3, Value = 8 } }
+                },
+                new InventoryItemInfo
+                {
+                    ItemId = 6, TemplateId = 2101, Name = "Selle de bouquetin", Quantity = 1, Kind = (int)ItemKind.Equipment,
+                    Container = (int)ItemContainerKind.Bag, Slot = 4, EquipSlot = 7, RequiredLevel = 1, MountModel = "bouquetin"
+                },
             }
         };
 
@@ -206,10 +214,16 @@ namespace Peltedex.Stubs.GameServer
                     QuestId = "premiers-pas", Title = "Premiers pas", Summary = "Maëlle, la bergère, cherche de l'aide.",
                     Level = 1, State = QuestStatus.Active, Main = true, Tracked = true, StepIndex = 0, StepCount = 2,
                     StepText = "Parler à Maëlle dans la Prairie des Saules"
+                },
+                new QuestInfo
+                {
+                    QuestId = "brins-aubepine", Title = "Brins d'aubépine", Summary = "L'herboriste du hameau manque d'aubépine pour ses tisanes.",
+                    Level = 1, State = QuestStatus.Active, StepIndex = 0, StepCount = 1,
+                    StepText = "Cueillir de l'aubépine dans le Bois d'Aubépine", Goal = 3
                 }
             },
             Markers = new[] { new QuestMarkerInfo { NpcId = "maelle", Marker = NpcMarker.Ready } },
-            NextMainLevel = 3, CompletedCount = 0, TotalCount = 1
+            NextMainLevel = 3, CompletedCount = 0, TotalCount = 2
         };
     }
 }
