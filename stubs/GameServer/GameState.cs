@@ -40,6 +40,8 @@ namespace Peltedex.Stubs.GameServer
         public string Mount = string.Empty;
         public RenownEntry[] Renown;
         public string RenownWorn = string.Empty;
+        /// <summary>The quest tracked last, which the quest guide follows while it stays tracked.</summary>
+        public string GuidedQuest = string.Empty;
 
         public CharacterSummary ToSummary() => new CharacterSummary
         {

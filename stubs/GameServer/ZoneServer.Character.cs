@@ -247,13 +247,14 @@ namespace Peltedex.Stubs.GameServer
                     return;
                 }
                 quest.Tracked = request.Tracked;
+                if (request.Tracked) session.Character.GuidedQuest = quest.QuestId;
                 Send(peer, Opcode.QuestSnapshot, session.Character.Quests);
             }
             SendGuide(session);
         }
 
         /// <summary>
-        /// Toward the first tracked active quest, seen from the session's map: its goal cell there, or the exit to the
+        /// Toward the quest tracked last (or else the first tracked) that is active, seen from the session's map: its goal cell there, or the exit to the
         /// goal's map; no goal (-1) when nothing is tracked.
         /// </summary>
         private void SendGuide(Session session)
@@ -261,8 +262,9 @@ namespace Peltedex.Stubs.GameServer
             var guide = new QuestGuide { MapId = session.MapId, GoalX = -1, GoalY = -1 };
             lock (_state.Sync)
             {
-                QuestInfo quest = Array.Find(session.Character.Quests.Quests,
-                    q => q.Tracked && q.State == QuestStatus.Active && ZoneWorld.QuestGoals.ContainsKey(q.QuestId));
+                Predicate<QuestInfo> guided = q => q.Tracked && q.State == QuestStatus.Active && ZoneWorld.QuestGoals.ContainsKey(q.QuestId);
+                QuestInfo quest = Array.Find(session.Character.Quests.Quests, q => guided(q) && q.QuestId == session.Character.GuidedQuest)
+                    ?? Array.Find(session.Character.Quests.Quests, guided);
                 if (quest != null)
                 {
                     (string mapId, int x, int y, string label) = ZoneWorld.QuestGoals[quest.QuestId];
