@@ -185,6 +185,7 @@ namespace Peltedex.Client.Gameplay
                     ItemText.RarityClass(entry.Rarity),
                     entry.ItemId == inv.SelectedId ? "slot--selected" : string.Empty);
                 UiIcons.ApplyItem(cell, entry.TemplateId, entry.Name, 40f);
+                _hud.AttachTooltip(cell, () => ItemText.Tooltip(captured, _state.Inventory));
                 // A count label only for stacks; a single item shows no "×1".
                 if (entry.Quantity > 1)
                 {
