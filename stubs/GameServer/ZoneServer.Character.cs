@@ -40,7 +40,8 @@ namespace Peltedex.Stubs.GameServer
             lock (_state.Sync)
             {
                 InventoryItemInfo item = Item(character, move.ItemId);
-                InventoryRejectReason reason = item == null ? InventoryRejectReason.UnknownItem
+                InventoryRejectReason reason = session.Fight != null ? InventoryRejectReason.InFight
+                    : item == null ? InventoryRejectReason.UnknownItem
                     : move.ToContainer == ItemContainerKind.Equipment ? Equip(character, item, move.Slot)
                     : Unequip(character, item, move.Slot, out dismounted);
                 if (reason != InventoryRejectReason.None)
@@ -115,7 +116,8 @@ namespace Peltedex.Stubs.GameServer
             lock (_state.Sync)
             {
                 InventoryItemInfo item = Item(character, use.ItemId);
-                InventoryRejectReason reason = item == null ? InventoryRejectReason.UnknownItem
+                InventoryRejectReason reason = session.Fight != null ? InventoryRejectReason.InFight
+                    : item == null ? InventoryRejectReason.UnknownItem
                     : item.Kind != (int)ItemKind.Consumable || item.Container != (int)ItemContainerKind.Bag ? InventoryRejectReason.NotUsable
                     : InventoryRejectReason.None;
                 if (reason != InventoryRejectReason.None)
@@ -138,7 +140,8 @@ namespace Peltedex.Stubs.GameServer
             lock (_state.Sync)
             {
                 InventoryItemInfo item = Item(character, destroy.ItemId);
-                InventoryRejectReason reason = item == null ? InventoryRejectReason.UnknownItem
+                InventoryRejectReason reason = session.Fight != null ? InventoryRejectReason.InFight
+                    : item == null ? InventoryRejectReason.UnknownItem
                     : item.Kind == (int)ItemKind.Quest ? InventoryRejectReason.QuestItem
                     : item.Container != (int)ItemContainerKind.Bag ? InventoryRejectReason.WrongSlot
                     : destroy.Quantity <= 0 || destroy.Quantity > item.Quantity ? InventoryRejectReason.BadQuantity
@@ -181,9 +184,9 @@ namespace Peltedex.Stubs.GameServer
                 InventoryItemInfo saddle = Array.Find(character.Inventory.Items,
                     item => item.Container == (int)ItemContainerKind.Equipment && item.Slot == MountSlot);
                 string model = request.Mount && saddle != null ? saddle.MountModel : string.Empty;
-                if (request.Mount && model.Length == 0)
+                if ((request.Mount && model.Length == 0) || session.Fight != null)
                 {
-                    Log($"{character.Name} n'a pas de monture à l'emplacement Monture");
+                    Log($"{character.Name} ne peut pas monter ici (sans monture ou en combat)");
                     return;
                 }
                 character.Mount = model;
@@ -217,7 +220,8 @@ namespace Peltedex.Stubs.GameServer
                 int cost = 0;
                 for (int i = 0; index >= 0 && i < request.Points; i++)
                     cost += ZoneWorld.PointCost(index, ZoneWorld.Figure(sheet, request.Stat) + i);
-                CharacterRejectReason reason = index < 0 || request.Points <= 0 ? CharacterRejectReason.UnknownStat
+                CharacterRejectReason reason = session.Fight != null ? CharacterRejectReason.InFight
+                    : index < 0 || request.Points <= 0 ? CharacterRejectReason.UnknownStat
                     : cost > sheet.CapitalPoints ? CharacterRejectReason.NotEnoughPoints
                     : CharacterRejectReason.None;
                 if (reason != CharacterRejectReason.None)

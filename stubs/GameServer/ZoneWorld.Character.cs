@@ -23,12 +23,12 @@ namespace Peltedex.Stubs.GameServer
             ["brins-aubepine"] = ("bois", 4, 8, "Aubépine"),
         };
 
-        /// <summary>Each class's spells, its first one with id 1; the last is learnt at level 4.</summary>
+        /// <summary>Each class's spells, its first one with id 1 (3 AP, range 1 to 4, as the fights expect); the last is learnt at level 4.</summary>
         private static SpellBookEntry[] ClassSpells(string classId) => classId switch
         {
             "chevalier" => new[]
             {
-                Spell(1, "Frappe du bouclier", "terre", "Un coup de bouclier qui repousse l'ennemi.", 3, 1, 1, "8 à 12 dommages"),
+                Spell(1, "Frappe du bouclier", "terre", "Un coup de bouclier qui repousse l'ennemi.", 3, 1, 4, "8 à 12 dommages"),
                 Spell(2, "Cri de défi", "terre", "Attire la colère des ennemis proches.", 2, 0, 0, "Provoque les ennemis à 2 cases"),
                 Spell(3, "Charge", "neutre", "Fonce sur l'ennemi.", 4, 2, 4, "10 à 14 dommages"),
             },
