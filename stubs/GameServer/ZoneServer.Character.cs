@@ -218,7 +218,7 @@ namespace Peltedex.Stubs.GameServer
             {
                 int index = Array.IndexOf(ZoneWorld.SheetStats, (int)request.Stat);
                 int cost = 0;
-                for (int i = 0; index >= 0 && i < request.Points; i++)
+                for (int i = 0; index >= 0 && i < request.Points && cost <= sheet.CapitalPoints; i++)
                     cost += ZoneWorld.PointCost(index, ZoneWorld.Figure(sheet, request.Stat) + i);
                 CharacterRejectReason reason = session.Fight != null ? CharacterRejectReason.InFight
                     : index < 0 || request.Points <= 0 ? CharacterRejectReason.UnknownStat
