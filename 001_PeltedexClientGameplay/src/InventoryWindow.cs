@@ -185,6 +185,7 @@ namespace Peltedex.Client.Gameplay
                     ItemText.RarityClass(entry.Rarity),
                     entry.ItemId == inv.SelectedId ? "slot--selected" : string.Empty);
                 UiIcons.ApplyItem(cell, entry.TemplateId, entry.Name, 40f);
+                _hud.AttachTooltip(cell, () => ItemText.Tooltip(captured, _state.Inventory));
                 // A count label only for stacks; a single item shows no "×1".
                 if (entry.Quantity > 1)
                 {
@@ -203,8 +204,8 @@ namespace Peltedex.Client.Gameplay
             RefreshMount();
         }
 
-        /// <summary>Onglet Monture : la bête de l'emplacement Monture.</summary>
-        private void RefreshMount()
+        /// <summary>Onglet Monture : la bête de l'emplacement Monture ; aussi quand l'entité du joueur change (monté ou non).</summary>
+        public void RefreshMount()
         {
             // Slot 7 holds the mount; the whole mount box is hidden when it is empty.
             InventoryItemInfo mount = _state.Inventory.EquipmentAt(MountSlot);

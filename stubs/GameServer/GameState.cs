@@ -36,6 +36,12 @@ namespace Peltedex.Stubs.GameServer
         public QuestSnapshot Quests;
         public int Hp;
         public long NextItemId;
+        /// <summary>Model of the mount ridden, empty on foot; renown domains and the one worn (empty: none).</summary>
+        public string Mount = string.Empty;
+        public RenownEntry[] Renown;
+        public string RenownWorn = string.Empty;
+        /// <summary>The quest tracked last, which the quest guide follows while it stays tracked.</summary>
+        public string GuidedQuest = string.Empty;
 
         public CharacterSummary ToSummary() => new CharacterSummary
         {
