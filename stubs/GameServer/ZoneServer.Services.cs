@@ -81,6 +81,8 @@ namespace Peltedex.Stubs.GameServer
             (ServiceKind offered, NpcInfo npc, string _) = ZoneWorld.ServiceOf(npcId);
             if (offered == ServiceKind.None || offered != kind || npc.MapId != session.MapId)
                 return Reject(session, ServiceRejectReason.UnknownNpc);
+            if (session.Fight != null)
+                return Reject(session, ServiceRejectReason.InFight);
             return true;
         }
 
@@ -235,15 +237,20 @@ namespace Peltedex.Stubs.GameServer
                     Reject(session, ServiceRejectReason.NotEnoughFlouz);
                     return;
                 }
-                // Every characteristic goes back to its starting value, its points back to the capital at their price
-                // (PointCosts: Vitality, Strength, Intelligence, Agility, Wisdom, then Chance).
+                // Every characteristic goes back to a new character's value with the gear worn, each point back to the
+                // capital at the price it was bought.
                 CharacterSheet sheet = character.Sheet;
-                int[] costs = sheet.PointCosts;
-                sheet.CapitalPoints += (sheet.Vitality - 10) * costs[0] + (sheet.Strength - 10) * costs[1]
-                    + (sheet.Intelligence - 10) * costs[2] + (sheet.Agility - 10) * costs[3]
-                    + (sheet.Wisdom - 5) * costs[4] + (sheet.Chance - 10) * costs[5];
-                sheet.Vitality = sheet.Strength = sheet.Intelligence = sheet.Agility = sheet.Chance = 10;
-                sheet.Wisdom = 5;
+                for (int i = 0; i < ZoneWorld.SheetStats.Length; i++)
+                {
+                    int stat = ZoneWorld.SheetStats[i];
+                    int floor = ZoneWorld.StartFigure(stat) + (Array.Find(sheet.GearBonuses, gear => gear.Stat == stat)?.Value ?? 0);
+                    for (int value = ZoneWorld.Figure(sheet, stat) - 1; value >= floor; value--)
+                    {
+                        sheet.CapitalPoints += ZoneWorld.PointCost(i, value);
+                        ZoneWorld.AddToFigure(sheet, stat, -1);
+                    }
+                }
+                ZoneWorld.UpdateCosts(sheet);
                 character.Inventory.Flouz -= ZoneWorld.RespecPrice;
                 Done(session, ServiceRequestKind.Respec, sheet: true);
             }
@@ -404,7 +411,7 @@ namespace Peltedex.Stubs.GameServer
                     Reject(session, ServiceRejectReason.BadQuantity);
                 else
                 {
-                    InventoryItemInfo lot = ZoneWorld.Templates.ContainsKey(item.TemplateId) ? ZoneWorld.NewItem(item.TemplateId, list.Quantity) : item;
+                    InventoryItemInfo lot = Copy(item);
                     lot.Quantity = list.Quantity;
                     TakeFromBag(character, item, list.Quantity);
                     _listings.Add(new Listing
@@ -472,12 +479,13 @@ namespace Peltedex.Stubs.GameServer
             return owned;
         }
 
-        private static InventoryItemInfo Copy(InventoryItemInfo item)
+        /// <summary>A new bag item like this one (same template, figures and quantity).</summary>
+        private static InventoryItemInfo Copy(InventoryItemInfo item) => new InventoryItemInfo
         {
-            InventoryItemInfo copy = ZoneWorld.Templates.ContainsKey(item.TemplateId) ? ZoneWorld.NewItem(item.TemplateId, item.Quantity) : item;
-            copy.Quantity = item.Quantity;
-            return copy;
-        }
+            TemplateId = item.TemplateId, Name = item.Name, Quantity = item.Quantity, Rarity = item.Rarity, RarityName = item.RarityName,
+            Kind = item.Kind, EquipSlot = item.EquipSlot, RequiredLevel = item.RequiredLevel, Stats = item.Stats, Set = item.Set,
+            HealHp = item.HealHp, MountModel = item.MountModel, Container = (int)ItemContainerKind.Bag
+        };
 
         /// <summary>
         /// Puts the item in the bag: on a stack of its template, equipment one to a slot; false, the bag unchanged, when

@@ -48,21 +48,21 @@ namespace Peltedex.Stubs.GameServer
             [1001] = new InventoryItemInfo { TemplateId = 1001, Name = "Pain de seigle", Kind = (int)ItemKind.Consumable, RequiredLevel = 1, HealHp = 25, Price = 10 },
             [1002] = new InventoryItemInfo { TemplateId = 1002, Name = "Potion de sève", Kind = (int)ItemKind.Consumable, RequiredLevel = 1, HealHp = 60, Price = 40 },
             [2001] = new InventoryItemInfo { TemplateId = 2001, Name = "Bâton de saule", Kind = (int)ItemKind.Equipment, EquipSlot = 6, RequiredLevel = 1, Price = 60, Stats = new[] { new ItemStatValue { Stat = 2, Value = 2 } } },
-            [2002] = new InventoryItemInfo { TemplateId = 2002, Name = "Épée de fer", Kind = (int)ItemKind.Equipment, EquipSlot = 6, RequiredLevel = 1, Price = 150, Rarity = 1, RarityName = "Rare", Stats = new[] { new ItemStatValue { Stat = 1, Value = 5 } } },
-            [2003] = new InventoryItemInfo { TemplateId = 2003, Name = "Arc de saule", Kind = (int)ItemKind.Equipment, EquipSlot = 6, RequiredLevel = 2, Price = 90, Stats = new[] { new ItemStatValue { Stat = 4, Value = 3 } } },
+            [2201] = new InventoryItemInfo { TemplateId = 2201, Name = "Épée de fer", Kind = (int)ItemKind.Equipment, EquipSlot = 6, RequiredLevel = 1, Price = 150, Rarity = 1, RarityName = "Rare", Stats = new[] { new ItemStatValue { Stat = 1, Value = 5 } } },
+            [2202] = new InventoryItemInfo { TemplateId = 2202, Name = "Arc de saule", Kind = (int)ItemKind.Equipment, EquipSlot = 6, RequiredLevel = 2, Price = 90, Stats = new[] { new ItemStatValue { Stat = 4, Value = 3 } } },
             [3001] = new InventoryItemInfo { TemplateId = 3001, Name = "Écorce de saule", Kind = (int)ItemKind.Material, RequiredLevel = 1, Price = 4 },
-            [3002] = new InventoryItemInfo { TemplateId = 3002, Name = "Planche de saule", Kind = (int)ItemKind.Material, RequiredLevel = 1, Price = 12 },
+            [3101] = new InventoryItemInfo { TemplateId = 3101, Name = "Planche de saule", Kind = (int)ItemKind.Material, RequiredLevel = 1, Price = 12 },
         };
 
         /// <summary>What Gaspard sells, in his order.</summary>
-        public static readonly int[] ShopStock = { 1001, 1002, 2002 };
+        public static readonly int[] ShopStock = { 1001, 1002, 2201 };
 
         /// <summary>Bérénice's recipes, worked with the woodcutter's profession.</summary>
         public const string WorkshopProfession = "bucheron";
         public static readonly Recipe[] Recipes =
         {
-            new Recipe { Id = 1, Makes = 3002, RequiredLevel = 1, Needs = new[] { (3001, 2) } },
-            new Recipe { Id = 2, Makes = 2003, RequiredLevel = 2, Needs = new[] { (3002, 2), (3001, 1) } },
+            new Recipe { Id = 1, Makes = 3101, RequiredLevel = 1, Needs = new[] { (3001, 2) } },
+            new Recipe { Id = 2, Makes = 2202, RequiredLevel = 2, Needs = new[] { (3101, 2), (3001, 1) } },
         };
 
         /// <summary>The Spiral's favours, offered three at a time in turn.</summary>
@@ -158,6 +158,9 @@ namespace Peltedex.Stubs.GameServer
                 if (npc.NpcId == npcId) return (kind, npc, greeting);
             return (ServiceKind.None, null, null);
         }
+
+        /// <summary>A characteristic's value on a new character's sheet (Wisdom 5, the others 10), the gear left out.</summary>
+        public static int StartFigure(int stat) => stat == 5 ? 5 : 10;
 
         /// <summary>A new item of a template, Quantity of it.</summary>
         public static InventoryItemInfo NewItem(int templateId, int quantity)
