@@ -73,10 +73,10 @@ namespace Peltedex.Client.Tests.Start
         public void The_spell_bar_order_is_kept_for_the_character_across_a_restart()
         {
             EnterWorld();
-            Type("Label spells-list/3/1/0/0: Cri de défi", "key S");
-            Type("Label spells-list/2/2/0: 2", "click spells-list/2/2/2");
+            Type("Label spells-list/4/1/0/0: Cri de défi", "key S");
+            Type("Label spells-list/3/2/0: 2", "click spells-list/3/2/2");
             Restart();
-            Type("Label spells-list/2/2/0: 2", "key S");
+            Type("Label spells-list/3/2/0: 2", "key S");
         }
 
         [Fact]

@@ -74,11 +74,16 @@ namespace Peltedex.Client.Tests.Start
             Type("Button spells-list/3/1/5/1/1: Choisir", "click btn-spells");
             Type("Label hud-toast: Variante de sort changée.", "click spells-list/3/1/5/1/1");
             Commands.Run("click spells-close", out _);
+            Type("Button stats-rows/1/3: +5", "click btn-stats");
+            Type("Label stats-points: Aucun point à répartir.", "click stats-rows/1/3");
+            Commands.Run("click stats-close", out _);
             Open((5, 8), 6, 8, "Réinitialiser mes caractéristiques", "Button shop-variants/1/1: → Étendue (40 Flouz)");
             Type("Label shop-variants/1/0: Frappe du bouclier, rang 1 : Étendue", "click shop-variants/1/1");
             Type("Button shop-heal-button: Confirmer la réinitialisation", "click shop-heal-button");
             Type("Label hud-toast: Caractéristiques réinitialisées : tes points sont à répartir.", "click shop-heal-button");
             Assert.Contains("Label hud-flouz: 30 Flouz", Commands.Displayed());
+            Type("Label stats-rows/1/1: 12", "click btn-stats");
+            Assert.Contains("Label stats-points: 5 points à répartir", Commands.Displayed());
         }
 
         [Fact]
