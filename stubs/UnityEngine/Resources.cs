@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.dll): Resources and TextAsset. Assets are the files of the folder
-// Resources/ next to the player (the player's build copies every part's Resources folder there).
+// Resources/ next to the player (the player's build copies every part's Resources folder there): text (.json, .txt,
+// .bytes), UXML views, textures (.png: their size only) and audio clips (.wav: their length only).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -47,6 +48,14 @@ namespace UnityEngine
             {
                 asset = new VisualTreeAsset(File.ReadAllText(file + ".uxml"));
             }
+            if (asset == null && systemTypeInstance.IsAssignableFrom(typeof(Texture2D)) && File.Exists(file + ".png"))
+            {
+                asset = Texture2DOf(File.ReadAllBytes(file + ".png"));
+            }
+            if (asset == null && systemTypeInstance.IsAssignableFrom(typeof(AudioClip)) && File.Exists(file + ".wav"))
+            {
+                asset = AudioClipOf(File.ReadAllBytes(file + ".wav"));
+            }
             if (asset != null)
             {
                 asset.name = Path.GetFileName(path);
@@ -54,5 +63,16 @@ namespace UnityEngine
             }
             return asset;
         }
+
+        /// <summary>A texture of the PNG's size (from its IHDR chunk); the pixels are not decoded and stay clear.</summary>
+        static Texture2D Texture2DOf(byte[] png) =>
+            new Texture2D(BigEndian(png, 16), BigEndian(png, 20), TextureFormat.RGBA32, false);
+
+        /// <summary>A clip as long as the PCM WAV's data (canonical 44-byte header); the samples are not kept.</summary>
+        static AudioClip AudioClipOf(byte[] wav) =>
+            new AudioClip { length = BitConverter.ToInt32(wav, 40) / (float)BitConverter.ToInt32(wav, 28) };
+
+        static int BigEndian(byte[] bytes, int offset) =>
+            bytes[offset] << 24 | bytes[offset + 1] << 16 | bytes[offset + 2] << 8 | bytes[offset + 3];
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine.dll): Camera (projection computed from its transform, Screen or target size; nothing rendered), Graphics and the render settings.
 using System.Collections.Generic;
-using System.IO;
 
 namespace UnityEngine
 {
@@ -173,15 +172,6 @@ namespace UnityEngine
 
         public static void Blit(Texture source, RenderTexture dest, Material mat)
         {
-        }
-    }
-
-    public static class ScreenCapture
-    {
-        /// <summary>Nothing is drawn here, so no file is written; the request is logged.</summary>
-        public static void CaptureScreenshot(string filename, int superSize = 1)
-        {
-            Debug.Log("CaptureScreenshot (nothing drawn, no file): " + Path.GetFileName(filename));
         }
     }
 }
