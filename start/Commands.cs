@@ -75,6 +75,14 @@ namespace Peltedex.Player
                 {
                     line += ": " + text.text;
                 }
+                else if (element is Slider slider)
+                {
+                    line += ": " + slider.value.ToString(CultureInfo.InvariantCulture);
+                }
+                else if (element is Toggle toggle)
+                {
+                    line += toggle.value ? ": on" : ": off";
+                }
                 lines.Add(element.enabledInHierarchy ? line : line + " (disabled)");
             }
             return lines;
@@ -182,7 +190,7 @@ namespace Peltedex.Player
             element.SendEvent(new ClickEvent());
         }
 
-        /// <summary>Replaces the field's text as selecting it all and typing does, up to maxLength; ChangeEvent callbacks run.</summary>
+        /// <summary>Replaces the field's text as selecting it all and typing does, up to maxLength, or sets a slider's value; ChangeEvent callbacks run.</summary>
         static void Type(string name, string text)
         {
             VisualElement element = Find(name);
@@ -190,9 +198,15 @@ namespace Peltedex.Player
             {
                 return;
             }
+            if (element is Slider slider && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float number))
+            {
+                // As typing into the slider's input field: the value, kept in its range; ChangeEvent callbacks run.
+                slider.value = number;
+                return;
+            }
             if (element is not TextField field)
             {
-                Print($"'{name}' is not a text field.");
+                Print($"'{name}' is not a text field or a slider.");
                 return;
             }
             field.Focus();

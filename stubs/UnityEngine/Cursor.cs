@@ -1,4 +1,6 @@
-// Stand-in for the Unity engine (UnityEngine.dll): the mouse cursor's image, kept (nothing is drawn).
+// Stand-in for the Unity engine (UnityEngine.dll): the mouse cursor's image, kept and written to the log (nothing is drawn).
+using System;
+
 namespace UnityEngine
 {
     public enum CursorMode
@@ -17,6 +19,7 @@ namespace UnityEngine
         {
             Cursor.texture = texture;
             Cursor.hotspot = hotspot;
+            Debug.Log(FormattableString.Invariant($"Cursor set: {(texture != null ? texture.name : "system")} ({hotspot.x:0.#}, {hotspot.y:0.#})"));
         }
     }
 }

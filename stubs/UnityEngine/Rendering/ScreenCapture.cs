@@ -13,6 +13,7 @@ namespace UnityEngine
         {
             int scale = Math.Max(1, superSize);
             File.WriteAllBytes(filename, BlankPng(Screen.width * scale, Screen.height * scale));
+            Debug.Log($"CaptureScreenshot: {filename} ({Screen.width * scale}x{Screen.height * scale}, blank)");
         }
 
         /// <summary>An 8-bit RGB PNG of that size, every pixel black.</summary>
