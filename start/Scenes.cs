@@ -104,7 +104,14 @@ namespace Peltedex.Player
 
         static void View(UIDocument document, string view, float sortingOrder)
         {
-            s_Panel ??= ScriptableObject.CreateInstance<PanelSettings>();
+            if (s_Panel == null)
+            {
+                // The panel asset scales with the screen from the reference UiScale works on (1920x1080, match 0.5).
+                s_Panel = ScriptableObject.CreateInstance<PanelSettings>();
+                s_Panel.scaleMode = PanelScaleMode.ScaleWithScreenSize;
+                s_Panel.referenceResolution = UiScale.Reference;
+                s_Panel.match = UiScale.Match;
+            }
             document.panelSettings = s_Panel;
             document.visualTreeAsset = Resources.Load<VisualTreeAsset>(view);
             document.sortingOrder = sortingOrder;
