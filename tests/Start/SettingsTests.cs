@@ -39,6 +39,7 @@ namespace Peltedex.Client.Tests.Start
             Assert.Equal(new Vector2Int(1829, 1029), PlayerLoop.Objects.Select(go => go.GetComponent<UIDocument>()).First(d => d != null).panelSettings.referenceResolution);
             Type("Label settings-fx-value: Réduits", "click settings-fx-next");
             Type("Label settings-motion-value: Coupés", "click settings-motion-next");
+            Assert.True(PlayerLoop.Objects.Select(go => go.GetComponent<WorldHud>()).First(hud => hud != null).Root.ClassListContains("ui-still"));
             Restart();
             JObject saved = JObject.Parse(File.ReadAllText(Path.Combine(Application.persistentDataPath, "playerprefs.json")));
             Assert.Equal(0.3, (double)saved["peltedex.audio.music"], 4);
