@@ -51,6 +51,7 @@ namespace Peltedex.Client.Tests.Start
             Type("Button dlg-choices/0: 1. Je vais t'aider à les retrouver.", Click("Sol 6,2"));
             StandsOn(6, 3); // a talk is no move
             Type("Label quest-tracker/0/0/1: Retrouver les moutons de Maëlle dans le Bois d'Aubépine", "click dlg-choices/0");
+            Type("Label fx-quest-kind: Étape accomplie"); // the quest step's celebration banner
             Type("Label dlg-text: Merci ! Leurs traces partent vers l'est, vers le Bois d'Aubépine. Prends garde aux sangliers.");
             Commands.Run("click dlg-close", out _);
             Frames(() => !Commands.Displayed().Exists(line => line.StartsWith("Label dlg-text")));
