@@ -36,6 +36,12 @@ namespace Peltedex.Stubs.GameServer
         public QuestSnapshot Quests;
         public int Hp;
         public long NextItemId;
+        /// <summary>Model of the mount ridden, empty on foot; renown domains and the one worn (empty: none).</summary>
+        public string Mount = string.Empty;
+        public RenownEntry[] Renown;
+        public string RenownWorn = string.Empty;
+        /// <summary>The quest tracked last, which the quest guide follows while it stays tracked.</summary>
+        public string GuidedQuest = string.Empty;
 
         public CharacterSummary ToSummary() => new CharacterSummary
         {
@@ -233,6 +239,17 @@ namespace Peltedex.Stubs.GameServer
                 _characters.Add(character.Id, character);
                 created = character.ToSummary();
                 return CreateCharacterResult.Created;
+            }
+        }
+
+        /// <summary>For the zone server: the character of that name (any case), or null.</summary>
+        public Character FindCharacter(string name)
+        {
+            lock (Sync)
+            {
+                foreach (Character character in _characters.Values)
+                    if (string.Equals(character.Name, name, StringComparison.OrdinalIgnoreCase)) return character;
+                return null;
             }
         }
 
