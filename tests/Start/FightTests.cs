@@ -31,6 +31,15 @@ namespace Peltedex.Client.Tests.Start
             }
         }
 
+        /// <summary>Frames until the music sources that play hold that one theme (a cross-fade plays two), then checks it.</summary>
+        static void Music(string theme)
+        {
+            string[] Playing() => PlayerLoop.Objects.Select(go => go.GetComponent<AudioSource>())
+                .Where(source => source != null && source.loop && source.isPlaying).Select(source => source.clip.name).ToArray();
+            Frames(() => Playing().SequenceEqual(new[] { theme }));
+            Assert.Equal(new[] { theme }, Playing());
+        }
+
         static bool Logged(string text) => Commands.Displayed().Exists(line => line.StartsWith("Label combat-log/") && line.Contains(text));
 
         [Fact]
@@ -39,11 +48,13 @@ namespace Peltedex.Client.Tests.Start
             const string Victory = "Label combat-result-title: Victoire !";
             EnterWorld();
             Walk(9, 7, "Label combat-order/2/2: Lapin des sau…");
+            Music("music.combat");
             Type("Label combat-result-title: Défaite…", "click combat-forfeit", "click combat-forfeit");
             Assert.Contains(Commands.Displayed(), line => line.StartsWith("Label combat-result-text: Tu es ramené au point de départ (prairie)."));
             Run("click combat-result-close");
             Frames(() => Commands.Displayed().Exists(line => line.EndsWith("Lapin des saules niv. 2")));
             Assert.Contains("Label hud-map: Prairie des Saules", Commands.Displayed());
+            Music("music.prairie");
 
             Walk(9, 7, "Button combat-ready: Prêt");
             Type("Button combat-ready: Fin de tour", At(4, 4), "mouse left", "click combat-ready");
@@ -65,6 +76,7 @@ namespace Peltedex.Client.Tests.Start
             Frames(() => Commands.Displayed().Contains(Victory));
             Assert.Contains(Victory, Commands.Displayed());
             Assert.Contains("Label hud-level: 2", Commands.Displayed());
+            Assert.Contains("Label fx-level: Niveau 2", Commands.Displayed()); // the level-up celebration
             Assert.DoesNotContain(Commands.Displayed(), line => line.Contains("Lapin des saules niv."));
         }
     }
