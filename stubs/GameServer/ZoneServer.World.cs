@@ -73,6 +73,30 @@ namespace Peltedex.Stubs.GameServer
             {
                 Sequence = session.DialogueSequence, NpcId = npc.NpcId, NpcName = npc.Name, Text = line.Text, Choices = choices
             });
+            if (line.Gives != null)
+                GiveQuest(session, line.Gives);
+        }
+
+        /// <summary>Puts the quest in the character's log at its first step, unless it is there already.</summary>
+        private void GiveQuest(Session session, string questId)
+        {
+            QuestInfo quest;
+            lock (_state.Sync)
+            {
+                QuestSnapshot quests = session.Character.Quests;
+                if (Array.Exists(quests.Quests, candidate => candidate.QuestId == questId))
+                    return;
+                quest = ZoneWorld.NewQuest(questId);
+                quests.Quests = new List<QuestInfo>(quests.Quests) { quest }.ToArray();
+                Send(session.Peer, Opcode.QuestEvent, new QuestEvent
+                {
+                    Kind = QuestEventKind.Accepted, QuestId = quest.QuestId, Title = quest.Title, Text = quest.Summary
+                });
+                Send(session.Peer, Opcode.QuestSnapshot, quests);
+            }
+            if (quest.Tracked)
+                SendGuide(session);
+            Log($"{session.Character.Name} reçoit la quête {questId}");
         }
 
         private void OnDialogueChoice(NetPeer peer, DialogueChoiceRequest choice)

@@ -4,10 +4,11 @@ using System.Collections.Generic;
 
 namespace Peltedex.Stubs.GameServer
 {
-    /// <summary>A line an NPC says and the answers it offers.</summary>
+    /// <summary>A line an NPC says and the answers it offers; Gives: a quest that saying it gives the character, if its log has it not yet.</summary>
     public sealed class DialogueLine
     {
         public string Text;
+        public string Gives;
         public DialogueAnswer[] Answers = Array.Empty<DialogueAnswer>();
     }
 
@@ -63,6 +64,7 @@ namespace Peltedex.Stubs.GameServer
                     ["accueil"] = new DialogueLine
                     {
                         Text = "Bonjour, voyageur ! Mes moutons ont filé pendant l'orage de cette nuit. Tu as l'air d'avoir de bonnes jambes…",
+                        Gives = "premiers-pas",
                         Answers = new[]
                         {
                             new DialogueAnswer { Text = "Je vais t'aider à les retrouver.", Next = "piste", Advances = true },
@@ -81,7 +83,8 @@ namespace Peltedex.Stubs.GameServer
                     },
                     ["piste"] = new DialogueLine
                     {
-                        Text = "Merci ! Leurs traces partent vers l'est, vers le Bois d'Aubépine. Prends garde aux sangliers.",
+                        Text = "Merci ! Leurs traces partent vers l'est, vers le Bois d'Aubépine. Prends garde aux sangliers. Et cueille un peu d'aubépine là-bas : l'herboriste du hameau en manque pour ses tisanes.",
+                        Gives = "brins-aubepine",
                         Answers = new[] { new DialogueAnswer { Text = "J'y vais." } }
                     },
                     ["attente"] = new DialogueLine

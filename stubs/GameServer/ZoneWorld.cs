@@ -206,25 +206,29 @@ namespace Peltedex.Stubs.GameServer
             }
         };
 
+        /// <summary>A new character's quest log: empty, Maëlle's « ! » offering the first quest.</summary>
         private static QuestSnapshot Quests() => new QuestSnapshot
         {
-            Quests = new[]
-            {
-                new QuestInfo
-                {
-                    QuestId = "premiers-pas", Title = "Premiers pas", Summary = "Maëlle, la bergère, cherche de l'aide.",
-                    Level = 1, State = QuestStatus.Active, Main = true, Tracked = true, StepIndex = 0, StepCount = 2,
-                    StepText = "Parler à Maëlle dans la Prairie des Saules"
-                },
-                new QuestInfo
-                {
-                    QuestId = "brins-aubepine", Title = "Brins d'aubépine", Summary = "L'herboriste du hameau manque d'aubépine pour ses tisanes.",
-                    Level = 1, State = QuestStatus.Active, StepIndex = 0, StepCount = 1,
-                    StepText = "Cueillir de l'aubépine dans le Bois d'Aubépine", Goal = 3
-                }
-            },
             Markers = new[] { new QuestMarkerInfo { NpcId = "maelle", Marker = NpcMarker.Ready } },
             NextMainLevel = 3, CompletedCount = 0, TotalCount = 2
+        };
+
+        /// <summary>A quest as an NPC's line gives it (DialogueLine.Gives), at its first step; null for an unknown id.</summary>
+        public static QuestInfo NewQuest(string questId) => questId switch
+        {
+            "premiers-pas" => new QuestInfo
+            {
+                QuestId = "premiers-pas", Title = "Premiers pas", Summary = "Maëlle, la bergère, cherche de l'aide.",
+                Level = 1, State = QuestStatus.Active, Main = true, Tracked = true, StepIndex = 0, StepCount = 2,
+                StepText = "Parler à Maëlle dans la Prairie des Saules"
+            },
+            "brins-aubepine" => new QuestInfo
+            {
+                QuestId = "brins-aubepine", Title = "Brins d'aubépine", Summary = "L'herboriste du hameau manque d'aubépine pour ses tisanes.",
+                Level = 1, State = QuestStatus.Active, StepIndex = 0, StepCount = 1,
+                StepText = "Cueillir de l'aubépine dans le Bois d'Aubépine", Goal = 3
+            },
+            _ => null
         };
     }
 }

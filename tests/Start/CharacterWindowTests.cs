@@ -83,6 +83,7 @@ namespace Peltedex.Client.Tests.Start
         public void Tracking_a_quest_moves_the_guide_and_untracking_it_moves_it_back()
         {
             EnterWorld();
+            WorldActTests.TakeMaellesQuests();
             Type("Label quests-list/3: Brins d'aubépine (niv. 1)", "key J");
             Shows("Ta quête passe par ici", true, "click quest-flag-brins-aubepine");
             Shows("Ta quête passe par ici", false, "click quest-flag-brins-aubepine");

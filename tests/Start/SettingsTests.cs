@@ -22,7 +22,7 @@ namespace Peltedex.Client.Tests.Start
         {
             PlayerLoop.Quit();
             Start(AppState.CharacterSelect);
-            Type("Label quest-tracker/0/0/0: Premiers pas", "click play");
+            Type("Label quest-tracker/0: Prochaine quête principale : niveau 3", "click play"); // the quest log is in
             Frames(() => false, 1);
         }
 
@@ -63,13 +63,15 @@ namespace Peltedex.Client.Tests.Start
         }
 
         [Fact]
-        public void A_new_characters_tip_is_dismissed_for_good()
+        public void A_new_characters_prologue_and_tip_are_dismissed_for_good()
         {
             EnterWorld();
-            Type("Label onboarding-tip/0: Se déplacer");
+            Type("Label onboarding-prologue/0/1: 1 / 3");
+            Type("Label onboarding-tip/0: Se déplacer", "click onboarding-prologue/0/2/0");
+            Assert.DoesNotContain(Commands.Displayed(), line => line.StartsWith("VisualElement onboarding-prologue"));
             Commands.Run("click onboarding-tip/2/1", out _);
             Restart();
-            Assert.DoesNotContain(Commands.Displayed(), line => line.StartsWith("VisualElement onboarding-tip"));
+            Assert.DoesNotContain(Commands.Displayed(), line => line.StartsWith("VisualElement onboarding-"));
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace Peltedex.Client.Tests.Start
     public sealed class WorldActTests : PlayerTest
     {
         /// <summary>The pointer commands that click what `show world` lists under that name (a cell: "Sol 6,2").</summary>
-        static string[] Click(string name)
+        internal static string[] Click(string name)
         {
             string line = Commands.World().First(entry => entry.StartsWith(name + " ("));
             string[] screen = line[(line.IndexOf(" screen ") + 8)..].Split(' ');
@@ -35,6 +35,16 @@ namespace Peltedex.Client.Tests.Start
             Assert.Contains(Commands.World(), line => line.StartsWith(marker));
         }
 
+        /// <summary>Walks next to Maëlle and takes her quests: « Premiers pas », moved on by the first answer, then « Brins d'aubépine ».</summary>
+        internal static void TakeMaellesQuests()
+        {
+            Run(Click("Sol 6,3"));
+            StandsOn(6, 3);
+            Type("Button dlg-choices/0: 1. Je vais t'aider à les retrouver.", Click("Sol 6,2"));
+            Type("Button dlg-choices/0: 1. J'y vais.", "click dlg-choices/0");
+            Type("Label quest-tracker/1/0/0: Brins d'aubépine", "click dlg-choices/0");
+        }
+
         static void Toast(string start)
         {
             Frames(() => Commands.Displayed().Exists(line => line.StartsWith("Label hud-toast: " + start)));
@@ -42,17 +52,24 @@ namespace Peltedex.Client.Tests.Start
         }
 
         [Fact]
-        public void Maelle_refuses_from_far_talks_from_near_and_her_answer_moves_the_quest_on()
+        public void Maelle_refuses_from_far_talks_from_near_gives_her_quests_and_her_answer_moves_the_first_on()
         {
             EnterWorld();
+            Frames(() => Commands.Displayed().Exists(line => line.StartsWith("Label world-labels/") && line.EndsWith(": !")));
+            Assert.Contains(Commands.Displayed(), line => line.StartsWith("Label world-labels/") && line.EndsWith(": !")); // a quest to give
+            Assert.DoesNotContain(Commands.Displayed(), line => line.StartsWith("Label quest-tracker/0/0/0"));
             Type("Label hud-toast: Impossible d'approcher cette personne.", Click("Sol 6,2"));
             Run(Click("Sol 6,3"));
             StandsOn(6, 3);
             Type("Button dlg-choices/0: 1. Je vais t'aider à les retrouver.", Click("Sol 6,2"));
             StandsOn(6, 3); // a talk is no move
+            Type("Label quest-tracker/0/0/1: Parler à Maëlle dans la Prairie des Saules");
+            Type("Label fx-quest-title: Premiers pas"); // the new quest's banner
             Type("Label quest-tracker/0/0/1: Retrouver les moutons de Maëlle dans le Bois d'Aubépine", "click dlg-choices/0");
-            Type("Label fx-quest-kind: Étape accomplie"); // the quest step's celebration banner
-            Type("Label dlg-text: Merci ! Leurs traces partent vers l'est, vers le Bois d'Aubépine. Prends garde aux sangliers.");
+            Type("Label quest-tracker/1/0/0: Brins d'aubépine"); // given by her next line
+            Frames(() => Commands.Displayed().Contains("Label fx-quest-kind: Étape accomplie"), 10); // after the first banner
+            Assert.Contains("Label fx-quest-kind: Étape accomplie", Commands.Displayed());
+            Assert.StartsWith("Label dlg-text: Merci ! Leurs traces partent vers l'est", Commands.Displayed().First(line => line.StartsWith("Label dlg-text")));
             Commands.Run("click dlg-close", out _);
             Frames(() => !Commands.Displayed().Exists(line => line.StartsWith("Label dlg-text")));
             Assert.DoesNotContain(Commands.Displayed(), line => line.StartsWith("Label dlg-text"));
