@@ -24,15 +24,15 @@ namespace Peltedex.Stubs.GameServer
             public int SpiralBest;
             public int SpiralRuns;
             public bool AtParvis;
-            public bool InRun;
-            public int Floor;
-            public long FlouzEarned;
-            public int Chests;
-            public SpiralChoiceInfo[] Choices = Array.Empty<SpiralChoiceInfo>();
-            public List<SpiralBoonInfo> Boons = new List<SpiralBoonInfo>();
+            public bool InSpiralRun;
+            public int SpiralFloor;
+            public long SpiralFlouz;
+            public int SpiralChests;
+            public SpiralChoiceInfo[] SpiralChoices = Array.Empty<SpiralChoiceInfo>();
+            public List<SpiralBoonInfo> SpiralBoons = new List<SpiralBoonInfo>();
             // The notebook: what each challenge counts, and the daily slots swapped by a reroll (slot → spare).
-            public Dictionary<string, int> Counts = new Dictionary<string, int>();
-            public Dictionary<int, int> Swaps = new Dictionary<int, int>();
+            public Dictionary<string, int> ChallengeCounts = new Dictionary<string, int>();
+            public Dictionary<int, int> ChallengeSwaps = new Dictionary<int, int>();
             // The floor puzzle.
             public int PuzzleProgress;
             public int PuzzleLit;
@@ -560,33 +560,33 @@ namespace Peltedex.Stubs.GameServer
                     case SpiralRequestKind.Reroll:
                         Reroll(session, request.Value);
                         return;
-                    case SpiralRequestKind.GoToParvis when unlocked && !session.InRun:
+                    case SpiralRequestKind.GoToParvis when unlocked && !session.InSpiralRun:
                         session.AtParvis = true;
                         break;
-                    case SpiralRequestKind.Enter when session.AtParvis && !session.InRun && session.SpiralKeys > 0:
+                    case SpiralRequestKind.Enter when session.AtParvis && !session.InSpiralRun && session.SpiralKeys > 0:
                         session.SpiralKeys--;
-                        session.InRun = true;
-                        session.Floor = 1;
-                        session.FlouzEarned = 0;
-                        session.Chests = 0;
-                        session.Boons.Clear();
+                        session.InSpiralRun = true;
+                        session.SpiralFloor = 1;
+                        session.SpiralFlouz = 0;
+                        session.SpiralChests = 0;
+                        session.SpiralBoons.Clear();
                         ClearFloor(session);
                         break;
-                    case SpiralRequestKind.Pick when request.Value >= 0 && request.Value < session.Choices.Length:
-                        SpiralChoiceInfo pick = session.Choices[request.Value];
-                        SpiralBoonInfo boon = session.Boons.Find(b => b.Name == pick.Name);
+                    case SpiralRequestKind.Pick when request.Value >= 0 && request.Value < session.SpiralChoices.Length:
+                        SpiralChoiceInfo pick = session.SpiralChoices[request.Value];
+                        SpiralBoonInfo boon = session.SpiralBoons.Find(b => b.Name == pick.Name);
                         if (boon != null) boon.Count++;
-                        else session.Boons.Add(new SpiralBoonInfo { Name = pick.Name, Description = pick.Description, Count = 1 });
+                        else session.SpiralBoons.Add(new SpiralBoonInfo { Name = pick.Name, Description = pick.Description, Count = 1 });
                         ClearFloor(session);
                         break;
-                    case SpiralRequestKind.Leave when session.InRun:
+                    case SpiralRequestKind.Leave when session.InSpiralRun:
                         // Back on the parvis with what the run earned.
-                        session.InRun = false;
+                        session.InSpiralRun = false;
                         session.SpiralRuns++;
-                        session.SpiralBest = Math.Max(session.SpiralBest, session.Floor - 1);
-                        session.Character.Inventory.Flouz += session.FlouzEarned;
-                        session.Choices = Array.Empty<SpiralChoiceInfo>();
-                        session.Boons.Clear();
+                        session.SpiralBest = Math.Max(session.SpiralBest, session.SpiralFloor - 1);
+                        session.Character.Inventory.Flouz += session.SpiralFlouz;
+                        session.SpiralChoices = Array.Empty<SpiralChoiceInfo>();
+                        session.SpiralBoons.Clear();
                         Send(peer, Opcode.InventorySnapshot, session.Character.Inventory);
                         break;
                     case SpiralRequestKind.Leave:
@@ -604,13 +604,13 @@ namespace Peltedex.Stubs.GameServer
         private void ClearFloor(Session session)
         {
             Character character = session.Character;
-            character.Hp = Math.Max(1, character.Hp - 6 * session.Floor);
-            session.FlouzEarned += 10L * session.Floor;
-            if (session.Floor % 5 == 0) session.Chests++;
+            character.Hp = Math.Max(1, character.Hp - 6 * session.SpiralFloor);
+            session.SpiralFlouz += 10L * session.SpiralFloor;
+            if (session.SpiralFloor % 5 == 0) session.SpiralChests++;
             Count(session, "floor", 1);
-            session.Floor++;
+            session.SpiralFloor++;
             SpiralChoiceInfo[] favours = ZoneWorld.SpiralFavours;
-            session.Choices = Array.ConvertAll(new[] { 0, 1, 2 }, i => favours[(session.Floor + i) % favours.Length]);
+            session.SpiralChoices = Array.ConvertAll(new[] { 0, 1, 2 }, i => favours[(session.SpiralFloor + i) % favours.Length]);
             Send(session.Peer, Opcode.EntityVitals, ZoneWorld.Vitals(character));
         }
 
@@ -619,12 +619,12 @@ namespace Peltedex.Stubs.GameServer
             Enabled = true, Unlocked = unlocked, MinLevel = ZoneWorld.SpiralMinLevel, Keys = session.SpiralKeys,
             BestFloor = session.SpiralBest, Runs = session.SpiralRuns, ModifierName = "Vent contraire",
             ModifierText = "Les monstres de la Spirale ont 10 % de points de vie en plus.", AtParvis = session.AtParvis,
-            InRun = session.InRun, Floor = session.Floor, FlouzEarned = session.FlouzEarned, Chests = session.Chests,
-            Choices = session.Choices, Active = session.Boons.ToArray()
+            InRun = session.InSpiralRun, Floor = session.SpiralFloor, FlouzEarned = session.SpiralFlouz, Chests = session.SpiralChests,
+            Choices = session.SpiralChoices, Active = session.SpiralBoons.ToArray()
         };
 
         private static void Count(Session session, string counter, int amount) =>
-            session.Counts[counter] = session.Counts.GetValueOrDefault(counter) + amount;
+            session.ChallengeCounts[counter] = session.ChallengeCounts.GetValueOrDefault(counter) + amount;
 
         /// <summary>A daily challenge not done yet is swapped for a spare one, for a price.</summary>
         private void Reroll(Session session, int slot)
@@ -637,7 +637,7 @@ namespace Peltedex.Stubs.GameServer
             else
             {
                 session.Character.Inventory.Flouz -= ZoneWorld.RerollPrice;
-                session.Swaps[slot] = session.Swaps.Count;
+                session.ChallengeSwaps[slot] = session.ChallengeSwaps.Count;
                 Send(session.Peer, Opcode.InventorySnapshot, session.Character.Inventory);
                 Send(session.Peer, Opcode.RhythmState, Rhythm(session));
             }
@@ -650,15 +650,15 @@ namespace Peltedex.Stubs.GameServer
             for (int slot = 0; slot < ZoneWorld.Challenges.Length; slot++)
             {
                 (byte scope, string counter, string text, int target, long flouz, long xp) = ZoneWorld.Challenges[slot];
-                bool swapped = session.Swaps.TryGetValue(slot, out int spare);
+                bool swapped = session.ChallengeSwaps.TryGetValue(slot, out int spare);
                 if (swapped) (counter, text, target) = ZoneWorld.SpareChallenges[spare];
-                int progress = Math.Min(target, session.Counts.GetValueOrDefault(counter));
+                int progress = Math.Min(target, session.ChallengeCounts.GetValueOrDefault(counter));
                 bool done = progress >= target;
                 if (scope == 0) dailyDone &= done; else weeklyDone &= done;
                 challenges.Add(new RhythmChallengeInfo
                 {
                     Scope = scope, Slot = slot, Text = text, Progress = progress, Target = target, Done = done, RewardFlouz = flouz, RewardXp = xp,
-                    CanReroll = scope == 0 && !done && !swapped && session.Swaps.Count < ZoneWorld.SpareChallenges.Length
+                    CanReroll = scope == 0 && !done && !swapped && session.ChallengeSwaps.Count < ZoneWorld.SpareChallenges.Length
                 });
             }
             DateTime today = DateTime.UtcNow.Date;
