@@ -41,12 +41,12 @@ namespace Peltedex.Stubs.GameServer
             ["lapin"] = new MonsterFigures
             {
                 BaseHp = 6, HpPerLevel = 5, ActionPoints = 4, MovementPoints = 3,
-                AttackSpellId = 10001, AttackAp = 3, AttackMin = 2, AttackMax = 4, LootTemplateId = 3002, LootName = "Poil de lapin"
+                AttackSpellId = 10001, AttackAp = 3, AttackMin = 2, AttackMax = 4, LootTemplateId = 3201, LootName = "Poil de lapin"
             },
             ["sanglier"] = new MonsterFigures
             {
                 Archetype = "brute", BaseHp = 10, HpPerLevel = 6, ActionPoints = 5, MovementPoints = 3,
-                AttackSpellId = 10002, AttackAp = 4, AttackMin = 5, AttackMax = 8, LootTemplateId = 3003, LootName = "Défense de sanglier"
+                AttackSpellId = 10002, AttackAp = 4, AttackMin = 5, AttackMax = 8, LootTemplateId = 3202, LootName = "Défense de sanglier"
             },
         };
 
