@@ -126,7 +126,7 @@ namespace Peltedex.Stubs.GameServer
                     return;
                 }
                 character.Hp = Math.Min(ZoneWorld.MaxHp(character.Level), character.Hp + item.HealHp);
-                Take(character, item, 1);
+                TakeFromBag(character, item, 1);
                 Send(peer, Opcode.InventorySnapshot, character.Inventory);
                 Send(peer, Opcode.EntityVitals, ZoneWorld.Vitals(character));
             }
@@ -151,7 +151,7 @@ namespace Peltedex.Stubs.GameServer
                     Send(peer, Opcode.InventoryRejected, new InventoryRejected { Reason = reason });
                     return;
                 }
-                Take(character, item, destroy.Quantity);
+                TakeFromBag(character, item, destroy.Quantity);
                 Send(peer, Opcode.InventorySnapshot, character.Inventory);
             }
             Log($"{character.Name} détruit {destroy.Quantity} × objet #{destroy.ItemId}");
@@ -162,14 +162,6 @@ namespace Peltedex.Stubs.GameServer
 
         private static InventoryItemInfo BagItemAt(InventorySnapshot bag, int slot) =>
             Array.Find(bag.Items, item => item.Container == (int)ItemContainerKind.Bag && item.Slot == slot);
-
-        /// <summary>Takes quantity off the stack; an emptied stack leaves the bag.</summary>
-        private static void Take(Character character, InventoryItemInfo item, int quantity)
-        {
-            item.Quantity -= quantity;
-            if (item.Quantity <= 0)
-                character.Inventory.Items = Array.FindAll(character.Inventory.Items, other => other != item);
-        }
 
         // ---- Mount ----
 

@@ -310,13 +310,7 @@ namespace Peltedex.Stubs.GameServer
                 {
                     foreach ((int templateId, int quantity) in recipe.Needs)
                         TakeTemplate(character, templateId, quantity * craft.Quantity);
-                    profession.Experience += 10L * craft.Quantity;
-                    while (profession.Experience >= profession.Next)
-                    {
-                        profession.Experience -= profession.Next;
-                        profession.Level++;
-                        profession.Next = ZoneWorld.ProfessionNext(profession.Level);
-                    }
+                    ZoneWorld.AddProfessionExperience(profession, 10L * craft.Quantity);
                     Count(session, "craft", craft.Quantity);
                     Done(session, ServiceRequestKind.Craft, sheet: true);
                     // The window reads what the bag holds from the opening: it is sent again.
@@ -524,6 +518,7 @@ namespace Peltedex.Stubs.GameServer
             return true;
         }
 
+        /// <summary>Takes quantity off the stack; an emptied stack leaves the bag.</summary>
         private static void TakeFromBag(Character character, InventoryItemInfo item, int quantity)
         {
             item.Quantity -= quantity;

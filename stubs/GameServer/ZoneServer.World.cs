@@ -193,38 +193,13 @@ namespace Peltedex.Stubs.GameServer
             if (profession == null || profession.Level < node.RequiredLevel)
                 return GatherRejectReason.LevelTooLow;
             int quantity = 1 + profession.Level / 3;
-            InventorySnapshot bag = character.Inventory;
-            InventoryItemInfo stack = Array.Find(bag.Items, item => item.TemplateId == loot.TemplateId && item.Container == (int)ItemContainerKind.Bag);
-            if (stack != null)
-                stack.Quantity += quantity;
-            else
-            {
-                var used = new HashSet<int>();
-                foreach (InventoryItemInfo item in bag.Items)
-                    if (item.Container == (int)ItemContainerKind.Bag) used.Add(item.Slot);
-                if (used.Count >= bag.BagSize)
-                    return GatherRejectReason.BagFull;
-                int slot = 0;
-                while (used.Contains(slot)) slot++;
-                var items = new List<InventoryItemInfo>(bag.Items)
+            if (!PutInBag(character, new InventoryItemInfo
                 {
-                    new InventoryItemInfo
-                    {
-                        ItemId = character.NextItemId++, TemplateId = loot.TemplateId, Name = loot.ItemName, Quantity = quantity,
-                        Kind = (int)ItemKind.Material, Container = (int)ItemContainerKind.Bag, Slot = slot, RequiredLevel = 1
-                    }
-                };
-                bag.Items = items.ToArray();
-            }
+                    TemplateId = loot.TemplateId, Name = loot.ItemName, Quantity = quantity, Kind = (int)ItemKind.Material, RequiredLevel = 1
+                }))
+                return GatherRejectReason.BagFull;
 
-            profession.Experience += loot.Experience;
-            while (profession.Experience >= profession.Next)
-            {
-                profession.Experience -= profession.Next;
-                profession.Level++;
-                profession.Next = ZoneWorld.ProfessionNext(profession.Level);
-                result.LeveledUp = true;
-            }
+            result.LeveledUp = ZoneWorld.AddProfessionExperience(profession, loot.Experience);
             result.ItemName = loot.ItemName;
             result.Quantity = quantity;
             result.ProfessionKey = profession.Key;

@@ -1,6 +1,7 @@
 // Stand-in for the game server's zone server (dialogue and loot data): a plain replacement that lets the client run; not the real server.
 using System;
 using System.Collections.Generic;
+using MMO.Shared.Protocol;
 
 namespace Peltedex.Stubs.GameServer
 {
@@ -51,6 +52,21 @@ namespace Peltedex.Stubs.GameServer
 
         /// <summary>A profession's experience to go from this level to the next.</summary>
         public static long ProfessionNext(int level) => 50L * level;
+
+        /// <summary>Adds the experience to the profession, levelling it up as often as it passes the next level; true when it did.</summary>
+        public static bool AddProfessionExperience(ProfessionInfo profession, long experience)
+        {
+            bool leveledUp = false;
+            profession.Experience += experience;
+            while (profession.Experience >= profession.Next)
+            {
+                profession.Experience -= profession.Next;
+                profession.Level++;
+                profession.Next = ProfessionNext(profession.Level);
+                leveledUp = true;
+            }
+            return leveledUp;
+        }
 
         /// <summary>The NPCs' dialogues, by NPC id.</summary>
         public static readonly Dictionary<string, NpcDialogue> Dialogues = new Dictionary<string, NpcDialogue>(StringComparer.Ordinal)
