@@ -11,11 +11,13 @@ namespace UnityEngine
         static Dictionary<string, object> s_Values;
         static string s_Path;
 
+        static string FilePath => Path.Combine(Application.persistentDataPath, "playerprefs.json");
+
         static Dictionary<string, object> Values
         {
             get
             {
-                string path = Path.Combine(Application.persistentDataPath, "playerprefs.json");
+                string path = FilePath;
                 if (s_Values == null || s_Path != path)
                 {
                     s_Path = path;
@@ -44,9 +46,10 @@ namespace UnityEngine
 
         public static void DeleteKey(string key) => Values.Remove(key);
 
+        /// <summary>Writes the preferences read from the current data folder; those of a folder left since are not written.</summary>
         public static void Save()
         {
-            if (s_Values != null)
+            if (s_Values != null && s_Path == FilePath)
             {
                 File.WriteAllText(s_Path, JsonConvert.SerializeObject(s_Values, Formatting.Indented));
             }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -8,6 +7,7 @@ using Peltedex.Client.UI;
 using Peltedex.Player;
 using UnityEngine;
 using Xunit;
+using static Peltedex.Client.Tests.Start.PlayerTest;
 
 namespace Peltedex.Client.Tests.Start
 {
@@ -22,8 +22,6 @@ namespace Peltedex.Client.Tests.Start
         public BenchTests()
         {
             Environment.SetEnvironmentVariable("PELTEDEX_DATA", _data);
-            // The preferences move to this folder now, as a bench may read none before the player saves them at quit.
-            PlayerPrefs.HasKey(string.Empty);
         }
 
         public void Dispose()
@@ -35,29 +33,6 @@ namespace Peltedex.Client.Tests.Start
             {
                 Directory.Delete(_data, true);
             }
-        }
-
-        static void Frames(Func<bool> until, double seconds = 5)
-        {
-            Stopwatch clock = Stopwatch.StartNew();
-            do
-            {
-                PlayerLoop.RunFrame();
-                Thread.Sleep(5);
-            }
-            while (!until() && clock.Elapsed.TotalSeconds < seconds);
-        }
-
-        /// <summary>Runs the commands, a frame after each, then frames until show lists the line.</summary>
-        static void Shows(string expected, params string[] commands)
-        {
-            foreach (string command in commands)
-            {
-                Commands.Run(command, out _);
-                PlayerLoop.RunFrame();
-            }
-            Frames(() => Commands.Displayed().Contains(expected));
-            Assert.Contains(expected, Commands.Displayed());
         }
 
         [Fact]
@@ -78,41 +53,41 @@ namespace Peltedex.Client.Tests.Start
         public void The_bestiary_switches_zone_turns_and_cycles_the_effects_level()
         {
             Startup.Run("BestiaryTestStage");
-            Shows("GUI Toggle: Prairie [x]");
+            Type("GUI Toggle: Prairie [x]");
             Assert.Contains("GUI Label: gloutine", Commands.Displayed());
 
-            Shows("GUI Label: braisillon", "click Sylve et Marais");
+            Type("GUI Label: braisillon", "click Sylve et Marais");
             Assert.Contains("GUI Toggle: Sylve et Marais [x]", Commands.Displayed());
             Assert.DoesNotContain("GUI Label: gloutine", Commands.Displayed());
 
-            Shows("GUI Toggle: Tourner [x]", "click Tourner");
+            Type("GUI Toggle: Tourner [x]", "click Tourner");
             string next = EffectsQuality.Label(EffectsQuality.Next(EffectsQuality.Level));
-            Shows("GUI Button: Effets : " + next, "click Effets : " + EffectsQuality.Label(EffectsQuality.Level));
+            Type("GUI Button: Effets : " + next, "click Effets : " + EffectsQuality.Label(EffectsQuality.Level));
         }
 
         [Fact]
         public void The_spell_stage_lists_its_recipes_and_plays_one_then_all()
         {
             Startup.Run("SpellVfxTestStage");
-            Shows("GUI Label: Effets de sorts — 4 fiches. Dernier : —");
+            Type("GUI Label: Effets de sorts — 4 fiches. Dernier : —");
             int before = Commands.World().Count;
 
-            Shows("GUI Label: Effets de sorts — 4 fiches. Dernier : 2 · Flèche vive", "click 2 · Flèche vive  (projectile, R)");
+            Type("GUI Label: Effets de sorts — 4 fiches. Dernier : 2 · Flèche vive", "click 2 · Flèche vive  (projectile, R)");
             Assert.True(Commands.World().Count > before, "the cast adds its effect objects");
-            Shows("GUI Button: En cours…", "click Tout jouer");
+            Type("GUI Button: En cours…", "click Tout jouer");
         }
 
         [Fact]
         public void The_interface_gallery_reports_the_scale_follows_its_settings_and_captures_the_screen()
         {
             Startup.Run("InterfaceGallery");
-            Shows("Label InterfaceGallery/0/0: " + InterfaceGallery.Report(1920, 1080, UiScale.Factor, UiScale.AutoFloor));
+            Type("Label InterfaceGallery/0/0: " + InterfaceGallery.Report(1920, 1080, UiScale.Factor, UiScale.AutoFloor));
 
             float factor = UiScale.Factor;
             Commands.Run("click InterfaceGallery/0/2/1", out _);
             Assert.NotEqual(factor, UiScale.Factor);
-            Shows("Label InterfaceGallery/0/0: " + InterfaceGallery.Report(1920, 1080, UiScale.Factor, UiScale.AutoFloor));
-            Shows("Button InterfaceGallery/0/2/3: Capture", "click InterfaceGallery/0/2/3");
+            Type("Label InterfaceGallery/0/0: " + InterfaceGallery.Report(1920, 1080, UiScale.Factor, UiScale.AutoFloor));
+            Type("Button InterfaceGallery/0/2/3: Capture", "click InterfaceGallery/0/2/3");
             string capture = Assert.Single(Directory.GetFiles(Path.Combine(_data, "captures"), "galerie-1920x1080-*.png"));
             Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(capture).Take(4));
         }
