@@ -14,11 +14,7 @@ namespace Peltedex.Client.Tests.Start
         /// <summary>Runs the commands, then frames until a displayed line ends with the text.</summary>
         static void Shows(string end, bool shown, params string[] commands)
         {
-            foreach (string command in commands)
-            {
-                Commands.Run(command, out _);
-                PlayerLoop.RunFrame();
-            }
+            Run(commands);
             Frames(() => Commands.Displayed().Exists(line => line.EndsWith(end)) == shown);
             Assert.Equal(shown, Commands.Displayed().Exists(line => line.EndsWith(end)));
         }

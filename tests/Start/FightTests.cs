@@ -9,26 +9,13 @@ namespace Peltedex.Client.Tests.Start
     public sealed class FightTests : PlayerTest
     {
         /// <summary>The pointer command onto a ground cell, at the screen position that show world gives it now.</summary>
-        static string At(int x, int y)
-        {
-            string[] cell = Commands.World().First(line => line.StartsWith($"Sol {x},{y} ")).Split(' ');
-            return $"pointer {cell[^2]} {cell[^1]}";
-        }
+        static string At(int x, int y) => PointerOn($"Sol {x},{y}");
 
         static void Walk(int x, int y, string expected)
         {
             Run(At(x, y), "mouse left");
             Frames(() => Commands.Displayed().Contains(expected), 15);
             Assert.Contains(expected, Commands.Displayed());
-        }
-
-        static void Run(params string[] commands)
-        {
-            foreach (string command in commands)
-            {
-                Commands.Run(command, out _);
-                PlayerLoop.RunFrame();
-            }
         }
 
         /// <summary>Frames until the music sources that play hold that one theme (a cross-fade plays two), then checks it.</summary>

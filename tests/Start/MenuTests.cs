@@ -1,12 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
-using System.Threading;
-using Microsoft.AspNetCore.Builder;
 using Peltedex.Client.Core;
 using Peltedex.Player;
-using Peltedex.Stubs.GameServer;
 using UnityEngine;
 using Xunit;
 

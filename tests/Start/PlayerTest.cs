@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Microsoft.AspNetCore.Builder;
 using Peltedex.Client.Core;
@@ -39,7 +40,7 @@ namespace Peltedex.Client.Tests.Start
             Directory.Delete(_data, true);
         }
 
-        protected static void Frames(Func<bool> until, double seconds = 5)
+        protected internal static void Frames(Func<bool> until, double seconds = 5)
         {
             var clock = Stopwatch.StartNew();
             do
@@ -50,16 +51,30 @@ namespace Peltedex.Client.Tests.Start
             while (!until() && clock.Elapsed.TotalSeconds < seconds);
         }
 
-        /// <summary>Runs the commands, then frames until the screen shows the expected line.</summary>
-        protected static void Type(string expected, params string[] commands)
+        /// <summary>Runs the commands, a frame after each.</summary>
+        protected static void Run(params string[] commands)
         {
             foreach (string command in commands)
             {
                 Commands.Run(command, out _);
                 PlayerLoop.RunFrame();
             }
+        }
+
+        /// <summary>Runs the commands, then frames until the screen shows the expected line.</summary>
+        protected internal static void Type(string expected, params string[] commands)
+        {
+            Run(commands);
             Frames(() => Commands.Displayed().Contains(expected));
             Assert.Contains(expected, Commands.Displayed());
+        }
+
+        /// <summary>The pointer command onto what `show world` lists under that name now (a cell's ground: "Sol 6,2").</summary>
+        protected static string PointerOn(string name)
+        {
+            string line = Commands.World().First(entry => entry.StartsWith(name + " (") && entry.Contains(" screen "));
+            string[] screen = line[(line.LastIndexOf(" screen ") + 8)..].Split(' ');
+            return $"pointer {screen[0]} {screen[1]}";
         }
 
         protected static void Start(AppState expected)

@@ -186,14 +186,5 @@ namespace Peltedex.Client.Tests.Start
             Type("Label chat-log/2: Échange avec Bruno annulé.", "click tr-cancel");
             bruno.Wait<TradeClosed>(closed => closed.Reason == TradeEndReason.TradeEndCancelled);
         }
-
-        static void Run(params string[] commands)
-        {
-            foreach (string command in commands)
-            {
-                Commands.Run(command, out _);
-                PlayerLoop.RunFrame();
-            }
-        }
     }
 }

@@ -10,21 +10,7 @@ namespace Peltedex.Client.Tests.Start
     public sealed class WorldActTests : PlayerTest
     {
         /// <summary>The pointer commands that click what `show world` lists under that name (a cell: "Sol 6,2").</summary>
-        internal static string[] Click(string name)
-        {
-            string line = Commands.World().First(entry => entry.StartsWith(name + " ("));
-            string[] screen = line[(line.IndexOf(" screen ") + 8)..].Split(' ');
-            return new[] { $"pointer {screen[0]} {screen[1]}", "mouse left" };
-        }
-
-        static void Run(string[] commands)
-        {
-            foreach (string command in commands)
-            {
-                Commands.Run(command, out _);
-                PlayerLoop.RunFrame();
-            }
-        }
+        internal static string[] Click(string name) => new[] { PointerOn(name), "mouse left" };
 
         /// <summary>Frames until the character's marker stands on the cell, then checks it stays there.</summary>
         static void StandsOn(int x, int y)
