@@ -50,13 +50,17 @@ namespace Peltedex.Client.Tests.Start
         }
 
         [Fact]
-        public void The_bestiary_switches_zone_turns_and_cycles_the_effects_level()
+        public void The_bestiary_keeps_walking_across_a_zone_switch_turns_and_cycles_the_effects_level()
         {
             Startup.Run("BestiaryTestStage");
             Type("GUI Toggle: Prairie [x]");
             Assert.Contains("GUI Label: gloutine", Commands.Displayed());
 
+            Type("GUI Toggle: Marche [x]", "click Marche");
             Type("GUI Label: braisillon", "click Sylve et Marais");
+            bool walking = false;
+            Frames(() => walking = Commands.World().Exists(line => line.StartsWith("mon_braisillon (") && !line.Contains(", 1, ")));
+            Assert.True(walking, "the new zone's monsters walk");
             Assert.Contains("GUI Toggle: Sylve et Marais [x]", Commands.Displayed());
             Assert.DoesNotContain("GUI Label: gloutine", Commands.Displayed());
 

@@ -68,7 +68,10 @@ namespace Peltedex.Client.Gameplay.Art
 				// A monster with no model still gets its slot and label, marked by a red ring so
 				// the gap shows on stage.
 				if (ArtCatalog.TryAttachModel(slotGo.transform, ArtCatalog.MonsterKey(key), out var animator))
+				{
+					animator.SetMoving(_walk);
 					_actors.Add(animator);
+				}
 				else
 				{
 					_missing.Add(key);
