@@ -49,8 +49,11 @@ namespace Peltedex.Player
                 case "key":
                     Key(name);
                     break;
+                case "hover":
+                    Hover(name);
+                    break;
                 default:
-                    Print("Commands: show, show world, click NAME|TEXT, type NAME TEXT, key KEY, pointer X Y, mouse left|right, wait SECONDS, quit.");
+                    Print("Commands: show, show world, click NAME|TEXT, type NAME TEXT, key KEY, hover NAME, pointer X Y, mouse left|right, wait SECONDS, quit.");
                     break;
             }
             return true;
@@ -201,6 +204,26 @@ namespace Peltedex.Player
             element.SendEvent(new PointerDownEvent());
             element.Focus();
             element.SendEvent(new ClickEvent());
+        }
+
+        static VisualElement s_Hovered;
+
+        /// <summary>
+        /// The pointer leaves the element hovered before and enters the element NAME (a PointerLeaveEvent, then a
+        /// PointerEnterEvent), at the pointer's position in panel coordinates.
+        /// </summary>
+        static void Hover(string name)
+        {
+            VisualElement element = Find(name);
+            if (element == null)
+            {
+                return;
+            }
+            Vector2 mouse = UnityEngine.InputSystem.Mouse.current.position.ReadValue();
+            Vector2 position = RuntimePanelUtils.ScreenToPanel(element.panel, new Vector2(mouse.x, Screen.height - mouse.y));
+            s_Hovered?.SendEvent(new PointerLeaveEvent { position = position });
+            s_Hovered = element;
+            element.SendEvent(new PointerEnterEvent { position = position });
         }
 
         /// <summary>Replaces the field's text as selecting it all and typing does, up to maxLength, or sets a slider's value; ChangeEvent callbacks run.</summary>

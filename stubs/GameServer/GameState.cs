@@ -40,6 +40,9 @@ namespace Peltedex.Stubs.GameServer
         public string Mount = string.Empty;
         public RenownEntry[] Renown;
         public string RenownWorn = string.Empty;
+        /// <summary>The guild worn on the map (empty: none), its emblem and colour, as the guild part last sent it.</summary>
+        public string Guild = string.Empty;
+        public byte GuildEmblem, GuildColor;
         /// <summary>The quest tracked last, which the quest guide follows while it stays tracked.</summary>
         public string GuidedQuest = string.Empty;
 

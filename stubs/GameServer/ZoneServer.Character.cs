@@ -178,7 +178,10 @@ namespace Peltedex.Stubs.GameServer
                 string model = request.Mount && saddle != null ? saddle.MountModel : string.Empty;
                 if ((request.Mount && model.Length == 0) || session.Fight != null)
                 {
-                    Log($"{character.Name} ne peut pas monter ici (sans monture ou en combat)");
+                    Send(peer, Opcode.InventoryRejected, new InventoryRejected
+                    {
+                        Reason = session.Fight != null ? InventoryRejectReason.InFight : InventoryRejectReason.UnknownItem
+                    });
                     return;
                 }
                 character.Mount = model;

@@ -30,7 +30,7 @@ namespace Peltedex.Stubs.GameServer
             public MonsterFigures Monster; // null for the player
             public int Level;
             public GridPoint Cell;
-            public int Hp, Ap, Mp;
+            public int Hp, Ap, Mp, Shield;
             public bool Alive = true, Ready;
         }
 
@@ -115,7 +115,7 @@ namespace Peltedex.Stubs.GameServer
                 foreach (SpellBookEntry spell in character.Sheet.Spells)
                 {
                     if (!spell.Known) continue;
-                    SpellFigures figures = ZoneWorld.Spell(spell.SpellId);
+                    SpellFigures figures = ZoneWorld.Spell(character.ClassId, spell.SpellId);
                     fight.Spells[spell.SpellId] = new FightSpellInfo
                     {
                         SpellId = spell.SpellId, Name = spell.Name, Element = spell.Element, Rank = spell.Rank, ApCost = spell.ApCost,
@@ -340,14 +340,26 @@ namespace Peltedex.Stubs.GameServer
             player.Ap -= spell.ApCost;
             if (spell.Cooldown > 0) fight.CastableFromTurn[spellId] = fight.Turn + spell.Cooldown;
             var events = new List<FightEvent> { new FightEvent { Kind = FightEventKind.SpellCast, ActorId = 1, SpellId = spellId, CellX = target.X, CellY = target.Y, Value = spell.ApCost } };
-            SpellFigures figures = ZoneWorld.Spell(spellId);
+            SpellFigures figures = ZoneWorld.Spell(session.Character.ClassId, spellId);
             var area = new List<GridPoint>();
             FightGeometry.AreaCells(grid, spell.AreaShape, spell.AreaSize, target, player.Cell, area);
             foreach (GridPoint cell in area)
             {
                 Fighter hit = FighterAt(fight, cell);
-                if (hit != null && hit != player && figures.DamageMax > 0)
+                if (hit == null || (hit.Info.Team == player.Info.Team) != (spell.Target == FightTargetKind.Ally)) continue;
+                if (figures.DamageMax > 0)
                     Hit(player, hit, spellId, _dice.Next(figures.DamageMin, figures.DamageMax + 1), events);
+                if (figures.HealMax > 0)
+                {
+                    int healed = Math.Min(_dice.Next(figures.HealMin, figures.HealMax + 1), hit.Info.MaxHp - hit.Hp);
+                    hit.Hp += healed;
+                    events.Add(new FightEvent { Kind = FightEventKind.Heal, ActorId = 1, TargetId = hit.Info.FighterId, SpellId = spellId, Value = healed });
+                }
+                if (figures.Status is FightStatusKind status && hit.Alive)
+                {
+                    if (status == FightStatusKind.Shield) hit.Shield += figures.StatusValue;
+                    events.Add(new FightEvent { Kind = FightEventKind.StatusApplied, ActorId = 1, TargetId = hit.Info.FighterId, SpellId = spellId, Value = (int)status, Value2 = figures.StatusValue });
+                }
             }
             SendEvents(session, fight, events);
             if (!fight.Fighters.Exists(f => f.Info.Team != 0 && f.Alive))
@@ -365,9 +377,11 @@ namespace Peltedex.Stubs.GameServer
 
         private static void Hit(Fighter actor, Fighter target, int spellId, int damage, List<FightEvent> events)
         {
-            int lost = Math.Min(damage, target.Hp);
+            int absorbed = Math.Min(damage, target.Shield);
+            target.Shield -= absorbed;
+            int lost = Math.Min(damage - absorbed, target.Hp);
             target.Hp -= lost;
-            events.Add(new FightEvent { Kind = FightEventKind.ElementalDamage, ActorId = actor.Info.FighterId, TargetId = target.Info.FighterId, SpellId = spellId, Value = lost });
+            events.Add(new FightEvent { Kind = FightEventKind.ElementalDamage, ActorId = actor.Info.FighterId, TargetId = target.Info.FighterId, SpellId = spellId, Value = lost, Value2 = absorbed });
             if (target.Hp > 0) return;
             target.Alive = false;
             events.Add(new FightEvent { Kind = FightEventKind.Died, ActorId = actor.Info.FighterId, TargetId = target.Info.FighterId });
@@ -407,17 +421,7 @@ namespace Peltedex.Stubs.GameServer
             {
                 character.Hp = Math.Max(1, fight.Player.Hp);
                 CharacterSheet sheet = character.Sheet;
-                sheet.Experience += gained;
-                bool leveledUp = false;
-                while (sheet.Experience >= sheet.ExperienceNext)
-                {
-                    character.Level++;
-                    sheet.Level = character.Level;
-                    sheet.ExperienceFloor = ZoneWorld.ExperienceFloor(character.Level);
-                    sheet.ExperienceNext = ZoneWorld.ExperienceFloor(character.Level + 1);
-                    sheet.CapitalPoints += 5;
-                    leveledUp = true;
-                }
+                bool leveledUp = ZoneWorld.AddExperience(character, gained);
                 Send(session.Peer, Opcode.FightEnded, new FightEnded
                 {
                     Victory = victory, Experience = sheet.Experience, ExperienceGained = gained, Hp = character.Hp,

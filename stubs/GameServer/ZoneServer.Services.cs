@@ -646,7 +646,7 @@ namespace Peltedex.Stubs.GameServer
             {
                 (byte scope, string counter, string text, int target, long flouz, long xp) = ZoneWorld.Challenges[slot];
                 bool swapped = session.ChallengeSwaps.TryGetValue(slot, out int spare);
-                if (swapped) (counter, text, target) = ZoneWorld.SpareChallenges[spare];
+                if (swapped) (counter, text, target, flouz, xp) = ZoneWorld.SpareChallenges[spare];
                 int progress = Math.Min(target, session.ChallengeCounts.GetValueOrDefault(counter));
                 bool done = progress >= target;
                 if (scope == 0) dailyDone &= done; else weeklyDone &= done;

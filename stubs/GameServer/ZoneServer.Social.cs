@@ -422,13 +422,21 @@ namespace Peltedex.Stubs.GameServer
                 SendGuild(member);
         }
 
-        /// <summary>The character's guild as it sees it, sent if it is online.</summary>
+        /// <summary>The character's guild as it sees it, sent if it is online; a change of guild is shown to its map.</summary>
         private void SendGuild(Character character)
         {
+            SocialGuild guild = GuildOf(character);
+            (string, byte, byte) worn = (guild?.Name ?? string.Empty, guild?.Emblem ?? 0, guild?.Color ?? 0);
+            bool changed;
+            lock (_state.Sync)
+            {
+                changed = (character.Guild, character.GuildEmblem, character.GuildColor) != worn;
+                (character.Guild, character.GuildEmblem, character.GuildColor) = worn;
+            }
             Session session = OnlineSession(character);
             if (session == null) return;
+            if (changed) ShowEntity(session);
             var state = new GuildState { MemberLimit = GuildMemberLimit, CreateMinLevel = GuildMinLevel, CreateCost = GuildCost };
-            SocialGuild guild = GuildOf(character);
             if (guild != null)
             {
                 long now = NowMs();

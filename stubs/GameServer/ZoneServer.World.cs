@@ -176,6 +176,7 @@ namespace Peltedex.Stubs.GameServer
                         _nodeReadyAtMs[node.NodeId] = now + loot.RespawnSeconds * 1000L;
                         result.ReadyInSeconds = loot.RespawnSeconds;
                         Send(peer, Opcode.GatherResult, result);
+                        CountForQuests(session, node, result.Quantity);
                         Send(peer, Opcode.InventorySnapshot, session.Character.Inventory);
                         Send(peer, Opcode.CharacterSheet, session.Character.Sheet);
                         Log($"{session.Character.Name} récolte {result.Quantity} × {result.ItemName}");
@@ -184,6 +185,39 @@ namespace Peltedex.Stubs.GameServer
                 }
             }
             Send(peer, Opcode.GatherResult, result);
+        }
+
+        /// <summary>
+        /// Counts what was gathered toward each active quest whose goal is the node's cell; a quest whose goal is met ends,
+        /// its reward in the sheet and the bag (sent after by the caller); under the state's lock.
+        /// </summary>
+        private void CountForQuests(Session session, ResourceNodeInfo node, int quantity)
+        {
+            Character character = session.Character;
+            foreach (QuestInfo quest in character.Quests.Quests)
+            {
+                if (quest.State != QuestStatus.Active || !ZoneWorld.QuestGoals.TryGetValue(quest.QuestId, out var goal)
+                    || (goal.MapId, goal.X, goal.Y) != (session.MapId, node.CellX, node.CellY))
+                    continue;
+                quest.Progress = Math.Min(quest.Goal, quest.Progress + quantity);
+                if (quest.Progress >= quest.Goal)
+                {
+                    (long experience, long flouz) = ZoneWorld.QuestRewards[quest.QuestId];
+                    quest.State = QuestStatus.Completed;
+                    character.Quests.CompletedCount++;
+                    character.Inventory.Flouz += flouz;
+                    bool leveledUp = ZoneWorld.AddExperience(character, experience);
+                    Send(session.Peer, Opcode.QuestEvent, new QuestEvent
+                    {
+                        Kind = QuestEventKind.Completed, QuestId = quest.QuestId, Title = quest.Title, Text = quest.StepText,
+                        Experience = experience, Flouz = flouz, LeveledUp = leveledUp, Level = character.Level
+                    });
+                    if (leveledUp) Send(session.Peer, Opcode.EntityVitals, ZoneWorld.Vitals(character));
+                    Log($"{character.Name} termine la quête {quest.QuestId}");
+                }
+                Send(session.Peer, Opcode.QuestSnapshot, character.Quests);
+                SendGuide(session);
+            }
         }
 
         /// <summary>Puts the node's loot in the bag and its experience on the profession; under the state's lock.</summary>

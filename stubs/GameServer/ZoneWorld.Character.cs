@@ -20,7 +20,7 @@ namespace Peltedex.Stubs.GameServer
         public static readonly Dictionary<string, (string MapId, int X, int Y, string Label)> QuestGoals = new Dictionary<string, (string, int, int, string)>
         {
             ["premiers-pas"] = ("prairie", 6, 2, "Maëlle"),
-            ["brins-aubepine"] = ("bois", 4, 8, "Aubépine"),
+            ["q04"] = ("bois", 4, 8, "Aubépine"),
         };
 
         /// <summary>Each class's spells, its first one with id 1 (3 AP, range 1 to 4, as the fights expect); the last is learnt at level 4.</summary>
@@ -40,7 +40,7 @@ namespace Peltedex.Stubs.GameServer
             },
             "pretresse" => new[]
             {
-                Spell(1, "Lumière douce", "eau", "Rend des points de vie à un allié.", 3, 1, 4, "8 à 12 dommages"),
+                Spell(1, "Lumière douce", "eau", "Rend des points de vie à un allié.", 3, 0, 4, "Rend 8 à 12 PV"),
                 Spell(2, "Éclat sacré", "feu", "Une lueur qui brûle l'ombre.", 3, 1, 3, "7 à 11 dommages"),
                 Spell(3, "Voile", "eau", "Un voile qui protège un allié.", 2, 0, 3, "Bouclier de 15"),
             },

@@ -16,10 +16,16 @@ namespace Peltedex.Stubs.GameServer
         public string LootName = string.Empty;
     }
 
-    /// <summary>What a spell does in a fight beyond its spell-book entry (costs and ranges come from the sheet).</summary>
+    /// <summary>
+    /// What a spell does in a fight beyond its spell-book entry (costs and ranges come from the sheet): damage to the
+    /// enemies in its area, or, aimed at an ally, life back and the status to the allies there; a self spell's status
+    /// goes to the enemies around.
+    /// </summary>
     public sealed class SpellFigures
     {
-        public int DamageMin, DamageMax;
+        public int DamageMin, DamageMax, HealMin, HealMax;
+        public FightStatusKind? Status;
+        public int StatusValue;
         public bool LineOfSight = true, InLine;
         public FightTargetKind Target = FightTargetKind.Enemy;
         public FightAreaShape AreaShape = FightAreaShape.Single;
@@ -56,9 +62,21 @@ namespace Peltedex.Stubs.GameServer
             AttackSpellId = 10000, AttackAp = 3, AttackMin = 2, AttackMax = 5
         };
 
-        private static readonly Dictionary<int, SpellFigures> Spells = new Dictionary<int, SpellFigures>
+        /// <summary>Each class's spells by id, as their sheet entries in <c>ZoneWorld.Character.cs</c> tell them.</summary>
+        private static readonly Dictionary<(string ClassId, int SpellId), SpellFigures> Spells = new Dictionary<(string, int), SpellFigures>
         {
-            [1] = new SpellFigures { DamageMin = 8, DamageMax = 12 },
+            [("chevalier", 1)] = new SpellFigures { DamageMin = 8, DamageMax = 12 },
+            [("chevalier", 2)] = new SpellFigures { Target = FightTargetKind.Self, AreaShape = FightAreaShape.Circle, AreaSize = 2, Status = FightStatusKind.Taunt },
+            [("chevalier", 3)] = new SpellFigures { DamageMin = 10, DamageMax = 14 },
+            [("archer", 1)] = new SpellFigures { DamageMin = 8, DamageMax = 12 },
+            [("archer", 2)] = new SpellFigures { DamageMin = 10, DamageMax = 13 },
+            [("archer", 3)] = new SpellFigures { DamageMin = 6, DamageMax = 9, Target = FightTargetKind.Cell },
+            [("pretresse", 1)] = new SpellFigures { HealMin = 8, HealMax = 12, Target = FightTargetKind.Ally },
+            [("pretresse", 2)] = new SpellFigures { DamageMin = 7, DamageMax = 11 },
+            [("pretresse", 3)] = new SpellFigures { Target = FightTargetKind.Ally, Status = FightStatusKind.Shield, StatusValue = 15 },
+            [("sorcier", 1)] = new SpellFigures { DamageMin = 8, DamageMax = 12 },
+            [("sorcier", 2)] = new SpellFigures { DamageMin = 6, DamageMax = 9 },
+            [("sorcier", 3)] = new SpellFigures { DamageMin = 14, DamageMax = 18 },
         };
 
         private static readonly SpellFigures DefaultSpell = new SpellFigures { DamageMin = 5, DamageMax = 9 };
@@ -76,8 +94,8 @@ namespace Peltedex.Stubs.GameServer
         public static MonsterFigures Monster(string key) =>
             key != null && Monsters.TryGetValue(key, out MonsterFigures figures) ? figures : DefaultMonster;
 
-        public static SpellFigures Spell(int spellId) =>
-            Spells.TryGetValue(spellId, out SpellFigures figures) ? figures : DefaultSpell;
+        public static SpellFigures Spell(string classId, int spellId) =>
+            Spells.TryGetValue((classId, spellId), out SpellFigures figures) ? figures : DefaultSpell;
 
         /// <summary>The group's start cells; false for a group that does not fight.</summary>
         public static bool TryPlacement(string groupId, out (GridPoint[] Players, GridPoint[] Monsters) cells) =>

@@ -85,10 +85,10 @@ namespace Peltedex.Stubs.GameServer
         };
 
         /// <summary>Challenges a reroll puts in place of a daily one.</summary>
-        public static readonly (string Counter, string Text, int Target)[] SpareChallenges =
+        public static readonly (string Counter, string Text, int Target, long Flouz, long Xp)[] SpareChallenges =
         {
-            ("buy", "Acheter un objet à un marchand", 1),
-            ("heal", "Se faire soigner par une guérisseuse", 1),
+            ("buy", "Acheter un objet à un marchand", 1, 10, 15),
+            ("heal", "Se faire soigner par une guérisseuse", 1, 12, 10),
         };
 
         /// <summary>The plates of the Salle des Échos (the last one rings the echo again and puts the plates out), the order to play, the gate.</summary>

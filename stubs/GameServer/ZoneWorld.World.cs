@@ -100,7 +100,7 @@ namespace Peltedex.Stubs.GameServer
                     ["piste"] = new DialogueLine
                     {
                         Text = "Merci ! Leurs traces partent vers l'est, vers le Bois d'Aubépine. Prends garde aux sangliers. Et cueille un peu d'aubépine là-bas : l'herboriste du hameau en manque pour ses tisanes.",
-                        Gives = "brins-aubepine",
+                        Gives = "q04",
                         Answers = new[] { new DialogueAnswer { Text = "J'y vais." } }
                     },
                     ["attente"] = new DialogueLine
@@ -110,6 +110,12 @@ namespace Peltedex.Stubs.GameServer
                     },
                 }
             }
+        };
+
+        /// <summary>What a quest finished pays, by quest id: experience and Flouz.</summary>
+        public static readonly Dictionary<string, (long Experience, long Flouz)> QuestRewards = new Dictionary<string, (long, long)>(StringComparer.Ordinal)
+        {
+            ["q04"] = (60, 20),
         };
 
         /// <summary>What each resource gives, by resource key.</summary>

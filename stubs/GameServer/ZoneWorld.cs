@@ -119,6 +119,24 @@ namespace Peltedex.Stubs.GameServer
 
         public static long ExperienceFloor(int level) => 50L * level * (level - 1);
 
+        /// <summary>Adds the experience to the sheet and passes the levels it reaches, 5 points each; true if one was; under the state's lock.</summary>
+        public static bool AddExperience(Character character, long gained)
+        {
+            CharacterSheet sheet = character.Sheet;
+            sheet.Experience += gained;
+            bool leveledUp = false;
+            while (sheet.Experience >= sheet.ExperienceNext)
+            {
+                character.Level++;
+                sheet.Level = character.Level;
+                sheet.ExperienceFloor = ExperienceFloor(character.Level);
+                sheet.ExperienceNext = ExperienceFloor(character.Level + 1);
+                sheet.CapitalPoints += 5;
+                leveledUp = true;
+            }
+            return leveledUp;
+        }
+
         /// <summary>Gives a character entering the zone for the first time its sheet, bag, quests and life.</summary>
         public static void Prepare(Character character)
         {
@@ -146,7 +164,8 @@ namespace Peltedex.Stubs.GameServer
                 OutfitColor = Byte(character.Appearance?.OutfitColor)
             },
             Mount = character.Mount, RenownTier = (byte)RenownTiers.TierOf(Worn(character)?.Level ?? 0),
-            RenownElement = Worn(character)?.Element ?? string.Empty
+            RenownElement = Worn(character)?.Element ?? string.Empty,
+            Guild = character.Guild, GuildEmblem = character.GuildEmblem, GuildColor = character.GuildColor
         };
 
         private static byte Byte(int? value) => (byte)Math.Clamp(value ?? 0, 0, 255);
@@ -224,11 +243,11 @@ namespace Peltedex.Stubs.GameServer
                 Level = 1, State = QuestStatus.Active, Main = true, Tracked = true, StepIndex = 0, StepCount = 2,
                 StepText = "Parler à Maëlle dans la Prairie des Saules"
             },
-            "brins-aubepine" => new QuestInfo
+            "q04" => new QuestInfo
             {
-                QuestId = "brins-aubepine", Title = "Brins d'aubépine", Summary = "L'herboriste du hameau manque d'aubépine pour ses tisanes.",
+                QuestId = "q04", Title = "Brins d'aubépine", Summary = "L'herboriste du hameau manque d'aubépine pour ses tisanes.",
                 Level = 1, State = QuestStatus.Active, StepIndex = 0, StepCount = 1,
-                StepText = "Cueillir de l'aubépine dans le Bois d'Aubépine", Goal = 3
+                StepText = "Cueillir de l'aubépine dans le Bois d'Aubépine", Goal = 1
             },
             _ => null
         };

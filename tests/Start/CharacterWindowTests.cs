@@ -31,7 +31,8 @@ namespace Peltedex.Client.Tests.Start
         public void Inventory_equips_and_unequips_eats_destroys_after_confirming_and_tells_refusals()
         {
             EnterWorld();
-            Type("Label inv-gear: +10 Vitalité\n+2 Force\n+2 Sagesse", "key I", "click icon#4", "click inv-equip");
+            Type("Label tooltip-title: Pain de seigle ×5", "key I", "hover inv-bag/0");
+            Type("Label inv-gear: +10 Vitalité\n+2 Force\n+2 Sagesse", "click icon#4", "click inv-equip");
             Type("Label stats-rows/0/1: 20", "key C");
             Type("Label inv-gear: +2 Force", "key I", "click inv-equip");
             Type("Label hud-toast: Ton niveau est trop bas pour cet objet.", "click icon#5", "click inv-equip");
@@ -47,6 +48,7 @@ namespace Peltedex.Client.Tests.Start
         public void The_mount_is_ridden_from_the_inventory_and_left_with_its_key()
         {
             EnterWorld();
+            Type("Label hud-toast: Cet objet n'est plus dans ton sac.", "key Ctrl+L");
             Type("Button inv-mount-toggle: Monter", "key I", "click icon#6", "click inv-equip");
             Type("Button inv-mount-toggle: Descendre", "click inv-mount-toggle");
             Assert.Contains(Commands.World(), line => line.StartsWith("MonturePlaceholder"));
@@ -81,8 +83,8 @@ namespace Peltedex.Client.Tests.Start
             EnterWorld();
             WorldActTests.TakeMaellesQuests();
             Type("Label quests-list/3: Brins d'aubépine (niv. 1)", "key J");
-            Shows("Ta quête passe par ici", true, "click quest-flag-brins-aubepine");
-            Shows("Ta quête passe par ici", false, "click quest-flag-brins-aubepine");
+            Shows("Ta quête passe par ici", true, "click quest-flag-q04");
+            Shows("Ta quête passe par ici", false, "click quest-flag-q04");
         }
 
         [Fact]

@@ -36,6 +36,9 @@ namespace Peltedex.Client.Tests.Start
             EnterWorld();
             Walk(9, 7, "Label combat-order/2/2: Lapin des sau…");
             Music("music.combat");
+            Type("Button combat-ready: Fin de tour", "click combat-ready");
+            Type("Label tooltip-title: Cri de défi · rang 1", "hover combat-spells/1");
+            Type("Label combat-ap-text: 4", "key 2"); // on the knight himself
             Type("Label combat-result-title: Défaite…", "click combat-forfeit", "click combat-forfeit");
             Assert.Contains(Commands.Displayed(), line => line.StartsWith("Label combat-result-text: Tu es ramené au point de départ (prairie)."));
             Run("click combat-result-close");

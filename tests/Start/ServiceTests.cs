@@ -87,7 +87,7 @@ namespace Peltedex.Client.Tests.Start
         }
 
         [Fact]
-        public void Workshop_crafts_from_the_bag_the_notebook_counts_it_then_the_bark_is_short()
+        public void Workshop_crafts_from_the_bag_the_notebook_counts_it_then_the_bark_is_short_and_a_challenge_is_rerolled()
         {
             EnterWorld();
             Walk(11, 4, "Label hud-map: Bois d'Aubépine");
@@ -97,6 +97,7 @@ namespace Peltedex.Client.Tests.Start
             Assert.Contains("Label ws-profession: Bûcheron · niveau 1 — 10 / 50 XP", Commands.Displayed());
             Type("Label ws-empty: Aucune recette fabricable avec le contenu de ton sac.", "click ws-only-craftable");
             Type("Label nb-body/4/0/1: 1 / 1   ·   +20 Flouz, +30 XP", "click ws-close", "click btn-notebook");
+            Type("Label nb-body/5/0/1: 0 / 1   ·   +10 Flouz, +15 XP", "click nb-body/5/1"); // the spare challenge's own reward
         }
 
         [Fact]

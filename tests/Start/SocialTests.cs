@@ -146,6 +146,8 @@ namespace Peltedex.Client.Tests.Start
             bruno.Wait<GuildInvited>(invited => invited.GuildName == "Les Saules");
             bruno.Do(client => client.SendGuild(new GuildRequest { Kind = GuildRequestKind.InviteAnswer, Accept = true }));
             Type("Label lk-body/8/1/0/0: Bruno");
+            Frames(() => Commands.Displayed().Count(line => line.StartsWith("Label world-labels/") && line.EndsWith(": « Les Saules »")) == 2);
+            Assert.Equal(2, Commands.Displayed().Count(line => line.StartsWith("Label world-labels/") && line.EndsWith(": « Les Saules »"))); // both nameplates
             Type("Label lk-body/2: Bienvenue", "type lk-body/3/0 Bienvenue", "click lk-body/3/1");
             Type("Label lk-body/8/1/0/1: Officier", "click lk-body/8/2/2");
             GuildState state = bruno.Wait<GuildState>(guild => guild.MyRank == GuildRank.Officer);

@@ -38,7 +38,7 @@ namespace Peltedex.Client.Tests.Start
         }
 
         [Fact]
-        public void Maelle_refuses_from_far_talks_from_near_gives_her_quests_and_her_answer_moves_the_first_on()
+        public void Maelle_refuses_from_far_talks_from_near_gives_her_quests_her_answer_moves_the_first_on_and_the_hawthorn_ends_the_second()
         {
             EnterWorld();
             Frames(() => Commands.Displayed().Exists(line => line.StartsWith("Label world-labels/") && line.EndsWith(": !")));
@@ -60,6 +60,14 @@ namespace Peltedex.Client.Tests.Start
             Frames(() => !Commands.Displayed().Exists(line => line.StartsWith("Label dlg-text")));
             Assert.DoesNotContain(Commands.Displayed(), line => line.StartsWith("Label dlg-text"));
             Type("Label dlg-text: Alors, tu as vu mes moutons ? Ils sont partis vers le Bois d'Aubépine, à l'est.", Click("Sol 6,2"));
+
+            Type("Label onboarding-tip/0: Ta quête", "click dlg-close", "click onboarding-prologue/0/2/0");
+            Type("Label onboarding-tip/0: La récolte", "click onboarding-tip/2/1"); // for the gathering quest taken
+            Type("Label hud-map: Bois d'Aubépine", "click onboarding-tip/2/1", PointerOn("Sol 11,4"), "mouse left");
+            Run(Click("Sol 4,8")); // the hawthorn ends « Brins d'aubépine »
+            Frames(() => Commands.Displayed().Contains("Label fx-quest-kind: Quête terminée"), 15);
+            Assert.Contains("Label fx-quest-kind: Quête terminée", Commands.Displayed());
+            Type("Label onboarding-tip/0: Reviens demain", "click onboarding-tip/2/1"); // after the move tip, for the opening quest ended
         }
 
         [Fact]
