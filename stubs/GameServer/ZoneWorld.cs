@@ -119,7 +119,10 @@ namespace Peltedex.Stubs.GameServer
 
         public static long ExperienceFloor(int level) => 50L * level * (level - 1);
 
-        /// <summary>Adds the experience to the sheet and passes the levels it reaches, 5 points each; true if one was; under the state's lock.</summary>
+        /// <summary>
+        /// Adds the experience to the sheet and passes the levels it reaches, 5 points each and the spells they unlock;
+        /// true if one was; under the state's lock.
+        /// </summary>
         public static bool AddExperience(Character character, long gained)
         {
             CharacterSheet sheet = character.Sheet;
@@ -132,6 +135,9 @@ namespace Peltedex.Stubs.GameServer
                 sheet.ExperienceFloor = ExperienceFloor(character.Level);
                 sheet.ExperienceNext = ExperienceFloor(character.Level + 1);
                 sheet.CapitalPoints += 5;
+                foreach (SpellBookEntry spell in sheet.Spells)
+                    if (!spell.Known && spell.UnlockLevel <= character.Level)
+                        (spell.Known, spell.Rank) = (true, 1);
                 leveledUp = true;
             }
             return leveledUp;
