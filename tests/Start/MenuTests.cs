@@ -9,7 +9,7 @@ namespace Peltedex.Client.Tests.Start
     /// <summary>The menu jobs, typed into the player as a person would, against the server stand-in on the development port.</summary>
     public sealed class MenuTests : PlayerTest
     {
-        new static void Register()
+        static void Register()
         {
             Start(AppState.Login);
             Type("Label error: Les deux mots de passe ne correspondent pas.",
