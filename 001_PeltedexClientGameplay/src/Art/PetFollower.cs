@@ -17,6 +17,7 @@ namespace Peltedex.Client.Gameplay.Art
         private PetStyle _style;
         private float _scale = 1f;
         private bool _placed;
+        private Vector3 _at;
 
         public static PetFollower Create(Transform owner, string key, float sizeFactor)
         {
@@ -80,13 +81,14 @@ namespace Peltedex.Client.Gameplay.Art
             Vector3 target = AestheticStyles.FollowTarget(_style, _owner.position,
                 _owner.eulerAngles.y, Time.time, _scale);
             // The first frame jumps directly to the target. After that the position eases towards
-            // it, so a pet that has just appeared does not fly in from the origin.
+            // it, so a pet that has just appeared does not fly in from the origin. The eased
+            // position is kept in world space, as the owner carries its child along when it moves.
             Vector3 nextPos = _placed
-                ? Vector3.Lerp(transform.position, target,
+                ? Vector3.Lerp(_at, target,
                     AestheticStyles.FollowBlend(_style.FollowSpeed, deltaTime))
                 : target;
-            Vector3 heading = nextPos - transform.position;
-            transform.position = nextPos;
+            Vector3 heading = nextPos - _at;
+            transform.position = _at = nextPos;
             _placed = true;
 
             // Regarde dans le sens du déplacement, ou dans celui du propriétaire à l'arrêt.
