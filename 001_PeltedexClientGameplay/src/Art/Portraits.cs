@@ -248,6 +248,7 @@ namespace Peltedex.Client.Gameplay.Art
             }
             finally
             {
+                stage.SetActive(false);
                 UnityEngine.Object.Destroy(stage);
             }
         }
