@@ -39,7 +39,15 @@ namespace Peltedex.Client.Gameplay.Art
             {
                 return list;
             }
-            var file = JsonUtility.FromJson<ResourceStyleFile>(json);
+            ResourceStyleFile file;
+            try
+            {
+                file = JsonUtility.FromJson<ResourceStyleFile>(json);
+            }
+            catch (ArgumentException)
+            {
+                return list;
+            }
             if (file == null || file.resources == null)
             {
                 return list;
