@@ -559,10 +559,11 @@ namespace Peltedex.Client.Gameplay.Art
                 foreach (var step in script.cast)
                 {
                     // When land is 0, the impact delay follows the latest projectile to arrive: a
-                    // projectile at 0.2 s with sec 0.5 gives 0.7 s. A sec below 0.05 counts as
-                    // 0.05, so the impact never lands before the projectile is launched.
+                    // projectile at 0.2 s with sec 0.5 gives 0.7 s. A sec of 0 uses the 0.3 s
+                    // default flight, and a sec below 0.05 counts as 0.05, so the impact never
+                    // lands before the projectile is launched.
                     if (step.op == "projectile" && script.land <= 0f)
-                        land = Mathf.Max(land, step.at + Mathf.Max(0.05f, step.sec));
+                        land = Mathf.Max(land, step.at + Mathf.Max(0.05f, Or(step.sec, 0.3f)));
                     Schedule(step, k, ref budget);
                 }
             }
