@@ -67,7 +67,7 @@ namespace UnityEngine
         }
 
         /// <summary>A point of this transform's space in world space.</summary>
-        internal Vector3 TransformPoint(Vector3 point)
+        public Vector3 TransformPoint(Vector3 point)
         {
             Vector3 inParent = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, point);
             return parent == null ? inParent : parent.TransformPoint(inParent);

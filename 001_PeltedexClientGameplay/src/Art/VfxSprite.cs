@@ -61,7 +61,7 @@ namespace Peltedex.Client.Gameplay.Art
             sprite._roll = rotationDeg;
             sprite._flat = flat;
             sprite._drift = movedir;
-            sprite._origin = position;
+            sprite._origin = host.transform.localPosition;
             // Applying at t = 0 sets size, pose and alpha before the first render, avoiding a
             // one-frame flash at default scale.
             sprite.Apply(0f);
@@ -109,9 +109,10 @@ namespace Peltedex.Client.Gameplay.Art
             float eased = 1f - (1f - t) * (1f - t);
             float size = Mathf.Lerp(_size0, _size1, eased);
             transform.localScale = new Vector3(size, size, size);
-            // Position is rebuilt from _origin each frame, in world space, so the sprite does not
-            // follow a parent that moves after spawn.
-            transform.position = _origin + _drift * eased;
+            // Position is rebuilt each frame from _origin, kept in the parent's space, so the
+            // sprite follows a parent that moves after spawn; drift is added in world space.
+            Vector3 anchor = transform.parent != null ? transform.parent.TransformPoint(_origin) : _origin;
+            transform.position = anchor + _drift * eased;
             // Spin is in degrees per second on top of the starting roll.
             float roll = _roll + _spin * _clock;
             if (_flat)
