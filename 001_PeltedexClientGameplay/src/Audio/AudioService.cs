@@ -194,6 +194,12 @@ namespace Peltedex.Client.Gameplay.Audio
                 _entryVolume = entry.volume;
             }
 
+            // Skipped if Awake failed before the music sources were created.
+            if (_music[0] == null || _music[1] == null)
+            {
+                return;
+            }
+
             // Switches sources: the new one fades in from 0 while the old one fades out from where
             // it is.
             _activeMusic = 1 - _activeMusic;
