@@ -41,8 +41,12 @@ namespace Peltedex.Client.Gameplay {
                         float push = placed.yMax + Gap - moved.yMin;
                         // The push never moves a label up, and the total shift is capped, so
                         // labels can still overlap after 48px.
+                        float before = shifts[index];
                         shifts[index] = Mathf.Min(MaxShift, shifts[index] + Mathf.Max(0f, push));
                         moved = Shifted(rects, shifts, index);
+                        if (shifts[index] > before) {
+                            m = -1;
+                        }
                     }
                 }
             }
