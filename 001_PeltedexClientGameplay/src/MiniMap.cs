@@ -166,10 +166,14 @@ namespace Peltedex.Client.Gameplay
         private void DrawRoute(Painter2D painter, MapView map, EntityView self)
         {
             // No route while the goal is unset (negative X) or sits on another map; the previous
-            // route list is then left as it is.
+            // route is then marked invalid and rebuilt once a goal applies again.
             if (_guide == null || self == null || _guide.GoalX < 0
                 || !string.Equals(_guide.MapId, _mapId, StringComparison.Ordinal))
+            {
+                _routeValid = false;
+                _routeDirty = true;
                 return;
+            }
             // Takes the visual's destination while it moves, so the route starts where the player
             // is heading rather than from a cell between two steps.
             GridPoint from = self.Visual != null ? self.Visual.Destination : self.RestCell;
