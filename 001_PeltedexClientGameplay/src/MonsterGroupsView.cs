@@ -54,7 +54,7 @@ namespace Peltedex.Client.Gameplay
             {
                 _hidden = value;
                 // Before Initialize there is no root; the flag is still stored, and Initialize
-                // does not apply it to the root it creates.
+                // applies it to the root it creates.
                 if (_root != null)
                     _root.gameObject.SetActive(!value);
             }
@@ -69,6 +69,7 @@ namespace Peltedex.Client.Gameplay
             _names = new LabelPool(labels, "world-label--monster");
             _root = new GameObject("Monstres").transform;
             _root.SetParent(transform, false);
+            _root.gameObject.SetActive(!_hidden);
             // Every subscription here is undone in OnDestroy; calling Initialize twice would
             // subscribe twice and leave the earlier root behind.
             session.WorldJoined += OnWorldJoined;
