@@ -358,7 +358,9 @@ namespace Peltedex.Client.Gameplay.ViewModels
             }
 
             // Copying the list means sorting it never reorders Sheet.Spells itself.
-            List<SpellBookEntry> classSpells = new List<SpellBookEntry>(Sheet.Spells);
+            List<SpellBookEntry> classSpells = Sheet.Spells != null
+                ? new List<SpellBookEntry>(Sheet.Spells)
+                : new List<SpellBookEntry>();
             classSpells.Sort(CompareByUnlock);
             groups.Add(new SpellGroup("Sorts de classe", false, classSpells));
             return groups;
