@@ -294,9 +294,8 @@ namespace Peltedex.Client.Gameplay
                 root.Add(_photoHint);
             }
             _photoHint.text = "Mode photo — F12 : capture · F10 : quitter";
-            _photoHint.RemoveFromClassList("photo-hint--gone");
-            // Leaving photo mode clears the deadline; the hint then keeps its last state until the
-            // next toggle.
+            _photoHint.EnableInClassList("photo-hint--gone", !on);
+            // Leaving photo mode clears the deadline and hides the hint until the next toggle.
             _photoHintUntil = on ? Time.unscaledTime + 3.5f : 0f;
             ApplyPhotoToCamera();
         }
