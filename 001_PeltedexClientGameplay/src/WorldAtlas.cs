@@ -76,7 +76,15 @@ namespace Peltedex.Client.Gameplay
         {
             var atlas = new WorldAtlas();
             if (string.IsNullOrWhiteSpace(json)) return atlas;
-            AtlasFile file = JsonUtility.FromJson<AtlasFile>(json);
+            AtlasFile file;
+            try
+            {
+                file = JsonUtility.FromJson<AtlasFile>(json);
+            }
+            catch (ArgumentException)
+            {
+                return atlas;
+            }
             if (file == null) return atlas;
             atlas.Start = file.start ?? string.Empty;
             foreach (AtlasRegion region in file.regions ?? Array.Empty<AtlasRegion>())
