@@ -80,8 +80,8 @@ namespace Peltedex.Client.Gameplay
             get => _hidden;
             set
             {
-                // Setting Hidden before Initialize only stores the flag; the root created later
-                // starts active regardless.
+                // Setting Hidden before Initialize only stores the flag; Initialize applies it to
+                // the root it creates.
                 _hidden = value;
                 if (_root != null)
                     _root.gameObject.SetActive(!value);
@@ -109,6 +109,7 @@ namespace Peltedex.Client.Gameplay
             _names = new LabelPool(labels);
             _root = new GameObject("Points de récolte").transform;
             _root.SetParent(transform, false);
+            _root.gameObject.SetActive(!_hidden);
             session.WorldJoined += OnWorldJoined;
             session.MapSwitched += OnMapSwitched;
             session.GatherCompleted += OnGather;

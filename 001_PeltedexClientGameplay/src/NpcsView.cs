@@ -76,6 +76,7 @@ namespace Peltedex.Client.Gameplay
             _markerLabels = new LabelPool(labels, "world-label--marker");
             _root = new GameObject("PNJ").transform;
             _root.SetParent(transform, false);
+            _root.gameObject.SetActive(!_hidden);
             session.WorldJoined += OnWorldJoined;
             session.MapSwitched += OnMapSwitched;
             session.QuestsChanged += OnQuests;

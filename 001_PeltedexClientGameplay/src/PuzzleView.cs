@@ -100,6 +100,7 @@ public sealed class PuzzleView : MonoBehaviour
         var holder = new GameObject("Énigme de salle");
         _root = holder.transform;
         _root.SetParent(transform, false);
+        _root.gameObject.SetActive(!_hidden);
 
         session.WorldJoined += OnWorldJoined;
         session.MapSwitched += OnMapSwitched;
