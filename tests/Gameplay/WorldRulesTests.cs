@@ -44,6 +44,20 @@ namespace Peltedex.Client.Tests.Gameplay
         }
 
         [Fact]
+        public void A_label_pushed_onto_one_placed_before_it_is_pushed_past_that_one_too()
+        {
+            float[] shifts = LabelSpread.Resolve(new[]
+            {
+                new UnityEngine.Rect(0f, 0f, 100f, 10f),
+                new UnityEngine.Rect(50f, 1f, 100f, 10f),
+                new UnityEngine.Rect(200f, 2f, 100f, 10f),
+                new UnityEngine.Rect(120f, 3f, 100f, 7f),
+            });
+
+            Assert.Equal(new[] { 0f, 10f, 0f, 19f }, shifts);
+        }
+
+        [Fact]
         public void Chat_commands_pick_the_channel_the_target_or_an_error()
         {
             ChatCommand whisper = ChatInput.Parse("/w Bob  salut toi", ChatChannel.Party);

@@ -75,7 +75,7 @@ namespace Peltedex.Client.Tests.Start
         }
 
         [Fact]
-        public void Photo_mode_captures_a_picture_of_twice_the_screen()
+        public void Photo_mode_captures_a_picture_of_twice_the_screen_and_its_hint_goes_when_it_is_left()
         {
             EnterWorld();
             Commands.Run("key F10", out _);
@@ -85,6 +85,9 @@ namespace Peltedex.Client.Tests.Start
             string[] files = Directory.GetFiles(Path.Combine(Application.persistentDataPath, "Captures"), "peltedex-*.png");
             byte[] png = File.ReadAllBytes(Assert.Single(files));
             Assert.Equal(new byte[] { 0, 0, 15, 0, 0, 0, 8, 112 }, png.Skip(16).Take(8)); // 3840 x 2160
+            Commands.Run("key F10", out _);
+            Frames(() => false, 0.1);
+            Assert.True(PlayerLoop.Objects.Select(go => go.GetComponent<WorldHud>()).First(hud => hud != null).Root.Q<Label>(className: "photo-hint").ClassListContains("photo-hint--gone"));
         }
 
         [Fact]
