@@ -10,7 +10,7 @@ using UnityEngine.UIElements;
 namespace Peltedex.Client.Gameplay
 {
     /// <summary>
-    /// Fenêtre Inventaire (issue #25) : sac, Flouz, panneau Détails (rareté,
+    /// Fenêtre Inventaire : sac, Flouz, panneau Détails (rareté,
     /// lignes, comparaison avec l'équipement porté) et actions Équiper /
     /// Utiliser / Détruire. Le serveur reste l'autorité (refus → toast).
     /// </summary>
@@ -50,7 +50,7 @@ namespace Peltedex.Client.Gameplay
         private long _destroyArmedItemId;
         private IVisualElementScheduledItem _destroyDisarm;
 
-        // ── Onglet Monture (issue #28) ──────────────────────────────────────
+        // ── Onglet Monture ──────────────────────────────────────────────────
         /// <summary>Indique si le joueur est monté (absent : considéré non monté).</summary>
         public Func<bool> IsMounted { get; set; }
 
@@ -114,7 +114,7 @@ namespace Peltedex.Client.Gameplay
 
         public VisualElement Window => _window;
 
-        /// <summary>Ouvre ou ferme la fenêtre (clé I, issue #28 — inventaire).</summary>
+        /// <summary>Ouvre ou ferme la fenêtre (clé I).</summary>
         public void Toggle()
         {
             _hud.Windows.Toggle(_window);

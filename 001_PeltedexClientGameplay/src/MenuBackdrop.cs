@@ -5,8 +5,8 @@ using UnityEngine.SceneManagement;
 namespace Peltedex.Client.Gameplay
 {
     /// <summary>
-    /// Décor 3D de fond des écrans du menu (connexion et personnages, FOURS-102) : une place du hameau de
-    /// Brise-Vent, vue de trois quarts, transition dans son style graphique FOURS-92 (lumière stylisée,
+    /// Décor 3D de fond des écrans du menu (connexion et personnages) : une place du hameau de
+    /// Brise-Vent, vue de trois quarts, transition dans son style graphique (lumière stylisée,
     /// règle visuelle, réglages de rendu URP). Tout y est passif : caméra en rotation lente, aucune
     /// interaction. Monté lui-même sur les scènes de menu par <see cref="RuntimeInitializeOnLoadMethodAttribute"/>,
     /// puisque les scènes sont rechargées au retour au menu et perdraient un composant posé en éditeur.
@@ -63,7 +63,7 @@ namespace Peltedex.Client.Gameplay
 
         private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
-            // Login garde la vue large de l'ébauche ; CharacterSelect passe au plan rapproché (FOURS-102).
+            // Login garde la vue large de l'ébauche ; CharacterSelect passe au plan rapproché.
             bool hameau = scene.name == "01_Login";
             bool close = scene.name == "02_CharacterSelect";
             // Only the login and character-select scenes get a backdrop; every other scene is left
@@ -127,7 +127,7 @@ namespace Peltedex.Client.Gameplay
             ToonMaterials.UpdateLight();
 
             _center = GridMath.CellToWorld(grid.Width / 2, grid.Height / 2);
-            // face à un poste (relief distingué, FOURS-102) s'il y en a un dans la carte ; sinon au centre.
+            // face à un poste (relief distingué) s'il y en a un dans la carte ; sinon au centre.
             var stand = NearestWalkable(grid, new MMO.Shared.World.GridPoint(grid.Width / 2, grid.Height / 2));
             _stand = GridMath.CellToWorld((int)stand.X, (int)stand.Y);
 
@@ -208,7 +208,7 @@ namespace Peltedex.Client.Gameplay
                 // la VUE est centrée sur le personnage — debout sur le sol, pas sur le socle : le centre de
                 // la bille est à mi-hauteur du corps (0,765), on vise donc 0,77 au-dessus de la SEMELLE
                 // (_stand est posé au centre de la case) ; et on met le porte-à-faux en HORIZONTAL de
-                // l'image (orbite modérée, « plus un hommage à WoW », FOURS-94), pas
+                // l'image (orbite modérée, « plus un hommage à WoW »), pas
                 // en élévation du modèle qui creusait un point de vue plongeant.
                 float aspect = _camera.aspect > 0.01f ? _camera.aspect : 16f / 9f;
                 var right = rot * Vector3.right;

@@ -9,7 +9,7 @@ using UnityEngine.UIElements;
 namespace Peltedex.Client.Gameplay
 {
     /// <summary>
-    /// Représentation visuelle procédurale des groupes de monstres du monde (FOURS-83, MVP §11.3), alignée
+    /// Représentation visuelle procédurale des groupes de monstres du monde, alignée
     /// sur le picking de <see cref="MapInteraction"/> : la case d'une entrée rayonnée est SA case. Seul le chef
     /// du groupe (boss si présent, sinon le plus fort) est modélisé, au milieu de la case.
     /// </summary>
@@ -22,7 +22,7 @@ namespace Peltedex.Client.Gameplay
         // Repère gardien : l'anneau du boss.
         private static readonly Color BossRingColor = new Color(0.72f, 0.4f, 0.95f);
 
-        // Marque d'élite (FOURS-91, icône interne du pack FOURS-98) et anneau or de l'élite.
+        // Marque d'élite (icône interne du pack) et anneau or de l'élite.
         private static readonly Color EliteColor = new Color(1.00f, 0.82f, 0.25f);
 
         private const float LabelHeightUnits = 1.9f;
@@ -44,7 +44,7 @@ namespace Peltedex.Client.Gameplay
         public int Count => _groups.Count;
 
         /// <summary>
-        /// Cache les modèles d'entrées, nocturne compris (l'onboarding de LoginFlow, FOURS-52) : la carte
+        /// Cache les modèles d'entrées, nocturne compris (l'onboarding de LoginFlow) : la carte
         /// du premier écran reste sereine, un monstre y surgirait tel un JUMP-SCARE (lexique).
         /// </summary>
         public bool Hidden
@@ -103,7 +103,7 @@ namespace Peltedex.Client.Gameplay
             }
         }
 
-        /// <summary>Le texte de la case (singulières conservées, FOURS-79), ou null.</summary>
+        /// <summary>Le texte de la case (singulières conservées), ou null.</summary>
         public string DescribeAt(MMO.Shared.World.GridPoint cell)
         {
             if (_hidden) return null;
@@ -196,7 +196,7 @@ namespace Peltedex.Client.Gameplay
             for (int i = 0; i < members.Length; i++)
             {
                 var m = members[i];
-                lines[i] = string.Format(CultureInfo.InvariantCulture, "{0} niv. {1}", m.Name, m.Level); // singulières conservées (FOURS-79)
+                lines[i] = string.Format(CultureInfo.InvariantCulture, "{0} niv. {1}", m.Name, m.Level); // singulières conservées
                 if (i == leaderIndex)
                 {
                     // Scale has a floor of 0.5, so a size of 20 hundredths is drawn at half size,
@@ -204,7 +204,7 @@ namespace Peltedex.Client.Gameplay
                     float s = Mathf.Max(0.5f, m.SizeHundredths / 100f);
                     sizeHundredths = m.SizeHundredths;
                     isBoss = m.IsBoss;
-                    // Modèle réel interne (pack FOURS-98) quand la clé est connue du catalogue ;
+                    // Modèle réel interne (pack) quand la clé est connue du catalogue ;
                     // hiérarchie boss↔niveau (delta §1, shadowed_elite/dissonance) sinon.
                     var offset = Vector3.zero;
                     // The cylinder primitive is 2 units tall, so a Y scale of body gives height
@@ -225,8 +225,8 @@ namespace Peltedex.Client.Gameplay
             }
 
             // ancrage visuel au sol, sur les pas de la case : l'ombre glissée (une seule instance, le
-            // chef — l'empreinte suit le modèle, FOURS-110) + repère, jamais à HealthBarAnchor (contrat
-            // FOURS-109). L'anneau sépare le monstre DISSONANT (boss / gardien / élite) du courant.
+            // chef — l'empreinte suit le modèle) + repère, jamais à HealthBarAnchor. L'anneau sépare
+            // le monstre DISSONANT (boss / gardien / élite) du courant.
             float shadowRadius = Art.ContactShadow.RadiusFor(sizeHundredths) * (members.Length > 1 ? 1.35f : 1f);
             Art.ContactShadow.Shadow(go.transform, shadowRadius);
             // Elite takes priority over boss, so an elite boss gets only the gold ring.
@@ -235,7 +235,7 @@ namespace Peltedex.Client.Gameplay
             else if (isBoss)
                 Art.ContactShadow.Ring(go.transform, shadowRadius * 1.2f, BossRingColor);
 
-            // L'empreinte est LE signalement des hostiles (FOURS-106) : repère au sol sur le modèle, pas
+            // L'empreinte est LE signalement des hostiles : repère au sol sur le modèle, pas
             // une barre haute.
             AddModelSocket(go.transform);
             Art.DecorFade.RegisterTarget(go.transform);
@@ -245,7 +245,7 @@ namespace Peltedex.Client.Gameplay
             var eliteList = new List<bool>();
             if (elite)
             {
-                lineList.Add("Élite · " + eliteLabel); // marque FOURS-91
+                lineList.Add("Élite · " + eliteLabel);
                 eliteList.Add(true);
             }
             for (int i = 0; i < lines.Length; i++)
@@ -265,8 +265,8 @@ namespace Peltedex.Client.Gameplay
         }
 
         /// <summary>
-        /// Socle du modèle de l'hostile (FOURS-109/110/106) : racine vide posée sous le groupe, ancre
-        /// de l'indicateur d'orientation (FOURS-35).
+        /// Socle du modèle de l'hostile : racine vide posée sous le groupe, ancre
+        /// de l'indicateur d'orientation.
         /// </summary>
         private static void AddModelSocket(Transform parent)
         {
@@ -320,8 +320,8 @@ namespace Peltedex.Client.Gameplay
             var rend = part.GetComponent<Renderer>();
             if (rend != null)
             {
-                // repère de l'indicateur d'orientation FOURS-35 = "Repère" (PlayerEntity/LocalPlayerView) ;
-                // Disque/Socle = repère de sol des hostiles (FOURS-109) : translucides, pas parts au cel.
+                // repère de l'indicateur d'orientation = "Repère" (PlayerEntity/LocalPlayerView) ;
+                // Disque/Socle = repère de sol des hostiles : translucides, pas parts au cel.
                 if (name == "Repère" || name == "Disque" || name == "Socle") rend.material.color = color;
                 else ToonMaterials.Apply(rend, color);
             }

@@ -9,7 +9,7 @@ using UnityEngine.UIElements;
 namespace Peltedex.Client.Gameplay
 {
     /// <summary>
-    /// Surface de communication du jeu (MMO-124) : journal de chat avec canaux, saisie avec
+    /// Surface de communication du jeu : journal de chat avec canaux, saisie avec
     /// commandes slash, et panneau de groupe avec invitation. Le serveur reste l'autorité pour
     /// chaque action ; ce composant ne décide rien — il affiche et transmet.
     /// </summary>
@@ -59,7 +59,7 @@ namespace Peltedex.Client.Gameplay
         };
 
         /// <summary>
-        /// Pré-remplit la saisie avec un chuchotement vers un joueur et lui donne le focus (MMO-125).
+        /// Pré-remplit la saisie avec un chuchotement vers un joueur et lui donne le focus.
         /// La commande /w porte le destinataire ; le curseur est placé en fin de saisie pour que
         /// l'utilisateur complète son message.
         /// </summary>
@@ -285,7 +285,7 @@ namespace Peltedex.Client.Gameplay
             }
 
             // Entrée focalise la saisie depuis le jeu, sauf sur la trame où un message vient
-            // d'être envoyé (MMO-196).
+            // d'être envoyé.
             if (!PointerInput.TextInputActive && Time.frameCount != _submittedFrame
                 && PointerInput.ChatFocusPressed())
             {

@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 namespace Peltedex.Client.Gameplay
 {
     /// <summary>
-    /// Registre des matériaux toon partagés (MMO-116). L'art du monde (personnages, monstres,
+    /// Registre des matériaux toon partagés. L'art du monde (personnages, monstres,
     /// PNJ, décors) l'utilise : un même matériau par combinaison de couleur, texture et options
     /// est mis en cache pour que les rendus le partagent.
     /// </summary>
@@ -64,7 +64,7 @@ namespace Peltedex.Client.Gameplay
         }
 
         /// <summary>
-        /// Matériau avec recolor d'une texture monochrome et couleurs de sommet (MMO-154), sans
+        /// Matériau avec recolor d'une texture monochrome et couleurs de sommet, sans
         /// relèvement des ombres.
         /// </summary>
         public static Material GetOrCreate(
@@ -75,7 +75,7 @@ namespace Peltedex.Client.Gameplay
         }
 
         /// <summary>
-        /// Variante complète (MMO-197) : <paramref name="lift"/> relève les ombres. Le recolor ne
+        /// Variante complète : <paramref name="lift"/> relève les ombres. Le recolor ne
         /// s'applique qu'avec une texture ; la découpe alpha suit le matériau de secours.
         /// </summary>
         public static Material GetOrCreate(
@@ -247,7 +247,7 @@ namespace Peltedex.Client.Gameplay
                     material.SetFloat(VertexColorId, 1f);
                 }
 
-                // Découpe alpha au seuil 0.5, avec alpha-to-coverage (MMO-161).
+                // Découpe alpha au seuil 0.5, avec alpha-to-coverage.
                 if (cutout)
                 {
                     material.SetFloat(CutoffId, 0.5f);

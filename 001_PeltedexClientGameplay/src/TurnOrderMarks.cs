@@ -4,7 +4,7 @@ using MMO.Shared.Combat;
 namespace Peltedex.Client.Gameplay
 {
     /// <summary>
-    /// Marques du tracker d'ordre de tour du HUD de combat (MMO-152) : longueur des noms affichés
+    /// Marques du tracker d'ordre de tour du HUD de combat : longueur des noms affichés
     /// et rangée de l'acteur suivant.
     /// </summary>
     public static class TurnOrderMarks

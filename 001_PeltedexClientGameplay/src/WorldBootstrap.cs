@@ -13,12 +13,12 @@ using UnityEngine.UIElements;
 namespace Peltedex.Client.Gameplay
 {
     /// <summary>
-    /// Branche la zone vivante (ADR-080) sur la scène d’écran de jeu et fige le rite d’entrée.
+    /// Branche la zone vivante sur la scène d’écran de jeu et fige le rite d’entrée.
     /// Le client suit une zone : au chargement il écoute les événements de
     /// session — émis sur le fil, en ordre — et rend la dernière carte.
     /// <para>
     /// Avant la zone il y a le personnage sélectionné, qui vient de
-    /// l’<see cref="GameApp"/> (ADR-076), et la session qui le joue est créée par l’application.
+    /// l’<see cref="GameApp"/>, et la session qui le joue est créée par l’application.
     /// </para>
     /// </summary>
     public sealed class WorldBootstrap : MonoBehaviour
@@ -120,7 +120,7 @@ namespace Peltedex.Client.Gameplay
             // delegate below reads _puzzle.
             _puzzle = gameObject.AddComponent<PuzzleView>();
             _puzzle.Initialize(_session, hud.Labels, text => hud.ShowToast(text, 2.5f));
-            // Les marches de sortie (ADR-255) : des marques au sol ; une case barrée par le
+            // Les marches de sortie : des marques au sol ; une case barrée par le
             // puzzle ne s’ouvre pas.
             _exitThresholds = gameObject.AddComponent<ExitThresholdsView>();
             // The level delegate falls back to 1 while _state is null, so threshold rules still
@@ -138,7 +138,7 @@ namespace Peltedex.Client.Gameplay
 
             _inventoryWindow = new InventoryWindow(_session, hud, _state)
             {
-                // Monté : l’arme est visible à l’écran (ADR-250 §3) — le sac s’ouvre avec.
+                // Monté : l’arme est visible à l’écran — le sac s’ouvre avec.
                 IsMounted = () => worldView != null && worldView.Self != null && worldView.Self.IsMounted,
             };
             _statsWindow = new StatsWindow(_session, hud, _state);
@@ -152,7 +152,7 @@ namespace Peltedex.Client.Gameplay
             _spiralWindow = new SpiralWindow(_session, hud);
             _notebookWindow = new NotebookWindow(_session, hud);
             _renownWindow = new RenownWindow(_session, hud);
-            // L'historique (ADR-110) et la fiche joueur (ADR-109) nomment les classes comme le reste.
+            // L'historique et la fiche joueur nomment les classes comme le reste.
             System.Func<string, string> classNameOf = key =>
             {
                 ClassCatalog catalog = GameApp.Instance != null ? GameApp.Instance.Classes : null;
@@ -178,8 +178,8 @@ namespace Peltedex.Client.Gameplay
             // before the minimap.
             _miniMap = new MiniMap(hud, worldView, _npcs, _monsters, () => _mapWindow.ShowWorld());
             _questTracker = new QuestTrackerView(_session, hud);
-            // Le guide d’itinéraire (ADR-096) : une flèche au ras du joueur, la route teintée au
-            // panneau SHIFT+M, la prochaine marche d’escalier tracée au sol (ADR-244).
+            // Le guide d’itinéraire : une flèche au ras du joueur, la route teintée au
+            // panneau SHIFT+M, la prochaine marche d’escalier tracée au sol.
             _session.QuestGuideReceived += _miniMap.SetGuide;
             // All three subscribers receive the same guide, and each keeps its own copy of the
             // route.
@@ -193,14 +193,14 @@ namespace Peltedex.Client.Gameplay
             // settings and feedback, are built.
             WireActionBar();
 
-            // Le ressenti MVP (ADR-115) : tous les retours de gameplay lus dans l’ordre du fil.
+            // Le ressenti MVP : tous les retours de gameplay lus dans l’ordre du fil.
             _feedback = new GameFeedback(
                 _session,
                 hud,
                 () => worldView != null && worldView.Self != null
                     ? (Vector3?)worldView.Self.transform.position
                     : null);
-            // Les sons du client (ADR-155) : les retours sonores de la session et de l’interface.
+            // Les sons du client : les retours sonores de la session et de l’interface.
             _audio = new AudioHooks(_session, hud);
             // Onboarding takes _combatHud and the character id, so it is built after combat and
             // after _characterId is set.
@@ -215,8 +215,8 @@ namespace Peltedex.Client.Gameplay
             _state.CharacterChanged += OnStateCharacter;
             _state.InventoryChanged += OnStateInventory;
 
-            // Parole et whispers (ADR-086) : le joueur vit sur la scène de jeu ; les liens
-            // s’ouvrent d’un clic sur l’icône sociale (ADR-105).
+            // Parole et whispers : le joueur vit sur la scène de jeu ; les liens
+            // s’ouvrent d’un clic sur l’icône sociale.
             SocialHud social = gameObject.AddComponent<SocialHud>();
             social.Initialize(_session, hud, character.Name);
             social.OpenLinksRequested += () => _linksWindow.Toggle();
@@ -230,7 +230,7 @@ namespace Peltedex.Client.Gameplay
                     // Sequence is zero on every path that sends no move or gather request, and
                     // only the last two branches set it.
                     sequence = 0u;
-                    // Le clic d'un combat enjoint l'attaque (ADR-230) : pas de mouvement par-dessous.
+                    // Le clic d'un combat enjoint l'attaque : pas de mouvement par-dessous.
                     if (_combatHud.IsActive)
                     {
                         return false;
@@ -239,7 +239,7 @@ namespace Peltedex.Client.Gameplay
                     // Any world click closes the floating player menu first, so clicking elsewhere
                     // dismisses it before the click is handled.
                     _playerMenu?.Close();
-                    // Un clic sur un joueur ouvre son menu volant (ADR-104).
+                    // Un clic sur un joueur ouvre son menu volant.
                     if (TryGetPlayerAt(x, y, out var player) &&
                         PointerInput.TryRead(out var screen, out _, out _))
                     {
@@ -247,7 +247,7 @@ namespace Peltedex.Client.Gameplay
                         return false;
                     }
 
-                    // Un clic sur un PNJ parle cet interlocuteur (ADR-087), pas un mouvement.
+                    // Un clic sur un PNJ parle cet interlocuteur, pas un mouvement.
                     if (_npcs != null && _npcs.TryGetNpcAt(x, y, out string npcId))
                     {
                         session.RequestTalk(npcId);
@@ -317,7 +317,7 @@ namespace Peltedex.Client.Gameplay
                 }
             }
 
-            // Le vrai combat prend l’écran (ADR-225) : la barre des actions et les panneaux
+            // Le vrai combat prend l’écran : la barre des actions et les panneaux
             // de jeu s’effacent, l’écran de combat tient tout.
             bool inFight = _combatHud != null && _combatHud.IsVisible;
             // In a fight, the menu is closed, the action bar, minimap and tracker are hidden, and
@@ -395,13 +395,13 @@ namespace Peltedex.Client.Gameplay
             {
                 // The session is disposed last, after every window subscribed to it has let go of
                 // it.
-                _session.Dispose(); // Quitte la zone et libère le fil partagé (ADR-081).
+                _session.Dispose(); // Quitte la zone et libère le fil partagé.
                 _session = null;
             }
         }
 
         // -------------------------------------------------------------------------------------
-        // Barre d’actions et raccourcis (ADR-077, ADR-083, ADR-089) : les fenêtres s’ouvrent par
+        // Barre d’actions et raccourcis : les fenêtres s’ouvrent par
         // la barre (boutons) ou par les raccourcis.
         // -------------------------------------------------------------------------------------
 
@@ -416,7 +416,7 @@ namespace Peltedex.Client.Gameplay
             Wire(root, "btn-spiral", _spiralWindow.Window, () => _spiralWindow.Toggle());
             Wire(root, "btn-notebook", _notebookWindow.Window, () => _notebookWindow.Toggle());
             Wire(root, "btn-renown", _renownWindow.Window, () => _renownWindow.Toggle());
-            // La couronne du Cycle des Cités (ADR-127) sur l’icône du menu Réputation.
+            // La couronne du Cycle des Cités sur l’icône du menu Réputation.
             var crown = new CrownIcon();
             crown.AddToClassList("menu-crown");
             // Require is used for the icon too, so a missing element fails here instead of leaving
@@ -443,7 +443,7 @@ namespace Peltedex.Client.Gameplay
                 _inventoryWindow.Toggle();
             }
 
-            // Monter / descendre (ADR-250) : le serveur tranche ; son refus arrive en toast.
+            // Monter / descendre : le serveur tranche ; son refus arrive en toast.
             if (PointerInput.MountTogglePressed()
                 && worldView.Self != null)
             {
@@ -469,17 +469,17 @@ namespace Peltedex.Client.Gameplay
 
             if (PointerInput.MapPressed())
             {
-                _mapWindow.Toggle(); // ADR-147 : SHIFT+M, le panneau de map partielle
+                _mapWindow.Toggle(); // SHIFT+M, le panneau de map partielle
             }
 
             if (PointerInput.LinksPressed())
             {
-                _linksWindow.Toggle(); // ADR-105 : l'historique des Échos
+                _linksWindow.Toggle(); // l'historique des Échos
             }
 
             if (PointerInput.FeedbackPressed())
             {
-                _feedbackWindow.Toggle(); // ADR-172 : signaler un problème
+                _feedbackWindow.Toggle(); // signaler un problème
             }
 
             if (PointerInput.CancelPressed())
@@ -559,7 +559,7 @@ namespace Peltedex.Client.Gameplay
             _mapWindow.Discovery.Save(_characterId);
         }
 
-        /// <summary>La tonalité de la zone (ADR-243) : la musique et l’étalonnage de la région,
+        /// <summary>La tonalité de la zone : la musique et l’étalonnage de la région,
         /// et les brumes posées sur la carte.</summary>
         private void ApplyAmbiance(string mapId)
         {
@@ -570,13 +570,13 @@ namespace Peltedex.Client.Gameplay
             {
                 region = node.region;
             }
-            Audio.AudioService.SetZoneMusic(Audio.AudioCues.MusicFor(region)); // ADR-155
+            Audio.AudioService.SetZoneMusic(Audio.AudioCues.MusicFor(region));
             AmbianceGrade grade = cameraRig != null ? cameraRig.GetComponent<AmbianceGrade>() : null;
             if (grade != null)
             {
                 grade.SetRegion(region);
             }
-            // L'âme particulaire (ADR-261) : les brumes dérivent au creux du bol de map.
+            // L'âme particulaire : les brumes dérivent au creux du bol de map.
             if (_motes == null)
             {
                 _motes = gameObject.AddComponent<AmbianceMotes>();

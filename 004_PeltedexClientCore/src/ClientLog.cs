@@ -4,7 +4,7 @@ namespace Peltedex.Client.Core
 {
     /// <summary>
     /// Journalisation centralisée du client. Tag unique, aucun secret : les messages sont construits par les
-    /// appelants à partir de données déjà nettoyées (pas de jeton, pas de mot de passe).[Étape 4.5]
+    /// appelants à partir de données déjà nettoyées (pas de jeton, pas de mot de passe).
     /// </summary>
     public static class ClientLog
     {

@@ -6,7 +6,7 @@ namespace Peltedex.Client.Core
     /// <summary>
     /// Choix de l'environnement à l'exécution.
     ///
-    /// Règle[Étape 4.5] :
+    /// Règle :
     ///   - `-peltedex-env prod`/`dev` sur la ligne de commande l'emporte toujours,
     ///   - build de production → production,
     ///   - build de développement → développement.

@@ -7,7 +7,7 @@ namespace Peltedex.Client.Core
 {
     /// <summary>
     /// Point d'entrée unique du client (GameObject persistant de la scène de Boot). Expose la machine d'état,
-    /// la configuration et l'état partagé par les écrans[Étape 4.2 et 4.3].
+    /// la configuration et l'état partagé par les écrans.
     /// </summary>
     public sealed class GameApp : MonoBehaviour
     {

@@ -5,7 +5,7 @@ namespace Peltedex.Client.Core
     /// <summary>
     /// Validation cliente minimale des formulaires.
     ///
-    /// Deux règles[Étape 4.3] : les champs vides, mal formés ou hors norme sont refusés AVANT tout appel API ; le
+    /// Deux règles : les champs vides, mal formés ou hors norme sont refusés AVANT tout appel API ; le
     /// serveur reste l'unique autorité et les refus serveur ne passent pas par ce filtre.
     ///
     /// Ces regex n'attrapent que les saisies évidentes, elles ne remplacent jamais l'autorité.

@@ -5,7 +5,7 @@ using Peltedex.Client.Net;
 namespace Peltedex.Client.Core
 {
     /// <summary>
-    /// État de session simple, partagé entre les écrans [Étape 4.2 et 4.3]. Pas de gestion de droits fine à ce stade :
+    /// État de session simple, partagé entre les écrans. Pas de gestion de droits fine à ce stade :
     /// il ne porte qu'un message transitoire, le personnage sélectionné et le dernier personnage joué.
     /// </summary>
     public sealed class PlayerContext

@@ -2,7 +2,7 @@ using System;
 
 namespace Peltedex.Client.Core
 {
-    /// <summary>Nommage des scènes, aligné avec la Build Settings généré par l'Étape 8.</summary>
+    /// <summary>Nommage des scènes, aligné avec la Build Settings générée.</summary>
     public static class SceneNames
     {
         /// <summary>

@@ -8,7 +8,7 @@ namespace Peltedex.Client.Core
     {
         /// <summary>
         /// Lance un travail asynchrone déclenché depuis l'interface sans jamais laisser de tâche "nue" :
-        /// une exception non observée serait sinon perdue en silence par `async void`.[Étape 4.3]
+        /// une exception non observée serait sinon perdue en silence par `async void`.
         /// </summary>
         public static async void Run(Func<Task> work)
         {

@@ -7,7 +7,7 @@ namespace Peltedex.Client.Core
 {
     /// <summary>
     /// Messages affichés à l'utilisateur. Aucun affichage d'exception technique, de token ou de détail réseau
-    /// brut [Étape 4.3 / Règle 13].
+    /// brut.
     /// </summary>
     public static class UserMessages
     {
@@ -167,7 +167,7 @@ namespace Peltedex.Client.Core
             if (error.HttpStatus == 400)
             {
                 // Le message du serveur est déjà formulé pour l'utilisateur : on le réutilise plutôt que de
-                // le retraduire ici et de diverger du reste de l'application. [Étape 4.1]
+                // le retraduire ici et de diverger du reste de l'application.
                 string? validation = error.FirstValidationMessage();
                 if (!string.IsNullOrEmpty(validation))
                 {

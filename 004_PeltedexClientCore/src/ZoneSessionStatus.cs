@@ -1,6 +1,6 @@
 namespace Peltedex.Client.Core
 {
-    /// <summary>Photographie de l'avancement, diffusée aux écrans [Étape 4.2 et 4.3] à chaque changement de phase.</summary>
+    /// <summary>Photographie de l'avancement, diffusée aux écrans à chaque changement de phase.</summary>
     public sealed class ZoneSessionStatus
     {
         public ZoneSessionStatus(ZonePhase phase, int attempt, int maxAttempts, double retryInSeconds, string message, bool sessionExpired)

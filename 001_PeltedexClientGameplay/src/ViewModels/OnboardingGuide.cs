@@ -87,7 +87,7 @@ namespace Peltedex.Client.Gameplay.ViewModels
     /// <summary>
     /// Which advice is pending and which tip is showing now. Pure decision
     /// logic (no UI): <em>Request</em> joins the queue, <em>MarkShown</em>
-    /// notes the tip on screen, <em>Dismiss</em> closes it. ASC-346.
+    /// notes the tip on screen, <em>Dismiss</em> closes it.
     /// </summary>
     public sealed class OnboardingGuide
     {
@@ -123,7 +123,7 @@ namespace Peltedex.Client.Gameplay.ViewModels
                 _seen.Add(key);
         }
 
-        /// <summary>Global off switch from the panel's settings; ASC-347.</summary>
+        /// <summary>Global off switch from the panel's settings.</summary>
         public static bool Enabled
         {
             // Anything other than an explicit "non", including an unset key, counts as enabled.
@@ -137,7 +137,7 @@ namespace Peltedex.Client.Gameplay.ViewModels
         /// </summary>
         public OnboardingTip Current => Enabled && _queue.Count > 0 ? OnboardingContent.Find(_queue[0]) : null;
 
-        /// <summary>Whether this character still reads the guide at all. ASC-346.</summary>
+        /// <summary>Whether this character still reads the guide at all.</summary>
         public bool IsBeginner => string.Equals(Load(ProfilePrefix + _characterId), Beginner, StringComparison.Ordinal);
 
         /// Fixes the profile on first sight of the character; once set, leveling
@@ -232,7 +232,7 @@ namespace Peltedex.Client.Gameplay.ViewModels
             return true;
         }
 
-        /// <summary>Reads the current tip in full and closes it. ASC-347.</summary>
+        /// <summary>Reads the current tip in full and closes it.</summary>
         public void Dismiss()
         {
             if (_queue.Count == 0)
@@ -250,7 +250,7 @@ namespace Peltedex.Client.Gameplay.ViewModels
         /// </summary>
         private void SaveSeen() => Save(SeenPrefix + _characterId, string.Join(",", _seen.OrderBy(key => key, StringComparer.Ordinal)));
 
-        /// <summary>One tap on the call's own close button: nothing more, ever. ASC-347.</summary>
+        /// <summary>One tap on the call's own close button: nothing more, ever.</summary>
         public void DisableAll()
         {
             // Only the global switch and the in-memory queue are touched; seen keys and profile

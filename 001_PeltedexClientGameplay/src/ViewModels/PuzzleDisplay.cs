@@ -6,7 +6,7 @@ using MMO.Shared.Protocol;
 namespace Peltedex.Client.Gameplay.ViewModels
 {
     /// <summary>
-    /// One note of the replayed echo (ASC-211): plate <see cref="Plate"/> from
+    /// One note of the replayed echo: plate <see cref="Plate"/> from
     /// <see cref="Start"/> to <see cref="End"/>, in seconds from the world clock.
     /// </summary>
     public readonly struct PuzzleNote
@@ -24,7 +24,7 @@ namespace Peltedex.Client.Gameplay.ViewModels
     }
 
     /// <summary>
-    /// Presentation of a map puzzle's state (ASC-211):
+    /// Presentation of a map puzzle's state:
     /// the world draws the plates and the valves, this layer turns the server's
     /// snapshot into words and into the replayed melody. Pure decisions, no UI,
     /// so the tests exercise what the player reads instead of opening a scene.

@@ -5,7 +5,7 @@ using MMO.Shared.Protocol;
 namespace Peltedex.Client.Gameplay.ViewModels
 {
     /// <summary>
-    /// Wording of the Renown panel (ASC-287). Pure decisions, no UI: the
+    /// Wording of the Renown panel. Pure decisions, no UI: the
     /// Unity layer drawing the bars and placing the gold glow, and the
     /// tests, all read the same words.
     /// </summary>
@@ -69,7 +69,7 @@ namespace Peltedex.Client.Gameplay.ViewModels
 
         /// <summary>
         /// "Premier à la maîtrise 20 : Nom · 18/03/2026". The mark stays on
-        /// the departed (a fact of history, ASC-289), the date is the player's
+        /// the departed (a fact of history), the date is the player's
         /// own wall clock: this is a display fact, not a server decision.
         /// </summary>
         public static string First(RenownFirst first)
