@@ -56,7 +56,7 @@ public sealed class NetworkClient : INetworkClient, IDisposable, ICombatNetwork,
         // The pong timeout is 5 seconds when none is given.
         _pongTimeoutMs = (long)(pongTimeout ?? TimeSpan.FromSeconds(5)).TotalMilliseconds;
         // Four channels are opened, so every channel listed in the opcode table must be below 4.
-        _manager = new NetManager(_listener) { ChannelsCount = 4 };
+        _manager = new NetManager(_listener) { ChannelsCount = ProtocolInfo.ChannelCount };
 
         _dispatcher
             .Register<Pong>(Opcode.Pong, static (client, pong) => client.OnPong(pong))
@@ -522,7 +522,7 @@ public sealed class NetworkClient : INetworkClient, IDisposable, ICombatNetwork,
         // above.
         Send(Opcode.HandshakeRequest, new HandshakeRequest
         {
-            ProtocolVersion = 37,
+            ProtocolVersion = ProtocolInfo.ProtocolVersion,
             Ticket = _ticket,
             GameDataHash = _gameDataHash,
         });

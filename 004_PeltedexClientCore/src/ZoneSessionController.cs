@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Peltedex.Client.Net;
+using MMO.Shared.Net;
 using MMO.Shared.Protocol;
 
 namespace Peltedex.Client.Core
@@ -796,7 +797,7 @@ namespace Peltedex.Client.Core
             }
 
             // Any other protocol version is fatal and no connection is opened.
-            if (ticket.ProtocolVersion != 37)
+            if (ticket.ProtocolVersion != ProtocolInfo.ProtocolVersion)
             {
                 return new AttemptEnd
                 {
