@@ -57,7 +57,7 @@ namespace Peltedex.Client.UI
             _cancel = UiHelpers.Require<Button>(root, "cancel");
 
             // Matches the upper bound of 20 shown in the name hint.
-            _name.maxLength = 20;
+            _name.maxLength = InputValidation.NameMaxLength;
             _name.RegisterValueChangedCallback(OnNameChanged);
             // TrickleDown runs this before the TextField handles the key itself. StopPropagation
             // then keeps the submit key from also reaching other handlers.
@@ -81,7 +81,7 @@ namespace Peltedex.Client.UI
             {
                 field.Reset();
             }
-            _nameHint.text = string.Format("{0} à {1} lettres, accents autorisés.", 3, 20);
+            _nameHint.text = string.Format("{0} à {1} lettres, accents autorisés.", InputValidation.NameMinLength, InputValidation.NameMaxLength);
             // If the panel is still hidden, this call returns at once. The call after SetVisible
             // is the one that updates the preview on first display.
             PushPreview();
@@ -105,8 +105,6 @@ namespace Peltedex.Client.UI
 
             foreach (ClassEntry entry in catalog.Classes)
             {
-                // A per-card copy is captured so each click handler selects its own entry.
-                ClassEntry captured = entry;
                 var card = new VisualElement();
                 card.AddToClassList("class-card");
 
@@ -127,7 +125,7 @@ namespace Peltedex.Client.UI
                 description.AddToClassList("class-description");
                 card.Add(description);
 
-                card.RegisterCallback<ClickEvent>(_ => Select(captured));
+                card.RegisterCallback<ClickEvent>(_ => Select(entry));
                 _classList.Add(card);
                 _cards.Add((entry, card));
             }
@@ -183,9 +181,9 @@ namespace Peltedex.Client.UI
                 return;
             }
             _selected = entry;
-            foreach ((ClassEntry card, VisualElement element) in _cards)
+            foreach ((ClassEntry cardEntry, VisualElement card) in _cards)
             {
-                element.EnableInClassList(SelectedClass, card == entry);
+                card.EnableInClassList(SelectedClass, cardEntry == entry);
             }
             PushPreview();
         }
@@ -208,7 +206,7 @@ namespace Peltedex.Client.UI
             string message = string.IsNullOrEmpty(evt.newValue)
                 ? null
                 : InputValidation.ValidateCharacterName(evt.newValue);
-            _nameHint.text = message ?? string.Format("{0} à {1} lettres, accents autorisés.", 3, 20);
+            _nameHint.text = message ?? string.Format("{0} à {1} lettres, accents autorisés.", InputValidation.NameMinLength, InputValidation.NameMaxLength);
             _nameHint.EnableInClassList("invalid", message != null);
         }
 
@@ -304,7 +302,7 @@ namespace Peltedex.Client.UI
         {
             private readonly int _count;
             private readonly Func<int, Color> _color;
-            private readonly Label _value;
+            private readonly Label _valueLabel;
             private readonly VisualElement _swatch;
 
             /// <summary>
@@ -326,9 +324,9 @@ namespace Peltedex.Client.UI
                 previous.AddToClassList("appearance-step");
                 Row.Add(previous);
 
-                _value = new Label();
-                _value.AddToClassList("appearance-value");
-                Row.Add(_value);
+                _valueLabel = new Label();
+                _valueLabel.AddToClassList("appearance-value");
+                Row.Add(_valueLabel);
 
                 var next = new Button(() => Step(1)) { text = "›" };
                 next.AddToClassList("appearance-step");
@@ -365,7 +363,7 @@ namespace Peltedex.Client.UI
             private void Refresh()
             {
                 // Shown as 1-based: index 0 of 3 reads "1 / 3".
-                _value.text = (Value + 1) + " / " + _count;
+                _valueLabel.text = (Value + 1) + " / " + _count;
                 if (_color != null)
                 {
                     _swatch.style.backgroundColor = _color(Value);

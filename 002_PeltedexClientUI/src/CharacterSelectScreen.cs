@@ -171,9 +171,6 @@ namespace Peltedex.Client.UI
 
             foreach (CharacterSummary character in _characters)
             {
-                // Each closure gets its own local copy of the current character for its click
-                // handler.
-                CharacterSummary captured = character;
                 ClassEntry classEntry = app.Classes != null ? app.Classes.GetOrFallback(character.ClassId) : null;
 
                 TemplateContainer instance = cardTemplate.Instantiate();
@@ -187,7 +184,7 @@ namespace Peltedex.Client.UI
                     UiHelpers.Require<VisualElement>(card, "card-swatch").style.backgroundColor = classEntry.tint;
                 }
 
-                card.RegisterCallback<ClickEvent>(_ => Select(captured));
+                card.RegisterCallback<ClickEvent>(_ => Select(character));
                 // Double-clic sur une fiche = on joue ce personnage, sans repasser par le bouton en bas.
                 card.RegisterCallback<PointerDownEvent>(OnCardPointerDown);
                 // userData is how the double-click handler and Select find the character behind a

@@ -32,14 +32,14 @@ namespace Peltedex.Client.UI
             // The factor can differ from the user setting because UiScale.EffectiveFactor also
             // takes the screen size and the auto floor, so the report shows both values side by
             // side.
-            float f = UiScale.EffectiveFactor(width, height, userFactor, autoFloor);
-            float text = UiScale.TextPixels(width, height, f);
+            float factor = UiScale.EffectiveFactor(width, height, userFactor, autoFloor);
+            float textPixels = UiScale.TextPixels(width, height, factor);
             return width + " × " + height + " · échelle écran " + UiScale.ScreenScale(width, height).ToString("0.00")
-                + " · facteur " + f.ToString("0.00") + " (réglage " + userFactor.ToString("0.00") + ")"
-                + " · texte de base " + text.ToString("0.0") + " px"
-                + " · hauteur logique " + UiScale.LogicalHeight(width, height, f).ToString("0")
-                + " · " + (UiScale.IsCompact(width, height, f) ? "disposition compacte" : "disposition normale")
-                + (text + 0.01f >= 12f ? " · lisible" : " · TROP PETIT");
+                + " · facteur " + factor.ToString("0.00") + " (réglage " + userFactor.ToString("0.00") + ")"
+                + " · texte de base " + textPixels.ToString("0.0") + " px"
+                + " · hauteur logique " + UiScale.LogicalHeight(width, height, factor).ToString("0")
+                + " · " + (UiScale.IsCompact(width, height, factor) ? "disposition compacte" : "disposition normale")
+                + (textPixels + 0.01f >= UiScale.MinTextPixels ? " · lisible" : " · TROP PETIT");
         }
 
         private void OnEnable()
@@ -94,8 +94,8 @@ namespace Peltedex.Client.UI
             // Each step moves the factor by 0.05, and UiScale.Set receives the raw value, so any
             // limits on the range are applied there; Refresh runs right away instead of waiting
             // for a size change.
-            controls.Add(Button("Interface −", () => { UiScale.Set(UiScale.Factor - 0.05f); Refresh(); }, "button--small"));
-            controls.Add(Button("Interface +", () => { UiScale.Set(UiScale.Factor + 0.05f); Refresh(); }, "button--small"));
+            controls.Add(Button("Interface −", () => { UiScale.Set(UiScale.Factor - UiScale.Step); Refresh(); }, "button--small"));
+            controls.Add(Button("Interface +", () => { UiScale.Set(UiScale.Factor + UiScale.Step); Refresh(); }, "button--small"));
             // The floor setting changes the effective factor at the same resolution, so the report
             // has to be refreshed here because Update would not notice the change.
             controls.Add(Button("Plancher de texte", () => { UiScale.AutoFloor = !UiScale.AutoFloor; Refresh(); }, "button--small"));

@@ -71,7 +71,7 @@ namespace Peltedex.Client.UI
             UiHelpers.ShowMessage(_error, app == null ? "GameApp introuvable : lance le jeu depuis la scène 00_Boot." : app.ConfigError);
             _email.value = PlayerPrefs.GetString(LastEmailKey, string.Empty);
             ApplyMode();
-            (string.IsNullOrEmpty(_email.value) ? (Focusable)_email : _password).Focus();
+            (string.IsNullOrEmpty(_email.value) ? _email : _password).Focus();
         }
 
         /// <summary>Annule la requête en cours si l'écran disparaît pendant un envoi.</summary>

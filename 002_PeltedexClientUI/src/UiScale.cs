@@ -70,8 +70,8 @@ namespace Peltedex.Client.UI
 
         public static float LogicalHeight(float width, float height, float factor)
         {
-            float scr = ScreenScale(width, height) * factor;
-            return scr > 0f ? height / scr : height;
+            float scale = ScreenScale(width, height) * factor;
+            return scale > 0f ? height / scale : height;
         }
 
         public static bool IsCompact(float width, float height, float factor) =>
