@@ -147,11 +147,9 @@ namespace Peltedex.Client.Gameplay
         {
             foreach (AuctionCategory c in AuctionViewModel.Categories)
             {
-                // Each button keeps its own category for its click handler.
-                AuctionCategory captured = c;
                 Button b = UiBuild.MakeButton(AuctionViewModel.CategoryLabel(c), () =>
                 {
-                    _auction.SetCategory(captured);
+                    _auction.SetCategory(c);
                     Request();
                 }, "ah-cat");
                 // The generic "button" class is removed so only the "ah-cat" style applies to
@@ -442,35 +440,34 @@ namespace Peltedex.Client.Gameplay
 
         private VisualElement MakeRow(AuctionListingInfo row, bool mineTab)
         {
-            AuctionListingInfo captured = row;
-            var r = new VisualElement();
-            r.AddToClassList("ah-row");
+            var rowElement = new VisualElement();
+            rowElement.AddToClassList("ah-row");
             // The player's own listings can appear in a search. They are marked and cannot be
             // bought.
             if (row.Mine && !mineTab)
             {
-                r.AddToClassList("ah-row--mine"); // son annonce, dans la recherche
+                rowElement.AddToClassList("ah-row--mine"); // son annonce, dans la recherche
             }
             // On the Mine tab, any listing that is no longer active is marked as ready to collect.
             if (mineTab && row.State != AuctionState.Active)
             {
-                r.AddToClassList("ah-row--collect"); // à encaisser
+                rowElement.AddToClassList("ah-row--collect"); // à encaisser
             }
-            UiIcons.ApplyItem(r, row.TemplateId, row.Name, 28f);
+            UiIcons.ApplyItem(rowElement, row.TemplateId, row.Name, 28f);
             var name = new VisualElement();
             name.AddToClassList("ah-cell-name");
             name.Add(UiBuild.MakeLabel(AuctionViewModel.NameText(row), "ah-name", ItemText.RarityClass(row.Rarity)));
             string metaClass = (mineTab && row.State == AuctionState.Sold) ? "ah-meta--sold"
                 : (mineTab && row.State == AuctionState.Expired) ? "ah-meta--expired" : string.Empty;
             name.Add(UiBuild.MakeLabel(AuctionViewModel.MetaText(row, mineTab), "ah-meta", metaClass));
-            r.Add(name);
+            rowElement.Add(name);
             // Niveau requis : signalé s'il est au-dessus du mien.
             var reqLevel = UiBuild.MakeLabel(
                 row.RequiredLevel > 1 ? row.RequiredLevel.ToString(CultureInfo.InvariantCulture) : "—",
                 "ah-cell-level");
             // The level is flagged when it is above the player's level.
             reqLevel.EnableInClassList("ah-cell-level--high", row.RequiredLevel > _state.Level);
-            r.Add(reqLevel);
+            rowElement.Add(reqLevel);
             var price = new VisualElement();
             price.AddToClassList("ah-cell-price");
             price.Add(UiBuild.MakeLabel(ItemText.Flouz(row.Price), "ah-price"));
@@ -480,7 +477,7 @@ namespace Peltedex.Client.Gameplay
             {
                 price.Add(UiBuild.MakeLabel(unit, "ah-unit"));
             }
-            r.Add(price);
+            rowElement.Add(price);
             var action = new VisualElement();
             action.AddToClassList("ah-cell-action");
             if (!mineTab && !row.Mine)
@@ -495,9 +492,9 @@ namespace Peltedex.Client.Gameplay
                     buy.SetEnabled(false);
                     // After 2000 ms the button comes back only if the Flouz held at that moment
                     // still covers the price. Otherwise it stays disabled.
-                    buy.schedule.Execute(() => buy.SetEnabled(_state.Inventory.Flouz >= captured.Price))
+                    buy.schedule.Execute(() => buy.SetEnabled(_state.Inventory.Flouz >= row.Price))
                         .StartingIn(BuyRetryMs);
-                    _session.RequestAuctionBuy(_auction.NpcId, captured.ListingId);
+                    _session.RequestAuctionBuy(_auction.NpcId, row.ListingId);
                 }, "button--small");
                 buy.SetEnabled(_state.Inventory.Flouz >= row.Price);
                 action.Add(buy);
@@ -506,9 +503,9 @@ namespace Peltedex.Client.Gameplay
             {
                 action.Add(UiBuild.MakeLabel("Ton annonce", "ah-own"));
             }
-            r.Add(action);
-            _hud.AttachTooltip(r, () => ItemText.Tooltip(captured));
-            return r;
+            rowElement.Add(action);
+            _hud.AttachTooltip(rowElement, () => ItemText.Tooltip(row));
+            return rowElement;
         }
 
         private void FillSellPicker()
@@ -522,16 +519,15 @@ namespace Peltedex.Client.Gameplay
             }
             foreach (InventoryItemInfo item in sellable)
             {
-                InventoryItemInfo captured = item;
                 Button b = UiBuild.MakeSlot(ItemText.Label(item), () =>
                 {
-                    _sellItemId = captured.ItemId;
+                    _sellItemId = item.ItemId;
                     _formQty.value = "1";
                     Refresh();
                 }, "slot--row", ItemText.RarityClass(item.Rarity),
                    item.ItemId == _sellItemId ? "slot--selected" : string.Empty);
-                UiIcons.ApplyItem(b, item.TemplateId, item.Name, 22f);
-                _hud.AttachTooltip(b, () => ItemText.Tooltip(captured, _state.Inventory));
+                UiIcons.ApplyItem(b, item.TemplateId, item.Name, UiIcons.RowSize);
+                _hud.AttachTooltip(b, () => ItemText.Tooltip(item, _state.Inventory));
                 _list.Add(b);
             }
         }

@@ -362,8 +362,8 @@ namespace Peltedex.Client.Gameplay
                 case FightEventKind.Heal:
                     if (_pieces.TryGetValue(e.TargetId, out Piece healed))
                     {
-                        SpellVfxRecipe healing = _lastRecipe.TryGetValue(e.ActorId, out SpellVfxRecipe hcast)
-                            ? hcast : SpellVfxRecipe.FromElement("soin", false);
+                        SpellVfxRecipe healing = _lastRecipe.TryGetValue(e.ActorId, out SpellVfxRecipe castRecipe)
+                            ? castRecipe : SpellVfxRecipe.FromElement("soin", false);
                         Vector3 healAt = healed.Root.transform.position;
                         float healHeight = healed.Height;
                         if (!TryNewVfx(() => SpellVfxDirector.Healed(_fxRoot, healing, healAt,
@@ -373,11 +373,11 @@ namespace Peltedex.Client.Gameplay
                     break;
 
                 case FightEventKind.StatusApplied:
-                    if (_pieces.TryGetValue(e.TargetId, out Piece shielded))
+                    if (_pieces.TryGetValue(e.TargetId, out Piece affected))
                     {
                         FightStatusKind kind = (FightStatusKind)e.Value;
-                        Vector3 statusAt = shielded.Root.transform.position;
-                        float statusHeight = shielded.Height;
+                        Vector3 statusAt = affected.Root.transform.position;
+                        float statusHeight = affected.Height;
 
                         // La posée : son type s'entretient jusqu'à la dissipation,
                         // pour que le coup qui la traverse y reconnaisse la sienne.
@@ -387,7 +387,7 @@ namespace Peltedex.Client.Gameplay
 
                         if (!(_lastRecipe.TryGetValue(e.ActorId, out SpellVfxRecipe source)
                                 && TryNewVfx(() => SpellVfxDirector.Status(_fxRoot, source,
-                                    statusAt, statusHeight, kind, shielded.Root.transform)))
+                                    statusAt, statusHeight, kind, affected.Root.transform)))
                             && IsProtection(kind))
                             CombatVfx.Rise(_fxRoot, statusAt, statusHeight, ElementPalette.ShieldColor);
                     }
@@ -546,7 +546,7 @@ namespace Peltedex.Client.Gameplay
                 pool.Add(CreateFlat(layer + " " + pool.Count, LayerSize[index], material));
 
             // La couche de zone règle la largeur de ses cases sur leur nombre.
-            float zoneFill = (int)layer == (int)BoardLayer.Area
+            float zoneFill = layer == BoardLayer.Area
                 ? CombatGridLook.ZoneFill(used) : 1f;
             float filledSize = LayerSize[index] * zoneFill;
             for (int i = 0; i < pool.Count; i++)

@@ -1289,7 +1289,7 @@ namespace Peltedex.Client.Gameplay
                 fill.style.width = new Length(CharacterViewModel.HpRatio(fighter.Hp, fighter.MaxHp) * 100f, LengthUnit.Percent);
                 bar.Add(fill);
                 entry.Add(bar);
-                entry.Add(UiBuild.MakeLabel(UiBuild.Short(fighter.Name, 14), "turn-name"));
+                entry.Add(UiBuild.MakeLabel(UiBuild.Short(fighter.Name, TurnOrderMarks.NameLength), "turn-name"));
                 // Every child ignores the pointer, so the order strip never takes clicks from the
                 // board.
                 foreach (var child in entry.Children())
@@ -1316,10 +1316,9 @@ namespace Peltedex.Client.Gameplay
             }
             if (last != null)
             {
-                var target = last;
                 // Scrolling is deferred to a scheduled call, so it runs after the new lines have
                 // been laid out.
-                _logView.schedule.Execute(() => _logView.ScrollTo(target));
+                _logView.schedule.Execute(() => _logView.ScrollTo(last));
             }
         }
 
@@ -1348,7 +1347,7 @@ namespace Peltedex.Client.Gameplay
 
             // La barre repart de zéro quand le lot de sorts change.
             int shown = _view.Phase == FightPhase.Fighting
-                ? Mathf.Min(_view.Spells.Count, 20)
+                ? Mathf.Min(_view.Spells.Count, PointerInput.SpellSlots)
                 : 0;
             var key = new SpellsKey { FightId = _view.FightId, Count = shown, OrderVersion = _orderVersion };
             // The bar is rebuilt only when the fight, the slot count or the order version changes,

@@ -240,9 +240,9 @@ namespace Peltedex.Client.Gameplay
             var socket = new GameObject("MountSocket");
             socket.transform.SetParent(transform, false);
             _mountSocket = socket.transform;
-            var catalog = MountFit.Attach(_mountSocket, ArtCatalog.MountKey(model), out _mountActor);
-            // A null catalog means no art model for this mount, so a plain brown box stands in.
-            if (catalog == null)
+            var mountModel = MountFit.Attach(_mountSocket, ArtCatalog.MountKey(model), out _mountActor);
+            // A null model means no art model for this mount, so a plain brown box stands in.
+            if (mountModel == null)
                 // Repli : monture sans modèle — maquette primitive.
                 CreatePart(PrimitiveType.Cube, "MonturePlaceholder", _mountSocket, new Vector3(0f, 0.5f, 0f),
                     new Vector3(0.7f, 0.9f, 1.6f), new Color(0.55f, 0.36f, 0.2f));
@@ -296,8 +296,8 @@ namespace Peltedex.Client.Gameplay
         {
             if (ModelSocket != null)
             {
-                Vector3 sp = ModelSocket.localPosition;
-                ModelSocket.localPosition = new Vector3(sp.x, lift, sp.z);
+                Vector3 socketPosition = ModelSocket.localPosition;
+                ModelSocket.localPosition = new Vector3(socketPosition.x, lift, socketPosition.z);
             }
             foreach (string part in ProvisionalParts)
             {
@@ -305,10 +305,10 @@ namespace Peltedex.Client.Gameplay
                 if (maquette != null)
                 {
                     // Le ΔY est ajouté au Y courant de chaque partie.
-                    Vector3 cp = maquette.localPosition;
+                    Vector3 partPosition = maquette.localPosition;
                     // Example: a nose at 1.1 with _lift 0 mounting to 0.8925 moves to 1.9925;
                     // dismounting subtracts the same amount back.
-                    maquette.localPosition = new Vector3(cp.x, cp.y - _lift + lift, cp.z);
+                    maquette.localPosition = new Vector3(partPosition.x, partPosition.y - _lift + lift, partPosition.z);
                 }
             }
             _lift = lift;

@@ -375,14 +375,14 @@ namespace Peltedex.Client.Gameplay
         /// </summary>
         private Mesh BuildGlowMesh(ExitThreshold threshold, Vector3 outward, Vector3 side, Color light)
         {
-            var cells = threshold.Cells.Count;
-            var vertices = new Vector3[cells * 4];
-            var uvs = new Vector2[cells * 4];
-            var colors = new Color[cells * 4];
-            var triangles = new int[cells * 6];
+            var cellCount = threshold.Cells.Count;
+            var vertices = new Vector3[cellCount * 4];
+            var uvs = new Vector2[cellCount * 4];
+            var colors = new Color[cellCount * 4];
+            var triangles = new int[cellCount * 6];
 
             var floor = new Vector3(0f, GroundLift, 0f);
-            for (int i = 0; i < cells; i++)
+            for (int i = 0; i < cellCount; i++)
             {
                 var cell = threshold.Cells[i];
                 var center = GridMath.CellToWorld(cell.X, cell.Y) + floor;
@@ -417,17 +417,17 @@ namespace Peltedex.Client.Gameplay
         /// </summary>
         private Mesh BuildVeilMesh(ExitThreshold threshold, Vector3 outward, Vector3 side, Color light)
         {
-            var cells = threshold.Cells.Count;
-            var vertices = new Vector3[cells * 4];
-            var uvs = new Vector2[cells * 4];
-            var colors = new Color[cells * 4];
-            var triangles = new int[cells * 6];
+            var cellCount = threshold.Cells.Count;
+            var vertices = new Vector3[cellCount * 4];
+            var uvs = new Vector2[cellCount * 4];
+            var colors = new Color[cellCount * 4];
+            var triangles = new int[cellCount * 6];
 
             var rise = new Vector3(0f, ExitThresholdsView.VeilHeight, 0f);
             var bottom = new Color(light.r, light.g, light.b, 0.62f);
             var top = new Color(light.r, light.g, light.b, 0f);
 
-            for (int i = 0; i < cells; i++)
+            for (int i = 0; i < cellCount; i++)
             {
                 var cell = threshold.Cells[i];
                 var center = GridMath.CellToWorld(cell.X, cell.Y) + outward * (GridMath.CellSize * 0.5f)
@@ -533,7 +533,7 @@ namespace Peltedex.Client.Gameplay
 
                 // A sign also shows when the player is within 4 of the threshold, in the units of
                 // DistanceTo.
-                var near = self.HasValue && visual.Data.DistanceTo(self.Value) <= 4;
+                var near = self.HasValue && visual.Data.DistanceTo(self.Value) <= ExitThresholdLayout.SignRange;
                 visual.SignAlpha = Mathf.MoveTowards(visual.SignAlpha,
                     (!_hidden && (hovered || near || quest)) ? 1f : 0f, dt * FadeSpeed);
                 PlaceSign(visual, quest);
@@ -595,7 +595,7 @@ namespace Peltedex.Client.Gameplay
             var flow = visual.Barred ? 0f : 0.85f + 0.5f * visual.Boost;
 
             // Half-extent of a step quad, taken from StepSize.
-            var cellSize = GridMath.CellSize * StepSize * 0.5f;
+            var halfStep = GridMath.CellSize * StepSize * 0.5f;
             var index = 0;
 
             foreach (var cell in threshold.Cells)
@@ -616,10 +616,10 @@ namespace Peltedex.Client.Gameplay
                     // in units of the scaled outward vector.
                     var anchor = center + outward * Mathf.Lerp(-0.8f, 0.42f, travel);
                     var vi = index * 4;
-                    visual.StepVertices[vi] = anchor - outward * cellSize - side * cellSize;
-                    visual.StepVertices[vi + 1] = anchor - outward * cellSize + side * cellSize;
-                    visual.StepVertices[vi + 2] = anchor + outward * cellSize + side * cellSize;
-                    visual.StepVertices[vi + 3] = anchor + outward * cellSize - side * cellSize;
+                    visual.StepVertices[vi] = anchor - outward * halfStep - side * halfStep;
+                    visual.StepVertices[vi + 1] = anchor - outward * halfStep + side * halfStep;
+                    visual.StepVertices[vi + 2] = anchor + outward * halfStep + side * halfStep;
+                    visual.StepVertices[vi + 3] = anchor + outward * halfStep - side * halfStep;
 
                     var c = new Color(tint.r, tint.g, tint.b, env);
                     visual.StepColors[vi] = c;

@@ -99,7 +99,7 @@ namespace Peltedex.Client.Gameplay
 
             _equip.clicked += OnEquip;
             _use.clicked += OnUse;
-            _destroy.clicked += OnDestroy;
+            _destroy.clicked += OnDestroyClicked;
 
             // These handlers are unsubscribed in Dispose; any new subscription needs a matching
             // removal there.
@@ -154,14 +154,14 @@ namespace Peltedex.Client.Gameplay
             for (int slot = 0; slot < ItemText.SlotCount; slot++)
             {
                 InventoryItemInfo worn = inv.EquipmentAt(slot);
-                Button item = UiBuild.MakeSlot(
+                Button slotButton = UiBuild.MakeSlot(
                     $"{ItemText.SlotName(slot)} : {(worn == null ? "—" : ItemText.Label(worn))}",
                     worn == null ? (Action)null : () => Select(worn.ItemId),
                     "slot--row",
                     worn == null ? "slot--empty" : ItemText.RarityClass(worn.Rarity),
                     worn != null && worn.ItemId == inv.SelectedId ? "slot--selected" : string.Empty);
-                if (worn != null) UiIcons.ApplyItem(item, worn.TemplateId, worn.Name, 22f);
-                _equipment.Add(item);
+                if (worn != null) UiIcons.ApplyItem(slotButton, worn.TemplateId, worn.Name, UiIcons.RowSize);
+                _equipment.Add(slotButton);
             }
 
             _bag.Clear();
@@ -176,16 +176,14 @@ namespace Peltedex.Client.Gameplay
                     continue;
                 }
 
-                // Copy for the click closure, so each cell selects its own item.
-                var captured = entry;
                 Button cell = UiBuild.MakeSlot(
                     string.Empty,
-                    () => Select(captured.ItemId),
+                    () => Select(entry.ItemId),
                     "slot--cell",
                     ItemText.RarityClass(entry.Rarity),
                     entry.ItemId == inv.SelectedId ? "slot--selected" : string.Empty);
-                UiIcons.ApplyItem(cell, entry.TemplateId, entry.Name, 40f);
-                _hud.AttachTooltip(cell, () => ItemText.Tooltip(captured, _state.Inventory));
+                UiIcons.ApplyItem(cell, entry.TemplateId, entry.Name, UiIcons.CellSize);
+                _hud.AttachTooltip(cell, () => ItemText.Tooltip(entry, _state.Inventory));
                 // A count label only for stacks; a single item shows no "×1".
                 if (entry.Quantity > 1)
                 {
@@ -255,7 +253,7 @@ namespace Peltedex.Client.Gameplay
         /// <summary>Désarme la destruction en deux temps et remet le bouton à zéro.</summary>
         private void DisarmDestroy()
         {
-            // Zero is the "not armed" marker tested in OnDestroy and RefreshSelection.
+            // Zero is the "not armed" marker tested in OnDestroyClicked and RefreshSelection.
             _destroyArmedItemId = 0L;
             _destroyDisarm?.Pause();
             _destroyDisarm = null;
@@ -343,7 +341,7 @@ namespace Peltedex.Client.Gameplay
         }
 
         /// <summary>Destruction en deux temps : 1er clic arme, 2e clic détruit.</summary>
-        private void OnDestroy()
+        private void OnDestroyClicked()
         {
             InventoryItemInfo selected = _state.Inventory.Selected;
             // Clicking while nothing destroyable is selected also clears any armed state, so a

@@ -200,7 +200,7 @@ namespace Peltedex.Client.Gameplay
 
             // There are three wordings: zero, exactly one, and a plural count. The guild name is
             // added only while the player is in a guild.
-            string friends = online == 0 ? "Aucun ami en ligne" : online == 1 ? "1 ami en ligne" : I(online) + " amis en ligne";
+            string friends = online == 0 ? "Aucun ami en ligne" : online == 1 ? "1 ami en ligne" : FormatNumber(online) + " amis en ligne";
             return _guild != null && _guild.InGuild ? friends + "   ·   " + _guild.Name : friends;
         }
 
@@ -213,7 +213,7 @@ namespace Peltedex.Client.Gameplay
             int limit = _friends != null ? _friends.Limit : 0;
 
             _body.Add(UiBuild.MakeLabel("Ajouter un ami (nom exact du personnage, connecté ou non)", "field-label"));
-            _body.Add(InputRow("friend", "Ajouter", 20, name => _session.RequestFriend(FriendRequestKind.Add, name),
+            _body.Add(InputRow("friend", "Ajouter", InputValidation.NameMaxLength, name => _session.RequestFriend(FriendRequestKind.Add, name),
                 false));
             _body.Add(UiBuild.MakeLabel("Vous vous voyez en ligne, et sur quelle carte, seulement quand chacun a ajouté l'autre.", "hint"));
 
@@ -224,7 +224,7 @@ namespace Peltedex.Client.Gameplay
                 return;
             }
 
-            _body.Add(UiBuild.MakeLabel("Amis " + I(count) + " / " + I(limit), "link-section"));
+            _body.Add(UiBuild.MakeLabel("Amis " + FormatNumber(count) + " / " + FormatNumber(limit), "link-section"));
             if (count == 0)
             {
                 _body.Add(UiBuild.MakeLabel(
@@ -242,7 +242,7 @@ namespace Peltedex.Client.Gameplay
 
             foreach (FriendInfo friend in sorted)
             {
-                string detail = _classNameOf(friend.ClassId) + " niv. " + I(friend.Level) + "  ·  " + FriendStatus(friend);
+                string detail = _classNameOf(friend.ClassId) + " niv. " + FormatNumber(friend.Level) + "  ·  " + FriendStatus(friend);
                 VisualElement row = LinkRow(friend.Online, friend.Name, detail, null);
                 VisualElement actions = Actions(row);
                 if (friend.Online)
@@ -293,8 +293,8 @@ namespace Peltedex.Client.Gameplay
             // Founding form: the name is checked here before the request is sent.
             _body.Add(UiBuild.MakeLabel("Fonder une guilde", "link-section"));
             _body.Add(UiBuild.MakeLabel(
-                "Coût : " + Flouz(state.CreateCost) + "  ·  niveau " + I(state.CreateMinLevel) + " minimum  ·  jusqu'à "
-                + I(state.MemberLimit) + " membres", "hint"));
+                "Coût : " + Flouz(state.CreateCost) + "  ·  niveau " + FormatNumber(state.CreateMinLevel) + " minimum  ·  jusqu'à "
+                + FormatNumber(state.MemberLimit) + " membres", "hint"));
 
             VisualElement preview = new VisualElement();
             preview.AddToClassList("guild-head");
@@ -310,7 +310,7 @@ namespace Peltedex.Client.Gameplay
             _body.Add(UiBuild.MakeLabel("Nom (3 à 20 lettres ; espaces, apostrophes et traits d'union permis)", "field-label"));
             // The 20-character limit matches the length stated in the label. The final validity
             // check happens on submit.
-            var nameField = new TextField { maxLength = 20, value = _draftName };
+            var nameField = new TextField { maxLength = GuildRules.NameMaxLength, value = _draftName };
             nameField.AddToClassList("text-input");
             nameField.RegisterValueChangedCallback(evt =>
             {
@@ -394,8 +394,8 @@ namespace Peltedex.Client.Gameplay
             nameLabel.style.color = GuildEmblems.ColorOf(state.Color);
             titles.Add(nameLabel);
             titles.Add(UiBuild.MakeLabel(
-                GuildEmblems.RankName(state.MyRank) + "  ·  " + I(state.Members.Length) + " / " + I(state.MemberLimit)
-                + " membres, " + I(online) + " en ligne", "hint"));
+                GuildEmblems.RankName(state.MyRank) + "  ·  " + FormatNumber(state.Members.Length) + " / " + FormatNumber(state.MemberLimit)
+                + " membres, " + FormatNumber(online) + " en ligne", "hint"));
             head.Add(titles);
             _body.Add(head);
 
@@ -415,7 +415,7 @@ namespace Peltedex.Client.Gameplay
             if (canAdmin)
             {
                 _body.Add(UiBuild.MakeLabel("Inviter un joueur connecté", "link-section"));
-                _body.Add(InputRow("guild-invite", "Inviter", 20,
+                _body.Add(InputRow("guild-invite", "Inviter", InputValidation.NameMaxLength,
                     target => _session.RequestGuild(GuildRequestKind.Invite, target), false));
             }
 
@@ -426,7 +426,7 @@ namespace Peltedex.Client.Gameplay
                 string status = member.Online
                     ? (string.IsNullOrEmpty(member.MapName) ? "en ligne" : "en ligne, " + member.MapName)
                     : "hors ligne";
-                string detail = _classNameOf(member.ClassId) + " niv. " + I(member.Level) + "  ·  " + status
+                string detail = _classNameOf(member.ClassId) + " niv. " + FormatNumber(member.Level) + "  ·  " + status
                                 + "  ·  depuis " + Days(member.Days);
 
                 VisualElement row = LinkRow(member.Online, member.Name, detail, GuildEmblems.RankName(member.Rank));
@@ -454,7 +454,7 @@ namespace Peltedex.Client.Gameplay
                 // A lower GuildRank value means a higher rank (Leader sorts before Officer).
                 // Because of this, "target rank > my rank" lets an officer kick only plain
                 // members, while the leader can kick officers and members.
-                if (canAdmin && !self && (int)member.Rank > (int)state.MyRank) // an officer cannot ban another officer or the leader
+                if (canAdmin && !self && member.Rank > state.MyRank) // an officer cannot ban another officer or the leader
                     actions.Add(ConfirmButton("Exclure", () => _session.RequestGuild(GuildRequestKind.Kick, member.Name)));
 
                 _body.Add(row);
@@ -490,7 +490,7 @@ namespace Peltedex.Client.Gameplay
                 "En groupe (4 joueurs au plus), quand l'un de vous engage des monstres, les équipiers proches sur la même carte entrent dans le combat avec lui. Le canal /g parle au groupe.", "hint"));
 
             _body.Add(UiBuild.MakeLabel("Inviter un joueur connecté", "link-section"));
-            _body.Add(InputRow("party-invite", "Inviter", 20, target => _session.RequestPartyInvite(target), false));
+            _body.Add(InputRow("party-invite", "Inviter", InputValidation.NameMaxLength, target => _session.RequestPartyInvite(target), false));
 
             if (_party == null)
             {
@@ -508,8 +508,8 @@ namespace Peltedex.Client.Gameplay
             foreach (PartyMemberInfo member in _party.Members)
             {
                 bool self = string.Equals(member.Name, _selfName, StringComparison.OrdinalIgnoreCase);
-                string detail = _classNameOf(member.ClassId) + " niv. " + I(member.Level) + "  ·  "
-                                + I(member.Hp) + " / " + I(member.MaxHp) + " PV" + (member.InFight ? "  ·  en combat" : string.Empty);
+                string detail = _classNameOf(member.ClassId) + " niv. " + FormatNumber(member.Level) + "  ·  "
+                                + FormatNumber(member.Hp) + " / " + FormatNumber(member.MaxHp) + " PV" + (member.InFight ? "  ·  en combat" : string.Empty);
 
                 // Every party member is drawn with the online dot.
                 VisualElement row = LinkRow(true, member.Name, detail, member.IsLeader ? "Chef" : null);
@@ -641,7 +641,7 @@ namespace Peltedex.Client.Gameplay
         {
             // Zero or a negative count of days shows as "aujourd'hui". One day shows as "1 jour",
             // and 5 shows as "5 jours".
-            return days <= 0 ? "aujourd'hui" : days == 1 ? "1 jour" : I(days) + " jours";
+            return days <= 0 ? "aujourd'hui" : days == 1 ? "1 jour" : FormatNumber(days) + " jours";
         }
 
         private static string Flouz(long amount)
@@ -651,7 +651,7 @@ namespace Peltedex.Client.Gameplay
             return amount.ToString("#,0", CultureInfo.InvariantCulture).Replace(',', ' ') + " Flouz";
         }
 
-        private static string I(long value)
+        private static string FormatNumber(long value)
         {
             return value.ToString(CultureInfo.InvariantCulture);
         }
