@@ -383,10 +383,10 @@ namespace Peltedex.Client.Gameplay
                 // the flat quads.
                 var mesh = GroundMesh.Build(_groundCells[i], size: 1f, tiling: tiling);
                 _groundMeshes.Add(mesh);
-                var quad = new GameObject($"Sol {i}");
-                quad.transform.SetParent(_textured, false);
-                quad.AddComponent<MeshFilter>().sharedMesh = mesh;
-                var meshRenderer = quad.AddComponent<MeshRenderer>();
+                var groundObject = new GameObject($"Sol {i}");
+                groundObject.transform.SetParent(_textured, false);
+                groundObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+                var meshRenderer = groundObject.AddComponent<MeshRenderer>();
                 meshRenderer.sharedMaterial = _groundShades[i];
                 meshRenderer.shadowCastingMode = ShadowCastingMode.Off;
             }
@@ -439,10 +439,10 @@ namespace Peltedex.Client.Gameplay
 
             var mesh = GroundMesh.BuildBaked(cells, Grid.Width, Grid.Height);
             _groundMeshes.Add(mesh);
-            var quad = new GameObject("Sol cuit");
-            quad.transform.SetParent(_textured, false);
-            quad.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var renderer = quad.AddComponent<MeshRenderer>();
+            var groundObject = new GameObject("Sol cuit");
+            groundObject.transform.SetParent(_textured, false);
+            groundObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var renderer = groundObject.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = material;
             renderer.shadowCastingMode = ShadowCastingMode.Off;
             return true;
@@ -559,10 +559,10 @@ namespace Peltedex.Client.Gameplay
                 // As with the style, a zero or negative tiling falls back to 0.25.
                 var mesh = GroundMesh.Build(pair.Value, size: 1f, tiling: ground.tiling > 0f ? ground.tiling : 0.25f);
                 _groundMeshes.Add(mesh);
-                var quad = new GameObject($"Sol de site {pair.Key}");
-                quad.transform.SetParent(_textured, false);
-                quad.AddComponent<MeshFilter>().sharedMesh = mesh;
-                var meshRenderer = quad.AddComponent<MeshRenderer>();
+                var groundObject = new GameObject($"Sol de site {pair.Key}");
+                groundObject.transform.SetParent(_textured, false);
+                groundObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+                var meshRenderer = groundObject.AddComponent<MeshRenderer>();
                 meshRenderer.sharedMaterial = material;
                 meshRenderer.shadowCastingMode = ShadowCastingMode.Off;
             }
@@ -685,9 +685,8 @@ namespace Peltedex.Client.Gameplay
             if (shader != null && shader.isSupported)
             {
                 material = new Material(shader) { mainTexture = texture };
-                var cam = Camera.main;
                 // Without a main camera, the fog colour falls back to the default background.
-                material.SetColor("_FogColor", cam != null ? WorldBackdrop.FogColor : DefaultBackground);
+                material.SetColor("_FogColor", Camera.main != null ? WorldBackdrop.FogColor : DefaultBackground);
                 material.SetColor("_Tint", CliffLook.TintFor(biome));
                 material.SetFloat("_Moss", CliffLook.MossFor(biome));
                 material.SetFloat("_Strata", CliffLook.StrataFor(biome));

@@ -75,7 +75,7 @@ namespace Peltedex.Client.Gameplay
             _tabZone = _window.Require<Button>("map-tab-zone");
             _tabWorld = _window.Require<Button>("map-tab-world");
             _window.Require<Button>("map-close").clicked += () => _hud.Windows.Hide(_window);
-            _window.Require<Button>("map-zoom-in").clicked += () => ZoomAt(ViewportSize * 0.5f, 1.2f);
+            _window.Require<Button>("map-zoom-in").clicked += () => ZoomAt(ViewportSize * 0.5f, WorldMapLayout.ZoomFactor);
             _window.Require<Button>("map-zoom-out").clicked += () => ZoomAt(ViewportSize * 0.5f, 0.8333333f);
             _window.Require<Button>("map-center").clicked += CenterOnCurrent;
             _window.Require<Button>("map-fit").clicked += FitAll;
@@ -153,8 +153,6 @@ namespace Peltedex.Client.Gameplay
                 PoiKind.Craft, PoiKind.Dungeon, PoiKind.Teleporter,
             })
             {
-                // Copied per iteration so each glyph's draw callback keeps its own kind.
-                PoiKind captured = kind;
                 VisualElement entry = new VisualElement { pickingMode = PickingMode.Ignore };
                 entry.style.flexDirection = FlexDirection.Row;
                 entry.style.alignItems = Align.Center;
@@ -164,7 +162,7 @@ namespace Peltedex.Client.Gameplay
                 glyph.style.width = 18f;
                 glyph.style.height = 18f;
                 glyph.generateVisualContent += ctx =>
-                    WorldPois.Draw(ctx.painter2D, captured, new Vector2(9f, 9f), PoiRadius - 1.5f);
+                    WorldPois.Draw(ctx.painter2D, kind, new Vector2(9f, 9f), PoiRadius - 1.5f);
 
                 Label label = new Label(WorldPois.NameOf(kind)) { pickingMode = PickingMode.Ignore };
                 label.AddToClassList("hint");
@@ -609,7 +607,7 @@ namespace Peltedex.Client.Gameplay
         {
             if (WorldAtlas.Shared.TryGetNode(_currentMapId, out AtlasNode node))
             {
-                CenterOn(WorldTerrain.NodeCenter(node), 1f);
+                CenterOn(WorldTerrain.NodeCenter(node), WorldMapLayout.DefaultZoom);
             }
             else
             {
@@ -652,7 +650,7 @@ namespace Peltedex.Client.Gameplay
                 return;
             }
             // 0.8333333 is 1/1.2, so one notch out undoes one notch in.
-            float factor = evt.delta.y > 0f ? 0.8333333f : 1.2f;
+            float factor = evt.delta.y > 0f ? 0.8333333f : WorldMapLayout.ZoomFactor;
             ZoomAt(_world.WorldToLocal(evt.mousePosition), factor);
             _hud.HideTooltip();
             // Stopped here so the wheel does not also scroll any enclosing scroll view.

@@ -64,11 +64,11 @@ namespace Peltedex.Client.Gameplay
         private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
             // Login garde la vue large de l'ébauche ; CharacterSelect passe au plan rapproché.
-            bool hameau = scene.name == "01_Login";
+            bool wide = scene.name == "01_Login";
             bool close = scene.name == "02_CharacterSelect";
             // Only the login and character-select scenes get a backdrop; every other scene is left
             // untouched.
-            if (!hameau && !close) return;
+            if (!wide && !close) return;
             // Only root objects are searched, so a MenuBackdrop nested under another object is not
             // seen and a second one would be added.
             if (FindAnyInScene(scene)) return; // déjà présent (scène ouverte telle quelle en éditeur)
@@ -278,7 +278,7 @@ namespace Peltedex.Client.Gameplay
             // The search walks square rings (Chebyshev distance) outward from the start. Within a
             // ring cells are tested row by row from the top left, so ties go to the smallest dy,
             // then the smallest dx. Cells off the grid are simply passed to IsWalkable.
-            for (int ring = Mathf.Max(grid.Width, grid.Height), r = 0; r <= ring; r++)
+            for (int maxRing = Mathf.Max(grid.Width, grid.Height), r = 0; r <= maxRing; r++)
                 for (int dy = -r; dy <= r; dy++)
                     for (int dx = -r; dx <= r; dx++)
                         if (Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dy)) == r && grid.IsWalkable(from.X + dx, from.Y + dy))
@@ -298,9 +298,9 @@ namespace Peltedex.Client.Gameplay
             // An active directional light already in the loaded scenes is reused before a new one
             // is created.
             foreach (var l in FindObjectsByType(typeof(Light), FindObjectsInactive.Exclude))
-                if (l is Light d && d.type == LightType.Directional)
+                if (l is Light directional && directional.type == LightType.Directional)
                 {
-                    RenderSettings.sun = d;
+                    RenderSettings.sun = directional;
                     return;
                 }
             var go = new GameObject("Soleil");

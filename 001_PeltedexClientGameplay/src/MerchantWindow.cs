@@ -232,14 +232,12 @@ namespace Peltedex.Client.Gameplay
                 : "Changer une variante de sort :", "hint"));
             foreach (var row in rows)
             {
-                // Each button's handler captures its own row copy rather than the loop variable.
-                var captured = row;
                 var box = new VisualElement();
                 box.AddToClassList("shop-row");
                 box.Add(UiBuild.MakeLabel(row.Text, "shop-row-text"));
                 var button = UiBuild.MakeButton("→ " + row.ButtonText,
                     () => _session.RequestSpellVariant(
-                        captured.SpellId, captured.Tier, captured.Option, npcId),
+                        row.SpellId, row.Tier, row.Option, npcId),
                     "button--small");
                 button.SetEnabled(row.CanAfford);
                 box.Add(button);
@@ -255,12 +253,11 @@ namespace Peltedex.Client.Gameplay
             var rows = _shop.BuyRows(_state.Inventory.Flouz, _state.Level);
             foreach (var row in rows)
             {
-                var captured = row;
                 var box = new VisualElement();
                 box.AddToClassList("shop-row");
                 box.Add(UiBuild.MakeLabel(row.Text, "shop-row-text", row.CanBuy ? string.Empty : "slot--empty"));
                 var button = UiBuild.MakeButton("Acheter",
-                    () => _session.RequestShopBuy(npcId, captured.Item.TemplateId, 1),
+                    () => _session.RequestShopBuy(npcId, row.Item.TemplateId, 1),
                     "button--small");
                 button.SetEnabled(row.CanBuy);
                 box.Add(button);
@@ -283,23 +280,22 @@ namespace Peltedex.Client.Gameplay
 
             foreach (var item in sellable)
             {
-                var captured = item;
                 var box = new VisualElement();
                 box.AddToClassList("shop-row");
                 box.Add(UiBuild.MakeLabel(ItemText.Label(item), "shop-row-text", ItemText.RarityClass(item.Rarity)));
                 box.Add(UiBuild.MakeButton("Vendre 1",
-                    () => _session.RequestShopSell(npcId, captured.ItemId, 1), "button--small"));
+                    () => _session.RequestShopSell(npcId, item.ItemId, 1), "button--small"));
                 // The "Tout" button appears only for stacks of more than one. It sends the
                 // quantity seen when this row was built, and the next inventory change rebuilds
                 // the row.
                 if (item.Quantity > 1)
                 {
                     box.Add(UiBuild.MakeButton("Tout",
-                        () => _session.RequestShopSell(npcId, captured.ItemId, captured.Quantity),
+                        () => _session.RequestShopSell(npcId, item.ItemId, item.Quantity),
                         "button--small"));
                 }
                 // The full detail is in the tooltip, where the line is a summary.
-                _hud.AttachTooltip(box, () => ItemText.Tooltip(captured, _state.Inventory));
+                _hud.AttachTooltip(box, () => ItemText.Tooltip(item, _state.Inventory));
                 _list.Add(box);
             }
         }

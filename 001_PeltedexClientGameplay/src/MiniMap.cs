@@ -113,7 +113,7 @@ namespace Peltedex.Client.Gameplay
                 levels = WorldAtlas.LevelText(node);
             }
             _panel.style.borderTopColor = Accent;
-            _panel.style.borderTopWidth = 3f;
+            _panel.style.borderTopWidth = ZoneAccent.TopWidth;
             _mapId = mapId ?? string.Empty;
             // A map change invalidates both the route and the cached grid, so the next Draw
             // rebuilds the projection.

@@ -140,11 +140,11 @@ namespace Peltedex.Client.Gameplay
         private void OnGroupRemoved(string groupId)
         {
             // Removing a group that is not known, or a null id, does nothing.
-            if (groupId != null && _groups.TryGetValue(groupId, out var v))
+            if (groupId != null && _groups.TryGetValue(groupId, out var visual))
             {
                 _groups.Remove(groupId);
                 // Its label lines go with it, because labels are rebuilt from _groups every frame.
-                Destroy(v.Root);
+                Destroy(visual.Root);
             }
         }
 
@@ -201,7 +201,7 @@ namespace Peltedex.Client.Gameplay
                 {
                     // Scale has a floor of 0.5, so a size of 20 hundredths is drawn at half size,
                     // while the raw value is still what sets the shadow.
-                    float s = Mathf.Max(0.5f, m.SizeHundredths / 100f);
+                    float scale = Mathf.Max(0.5f, m.SizeHundredths / 100f);
                     sizeHundredths = m.SizeHundredths;
                     isBoss = m.IsBoss;
                     // Modèle réel interne (pack) quand la clé est connue du catalogue ;
@@ -209,7 +209,7 @@ namespace Peltedex.Client.Gameplay
                     var offset = Vector3.zero;
                     // The cylinder primitive is 2 units tall, so a Y scale of body gives height
                     // 2·body; placing its centre at body puts its base on the ground.
-                    float body = 0.7f * s;
+                    float body = 0.7f * scale;
                     var art = new GameObject("Modèle " + m.Key);
                     art.transform.SetParent(go.transform, false);
                     art.transform.localPosition = new Vector3(offset.x, 0f, offset.z);
@@ -218,7 +218,7 @@ namespace Peltedex.Client.Gameplay
                     {
                         Destroy(art);
                         CreatePart(PrimitiveType.Cylinder, "Monstre " + m.Key, go.transform,
-                            new Vector3(offset.x, body, offset.z), new Vector3(0.6f * s, body, 0.6f * s),
+                            new Vector3(offset.x, body, offset.z), new Vector3(0.6f * scale, body, 0.6f * scale),
                             m.IsBoss ? BossColor : MonsterColor);
                     }
                 }

@@ -318,9 +318,9 @@ namespace Peltedex.Client.Gameplay
             var collider = part.GetComponent<Collider>();
             if (collider != null)
                 Destroy(collider);
-            var mesh = part.GetComponent<Renderer>();
-            if (mesh != null)
-                ToonMaterials.Apply(mesh, color);
+            var renderer = part.GetComponent<Renderer>();
+            if (renderer != null)
+                ToonMaterials.Apply(renderer, color);
         }
 
         /// <summary>Teinte de libellé dérivée du dessin de la ressource. Pur.</summary>
@@ -377,10 +377,10 @@ namespace Peltedex.Client.Gameplay
             visual.Root.transform.localScale =
                 spent ? new Vector3(0.6f, 0.45f, 0.6f) : Vector3.one;
             // Un point de récolte reste lisible même vidé ; on ne le masque pas.
-            foreach (var mesh in visual.Renderers)
+            foreach (var renderer in visual.Renderers)
             {
-                if (mesh != null)
-                    mesh.enabled = true;
+                if (renderer != null)
+                    renderer.enabled = true;
             }
         }
 

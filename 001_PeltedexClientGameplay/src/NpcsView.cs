@@ -191,8 +191,8 @@ namespace Peltedex.Client.Gameplay
             var collider = part.GetComponent<Collider>();
             if (collider != null)
                 Destroy(collider);
-            var mesh = part.GetComponent<Renderer>();
-            if (mesh != null)
+            var renderer = part.GetComponent<Renderer>();
+            if (renderer != null)
             {
                 // Flat ground markers keep the plain material colour; body parts use the toon
                 // material.
@@ -200,11 +200,11 @@ namespace Peltedex.Client.Gameplay
                 {
                     // Reading material instantiates a per-renderer material, so each disc gets its
                     // own colour.
-                    mesh.material.color = color;
+                    renderer.material.color = color;
                 }
                 else
                 {
-                    ToonMaterials.Apply(mesh, color);
+                    ToonMaterials.Apply(renderer, color);
                 }
             }
         }

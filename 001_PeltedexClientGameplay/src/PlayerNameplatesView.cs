@@ -194,7 +194,7 @@ namespace Peltedex.Client.Gameplay
             // Requires _labels to be set, since plates are only created from LateUpdate after its
             // null check.
             _labels.Layer.Add(root);
-            return new Plate { Root = root, Line = nameLine, Name = name, GuildLine = guildLine, GuildIcon = guildIcon, GuildName = guildName, TenantLine = tenantLine, TenantLabel = tenantLabel };
+            return new Plate { Root = root, NameLine = nameLine, Name = name, GuildLine = guildLine, GuildIcon = guildIcon, GuildName = guildName, TenantLine = tenantLine, TenantLabel = tenantLabel };
         }
 
         private static void Apply(Plate plate, EntityInfo info)
@@ -239,7 +239,7 @@ namespace Peltedex.Client.Gameplay
                 // The gold or fire variant is fixed at construction. A badge change replaces the
                 // icon instead of recolouring it.
                 plate.Badge = new CrownIcon(string.Equals(key, CrownFireBadge));
-                plate.Line.Insert(0, plate.Badge);
+                plate.NameLine.Insert(0, plate.Badge);
             }
         }
 
@@ -249,7 +249,7 @@ namespace Peltedex.Client.Gameplay
         private sealed class Plate
         {
             public VisualElement Root;
-            public VisualElement Line;
+            public VisualElement NameLine;
             public Label Name;
             public VisualElement GuildLine;
             public GuildEmblemIcon GuildIcon;

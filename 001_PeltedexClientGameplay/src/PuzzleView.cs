@@ -97,8 +97,7 @@ public sealed class PuzzleView : MonoBehaviour
         _toast = toast;
         _names = new LabelPool(labels, null);
 
-        var holder = new GameObject("Énigme de salle");
-        _root = holder.transform;
+        _root = new GameObject("Énigme de salle").transform;
         _root.SetParent(transform, false);
         _root.gameObject.SetActive(!_hidden);
 

@@ -94,10 +94,10 @@ public sealed class QuestTrackerView : IDisposable
     {
         // The count is shown only when Goal is positive. A step with Goal 0 shows its bare text,
         // while Progress 3 of Goal 5 reads "(3/5)".
-        var count = quest.Goal > 0
+        var progressSuffix = quest.Goal > 0
             ? " (" + quest.Progress.ToString(CultureInfo.InvariantCulture) + "/" + quest.Goal.ToString(CultureInfo.InvariantCulture) + ")"
             : string.Empty;
-        return quest.StepText + count + (quest.Ready ? " — à rendre" : string.Empty);
+        return quest.StepText + progressSuffix + (quest.Ready ? " — à rendre" : string.Empty);
     }
 
     private void OnQuests(QuestSnapshot snapshot)
@@ -185,12 +185,12 @@ public sealed class QuestTrackerView : IDisposable
         {
             return;
         }
-        var red = tracked ? FlagOn : FlagOff;
+        var flagColor = tracked ? FlagOn : FlagOff;
         var poleX = rect.x + rect.width * 0.28f;
         var top = rect.y + rect.height * 0.14f;
         var bottom = rect.y + rect.height * 0.9f;
         painter.lineWidth = 2f;
-        painter.strokeColor = red;
+        painter.strokeColor = flagColor;
         painter.BeginPath();
         painter.MoveTo(new Vector2(poleX, bottom));
         painter.LineTo(new Vector2(poleX, top));
@@ -202,7 +202,7 @@ public sealed class QuestTrackerView : IDisposable
         painter.ClosePath();
         if (tracked)
         {
-            painter.fillColor = red;
+            painter.fillColor = flagColor;
             painter.Fill();
         }
         else

@@ -376,10 +376,7 @@ namespace Peltedex.Client.Gameplay
             // à sa hauteur d'avant.
             if (last != null)
             {
-                // Copied into a local so the scheduled closure keeps this label even if another
-                // rebuild runs before it fires.
-                Label target = last;
-                _chatLog.schedule.Execute(() => _chatLog.ScrollTo(target));
+                _chatLog.schedule.Execute(() => _chatLog.ScrollTo(last));
             }
         }
 

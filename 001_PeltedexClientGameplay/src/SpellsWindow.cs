@@ -231,7 +231,7 @@ namespace Peltedex.Client.Gameplay
                 bar.AddToClassList("spell-card-bar");
 
                 // Les touches 1 à 0, puis Maj + les mêmes dix : vingt en tout.
-                bar.Add(UiBuild.MakeLabel(slot < 20
+                bar.Add(UiBuild.MakeLabel(slot < PointerInput.SpellSlots
                     ? PointerInput.SlotKeyLabel(slot) : "—", "spell-slot-key"));
 
                 int id = spell.SpellId;

@@ -98,8 +98,8 @@ namespace Peltedex.Client.Gameplay
             // Keys, best floor and runs are shown only once unlocked. Before that the subtitle
             // gives the required level.
             _subtitle.text = _state.Unlocked
-                ? "Clés : " + I(_state.Keys) + "   ·   Meilleur étage : " + I(_state.BestFloor) + "   ·   Parties : " + I(_state.Runs)
-                : "La Spirale s'ouvre au niveau " + I(_state.MinLevel) + ".";
+                ? "Clés : " + FormatNumber(_state.Keys) + "   ·   Meilleur étage : " + FormatNumber(_state.BestFloor) + "   ·   Parties : " + FormatNumber(_state.Runs)
+                : "La Spirale s'ouvre au niveau " + FormatNumber(_state.MinLevel) + ".";
 
             // The weekly modifier is shown even while the mode is still locked, before the unlock
             // check.
@@ -156,10 +156,10 @@ namespace Peltedex.Client.Gameplay
         private void BuildRun()
         {
             // While choices are pending, the floor shown is the one the pick leads into.
-            _body.Add(UiBuild.MakeLabel("Étage " + I(_state.Floor) + (_state.Choices.Length > 0 ? " (prochain)" : string.Empty), "recipe-title"));
-            // FlouzEarned is a long that I() cannot take, so it is capped at int.MaxValue instead
+            _body.Add(UiBuild.MakeLabel("Étage " + FormatNumber(_state.Floor) + (_state.Choices.Length > 0 ? " (prochain)" : string.Empty), "recipe-title"));
+            // FlouzEarned is a long that FormatNumber() cannot take, so it is capped at int.MaxValue instead
             // of wrapping to a negative number.
-            _body.Add(UiBuild.MakeLabel("Gagné pendant cette partie : " + I((int)System.Math.Min((long)int.MaxValue, _state.FlouzEarned)) + " Flouz, " + I(_state.Chests) + " coffre(s).", "hint"));
+            _body.Add(UiBuild.MakeLabel("Gagné pendant cette partie : " + FormatNumber((int)System.Math.Min((long)int.MaxValue, _state.FlouzEarned)) + " Flouz, " + FormatNumber(_state.Chests) + " coffre(s).", "hint"));
 
             if (_state.Choices.Length > 0)
             {
@@ -173,7 +173,7 @@ namespace Peltedex.Client.Gameplay
                     _body.Add(UiBuild.MakeButton(
                         RarityName(choice.Rarity) + " " + choice.Name + " — " + choice.Description,
                         () => _session.RequestSpiral(SpiralRequestKind.Pick, index),
-                        "rarity-" + I(choice.Rarity)));
+                        "rarity-" + FormatNumber(choice.Rarity)));
                 }
             }
             else
@@ -186,7 +186,7 @@ namespace Peltedex.Client.Gameplay
                 _body.Add(UiBuild.MakeLabel("Améliorations actives", "recipe-title"));
                 foreach (var active in _state.Active)
                 {
-                    var count = active.Count > 1 ? " ×" + I(active.Count) : string.Empty;
+                    var count = active.Count > 1 ? " ×" + FormatNumber(active.Count) : string.Empty;
                     _body.Add(UiBuild.MakeLabel(active.Name + count + " — " + active.Description, "recipe-ingredients"));
                 }
             }
@@ -203,7 +203,7 @@ namespace Peltedex.Client.Gameplay
             return rarity == 2 ? "[Épique]" : rarity == 1 ? "[Rare]" : "[Commun]";
         }
 
-        private static string I(int value)
+        private static string FormatNumber(int value)
         {
             return value.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }

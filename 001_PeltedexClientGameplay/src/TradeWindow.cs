@@ -225,15 +225,14 @@ namespace Peltedex.Client.Gameplay
             var inMine = new Dictionary<long, int>();
             foreach (var entry in trade.Mine.Items)
             {
-                var item = entry;
                 inMine[entry.ItemId] = entry.Quantity;
                 var slot = UiBuild.MakeSlot(
                     ItemText.Label(entry),
-                    () => _session.RequestTrade(TradeRequestKind.AddItem, itemId: item.ItemId, quantity: 0),
+                    () => _session.RequestTrade(TradeRequestKind.AddItem, itemId: entry.ItemId, quantity: 0),
                     "slot--row",
                     ItemText.RarityClass(entry.Rarity));
                 slot.SetEnabled(!trade.Committing);
-                _hud.AttachTooltip(slot, () => ItemText.Tooltip(item));
+                _hud.AttachTooltip(slot, () => ItemText.Tooltip(entry));
                 _mine.Add(slot);
             }
 
@@ -245,10 +244,9 @@ namespace Peltedex.Client.Gameplay
             _theirs.Clear();
             foreach (var entry in trade.Theirs.Items)
             {
-                var item = entry;
                 var line = UiBuild.MakeLabel(ItemText.Label(entry), "trade-line", ItemText.RarityClass(entry.Rarity));
                 line.pickingMode = PickingMode.Position;
-                _hud.AttachTooltip(line, () => ItemText.Tooltip(item));
+                _hud.AttachTooltip(line, () => ItemText.Tooltip(entry));
                 _theirs.Add(line);
             }
 
@@ -278,7 +276,6 @@ namespace Peltedex.Client.Gameplay
                 }
 
                 listed++;
-                var item = entry;
                 var row = new VisualElement();
                 row.AddToClassList("shop-row");
                 var name = UiBuild.MakeLabel(
@@ -287,19 +284,19 @@ namespace Peltedex.Client.Gameplay
                 row.Add(name);
                 if (entry.Quantity > 1)
                 {
-                    row.Add(Add("+1", item, inOffer, 1, trade));
+                    row.Add(OfferButton("+1", entry, inOffer, 1, trade));
                     if (free > 1)
                     {
-                        row.Add(Add("+10", item, inOffer, 10, trade));
-                        row.Add(Add("Tout", item, inOffer, free, trade));
+                        row.Add(OfferButton("+10", entry, inOffer, 10, trade));
+                        row.Add(OfferButton("Tout", entry, inOffer, free, trade));
                     }
                 }
                 else
                 {
-                    row.Add(Add("Proposer", item, inOffer, 1, trade));
+                    row.Add(OfferButton("Proposer", entry, inOffer, 1, trade));
                 }
 
-                _hud.AttachTooltip(row, () => ItemText.Tooltip(item, _state.Inventory));
+                _hud.AttachTooltip(row, () => ItemText.Tooltip(entry, _state.Inventory));
                 _bag.Add(row);
             }
 
@@ -316,7 +313,7 @@ namespace Peltedex.Client.Gameplay
         /// Porte la quantité offerte à « already » + « more », en plafonnant à tout ce qu'il y a dans
         /// le sac.
         /// </summary>
-        private UnityEngine.UIElements.Button Add(string text, InventoryItemInfo item, int already, int more, TradeState trade)
+        private UnityEngine.UIElements.Button OfferButton(string text, InventoryItemInfo item, int already, int more, TradeState trade)
         {
             // The request carries the new total rather than a delta, capped by the bag. With 3
             // held and 2 offered, "+10" sends 3.

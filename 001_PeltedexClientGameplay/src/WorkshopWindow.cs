@@ -125,9 +125,6 @@ namespace Peltedex.Client.Gameplay
             var shown = 0;
             foreach (var row in _workshop.Rows())
             {
-                // Copied into a local for each pass so the craft and tooltip lambdas capture this
-                // row, not a variable shared across passes.
-                var current = row;
                 var entry = new VisualElement();
                 entry.AddToClassList("recipe-row");
                 if (!row.LevelOk)
@@ -141,7 +138,7 @@ namespace Peltedex.Client.Gameplay
                 text.Add(IngredientsLine(row.Recipe));
                 entry.Add(text);
 
-                var craftButton = UiBuild.MakeButton("Fabriquer", () => _session.RequestCraft(npcId, current.Recipe.RecipeId, 1), "button--small");
+                var craftButton = UiBuild.MakeButton("Fabriquer", () => _session.RequestCraft(npcId, row.Recipe.RecipeId, 1), "button--small");
                 craftButton.SetEnabled(row.CanCraft);
                 entry.Add(craftButton);
 
@@ -153,11 +150,11 @@ namespace Peltedex.Client.Gameplay
                 if (row.CanCraft && batch > 1)
                 {
                     entry.Add(UiBuild.MakeButton("×" + batch.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                                                 () => _session.RequestCraft(npcId, current.Recipe.RecipeId, batch),
+                                                 () => _session.RequestCraft(npcId, row.Recipe.RecipeId, batch),
                                                  "button--small"));
                 }
 
-                _hud.AttachTooltip(entry, () => new TooltipModel(current.Recipe.Name, "rarity-0", WorkshopViewModel.RecipeTooltip(current.Recipe)));
+                _hud.AttachTooltip(entry, () => new TooltipModel(row.Recipe.Name, "rarity-0", WorkshopViewModel.RecipeTooltip(row.Recipe)));
                 _list.Add(entry);
                 shown += 1;
             }

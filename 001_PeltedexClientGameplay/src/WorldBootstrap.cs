@@ -663,9 +663,9 @@ namespace Peltedex.Client.Gameplay
             }
 
             // Invariant culture keeps the coordinates free of locale group separators.
-            string path = string.Format(CultureInfo.InvariantCulture, "Case {0}, {1}", cell.Value.X, cell.Value.Y);
+            string cellInfo = string.Format(CultureInfo.InvariantCulture, "Case {0}, {1}", cell.Value.X, cell.Value.Y);
             string monster = _monsters != null ? _monsters.DescribeAt(cell.Value) : null;
-            string character = _npcs != null ? _npcs.DescribeAt(cell.Value) : null;
+            string npc = _npcs != null ? _npcs.DescribeAt(cell.Value) : null;
             string node = _nodes != null ? _nodes.DescribeAt(cell.Value) : null;
             string puzzle = _puzzle != null ? _puzzle.DescribeAt(cell.Value) : null;
             if (!string.IsNullOrEmpty(puzzle))
@@ -675,29 +675,29 @@ namespace Peltedex.Client.Gameplay
                 node = string.IsNullOrEmpty(node) ? puzzle : node + " · " + puzzle;
             }
 
-            if (!string.IsNullOrEmpty(character))
+            if (!string.IsNullOrEmpty(npc))
             {
-                path += " · " + character;
+                cellInfo += " · " + npc;
             }
 
             if (!string.IsNullOrEmpty(node))
             {
-                path += " · " + node;
+                cellInfo += " · " + node;
             }
 
             if (!string.IsNullOrEmpty(monster))
             {
-                path += " · " + monster;
+                cellInfo += " · " + monster;
             }
 
             hud.SetCellInfo(string.IsNullOrEmpty(exitTarget)
-                ? path
-                : path + " · sortie vers " + ExitThresholdLayout.DestinationName(WorldAtlas.Shared, exitTarget));
+                ? cellInfo
+                : cellInfo + " · sortie vers " + ExitThresholdLayout.DestinationName(WorldAtlas.Shared, exitTarget));
             // Cursor priority runs monster, then NPC or node, then exit, so a monster on an exit
             // cell shows the target cursor.
             GameCursor.Set(!string.IsNullOrEmpty(monster)
                 ? CursorKind.Attack
-                : !string.IsNullOrEmpty(character) || !string.IsNullOrEmpty(node)
+                : !string.IsNullOrEmpty(npc) || !string.IsNullOrEmpty(node)
                     ? CursorKind.Talk
                     : !string.IsNullOrEmpty(exitTarget)
                         ? CursorKind.Exit

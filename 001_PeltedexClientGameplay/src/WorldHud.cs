@@ -296,7 +296,7 @@ namespace Peltedex.Client.Gameplay
             _photoHint.text = "Mode photo — F12 : capture · F10 : quitter";
             _photoHint.EnableInClassList("photo-hint--gone", !on);
             // Leaving photo mode clears the deadline and hides the hint until the next toggle.
-            _photoHintUntil = on ? Time.unscaledTime + 3.5f : 0f;
+            _photoHintUntil = on ? Time.unscaledTime + PhotoMode.HintSeconds : 0f;
             ApplyPhotoToCamera();
         }
 
@@ -308,7 +308,7 @@ namespace Peltedex.Client.Gameplay
             // TakePhoto is reached only in photo mode, after SetPhotoMode has created _photoHint.
             _photoHint.text = "Capture enregistrée (dossier Captures)";
             _photoHint.RemoveFromClassList("photo-hint--gone");
-            _photoHintUntil = Time.unscaledTime + 3.5f;
+            _photoHintUntil = Time.unscaledTime + PhotoMode.HintSeconds;
         }
 
         /// <summary>Transmet le mode photo à l'ambiance de la caméra principale,
@@ -322,7 +322,7 @@ namespace Peltedex.Client.Gameplay
             }
         }
 
-        private TooltipModel MenuTooltip(string button, string title, string shortcut)
+        private TooltipModel MenuTooltip(string button, string title, string hint)
         {
             // Only the stats button adds a second line, and only while points are waiting; a
             // singular form is used for exactly one point.
@@ -331,9 +331,9 @@ namespace Peltedex.Client.Gameplay
                 var points = _statsPoints == 1
                     ? "1 point à répartir"
                     : _statsPoints.ToString(CultureInfo.InvariantCulture) + " points à répartir";
-                return new TooltipModel(title, "rarity-0", new[] { shortcut, points });
+                return new TooltipModel(title, "rarity-0", new[] { hint, points });
             }
-            return new TooltipModel(title, "rarity-0", new[] { shortcut });
+            return new TooltipModel(title, "rarity-0", new[] { hint });
         }
 
         private void OnDestroy()
@@ -357,7 +357,7 @@ namespace Peltedex.Client.Gameplay
             }
 
             _zone.style.borderTopColor = accent;
-            _zone.style.borderTopWidth = 3f;
+            _zone.style.borderTopWidth = ZoneAccent.TopWidth;
         }
 
         /// <summary>Affiche le nom de la carte ; un changement de carte joue
@@ -672,11 +672,11 @@ namespace Peltedex.Client.Gameplay
             }
 
             // Position bornée à la racine : l'infobulle ne sort pas du document.
-            var world = _root.layout;
+            var rootRect = _root.layout;
             // Before the first layout, sizes read zero, so fallbacks of a 1920×1080 root and a
             // 340-wide box are used.
-            var width = world.width > 1f ? world.width : 1920f;
-            var height = world.height > 1f ? world.height : 1080f;
+            var width = rootRect.width > 1f ? rootRect.width : 1920f;
+            var height = rootRect.height > 1f ? rootRect.height : 1080f;
             var tooltipWidth = _tooltip.layout.width > 1f ? _tooltip.layout.width : 340f;
             // The height estimate is 60 plus 20 per line and per delta: 3 lines and 2 deltas give
             // 160.

@@ -80,17 +80,17 @@ namespace Peltedex.Client.Gameplay
                 if (child.ClassListContains("floater")) continue;
                 // Les marqueurs ne sont pas écartés non plus.
                 if (child.ClassListContains("world-label--marker")) continue;
-                StyleLength layoutRect = child.style.left;
-                StyleLength topRect = child.style.top;
-                StyleLength widthRect = child.style.width;
-                StyleLength heightRect = child.style.height;
+                StyleLength left = child.style.left;
+                StyleLength top = child.style.top;
+                StyleLength width = child.style.width;
+                StyleLength height = child.style.height;
                 // Only labels whose left, top, width and height all hold inline values, as Place
                 // sets them, can give a rect. Others are left where they are.
-                if (layoutRect.keyword != StyleKeyword.Undefined || topRect.keyword != StyleKeyword.Undefined ||
-                    widthRect.keyword != StyleKeyword.Undefined || heightRect.keyword != StyleKeyword.Undefined) continue;
+                if (left.keyword != StyleKeyword.Undefined || top.keyword != StyleKeyword.Undefined ||
+                    width.keyword != StyleKeyword.Undefined || height.keyword != StyleKeyword.Undefined) continue;
                 _spreadItems.Add(child);
-                _spreadRects.Add(new Rect(layoutRect.value.value, topRect.value.value,
-                    widthRect.value.value, heightRect.value.value));
+                _spreadRects.Add(new Rect(left.value.value, top.value.value,
+                    width.value.value, height.value.value));
             }
             // With fewer than two labels nothing can overlap, so any translate left from an
             // earlier frame stays as it is.

@@ -288,11 +288,11 @@ namespace Peltedex.Client.Gameplay
             // Searches an 81 by 81 grid in 12-pixel steps, up to 480 pixels from the centroid on
             // each axis. The distance test runs first, so the costly overlap test is skipped for
             // candidates no closer than the best so far.
-            for (int ring = -40; ring <= 40; ring++)
+            for (int dx = -40; dx <= 40; dx++)
             {
-                for (int angle = -40; angle <= 40; angle++)
+                for (int dy = -40; dy <= 40; dy++)
                 {
-                    Vector2 candidate = new Vector2(centroid.x + ring * 12f, centroid.y + angle * 12f);
+                    Vector2 candidate = new Vector2(centroid.x + dx * 12f, centroid.y + dy * 12f);
                     float distance = (candidate - centroid).sqrMagnitude;
                     if (distance >= bestDistance)
                     {
@@ -320,12 +320,12 @@ namespace Peltedex.Client.Gameplay
             foreach (AtlasNode node in nodes)
             {
                 // Each node box is grown by 4 pixels on every side so labels keep a gap from maps.
-                Rect circle = NodeRect(node);
-                circle.xMin -= 4f;
-                circle.yMin -= 4f;
-                circle.xMax += 4f;
-                circle.yMax += 4f;
-                if (rect.Overlaps(circle))
+                Rect padded = NodeRect(node);
+                padded.xMin -= 4f;
+                padded.yMin -= 4f;
+                padded.xMax += 4f;
+                padded.yMax += 4f;
+                if (rect.Overlaps(padded))
                 {
                     return true;
                 }

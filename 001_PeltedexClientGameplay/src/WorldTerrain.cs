@@ -314,8 +314,7 @@ namespace Peltedex.Client.Gameplay
                     // with a 0.24 band, a gap of 0.12 units between the two distances gives 75
                     // percent own colour.
                     float blend = Mathf.Clamp01((secondDistance - nearestDistance) / blendDistance);
-                    Color color = Color.Lerp(beyond, own, 0.5f + 0.5f * blend);
-                    pixels[py * size.x + px] = color;
+                    pixels[py * size.x + px] = Color.Lerp(beyond, own, 0.5f + 0.5f * blend);
                 }
             }
 
