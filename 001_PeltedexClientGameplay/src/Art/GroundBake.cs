@@ -2,13 +2,13 @@ using MMO.Shared.World;
 using UnityEngine;
 namespace Peltedex.Client.Gameplay.Art {
     /// <summary>
-    /// T7 — Le sol « dessiné à la main » : une image cuite carte par carte, projetée
+    /// Le sol « dessiné à la main » : une image cuite carte par carte, projetée
     /// sur les cases de la carte (<see cref="GroundMesh.BuildBaked"/>). Sans cuisson,
-    /// le sol procédural (T1) sert toujours.
+    /// le sol procédural sert toujours.
     /// </summary>
     public static class GroundBake {
         /// <summary>Dossier Resources des cuissons ; sans elles, les cartes retombent
-        /// sur le sol procédural de T1.</summary>
+        /// sur le sol procédural.</summary>
         public const string Folder = "Art/Ground/Maps/";
 
         /// <summary>Une cellule de marge autour de la carte, de chaque côté.</summary>
@@ -18,7 +18,7 @@ namespace Peltedex.Client.Gameplay.Art {
         public static string PathOf(string mapId) { return Folder + mapId; }
 
         /// <summary>La cuisson de <paramref name="mapId"/>, ou <c>null</c> s'il n'y en a
-        /// pas (l'appelant retombe alors sur le sol procédural T1). Le réglage
+        /// pas (l'appelant retombe alors sur le sol procédural). Le réglage
         /// d'import (Clamp / Bilinear / aniso) est appliqué à l'exécution.</summary>
         public static Texture2D Load(string mapId) {
             if (string.IsNullOrEmpty(mapId)) return null;

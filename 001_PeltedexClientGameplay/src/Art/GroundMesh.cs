@@ -60,7 +60,7 @@ namespace Peltedex.Client.Gameplay.Art {
             return mesh;
         }
         /// <summary>
-        /// Le sol CUIT (T7) : un quad par case, UV tirées de la projection
+        /// Le sol CUIT : un quad par case, UV tirées de la projection
         /// <see cref="GroundBake.Uv"/> sur toute la carte, pour que l'image se pose
         /// d'un seul tenant ; l'ordre des cases n'importe pas.
         /// </summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 namespace Peltedex.Client.Gameplay.Art {
-    /// <summary>S6b + S6e — Schéma de <c>ground.json</c> :
+    /// <summary>Schéma de <c>ground.json</c> :
     /// la famille du sol d'une carte. <c>mapPrefix</c> n'est PAS un préfixe au sens du
     /// filesystem : c'est le slug d'une famille (<c>landes</c> peut couvrir
     /// <c>landes_01</c> et <c>landes_02</c>).</summary>

@@ -4,7 +4,7 @@ using MMO.Shared.Protocol;
 namespace Peltedex.Client.Gameplay.ViewModels
 {
     /// <summary>
-    /// wording du groupe (pur texte, décision D34) : une ligne par membre, ★ pour le chef,
+    /// wording du groupe (pur texte) : une ligne par membre, ★ pour le chef,
     /// ⚔ pour un membre déjà en combat.
     /// </summary>
     public static class PartyText

@@ -5,7 +5,7 @@ using MMO.Shared.Protocol;
 namespace Peltedex.Client.Gameplay.ViewModels
 {
     /// <summary>
-    /// wording du journal de quêtes en pur texte (décision D34) : simple en-tête (compteur),
+    /// wording du journal de quêtes en pur texte : simple en-tête (compteur),
     /// une ligne par quête et une ligne d'étape par quête.
     /// </summary>
     public static class QuestLogText

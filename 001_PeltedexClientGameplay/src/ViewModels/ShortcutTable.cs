@@ -1,7 +1,7 @@
 namespace Peltedex.Client.Gameplay.ViewModels
 {
     /// <summary>
-    /// table des raccourcis clavier pour le formulaire "?" (décision D34) : la liste des
+    /// table des raccourcis clavier pour le formulaire "?" : la liste des
     /// touches et ce qu'elles ouvrent, en texte pur.
     /// </summary>
     public static class ShortcutTable

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Peltedex.Client.Gameplay.ViewModels
 {
     /// <summary>
-    /// ordre de la barre de sorts (décision D37) : la liste des sorts connus peut être
+    /// ordre de la barre de sorts : la liste des sorts connus peut être
     /// triée par le joueur. Le choix est propre à chaque personnage et gardé en mémoire ;
     /// un sort appris depuis est simplement ajouté à la suite.
     /// <para>

@@ -4,7 +4,7 @@ using MMO.Shared.Protocol;
 namespace Peltedex.Client.Gameplay.ViewModels
 {
     /// <summary>
-    /// cooldowns de sorts (décision D37) : un délai en tours, posé quand un sort est lancé,
+    /// cooldowns de sorts : un délai en tours, posé quand un sort est lancé,
     /// qui baisse d'un cran à chaque début de ton tour ; à 0 le sort redevient disponible.
     /// Tenu localement pendant le combat : le serveur tient la vérité, ce compteur n'est
     /// que l'affichage de l'attente.
