@@ -51,11 +51,11 @@ namespace Peltedex.Client.Gameplay.Art
             foreach (System.Collections.Generic.KeyValuePair<string, ModelEntry> entry in ArtCatalog.Entries)
             {
                 bool character = entry.Key.StartsWith("chr_", System.StringComparison.Ordinal);
-                bool actor = entry.Key.StartsWith("mon_", System.StringComparison.Ordinal)
+                bool monsterOrNpc = entry.Key.StartsWith("mon_", System.StringComparison.Ordinal)
                     || entry.Key.StartsWith("npc_", System.StringComparison.Ordinal);
                 // Only characters, monsters and NPCs are shown. Props, equipment, mounts and pets
                 // are skipped.
-                if (!character && !actor) continue;
+                if (!character && !monsterOrNpc) continue;
 
                 GameObject holder = new GameObject("Case " + entry.Key);
                 holder.transform.SetParent(transform, false);

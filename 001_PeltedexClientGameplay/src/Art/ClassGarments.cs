@@ -249,13 +249,13 @@ namespace Peltedex.Client.Gameplay.Art
 		public static GarmentMesh BuildShape(GarmentPiece p)
 		{
 			// Any segment count of 2 or below falls back to 16.
-			var n = p.n > 2 ? p.n : 16;
+			var n = p.n > 2 ? p.n : GarmentShapes.DefaultSegments;
 			GarmentMesh g;
 			switch (p.kind)
 			{
 				// With an explicit n the vertical count is n/4 and never less than 2, so n = 24
 				// gives 6; without one it is 4.
-				case "skirt": g = GarmentShapes.Skirt(p.a, p.b, p.c, p.d, n, p.slit, p.e, p.n > 2 ? Mathf.Max(2, p.n / 4) : 4, p.rows >= 2 ? p.rows : 7); break;
+				case "skirt": g = GarmentShapes.Skirt(p.a, p.b, p.c, p.d, n, p.slit, p.e, p.n > 2 ? Mathf.Max(2, p.n / 4) : 4, p.rows >= 2 ? p.rows : GarmentShapes.DefaultRings); break;
 				case "hem":
 				case "band": g = GarmentShapes.Band(p.a, p.b, 0f, p.c, n, p.slit); break;
 				case "hat": g = GarmentShapes.Hat(p.a, p.b, p.c, p.d, p.e, n); break;
@@ -550,8 +550,7 @@ namespace Peltedex.Client.Gameplay.Art
 			if (!GlowCache.TryGetValue(key, out var glow) || glow == null)
 			{
 				// A copy, so the shared toon material keeps its own ambient and outline.
-				var parent = new Material(toon) { name = "Vetement/lumineux", hideFlags = HideFlags.HideAndDontSave };
-				glow = parent;
+				glow = new Material(toon) { name = "Vetement/lumineux", hideFlags = HideFlags.HideAndDontSave };
 				if (glow.HasProperty("_Ambient")) glow.SetFloat("_Ambient", 1f);
 				if (glow.HasProperty("_OutlineWidth")) glow.SetFloat("_OutlineWidth", 0.005f);
 				GlowCache[key] = glow;
@@ -581,13 +580,12 @@ namespace Peltedex.Client.Gameplay.Art
 			}
 
 			// Fallback when the toon shader is not available.
-			var m = new Material(Shader.Find("Standard") ?? Shader.Find("Sprites/Default"))
+			return new Material(Shader.Find("Standard") ?? Shader.Find("Sprites/Default"))
 			{
 				color = color,
 				mainTexture = pattern,
 				name = "Vetement"
 			};
-			return m;
 		}
 	}
 

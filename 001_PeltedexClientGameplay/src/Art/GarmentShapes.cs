@@ -42,10 +42,10 @@ namespace Peltedex.Client.Gameplay.Art
                 {
                     float centre = (j + 0.5f) / segments * 360f;
                     // Angle of the face centre from the seam at angle 0 (+z), measured either way.
-                    float fromBack = Mathf.Min(centre, 360f - centre);
+                    float fromSeam = Mathf.Min(centre, 360f - centre);
                     // With 16 segments and 20 degrees, faces centred at 11.25 and 348.75 degrees
                     // are dropped, opening a slit at +z.
-                    if (slitHalfDegrees > 0f && fromBack < slitHalfDegrees) continue;
+                    if (slitHalfDegrees > 0f && fromSeam < slitHalfDegrees) continue;
                     m.Quad(index[i, j], index[i, j + 1], index[i + 1, j + 1], index[i + 1, j]);
                 }
             return m;
@@ -87,10 +87,10 @@ namespace Peltedex.Client.Gameplay.Art
                 for (int j = 0; j < segments; j++)
                 {
                     float centre = (j + 0.5f) / segments * 360f;
-                    float fromBack = Mathf.Min(centre, 360f - centre);
+                    float fromSeam = Mathf.Min(centre, 360f - centre);
                     // The slit narrows to 85% of its half-width toward the hem, so lower rows keep
                     // a few more faces.
-                    if (slitHalfDegrees > 0f && fromBack < slitHalfDegrees * (1f - (float)i / (rings - 1) * 0.15f))
+                    if (slitHalfDegrees > 0f && fromSeam < slitHalfDegrees * (1f - (float)i / (rings - 1) * 0.15f))
                         continue;
                     m.Quad(index[i, j], index[i, j + 1], index[i + 1, j + 1], index[i + 1, j]);
                 }
@@ -181,9 +181,8 @@ namespace Peltedex.Client.Gameplay.Art
             for (int i = 0; i <= rows; i++)
             {
                 float t = (float)i / rows;
-                // This is the full width at this row, despite its name: x runs from -half/2 to
-                // +half/2.
-                float half = Mathf.Lerp(topWidth, bottomWidth, t);
+                // The full width at this row: x runs from -width/2 to +width/2.
+                float width = Mathf.Lerp(topWidth, bottomWidth, t);
                 for (int j = 0; j <= columns; j++)
                 {
                     float u = (float)j / columns;
@@ -191,7 +190,7 @@ namespace Peltedex.Client.Gameplay.Art
                     // nothing at the top to full ripple at the hem.
                     float z = -bulge * Mathf.Sin(t * Mathf.PI) +
                               ripple * t * Mathf.Sin(u * Mathf.PI * 2f * Mathf.Max(1, folds));
-                    index[i, j] = m.Add(new Vector3((u - 0.5f) * half, -length * t, z),
+                    index[i, j] = m.Add(new Vector3((u - 0.5f) * width, -length * t, z),
                                         new Vector2(u, t));
                 }
             }
@@ -277,8 +276,8 @@ namespace Peltedex.Client.Gameplay.Art
                     float along = n == 1 ? 0f : (float)i / (n - 1) - 0.5f;
                     float angle = (180f + (along + jitter * 0.3f) * arcDegrees) * Mathf.Deg2Rad;
                     // Each lower row sits 0.012 further out so rows do not intersect.
-                    float rr = radius + row * 0.012f;
-                    Vector3 root = new Vector3(Mathf.Sin(angle) * rr, -row * rowStep, Mathf.Cos(angle) * rr);
+                    float rowRadius = radius + row * 0.012f;
+                    Vector3 root = new Vector3(Mathf.Sin(angle) * rowRadius, -row * rowStep, Mathf.Cos(angle) * rowRadius);
                     float leafLength = length * (0.85f + (float)rng.NextDouble() * 0.3f);
                     float leafWidth = leafLength * 0.5f;
                     Vector3 outward = new Vector3(Mathf.Sin(angle), 0f, Mathf.Cos(angle));
@@ -321,15 +320,14 @@ namespace Peltedex.Client.Gameplay.Art
                 // Parabolic belly: full at the grip, zero at both tips.
                 float bend = belly * (1f - u * u);
                 // The curve's direction, and an axis across it for the ring.
-                Vector3 sh = new Vector3(0f, height * 0.5f, belly * -2f * u);
-                Vector3 smooth = Vector3.Cross(sh.normalized, Vector3.right);
-                Vector3 belly3 = smooth.normalized;
+                Vector3 tangent = new Vector3(0f, height * 0.5f, belly * -2f * u);
+                Vector3 across = Vector3.Cross(tangent.normalized, Vector3.right).normalized;
                 // With tip 0.01 and grip 0.03, u = ±0.5 gives 0.02.
                 float radius = Mathf.Lerp(tipRadius, gripRadius, 1f - Mathf.Abs(u));
                 for (int j = 0; j < sides; j++)
                 {
                     float angle = j / (float)sides * Mathf.PI * 2f;
-                    Vector3 offset = (Vector3.right * Mathf.Cos(angle) + belly3 * Mathf.Sin(angle)) * radius;
+                    Vector3 offset = (Vector3.right * Mathf.Cos(angle) + across * Mathf.Sin(angle)) * radius;
                     index[i, j] = m.Add(new Vector3(0f, along, bend) + offset);
                 }
             }

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Peltedex.Client.Gameplay.Art {
     /// <summary>
-    /// P28 — Motifs procéduraux des vêtements du havre de départ. Une texture par
+    /// Motifs procéduraux des vêtements du havre de départ. Une texture par
     /// motif et par couple de couleurs (<c>_Color</c> et <c>_Accent</c>), filtrée en
     /// <c>Bilinear</c> et mise en cache. <see cref="Pixel"/> est pur.
     /// </summary>
@@ -16,7 +16,7 @@ namespace Peltedex.Client.Gameplay.Art {
         public const float SunCentreV = 0.22f;
 
         /// <summary>Les motifs reconnus. Tout autre code tombe sur la teinte seule,
-        /// le repli des matériaux art (T1) — un code serveur inconnu ne casse rien.</summary>
+        /// le repli des matériaux art — un code serveur inconnu ne casse rien.</summary>
         public static readonly string[] Kinds = { "robe", "bodice", "cloth", "hat", "plate", "tabard", "linen", "leather", "surcot" };
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace Peltedex.Client.Gameplay.Art {
             if (kind == "plate") return PlatePixel(u, v, x, y, baseColor, accent);
             if (kind == "leather") return LeatherPixel(v, x, y, baseColor, accent);
 
-            // T9 — toile tissée : la trame ondule le long de u, légèrement tordue selon v.
+            // Toile tissée : la trame ondule le long de u, légèrement tordue selon v.
             int warp = kind == "hat" ? 4 : 6;
             // The inner sine bends the weave lines along v, so the stripes are not perfectly
             // straight.
@@ -97,18 +97,18 @@ namespace Peltedex.Client.Gameplay.Art {
             // shade ranges over [1 - amount, 1]. For linen, 0.76 at a weave trough and 1 at a
             // crest.
             float shade = 1f - amount * (0.5f - 0.5f * weave);
-            // T1 — le bas s'assombrit (× 0,93), le haut garde la teinte pleine.
+            // Le bas s'assombrit (× 0,93), le haut garde la teinte pleine.
             shade *= 0.93f + 0.07f * v;
             // Per-pixel noise of ±4 %: a hash of 0 gives ×0.96 and a hash of 1 gives ×1.04.
             shade *= 1f + (Hash(x, y) - 0.5f) * 0.08f;
             Color pixel = baseColor * shade;
             pixel.a = 1f;
 
-            bool pants = kind == "robe" || kind == "bodice";
+            bool robeOrBodice = kind == "robe" || kind == "bodice";
             bool cloth = kind == "linen" || kind == "tabard" || kind == "surcot";
             // The branch order sets priority: the top band wins over the sun, the emblem, the hat
             // band and the stars.
-            if (pants && v > 0.86f) {
+            if (robeOrBodice && v > 0.86f) {
                 // rembord : bande d'accent, liseré fondu de part et d'autre
                 pixel = v > 0.9f && v < 0.985f ? accent : Color.Lerp(pixel, accent * 0.6f, 0.5f);
                 pixel.a = 1f;
@@ -124,7 +124,7 @@ namespace Peltedex.Client.Gameplay.Art {
                 pixel = v < 0.15f ? accent : accent * 0.55f;
                 pixel.a = 1f;
             } else {
-            // T9 — semis d'étoiles sur la robe, le corsage et le bonnet.
+            // Semis d'étoiles sur la robe, le corsage et le bonnet.
             if ((kind == "robe" || kind == "bodice" || kind == "hat") && StarAt(u, v, kind))
                     pixel = accent;
                 else if (kind == "cloth" && v < 0.04f)
@@ -151,14 +151,14 @@ namespace Peltedex.Client.Gameplay.Art {
         /// <summary>L'écu sur la poitrine des livrées : une bande verticale et une
         /// bande d'épaule.</summary>
                 public static bool EmblemAt(float u, float v) {
-            bool chevron = u > 0.4f && u < 0.6f && v > 0.06f && v < 0.7f;
+            bool verticalBand = u > 0.4f && u < 0.6f && v > 0.06f && v < 0.7f;
             // The shoulder band reuses SunCentreV (0.22) as its left bound in u.
             bool epaule = v > 0.18f && v < 0.34f && u > SunCentreV && u < 0.78f;
-            return chevron || epaule;
+            return verticalBand || epaule;
         }
 
         /// <summary>
-        /// T9 — cuir tanné : un grain à demi-résolution, une couture pointillée
+        /// Cuir tanné : un grain à demi-résolution, une couture pointillée
         /// d'accent, le tranchant assombri en haut.
         /// </summary>
         private static Color32 LeatherPixel(float v, int x, int y, Color baseColor, Color accent) {
@@ -174,14 +174,14 @@ namespace Peltedex.Client.Gameplay.Art {
         }
 
         /// <summary>
-        /// T9 — plaque : un reflet vertical centré vers le bas, un grain léger, une
+        /// Plaque : un reflet vertical centré vers le bas, un grain léger, une
         /// rangée d'encoches et un rembord d'accent en haut.
         /// </summary>
         private static Color32 PlatePixel(float u, float v, int x, int y, Color baseColor, Color accent) {
             // The highlight peaks at v = 0.3 and fades to ×0.74 by |v - 0.3| ≥ 0.67.
-            float base_ = 0.74f + 0.26f * Mathf.Clamp01(1f - Mathf.Abs(v - 0.3f) * 1.5f);
-            base_ *= 1f + (Hash(x / 2, y) - 0.5f) * 0.1f;
-            Color pixel = baseColor * base_;
+            float shade = 0.74f + 0.26f * Mathf.Clamp01(1f - Mathf.Abs(v - 0.3f) * 1.5f);
+            shade *= 1f + (Hash(x / 2, y) - 0.5f) * 0.1f;
+            Color pixel = baseColor * shade;
             // dix encoches sur le tour, chacune centrée dans sa colonne
             float across = u * 10f - Mathf.Floor(u * 10f);
             if (v > 0.8f && v < 0.87f && Mathf.Abs(across - 0.5f) < 0.12f) pixel = baseColor * 0.55f;

@@ -49,7 +49,7 @@ namespace Peltedex.Client.Gameplay.Art {
             // a paused frame.
             float dt = Mathf.Max(Time.deltaTime, 1e-4f);
             // A per-frame displacement, not divided by dt, so the sway depends on frame rate.
-            var velocity = Hand.position - _last;
+            var moved = Hand.position - _last;
             // _last is updated even when sway is off, so turning sway on later does not start with
             // a jump.
             _last = Hand.position;
@@ -58,7 +58,7 @@ namespace Peltedex.Client.Gameplay.Art {
                 return;
             }
 
-            _velocity = GarmentSway.Smooth(_velocity, velocity, dt);
+            _velocity = GarmentSway.Smooth(_velocity, moved, dt);
             // Velocity moves into the body's frame: forward motion (z) tilts around X, and
             // sideways motion tilts around Z with its sign flipped.
             var local = Quaternion.Inverse(FacingOf(Facing)) * _velocity;

@@ -169,10 +169,10 @@ namespace Peltedex.Client.Gameplay.Art
                 : r == last
                     ? Point(loop, last, i) - Point(loop, last - 1, i)
                     : Point(loop, r + 1, i) - Point(loop, r - 1, i);
-            var n3 = Vector3.Cross(tangent, across);
+            var normal = Vector3.Cross(tangent, across);
             // The threshold catches coincident points, which would otherwise normalize a zero
             // vector.
-            return n3.sqrMagnitude > 1e-12f ? n3.normalized : Vector3.up;
+            return normal.sqrMagnitude > 1e-12f ? normal.normalized : Vector3.up;
         }
     }
 }

@@ -267,7 +267,7 @@ namespace Peltedex.Client.Gameplay.Art
             if (foot < 0.2f)
                 return;
             // The shadow sits at the cell centre, not at the offset model.
-            ContactShadow.Cast(parent, new Vector3(center.x, center.y, center.z),
+            ContactShadow.Cast(parent, center,
                 ContactShadow.CastRadiusFor(foot));
         }
 

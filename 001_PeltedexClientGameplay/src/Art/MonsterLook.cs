@@ -211,7 +211,7 @@ namespace Peltedex.Client.Gameplay.Art
 
             // Anchors are fractions of the box half-extents, so a hulking boss gets proportionally
             // larger parts.
-            float fit = body.size.y / 1.8f;
+            float fit = body.size.y / ClassGarments.ModelHeight;
             int placed = 0;
             foreach (GarmentPiece piece in entry.pieces)
             {

@@ -166,13 +166,12 @@ namespace Peltedex.Client.Gameplay.Art
         /// </summary>
         private static RenderTexture Render(string modelKey, bool player, AppearanceInfo look)
         {
-            GameObject root = new GameObject("PortraitStage");
+            GameObject stage = new GameObject("PortraitStage");
             // HideAndDontSave keeps the temporary stage out of the hierarchy and out of saved
             // scenes.
-            root.hideFlags = HideFlags.HideAndDontSave;
+            stage.hideFlags = HideFlags.HideAndDontSave;
             // The finally block destroys the whole stage with the model and camera, on every path
             // including early nulls; only the returned texture survives.
-            GameObject stage = root;
             try
             {
                 stage.transform.position = StagePosition;

@@ -125,7 +125,7 @@ namespace Peltedex.Client.Gameplay.Art
             var fade = new Color(color.r, color.g, color.b, 0f);
 
             // La lueur au sol (1) : une tache douce posée.
-            float glowHeight = tier >= 2 ? 0.55f : 0.32f;
+            float glowAlpha = tier >= 2 ? 0.55f : 0.32f;
             layers.Add(new AuraLayer
             {
                 Name = "Lueur au sol",
@@ -140,7 +140,7 @@ namespace Peltedex.Client.Gameplay.Art
                     Life1 = 2.1f,
                     Size0 = 1.5f * scale,
                     Size1 = (tier >= 2 ? 1.9f : 1.6f) * scale,
-                    From = new Color(color.r, color.g, color.b, glowHeight),
+                    From = new Color(color.r, color.g, color.b, glowAlpha),
                     To = fade,
                     Flat = true,
                     Grow = true,

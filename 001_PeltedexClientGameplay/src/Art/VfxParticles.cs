@@ -327,13 +327,13 @@ namespace Peltedex.Client.Gameplay.Art
             main.startSpeed = new ParticleSystem.MinMaxCurve(spec.Speed0, Mathf.Max(spec.Speed0, spec.Speed1));
             main.startSize = new ParticleSystem.MinMaxCurve(spec.Size0, Mathf.Max(spec.Size0, spec.Size1));
             // Le blanc laisse le dégradé de couleur jouer tout seul à l'affichage.
-            main.startColor = (Color)Color.white;
+            main.startColor = Color.white;
             if (spec.RandomRotation) main.startRotation = new ParticleSystem.MinMaxCurve(0f, Mathf.PI * 2f);
             main.gravityModifier = spec.Gravity;
             main.simulationSpace = spec.World ? ParticleSystemSimulationSpace.World : ParticleSystemSimulationSpace.Local;
             // The pool holds twice the requested count, never under 16 nor over 300: a count of 5
             // gives 16, a count of 60 gives 120, and a count of 200 gives 300.
-            main.maxParticles = Mathf.Clamp(Mathf.Max(spec.Count * 2, 16), 16, 300);
+            main.maxParticles = Mathf.Clamp(Mathf.Max(spec.Count * 2, 16), 16, EffectsQuality.MaxParticlesPerSystem);
             // Only non-looping emissions destroy their host when they finish; looping ones
             // (trails, projectile halos) stay alive until their owner removes them.
             main.stopAction = spec.Loop ? ParticleSystemStopAction.None : ParticleSystemStopAction.Destroy;
@@ -346,7 +346,7 @@ namespace Peltedex.Client.Gameplay.Art
             // single burst at time zero, clamped to 1…300 so the cast to short cannot overflow. A
             // count of zero still emits one particle.
             if (spec.Rate <= 0f && spec.RateOverDistance <= 0f)
-                emission.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)Mathf.Clamp(spec.Count, 1, 300)) });
+                emission.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)Mathf.Clamp(spec.Count, 1, EffectsQuality.MaxParticlesPerSystem)) });
 
             ParticleSystem.ShapeModule shape = system.shape;
             shape.enabled = spec.Shape != VfxShape.Point;

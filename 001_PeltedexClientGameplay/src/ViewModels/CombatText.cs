@@ -106,17 +106,17 @@ namespace Peltedex.Client.Gameplay.ViewModels
                     case FightAreaShape.Line: lines.Add("Zone en ligne de " + spell.AreaSize.ToString(CultureInfo.InvariantCulture)); break;
                 }
             }
-            var fabrication = new List<string>();
-            if (spell.Cooldown > 0) fabrication.Add("relance " + Turns(spell.Cooldown));
-            if (spell.MaxPerTurn > 0) fabrication.Add(spell.MaxPerTurn.ToString(CultureInfo.InvariantCulture) + " fois par tour");
+            var limits = new List<string>();
+            if (spell.Cooldown > 0) limits.Add("relance " + Turns(spell.Cooldown));
+            if (spell.MaxPerTurn > 0) limits.Add(spell.MaxPerTurn.ToString(CultureInfo.InvariantCulture) + " fois par tour");
             if (spell.MaxPerTargetPerTurn > 0)
-                fabrication.Add(spell.MaxPerTargetPerTurn.ToString(CultureInfo.InvariantCulture) + " fois par cible");
+                limits.Add(spell.MaxPerTargetPerTurn.ToString(CultureInfo.InvariantCulture) + " fois par cible");
             // Only the first letter of the joined limits is capitalised, e.g. "relance 2 tours · 1
             // fois par tour" becomes "Relance 2 tours · …". The count check keeps joined[0] from
             // running on an empty string.
-            if (fabrication.Count > 0)
+            if (limits.Count > 0)
             {
-                var joined = string.Join(" · ", fabrication);
+                var joined = string.Join(" · ", limits);
                 lines.Add(char.ToUpperInvariant(joined[0]) + joined.Substring(1));
             }
 

@@ -75,18 +75,18 @@ namespace Peltedex.Client.Gameplay.ViewModels
         public static TooltipModel Tooltip(InventoryItemInfo item)
         {
             var lines = new List<string>();
-            if (item.Kind == 0)
+            if (item.Kind == (int)ItemKind.Equipment)
             {
                 lines.Add(SlotName(item.EquipSlot) + " · niveau " + item.RequiredLevel.ToString(CultureInfo.InvariantCulture));
                 // Not item text: aesthetic gear is visible social expression, never power.
                 if (IsAestheticSlot(item.EquipSlot))
                     lines.Add("Purement esthétique : visible de tous, sans caractéristique");
             }
-            else if (item.Kind == 3)
+            else if (item.Kind == (int)ItemKind.Quest)
             {
                 lines.Add("Objet de quête");
             }
-            else if (item.Kind == 2)
+            else if (item.Kind == (int)ItemKind.Material)
             {
                 lines.Add("Matériau");
             }
@@ -153,7 +153,7 @@ namespace Peltedex.Client.Gameplay.ViewModels
             model.IconKey = Peltedex.Client.Gameplay.Art.IconCatalog.ItemKey(item.TemplateId);
             // Only equipment with a known slot is compared; slots at or past SlotCount keep the
             // plain tooltip.
-            if (inventory == null || item.Kind != 0 || item.EquipSlot >= SlotNames.Length)
+            if (inventory == null || item.Kind != (int)ItemKind.Equipment || item.EquipSlot >= SlotNames.Length)
                 return model;
             var worn = inventory.EquipmentAt(item.EquipSlot);
             // The item already worn gets a "Porté" marker instead of a comparison against itself,
