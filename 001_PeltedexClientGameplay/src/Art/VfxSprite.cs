@@ -111,8 +111,7 @@ namespace Peltedex.Client.Gameplay.Art
             transform.localScale = new Vector3(size, size, size);
             // Position is rebuilt each frame from _origin, kept in the parent's space, so the
             // sprite follows a parent that moves after spawn; drift is added in world space.
-            Vector3 anchor = transform.parent != null ? transform.parent.TransformPoint(_origin) : _origin;
-            transform.position = anchor + _drift * eased;
+            transform.position = transform.parent.TransformPoint(_origin) + _drift * eased;
             // Spin is in degrees per second on top of the starting roll.
             float roll = _roll + _spin * _clock;
             if (_flat)
