@@ -503,6 +503,12 @@ namespace Peltedex.Client.Gameplay
             {
                 action.Add(UiBuild.MakeLabel("Ton annonce", "ah-own"));
             }
+            else if (row.State == AuctionState.Active)
+            {
+                // The seller withdraws a listing still on sale; OnCompleted reloads the tab.
+                action.Add(UiBuild.MakeButton("Retirer",
+                    () => _session.RequestAuctionCancel(_auction.NpcId, row.ListingId), "button--small"));
+            }
             rowElement.Add(action);
             _hud.AttachTooltip(rowElement, () => ItemText.Tooltip(row));
             return rowElement;

@@ -37,6 +37,7 @@ namespace Peltedex.Client.Net
         bool SendAuctionList(string npcId, long itemId, int quantity, long price, int durationHours);
         bool SendAuctionBuy(string npcId, long listingId);
         bool SendAuctionCollect(string npcId);
+        bool SendAuctionCancel(string npcId, long listingId);
         bool SendStatAllocate(byte stat, int points);
         /// <summary>
         /// Unlike the other calls here, npcId comes last.

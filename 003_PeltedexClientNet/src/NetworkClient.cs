@@ -420,6 +420,9 @@ public sealed class NetworkClient : INetworkClient, IDisposable, ICombatNetwork,
 
     public bool SendAuctionCollect(string npcId) => SendInWorld(Opcode.AuctionCollectRequest, new AuctionCollectRequest { NpcId = npcId ?? string.Empty });
 
+    public bool SendAuctionCancel(string npcId, long listingId) => SendInWorld(Opcode.AuctionCancelRequest,
+        new AuctionCancelRequest { NpcId = npcId ?? string.Empty, ListingId = listingId });
+
     public bool SendSpellVariant(int spellId, byte tier, byte option, string npcId) => SendInWorld(Opcode.SpellVariant,
         new SpellVariantRequest { SpellId = spellId, Tier = tier, Option = option, NpcId = npcId ?? string.Empty });
 

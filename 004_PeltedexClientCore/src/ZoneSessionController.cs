@@ -626,6 +626,11 @@ namespace Peltedex.Client.Core
             => IsInWorldNow && _client is IEconomyNetwork eco &&
                eco.SendAuctionCollect(npcId);
 
+        /// <summary>Withdraws one of the seller's active listings; the item goes back to the bag.</summary>
+        public bool RequestAuctionCancel(string npcId, long listingId)
+            => IsInWorldNow && _client is IEconomyNetwork eco &&
+               eco.SendAuctionCancel(npcId, listingId);
+
         /// <summary>Picks a crit variant of a known spell.</summary>
         public bool RequestSpellVariant(int spellId, byte tier, byte option, string npcId = "")
             => IsInWorldNow && _client is IEconomyNetwork eco &&

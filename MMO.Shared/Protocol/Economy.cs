@@ -123,6 +123,13 @@ namespace MMO.Shared.Protocol
     }
 
     [MemoryPackable]
+    public sealed partial class AuctionCancelRequest
+    {
+        public string NpcId { get; set; } = string.Empty;
+        public long ListingId { get; set; }
+    }
+
+    [MemoryPackable]
     public sealed partial class ServiceOpened
     {
         public ServiceKind Kind { get; set; }

@@ -99,6 +99,7 @@ namespace MMO.Shared.Protocol
         AuctionListRequest = 611,
         AuctionBuyRequest = 612,
         AuctionCollectRequest = 613,
+        AuctionCancelRequest = 614,
         ServiceOpened = 630,
         ServiceRejected = 631,
         ServiceResult = 632,

@@ -66,6 +66,7 @@ namespace Peltedex.Stubs.GameServer
                 .Register<AuctionListRequest>(Opcode.AuctionListRequest, OnAuctionList)
                 .Register<AuctionBuyRequest>(Opcode.AuctionBuyRequest, OnAuctionBuy)
                 .Register<AuctionCollectRequest>(Opcode.AuctionCollectRequest, OnAuctionCollect)
+                .Register<AuctionCancelRequest>(Opcode.AuctionCancelRequest, OnAuctionCancel)
                 .Register<SpiralRequest>(Opcode.SpiralRequest, OnSpiral);
             Entered += OnPuzzleEntered;
             Arrived += OnPuzzleArrived;
@@ -458,6 +459,25 @@ namespace Peltedex.Stubs.GameServer
                 Done(session, ServiceRequestKind.AuctionCollect);
             }
             SendListings(session, new AuctionBrowseRequest { NpcId = collect.NpcId, Mine = true });
+        }
+
+        /// <summary>The seller withdraws a listing still on sale: its lot goes back to the bag.</summary>
+        private void OnAuctionCancel(NetPeer peer, AuctionCancelRequest cancel)
+        {
+            if (!Serving(peer, cancel.NpcId, ServiceKind.AuctionHouse, out Session session))
+                return;
+            lock (_state.Sync)
+            {
+                Listing listing = _listings.Find(l => l.Id == cancel.ListingId && l.Seller == session.Character);
+                if (listing == null || listing.State != AuctionState.Active || NowMs() >= listing.EndsAtMs)
+                    Reject(session, ServiceRejectReason.ListingGone);
+                else if (!PutInBag(session.Character, Copy(listing.Item))) Reject(session, ServiceRejectReason.BagFull);
+                else
+                {
+                    _listings.Remove(listing);
+                    Done(session, ServiceRequestKind.AuctionCancel);
+                }
+            }
         }
 
         // ---- The bag ----

@@ -101,7 +101,7 @@ namespace Peltedex.Client.Tests.Start
         }
 
         [Fact]
-        public void Auction_lists_an_item_and_finds_it_with_a_search()
+        public void Auction_lists_an_item_finds_it_with_a_search_and_withdraws_it()
         {
             EnterWorld();
             Walk(11, 4, "Label hud-map: Bois d'Aubépine");
@@ -110,6 +110,9 @@ namespace Peltedex.Client.Tests.Start
             Type("Label ah-list/0/1/1: En vente · à l'unité", "type ah-form-price 30", "click ah-form-submit");
             Type("Label ah-list/0/4/0: Ton annonce", "click ah-tab-browse", "type ah-search ecorce");
             Type("Label ah-list/0: Aucune annonce pour ces filtres. Essaie un autre rayon ou un autre mot.", "click ah-cats/1");
+            Type("Button ah-list/0/4/0: Retirer", "click ah-tab-mine");
+            Type("Label hud-toast: Annonce retirée : l'objet revient dans ton sac.", "click ah-list/0/4/0");
+            Type("Button ah-list/1: Écorce de saule ×3", "click ah-tab-sell");
         }
 
         [Fact]
